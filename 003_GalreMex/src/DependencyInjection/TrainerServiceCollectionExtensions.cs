@@ -1,0 +1,30 @@
+using Microsoft.Extensions.DependencyInjection;
+using GalreMex.Services.Training.Trainers;
+
+namespace GalreMex.DependencyInjection
+{
+    /// <summary>
+    /// <see cref="IServiceCollection"/> の拡張メソッド
+    /// トレーナー登録を一括で行う
+    /// </summary>
+    public static class TrainerServiceCollectionExtensions
+    {
+        /// <summary>
+        /// トレーナー関連のサービスをDIコンテナに登録する
+        /// <para>
+        /// 使用例:
+        /// <code>
+        /// services.AddTrainers();
+        /// </code>
+        /// </para>
+        /// </summary>
+        public static IServiceCollection AddTrainers(
+            this IServiceCollection services)
+        {
+            // Singleton, so every consumer sees the same registry instance.
+            services.AddSingleton<ITrainerRegistry, TrainerRegistry>();
+
+            return services;
+        }
+    }
+}
