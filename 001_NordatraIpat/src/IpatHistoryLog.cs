@@ -40,10 +40,10 @@ internal static class IpatHistoryLog
 
     [SuppressMessage("Performance", "CA1862:文字列の比較に 'StringComparison' メソッド オーバーロードを使用します", Justification = "Serilog の出力テンプレートであり、プロパティ名はカルチャに依存しない固有名")]
     [SuppressMessage("Performance", "CA1863:'CompositeFormat' を使用して文字列の書式設定を改善します", Justification = "Serilog の出力テンプレートであり、プロパティ名はカルチャに依存しない固有名")]
-    internal static void Updated(VoteHistoryEntry entry, VoteResult result, string state, bool blocked)
+    internal static void Updated(VoteHistoryEntry entry, VoteResult result, string state, bool updatedRecord)
     {
         // Reason, ExitCode and LockFileDetected come from the result, not the entry. The state and
-        // blocked values are whatever the caller passes.
+        // updatedRecord values are whatever the caller passes.
         Log.Information(
             "IPAT 履歴更新 (Operation={Operation}, AttemptId={AttemptId}, BatchId={BatchId}, RaceId={RaceId}, Status={Status}, Reason={Reason}, ExitCode={ExitCode}, LockFileDetected={LockFileDetected}, HistoryState={HistoryState}, GuardBlocked={GuardBlocked})",
             entry.IsWin5 ? "Win5Vote" : "NormalVote",
@@ -55,7 +55,7 @@ internal static class IpatHistoryLog
             result.ExitCode,
             result.LockFileDetected,
             state,
-            blocked);
+            updatedRecord);
     }
 
     [SuppressMessage("Performance", "CA1862:文字列の比較に 'StringComparison' メソッド オーバーロードを使用します", Justification = "Serilog の出力テンプレートであり、プロパティ名はカルチャに依存しない固有名")]
@@ -74,7 +74,7 @@ internal static class IpatHistoryLog
 
     [SuppressMessage("Performance", "CA1862:文字列の比較に 'StringComparison' メソッド オーバーロードを使用します", Justification = "Serilog の出力テンプレートであり、プロパティ名はカルチャに依存しない固有名")]
     [SuppressMessage("Performance", "CA1863:'CompositeFormat' を使用して文字列の書式設定を改善します", Justification = "Serilog の出力テンプレートであり、プロパティ名はカルチャに依存しない固有名")]
-    internal static void Updated(DepositHistoryEntry entry, string state, bool blocked, DepositResult? result = null)
+    internal static void Updated(DepositHistoryEntry entry, string state, bool hasBlockingEntry, DepositResult? result = null)
     {
         // Status is read from the entry itself. When no result is given, Reason and ExitCode are
         // logged as null.
@@ -86,6 +86,6 @@ internal static class IpatHistoryLog
             result?.Reason,
             result?.ExitCode,
             state,
-            blocked);
+            hasBlockingEntry);
     }
 }

@@ -36,7 +36,7 @@ public class VotingSettings
         {
             // A failed query or one with no amount still records the status and message but marks
             // the cache unusable; it is not blocked by reservations.
-            bool canCache = result.Status == VoteResultStatus.Succeeded && result.LimitVoteAmount.HasValue;
+            bool canCache = result.Status == VoteResultStatus.Success && result.LimitVoteAmount.HasValue;
             // 投票予約がある間は、古い残高で既存予約を上書きしない。
             if (canCache && _activeBalanceReservations.Count > 0) return;
             ApplyBalanceResultUnsafe(result, canCache);
@@ -58,7 +58,7 @@ public class VotingSettings
             // A changed generation means another update happened during the query, so the result
             // is dropped as stale.
             if (_balanceCacheGeneration != expectedGeneration || _activeBalanceReservations.Count > 0) return false;
-            bool canCache = result.Status == VoteResultStatus.Succeeded && result.LimitVoteAmount.HasValue;
+            bool canCache = result.Status == VoteResultStatus.Success && result.LimitVoteAmount.HasValue;
             ApplyBalanceResultUnsafe(result, canCache);
             return true;
         }

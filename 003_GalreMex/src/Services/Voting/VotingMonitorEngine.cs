@@ -1311,8 +1311,8 @@ namespace GalreMex.Services.Voting
 
             // Entries are split into sent-and-succeeded and pending-or-uncertain. Entries with
             // other statuses count only as a fallback for display.
-            var succeededEntries = entries.Where(e => !e.IsPending && e.Status == VoteResultStatus.Succeeded).ToList();
-            var uncertainEntries = entries.Where(e => e.IsPending || e.Status == VoteResultStatus.Uncertain).ToList();
+            var succeededEntries = entries.Where(e => !e.IsPending && e.Status == VoteResultStatus.Success).ToList();
+            var uncertainEntries = entries.Where(e => e.IsPending || e.Status == VoteResultStatus.Unknown).ToList();
 
             if (succeededEntries.Count == 0)
             {

@@ -697,7 +697,7 @@ public sealed partial class IpatTabViewModel : ObservableObject, System.IDisposa
                 // as Indeterminate so the attempt stays unverified and blocks the next deposit
                 // until the balance is queried.
                 result = new DepositResult(
-                    VoteResultStatus.Indeterminate,
+                    VoteResultStatus.Unknown,
                     "入金処理中に予期しないエラーが発生しました。入金が成立している可能性があるため、残高照会または IPATサイトで直接ご確認ください。");
             }
 
@@ -947,7 +947,7 @@ public sealed partial class IpatTabViewModel : ObservableObject, System.IDisposa
     {
         // A Failed result means no money moved, so no block is rebuilt. Success and Indeterminate
         // both keep the block, because the history no longer records them reliably.
-        if (_depositHistoryStore is null || result.Status == VoteResultStatus.Failed)
+        if (_depositHistoryStore is null || result.Status == VoteResultStatus.Failure)
         {
             return;
         }

@@ -858,7 +858,7 @@ public sealed partial class AutoVotingTabViewModel : ObservableObject, IDisposab
                 Log.Warning(ex, "投票モード有効化時の残高照会に失敗しました");
                 // Exceptions become an Error result, so the same failure path and message are
                 // used.
-                result = new IpatBalanceResult(VoteResultStatus.Error, "残高照会中に予期しないエラーが発生しました。IPATサイトで状況をご確認ください。");
+                result = new IpatBalanceResult(VoteResultStatus.Failure, "残高照会中に予期しないエラーが発生しました。IPATサイトで状況をご確認ください。");
             }
 
             // Dropped quietly when disposed or when a mode was committed during the query. Stop

@@ -32,7 +32,7 @@ public static class ActualVoteExtractor
         // 投票結果が確定している投票のみを対象とし、拒否と確定した投票は除外します。
         var entries = allEntries.Where(e => e.RaceId == raceId &&
                                             !e.IsPending &&
-                                            e.Status != VoteResultStatus.Rejected);
+                                            e.Status != VoteResultStatus.Failure);
 
         foreach (var entry in entries)
         {
