@@ -14,6 +14,10 @@ public enum JvLinkErrorContext
     Runtime = 0,
     Startup = 1,
     StartupWithUsageLimits = 2,
+    /// <summary>
+    /// Any other place; the message names the error without assuming startup or a running job.
+    /// </summary>
+    Generic = 3,
 }
 
 /// <summary>
@@ -22,9 +26,9 @@ public enum JvLinkErrorContext
 public interface IJvLinkErrorPrompt
 {
     /// <summary>
-    /// A null error code means the error has no numeric code; owner is optional and the default
-    /// context is runtime.
+    /// A null error code means the error has no numeric code; a null message leaves only the code
+    /// to describe it; title and owner are optional and the default context is runtime.
     /// </summary>
-    Task ShowAsync(int? errorCode, string message, string title, Window? owner = null,
-        JvLinkErrorContext context = JvLinkErrorContext.Runtime);
+    Task ShowAsync(int? errorCode, string? message, string title = JvLinkErrorPrompt.DefaultTitle,
+        Window? owner = null, JvLinkErrorContext context = JvLinkErrorContext.Runtime);
 }

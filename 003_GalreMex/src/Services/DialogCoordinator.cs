@@ -79,12 +79,12 @@ public class DialogCoordinator : IDialogCoordinator, IUserInteraction
 
     private Task<WizardResult?> ShowWizardDialogCoreAsync(WizardViewModel wizardViewModel)
     {
-        ModelConfig? completedConfig = null;
+        ModelConfig.Models.ModelConfig? completedConfig = null;
         Window? window = null;
 
         // The handler is a local function so that the finally block can unsubscribe exactly this
         // delegate.
-        void OnWizardCompleted(object? sender, ModelConfig config)
+        void OnWizardCompleted(object? sender, ModelConfig.Models.ModelConfig config)
         {
             completedConfig = config;
         }

@@ -13,5 +13,5 @@ public class WizardResult
     /// Null unless the wizard raised Completed; the coordinator returns no WizardResult at all when
     /// the wizard is cancelled.
     /// </summary>
-    public ModelConfig? Config { get; set; }
+    public ModelConfig.Models.ModelConfig? Config { get; set; }
 }

@@ -181,7 +181,7 @@ public partial class DatasetViewerViewModel : ObservableObject, IDisposable
             $"設定名: {_metadata.ConfigName}",
             $"作成日時: {_metadata.CreatedAt:yyyy/MM/dd HH:mm:ss}",
             $"レコード数: {_metadata.RecordCount:N0}件",
-            $"データ粒度: {(_metadata.DataGranularity == Services.Training.DataPreparation.Models.DataGranularity.HorseLevel ? "馬単位" : "レース単位")}",
+            $"データ粒度: {(_metadata.DataGranularity == DataGranularity.Horse ? "馬単位" : "レース単位")}",
             $"分析データ数: {_metadata.Columns.AnalysisData.Count}",
             $"識別子数: {_metadata.Columns.Identifiers.Count}"
         };

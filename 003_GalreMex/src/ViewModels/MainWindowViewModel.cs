@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using JvLinkWrapper.Core;
 using JvLinkWrapper.Core.ComBridge;
-using Nordatra.WpfFoundation.Navigation;
 using Nordatra.WpfFoundation.Services;
 using Nordatra.WpfFoundation.Threading;
 using GalreMex.Infrastructure;

@@ -77,13 +77,13 @@ public class BasicFeatureDefinition : IFeatureDefinition
         string name,
         string description,
         FeatureCategory category,
-        FeatureType featureType,
+        FeatureType type,
         IEnumerable<string>? dependencies = null)
     {
         Name = name;
         Description = description;
         Category = category;
-        FeatureType = featureType;
+        FeatureType = type;
         // Copies the dependencies once, so later changes to the caller's collection are not seen;
         // null becomes an empty list.
         Dependencies = (dependencies?.ToList() ?? new List<string>()).AsReadOnly();

@@ -161,7 +161,7 @@ public static class HorseWeightInputFingerprint
     {
         // A missing weight or a None/False difference kind gives null. That is written as "-", not
         // as a guessed value.
-        if (weight is null || kind is WeightDiffKind.None or WeightDiffKind.False) return null;
+        if (weight is null || kind is WeightDiffKind.None or WeightDiffKind.Unmeasurable) return null;
         return HorseWeightFields.IsFirstRun(kind, ijyoCd) ? 1 : 0;
     }
 

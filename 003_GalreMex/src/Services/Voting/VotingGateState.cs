@@ -1,5 +1,4 @@
 using Nordatra.Ipat;
-using Nordatra.WpfFoundation.Http;
 using Nordatra.WpfFoundation.Services;
 
 using GalreMex.Services.License;

@@ -123,10 +123,10 @@ public partial class ImportedFeatureDetailViewModel : ObservableObject
     public bool IsUnimported => RowCount == 0;
 
     /// <summary>
-    /// Continuous and Ordinal scales show min, max and average; every other scale shows the text
+    /// Ratio and Ordinal scales show min, max and average; every other scale shows the text
     /// count and distinct count.
     /// </summary>
-    private bool IsNumericScale => Definition.Scale is ScaleType.Continuous or ScaleType.Ordinal;
+    private bool IsNumericScale => Definition.Scale is ScaleType.Ratio or ScaleType.Ordinal;
 
     public bool HasNumericStats => Stats is not null && IsNumericScale;
 

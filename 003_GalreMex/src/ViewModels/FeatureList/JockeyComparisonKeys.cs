@@ -1,7 +1,7 @@
 using System.Globalization;
 using JvLinkWrapper.Models;
 
-namespace GalreMex.ViewModels.FeatureList;
+namespace GalreMex.Services.DatasetGeneration.DerivedFeatures;
 
 /// <summary>
 /// 「ひとつ前のレースと変わった」の騎手比較モードで内部的に使う、

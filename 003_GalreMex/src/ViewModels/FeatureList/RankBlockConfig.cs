@@ -1,4 +1,4 @@
-namespace GalreMex.ViewModels.FeatureList;
+namespace GalreMex.Services.DatasetGeneration.DerivedFeatures;
 
 /// <summary>
 /// Ascending defaults to true, so a spec that omits the field ranks in ascending order.

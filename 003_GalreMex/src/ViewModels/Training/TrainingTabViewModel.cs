@@ -656,7 +656,7 @@ public partial class TrainingTabViewModel : ObservableObject, IDisposable
             return TransformationType.None;
 
         // カテゴリスケール（または順序スケール）の場合はOneHot
-        if (columnInfo.ScaleType == ScaleType.Categorical ||
+        if (columnInfo.ScaleType == ScaleType.Nominal ||
             columnInfo.ScaleType == ScaleType.Ordinal)
         {
             return TransformationType.OneHot;

@@ -86,7 +86,7 @@ public partial class TransformationItem : ObservableObject
     private bool IsCategoricalTransformation =>
         TransformationType is TransformationType.Label or
         TransformationType.OneHot or
-        TransformationType.Dummy or
+        TransformationType.Target or
         TransformationType.OneHotHash;
 
     /// <summary>

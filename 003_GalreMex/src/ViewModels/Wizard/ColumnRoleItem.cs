@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using GalreMex.Services.ModelConfig.Interfaces;
 using GalreMex.Services.ModelConfig.Models;
 
 namespace GalreMex.ViewModels.Wizard;

@@ -18,7 +18,7 @@ namespace GalreMex.ViewModels.Wizard;
 /// </summary>
 public partial class Step2DataFilterViewModel : ObservableObject, IDisposable
 {
-    private readonly ModelConfig.Models.ModelConfig _config;
+    private readonly Services.ModelConfig.Models.ModelConfig _config;
     private readonly IRaceDataService? _raceDataService;
     private readonly IDatasetGenerationService? _datasetGenerationService;
 
@@ -99,7 +99,7 @@ public partial class Step2DataFilterViewModel : ObservableObject, IDisposable
     private const int DebounceDelayMs = 500;
     private int _previewGeneration;
 
-    public Step2DataFilterViewModel(ModelConfig.Models.ModelConfig config, IRaceDataService? raceDataService = null, IDatasetGenerationService? datasetGenerationService = null)
+    public Step2DataFilterViewModel(Services.ModelConfig.Models.ModelConfig config, IRaceDataService? raceDataService = null, IDatasetGenerationService? datasetGenerationService = null)
     {
         _config = config;
         _raceDataService = raceDataService;

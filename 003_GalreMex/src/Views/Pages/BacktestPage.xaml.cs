@@ -1,3 +1,4 @@
+using System.Windows.Controls;
 using GalreMex.ViewModels;
 
 namespace GalreMex.Views.Pages

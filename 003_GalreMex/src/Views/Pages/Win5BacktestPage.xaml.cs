@@ -1,3 +1,4 @@
+using System.Windows.Controls;
 using System;
 using GalreMex.ViewModels;
 

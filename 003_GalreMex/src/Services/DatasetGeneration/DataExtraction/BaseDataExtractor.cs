@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
 using GalreMex.Data;
-using GalreMex.Data.Database;
 using GalreMex.Services.DatasetGeneration.Models;
 using GalreMex.Services.ModelConfig.Models;
 using JvLinkWrapper.Models;

@@ -11,7 +11,7 @@ namespace GalreMex.Services.DatasetGeneration.DerivedFeatures;
 /// 派生特徴量スペックライブラリの永続化。
 /// 保存先: %USERPROFILE%\Documents\GalreMex\configs\feature-specs\library.json
 /// </summary>
-public class FeatureSpecConfigService : GalreMex.Services.Interfaces.IFeatureSpecConfigService
+public class FeatureSpecConfigService : IFeatureSpecConfigService
 {
     /// <summary>現在のスキーマバージョン。</summary>
     public const string CurrentVersion = "1.0";

@@ -158,7 +158,7 @@ public class FeatureSpecValidator
     /// </summary>
     public IReadOnlyList<string> ValidateForGeneration(
         FeatureSpecSet set,
-        ModelConfig config,
+        ModelConfig.Models.ModelConfig config,
         IReadOnlySet<string>? additionalImportedIds = null)
     {
         var errors = new List<string>();

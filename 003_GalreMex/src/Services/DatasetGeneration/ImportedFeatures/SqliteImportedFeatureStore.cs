@@ -425,7 +425,7 @@ public class SqliteImportedFeatureStore : IImportedFeatureStore
             // 絞込指定があり、かつレース単位定義の場合のみフィルタを掛ける(馬単位定義は全値を常に保持する)
             var useFilter = raceIdFilter != null
                 && (definition.JoinKind == ImportedFeatureJoinKind.Race ||
-                    definition.JoinKind == ImportedFeatureJoinKind.RaceAndHorse);
+                    definition.JoinKind == ImportedFeatureJoinKind.RaceHorse);
 
             // 空集合の RaceId フィルタは IN () 相当 = 一致なしで早期リターン(SQL 文を組み立てない)。
             if (useFilter && raceIdFilter!.Count == 0)

@@ -16,11 +16,14 @@ public enum MissingValueStrategy
     /// <summary>最小値で補完</summary>
     Min,
 
-    /// <summary>欠損ビット追加</summary>
-    Bin,
+    /// <summary>欠損ビット追加（欠損フラグ列）</summary>
+    MissingFlag,
 
     /// <summary>「欠損」カテゴリ</summary>
     Indicator,
+
+    /// <summary>ゼロで補完</summary>
+    Zero,
 }
 
 public static class MissingValueStrategyExtensions

@@ -324,7 +324,7 @@ public class TrainingEvaluationService : ITrainingEvaluationService
                 var groupIdKeyColumnName = "GroupIdKey";
                 // maxNumberOfKeys は 1,000,000 を明示指定する
                 var estimator = mlContext.Transforms.Conversion.MapValueToKey(
-                    groupIdKeyColumnName, "GroupId", maxNumberOfKeys: 1000000,
+                    groupIdKeyColumnName, "GroupId", maximumNumberOfKeys: 1000000,
                     keyOrdinality: Microsoft.ML.Transforms.ValueToKeyMappingEstimator.KeyOrdinality.ByOccurrence);
 
                 var transformer = estimator.Fit(predictions);

@@ -103,7 +103,7 @@ public class TrainingExecutionService : ITrainingExecutionService, IEffectivePar
                     }
 
                     // MetricTypeからTuningMetricを構築
-                    if (_metricFactory != null && tuningConfig.MetricType != MetricType.TaskDefault)
+                    if (_metricFactory != null && tuningConfig.MetricType != TuningMetricType.Auto)
                     {
                         gridTuner.TuningMetric = _metricFactory.Create(
                             tuningConfig.MetricType,
@@ -408,7 +408,7 @@ public class TrainingExecutionService : ITrainingExecutionService, IEffectivePar
         tuner.MaxDegreeOfParallelism = session.MaxDegreeOfParallelism ?? 1;
         tuner.TrainerThreadCount = session.TrainerThreadCount;
         tuner.TransformationStats = transformationStats;
-        if (_metricFactory != null && session.MetricType != MetricType.TaskDefault)
+        if (_metricFactory != null && session.MetricType != TuningMetricType.Auto)
         {
             tuner.TuningMetric = _metricFactory.Create(
                 session.MetricType,

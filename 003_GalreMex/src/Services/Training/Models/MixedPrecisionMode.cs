@@ -3,7 +3,7 @@ namespace GalreMex.Services.Training.Models;
 /// <summary>TorchSharp学習中の混合精度モード。</summary>
 public enum MixedPrecisionMode
 {
-    Off = 0,
+    Disabled = 0,
     Float16 = 1,
     BFloat16 = 2
 }
@@ -14,14 +14,14 @@ public static class MixedPrecisionModeExtensions
     /// <summary>指定モードがTensor Coreを使うかどうかを返す。</summary>
     public static bool UsesTensorCore(this MixedPrecisionMode mode)
     {
-        // Only Off counts as full precision; any other defined mode reports Tensor Core use.
+        // Only Disabled counts as full precision; any other defined mode reports Tensor Core use.
         return mode is MixedPrecisionMode.Float16 or MixedPrecisionMode.BFloat16;
     }
 
     /// <summary>画面表示用の短い名称を返す。</summary>
     public static string GetDisplayName(this MixedPrecisionMode mode)
     {
-        // Off and any undefined value both display as FP32.
+        // Disabled and any undefined value both display as FP32.
         return mode switch
         {
             MixedPrecisionMode.Float16 => "FP16",

@@ -106,7 +106,7 @@ public partial class TrainingProgressTracker : ObservableObject, ITrainingProgre
 
     public void UpdateMixedPrecisionInfo(MixedPrecisionMode mode, float? lossScale = null)
     {
-        IsMixedPrecisionActive = mode != MixedPrecisionMode.None;
+        IsMixedPrecisionActive = mode != MixedPrecisionMode.Disabled;
         IsTensorCoreActive = mode.UsesTensorCore();
         PrecisionModeDisplay = mode.GetDisplayName();
 

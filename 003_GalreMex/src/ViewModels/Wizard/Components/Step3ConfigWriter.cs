@@ -48,7 +48,7 @@ public sealed class Step3ConfigWriter
         _config.Columns.Excluded.Clear();
 
         // Identifiers are filled only at Horse granularity and stay empty otherwise.
-        if (_config.DataGranularity == Services.ModelConfig.Models.Granularity.Horse)
+        if (_config.DataGranularity == Services.ModelConfig.Models.DataGranularity.Horse)
         {
             foreach (var key in Step3ColumnCatalogLoader.RequiredIdentifiers.Keys)
                 _config.Columns.Identifiers.Add(key);

@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using GalreMex.Core.Database.Queries;
 
 namespace GalreMex.ViewModels.Wizard.FilterGroups;
 

@@ -27,7 +27,7 @@ public class MlpBinaryDefinition(ITorchDeviceProvider deviceProvider) : ITrainer
     public string Id => "torchsharp-mlp-binary";
     public string DisplayName => "MLP (TorchSharp)";
     public string Description => "TorchSharpによる多層パーセプトロン。ニューラルネットワークベースの二値分類器。";
-    public TaskType SupportedTask => TaskType.Binary;
+    public TaskType SupportedTask => TaskType.BinaryClassification;
     public bool SupportsFeatureImportance => false;
     
     public bool IsTorchSharpBased => true;
@@ -66,7 +66,7 @@ public class MlpBinaryDefinition(ITorchDeviceProvider deviceProvider) : ITrainer
                     Name = "LearningRate",
                     DisplayName = "学習率",
                     Description = "Adamオプティマイザの学習率",
-                    ParameterType = HyperparameterType.Continuous,
+                    ParameterType = HyperparameterType.Float,
                     DefaultValue = 0.001,
                     MinValue = 0.00001,
                     MaxValue = 0.1,
@@ -99,7 +99,7 @@ public class MlpBinaryDefinition(ITorchDeviceProvider deviceProvider) : ITrainer
                     Name = "DropoutRate",
                     DisplayName = "ドロップアウト率",
                     Description = "過学習防止のためのドロップアウト率",
-                    ParameterType = HyperparameterType.Continuous,
+                    ParameterType = HyperparameterType.Float,
                     DefaultValue = 0.2,
                     MinValue = 0.0,
                     MaxValue = 0.5,
@@ -110,7 +110,7 @@ public class MlpBinaryDefinition(ITorchDeviceProvider deviceProvider) : ITrainer
                     Name = "WeightDecay",
                     DisplayName = "重み減衰",
                     Description = "L2正則化の係数",
-                    ParameterType = HyperparameterType.Continuous,
+                    ParameterType = HyperparameterType.Float,
                     DefaultValue = 0.0001,
                     MinValue = 0.0,
                     MaxValue = 0.01,
@@ -170,7 +170,7 @@ public class MlpBinaryDefinition(ITorchDeviceProvider deviceProvider) : ITrainer
         }
         
         // The task type is fixed here, whatever the parameters contain.
-        return new TorchSharpEstimator(_deviceProvider, mergedParams, labelColumnName, featureColumnName, TaskType.Binary);
+        return new TorchSharpEstimator(_deviceProvider, mergedParams, labelColumnName, featureColumnName, TaskType.BinaryClassification);
     }
 }
 
@@ -219,7 +219,7 @@ public class MlpRegressionDefinition(ITorchDeviceProvider deviceProvider) : ITra
                     Name = "LearningRate",
                     DisplayName = "学習率",
                     Description = "Adamオプティマイザの学習率",
-                    ParameterType = HyperparameterType.Continuous,
+                    ParameterType = HyperparameterType.Float,
                     DefaultValue = 0.001,
                     MinValue = 0.00001,
                     MaxValue = 0.1,
@@ -252,7 +252,7 @@ public class MlpRegressionDefinition(ITorchDeviceProvider deviceProvider) : ITra
                     Name = "DropoutRate",
                     DisplayName = "ドロップアウト率",
                     Description = "過学習防止のためのドロップアウト率",
-                    ParameterType = HyperparameterType.Continuous,
+                    ParameterType = HyperparameterType.Float,
                     DefaultValue = 0.2,
                     MinValue = 0.0,
                     MaxValue = 0.5,
@@ -263,7 +263,7 @@ public class MlpRegressionDefinition(ITorchDeviceProvider deviceProvider) : ITra
                     Name = "WeightDecay",
                     DisplayName = "重み減衰",
                     Description = "L2正則化の係数",
-                    ParameterType = HyperparameterType.Continuous,
+                    ParameterType = HyperparameterType.Float,
                     DefaultValue = 0.0001,
                     MinValue = 0.0,
                     MaxValue = 0.01,

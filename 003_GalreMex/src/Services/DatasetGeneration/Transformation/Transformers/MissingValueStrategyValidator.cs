@@ -21,7 +21,7 @@ internal static class MissingValueStrategyValidator
     {
         // null (未指定) およびゼロ補完/平均補完以外の戦略は常に許容
         // ZeroImputation / MeanImputation はカテゴリ値では無効
-        if (strategy is not (MissingValueStrategy.ZeroImputation or MissingValueStrategy.MeanImputation))
+        if (strategy is not (MissingValueStrategy.Zero or MissingValueStrategy.Mean))
         {
             return;
         }

@@ -53,7 +53,7 @@ public class StandardMetric : ITuningMetric
     private static void ValidateMetricTypeForTask(TuningMetricType metricType, GalreMex.Services.Training.Models.TaskType taskType)
     {
         // AUTO はタスクから自動解決される
-        if (metricType == TuningMetricType.AUTO) return;
+        if (metricType == TuningMetricType.Auto) return;
 
         // 評価指標ごとに対応タスクタイプをチェック
         var isValid = metricType switch
@@ -108,7 +108,7 @@ public class StandardMetric : ITuningMetric
     {
         // 評価指標とタスクタイプの整合性はコンストラクタで検証済み
         // AUTO はタスクの既定指標へ解決してから評価する（GetMetricName も同じ解決を使う）
-        var effective = _metricType == TuningMetricType.AUTO
+        var effective = _metricType == TuningMetricType.Auto
             ? GetDefaultMetricForTask(_taskType)
             : _metricType;
 
@@ -133,7 +133,7 @@ public class StandardMetric : ITuningMetric
     private string GetMetricName()
     {
         // Evaluate と同じ既定解決
-        var effective = _metricType == TuningMetricType.AUTO
+        var effective = _metricType == TuningMetricType.Auto
             ? GetDefaultMetricForTask(_taskType)
             : _metricType;
 

@@ -3,6 +3,7 @@ using GalreMex.Services.Training.Trainers.TorchSharp.Training;
 using GalreMex.Services.Training.Trainers.TorchSharp.Utils;
 using Microsoft.ML;
 using Microsoft.ML.Data;
+using GalreMex.Services.DatasetGeneration.Models;
 using GalreMex.Services.Training.Models;
 using Serilog;
 using System.Text.Json.Serialization;

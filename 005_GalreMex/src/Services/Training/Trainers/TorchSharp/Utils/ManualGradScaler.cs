@@ -229,19 +229,19 @@ public static class MixedPrecisionConfig
     {
         // FP32 is used when the GPU is not requested or CUDA is unavailable. Reduced precision
         // applies only on CUDA.
-        if (!useGpu) return MixedPrecisionMode.FP32;
-        if (!torch.cuda.is_available()) return MixedPrecisionMode.FP32;
+        if (!useGpu) return MixedPrecisionMode.Disabled;
+        if (!torch.cuda.is_available()) return MixedPrecisionMode.Disabled;
 
         // BF16が利用可能なら推奨（LossScaling不要）
         if (IsBFloat16Supported())
         {
             // BF16 is preferred because it has the same exponent range as FP32 and needs no loss
             // scaling.
-            return MixedPrecisionMode.BF16;
+            return MixedPrecisionMode.BFloat16;
         }
 
         // BF16が無ければFP16（LossScaling必要）
-        return MixedPrecisionMode.FP16;
+        return MixedPrecisionMode.Float16;
     }
 
     /// <summary>
@@ -251,8 +251,8 @@ public static class MixedPrecisionConfig
     /// <returns>対応するScalarType</returns>
     public static ScalarType GetScalarType(MixedPrecisionMode mode) => mode switch
     {
-        MixedPrecisionMode.FP16 => ScalarType.Float16,
-        MixedPrecisionMode.BF16 => ScalarType.BFloat16,
+        MixedPrecisionMode.Float16 => ScalarType.Float16,
+        MixedPrecisionMode.BFloat16 => ScalarType.BFloat16,
         _ => ScalarType.Float32
     };
 
@@ -263,8 +263,8 @@ public static class MixedPrecisionConfig
     /// <returns>表示名</returns>
     public static string GetDisplayName(MixedPrecisionMode mode) => mode switch
     {
-        MixedPrecisionMode.FP16 => "FP16",
-        MixedPrecisionMode.BF16 => "BF16",
+        MixedPrecisionMode.Float16 => "FP16",
+        MixedPrecisionMode.BFloat16 => "BF16",
         _ => "FP32"
     };
 
@@ -274,7 +274,7 @@ public static class MixedPrecisionConfig
     /// <param name="mode">混合精度モード</param>
     /// <returns>Tensor Coreを使用するかどうか</returns>
     public static bool UsesTensorCore(MixedPrecisionMode mode) =>
-        mode == MixedPrecisionMode.FP16 || mode == MixedPrecisionMode.BF16;
+        mode == MixedPrecisionMode.Float16 || mode == MixedPrecisionMode.BFloat16;
 
     /// <summary>
     /// 損失スケーリングが必要かどうか（FP16のみ必要、BF16は不要）
@@ -282,5 +282,5 @@ public static class MixedPrecisionConfig
     /// <param name="mode">混合精度モード</param>
     /// <returns>損失スケーリングが必要かどうか</returns>
     public static bool RequiresLossScaling(MixedPrecisionMode mode) =>
-        mode == MixedPrecisionMode.FP16;
+        mode == MixedPrecisionMode.Float16;
 }
