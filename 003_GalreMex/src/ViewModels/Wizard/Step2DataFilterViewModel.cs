@@ -162,7 +162,7 @@ public partial class Step2DataFilterViewModel : ObservableObject, IDisposable
         // here. They are not computed from notifying fields.
         OnPropertyChanged(nameof(DistanceError));
         OnPropertyChanged(nameof(CanProceed));
-        _ = RefreshPreviewWithDebounceAsync().SafeFireAndForget("Step2DataFilterViewModel.OnFilterChanged");
+        RefreshPreviewWithDebounceAsync().SafeFireAndForget("Step2DataFilterViewModel.OnFilterChanged");
     }
 
     private void LoadFromConfig()
@@ -664,7 +664,7 @@ public partial class Step2DataFilterViewModel : ObservableObject, IDisposable
         // Only IsSelected changes trigger a refresh. Name and Code changes are ignored.
         if (!_isInitializing && e.PropertyName == nameof(CourseSelection.IsSelected))
         {
-            _ = RefreshPreviewWithDebounceAsync().SafeFireAndForget("Step2DataFilterViewModel.OnCourseSelectionChanged");
+            RefreshPreviewWithDebounceAsync().SafeFireAndForget("Step2DataFilterViewModel.OnCourseSelectionChanged");
         }
     }
 
@@ -672,7 +672,7 @@ public partial class Step2DataFilterViewModel : ObservableObject, IDisposable
     {
         if (!_isInitializing)
         {
-            _ = RefreshPreviewWithDebounceAsync().SafeFireAndForget("Step2DataFilterViewModel.OnStartDateChanged");
+            RefreshPreviewWithDebounceAsync().SafeFireAndForget("Step2DataFilterViewModel.OnStartDateChanged");
         }
     }
 
@@ -683,7 +683,7 @@ public partial class Step2DataFilterViewModel : ObservableObject, IDisposable
         UpdateDataFreshnessInfo();
         if (!_isInitializing)
         {
-            _ = RefreshPreviewWithDebounceAsync().SafeFireAndForget("Step2DataFilterViewModel.OnEndDateChanged");
+            RefreshPreviewWithDebounceAsync().SafeFireAndForget("Step2DataFilterViewModel.OnEndDateChanged");
         }
     }
 

@@ -235,7 +235,7 @@ public class ImportedFeatureCsvReader
                     var key = ImportedFeatureLookup.BuildKey(mapping.JoinKind, raceId, kettoNum);
                     if (firstLineByKey.TryGetValue(key, out var firstLine))
                     {
-                        AddError($"{line}行目: {DescribeKey(mapping.JoinKind, raceId, kettoNum)} が{firstLine}行目と重複しています。");
+                        AddError($"{line}行目: {DescribeKey(mapping.JoinKind, raceId, kettoNum)}が{firstLine}行目と重複しています。");
                         continue;
                     }
                     firstLineByKey[key] = line;

@@ -10,4 +10,7 @@ public enum ColumnRole
 
     /// <summary>識別子（レースID・血統登録番号など、学習には使わない）</summary>
     Identifier,
+
+    /// <summary>役割なし（学習の入力にも識別子にも使わない列）</summary>
+    None,
 }
