@@ -138,7 +138,7 @@ public class DialogCoordinator : IDialogCoordinator, IUserInteraction
 
     #region セットアップダイアログ
 
-    public Task<(bool success, int selectedYear)> ShowSetupYearSelectionDialogAsync()
+    public Task<(bool confirmed, int year)> ShowSetupYearSelectionDialogAsync()
     {
         var dialog = _windowFactory.CreateSetupYearSelectionDialog();
         OwnerWindowResolver.TrySetOwner(dialog, _ownerWindowProvider());
@@ -153,7 +153,7 @@ public class DialogCoordinator : IDialogCoordinator, IUserInteraction
         return Task.FromResult<(bool, int)>((false, 0));
     }
 
-    public Task<(bool success, MaintenanceOperation operation, int selectedYear)> ShowSetupMaintenanceDialogAsync()
+    public Task<(bool confirmed, MaintenanceOperation operation, int year)> ShowSetupMaintenanceDialogAsync()
     {
         var dialog = _windowFactory.CreateSetupMaintenanceDialog();
         OwnerWindowResolver.TrySetOwner(dialog, _ownerWindowProvider());
@@ -164,7 +164,7 @@ public class DialogCoordinator : IDialogCoordinator, IUserInteraction
             return Task.FromResult((true, dialog.SelectedOperation, dialog.SelectedYear));
         }
 
-        return Task.FromResult<(bool, MaintenanceOperation, int)>((false, MaintenanceOperation.None, 0));
+        return Task.FromResult<(bool, MaintenanceOperation, int)>((false, default, 0));
     }
 
     public Task<bool> ShowReSetupUnnecessaryWarningDialogAsync(int existingYear, int selectedYear)

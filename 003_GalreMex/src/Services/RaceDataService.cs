@@ -75,7 +75,7 @@ public class RaceDataService : IRaceDataService, IDisposable
 
     // --- Race ---
 
-    public Task<Result<(DateTime? Start, DateTime? End)>> GetRaceDateRangeAsync()
+    public Task<Result<(DateTime? OldestDate, DateTime? NewestDate)>> GetRaceDateRangeAsync()
         => _raceQueryService.GetRaceDateRangeAsync();
 
     public Result<IReadOnlyList<string>> GetAvailableYears()

@@ -78,6 +78,10 @@ public static class JvLinkErrorGuidance
     /// <summary>原因を特定できない失敗の汎用案内文。</summary>
     public static string GetFailureMessage()
         => "JRA-VAN のデータを取得できませんでした。JV-Link の設定とネットワーク接続を確認し、再度お試しください。";
+
+    /// <summary>エラーコードに案内文があればそれを、無ければ（null を含む）汎用案内文を返す。</summary>
+    public static string GetFailureMessage(int? errorCode)
+        => errorCode is { } code && TryGetUserMessage(code, out var message) ? message : GetFailureMessage();
 }
 
 /// <summary>データ種別 (DataSpec) の表示名。</summary>

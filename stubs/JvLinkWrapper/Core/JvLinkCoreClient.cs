@@ -90,13 +90,12 @@ public class JvLinkCoreClient : IDisposable
         await ResetSetupCompletedAsync(dataSpecs, setupFromTime, ct).ConfigureAwait(false);
     }
 
-    /// <summary>速報で入った一時レコードを削除する。</summary>
+    /// <summary>確定済みレースの一時レコード（WH・WE・AV・JC・TC・CC）を削除し、DB ファイルを縮小する。</summary>
     public async Task<CleanupTemporaryRecordsResponse> CleanupTemporaryRecordsAsync(CancellationToken ct = default)
     {
         try
         {
-            var deleted = await Store.CleanupTemporaryRecordsAsync(DateTime.Today, ct).ConfigureAwait(false);
-            return new CleanupTemporaryRecordsResponse { Success = true, DeletedCount = deleted };
+            return await Store.CleanupTemporaryRecordsAsync(ct).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {

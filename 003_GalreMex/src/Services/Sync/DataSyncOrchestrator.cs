@@ -278,8 +278,8 @@ namespace GalreMex.Services.Sync
                 return;
             }
 
-            // Any choice other than RebuildDataTables is treated as a re-setup.
-            var isRebuild = selectedOperation == MaintenanceOperation.RebuildDataTables;
+            // Any choice other than Rebuild is treated as a re-setup.
+            var isRebuild = selectedOperation == MaintenanceOperation.Rebuild;
             var setupTypeName = isRebuild ? "リビルド" : "再セットアップ";
 
             // The year comes from the maintenance dialog, so this goes straight to the core step

@@ -3,7 +3,7 @@ using System.Linq;
 using JvLinkWrapper.Models;
 using GalreMex.Services.ModelConfig.Models;
 
-namespace GalreMex.Services.Training;
+namespace GalreMex.Services.ModelConfig;
 
 /// <summary>
 /// 訓練対象レースの絞り込み条件を一元化するヘルパ。

@@ -1,6 +1,7 @@
 // Stand-in for the JV-Link wrapper library, written from GalreMex's callers (it is not the real library).
 // Writes to the race DB: schema creation, record upserts, setup metadata, rebuild and cleanup.
 using JvLinkWrapper.Models;
+using JvLinkWrapper.Protocol.Messages;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Metadata;
@@ -128,38 +129,56 @@ internal sealed class RaceDbStore
     }
 
     /// <summary>
-    /// 一時レコード（速報で入り、確定データに置き換わらないまま開催日を過ぎたもの）を消す。
-    /// 対象: 開催日が今日より前で、データ区分が速報段階 (1-6) のレース・出走馬・払戻、
-    /// 中間・前日オッズ (1-2)、および開催日を過ぎた当日変更情報と馬体重。
+    /// 確定済みレース（RA のデータ区分 7: 成績確定）の一時レコードを消す: 馬体重 (WH)・出走取消 (AV)・
+    /// 騎手変更 (JC)・発走時刻変更 (TC)・コース変更 (CC) と、確定済みレースのある開催の天候馬場 (WE)。
+    /// 削除後に VACUUM でファイルを縮小し、その成否を応答に付ける。
     /// </summary>
-    public async Task<int> CleanupTemporaryRecordsAsync(DateTime today, CancellationToken ct)
+    public async Task<CleanupTemporaryRecordsResponse> CleanupTemporaryRecordsAsync(CancellationToken ct)
     {
         EnsureSchema();
-        var todayInt = int.Parse(today.ToString("yyyyMMdd"));
-        var provisional = new[] { "1", "2", "3", "4", "5", "6" };
-        var interimOdds = new[] { "1", "2" };
         await _writeLock.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            await using var db = CreateContext();
-            var n = 0;
-            n += await db.Races.Where(r => r.RaceDate < todayInt && provisional.Contains(r.DataKubun!)).ExecuteDeleteAsync(ct).ConfigureAwait(false);
-            n += await db.RaceHorses.Where(r => r.RaceDate < todayInt && provisional.Contains(r.DataKubun!)).ExecuteDeleteAsync(ct).ConfigureAwait(false);
-            n += await db.WinPlaceOdds.Where(r => r.RaceDate < todayInt && interimOdds.Contains(r.DataKubun!)).ExecuteDeleteAsync(ct).ConfigureAwait(false);
-            n += await db.QuinellaOdds.Where(r => r.RaceDate < todayInt && interimOdds.Contains(r.DataKubun!)).ExecuteDeleteAsync(ct).ConfigureAwait(false);
-            n += await db.WideOdds.Where(r => r.RaceDate < todayInt && interimOdds.Contains(r.DataKubun!)).ExecuteDeleteAsync(ct).ConfigureAwait(false);
-            n += await db.ExactaOdds.Where(r => r.RaceDate < todayInt && interimOdds.Contains(r.DataKubun!)).ExecuteDeleteAsync(ct).ConfigureAwait(false);
-            n += await db.TrioOdds.Where(r => r.RaceDate < todayInt && interimOdds.Contains(r.DataKubun!)).ExecuteDeleteAsync(ct).ConfigureAwait(false);
-            n += await db.TrifectaOdds.Where(r => r.RaceDate < todayInt && interimOdds.Contains(r.DataKubun!)).ExecuteDeleteAsync(ct).ConfigureAwait(false);
-            n += await db.JockeyChanges.Where(r => r.RaceDate < todayInt).ExecuteDeleteAsync(ct).ConfigureAwait(false);
-            n += await db.CourseChanges.Where(r => r.RaceDate < todayInt).ExecuteDeleteAsync(ct).ConfigureAwait(false);
-            n += await db.WeatherChanges.Where(r => r.RaceDate < todayInt).ExecuteDeleteAsync(ct).ConfigureAwait(false);
-            n += await db.StartTimeChanges.Where(r => r.RaceDate < todayInt).ExecuteDeleteAsync(ct).ConfigureAwait(false);
-            return n;
+            int wh, we, av, jc, tc, cc;
+            await using (var db = CreateContext())
+            {
+                var confirmed = db.Races.Where(r => r.DataKubun == "7").Select(r => r.Id);
+                wh = await db.HorseWeights.Where(x => confirmed.Contains(x.RaceId)).ExecuteDeleteAsync(ct).ConfigureAwait(false);
+                av = await db.Scratches.Where(x => confirmed.Contains(x.RaceId)).ExecuteDeleteAsync(ct).ConfigureAwait(false);
+                jc = await db.JockeyChanges.Where(x => confirmed.Contains(x.RaceId)).ExecuteDeleteAsync(ct).ConfigureAwait(false);
+                tc = await db.StartTimeChanges.Where(x => confirmed.Contains(x.RaceId)).ExecuteDeleteAsync(ct).ConfigureAwait(false);
+                cc = await db.CourseChanges.Where(x => confirmed.Contains(x.RaceId)).ExecuteDeleteAsync(ct).ConfigureAwait(false);
+                we = await db.WeatherChanges.Where(x => confirmed.Any(id => id.StartsWith(x.MeetingId))).ExecuteDeleteAsync(ct).ConfigureAwait(false);
+            }
+
+            return new CleanupTemporaryRecordsResponse
+            {
+                Success = true,
+                DeletedWhCount = wh, DeletedWeCount = we, DeletedAvCount = av,
+                DeletedJcCount = jc, DeletedTcCount = tc, DeletedCcCount = cc,
+                Compaction = await CompactAsync(ct).ConfigureAwait(false),
+            };
         }
         finally
         {
             _writeLock.Release();
         }
     }
+
+    private async Task<DatabaseCompactionResult> CompactAsync(CancellationToken ct)
+    {
+        var before = FileSize();
+        try
+        {
+            await using var db = CreateContext();
+            await db.Database.ExecuteSqlRawAsync("VACUUM", ct).ConfigureAwait(false);
+            return new DatabaseCompactionResult { Success = true, SizeBeforeBytes = before, SizeAfterBytes = FileSize() };
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            return new DatabaseCompactionResult { Success = false, SizeBeforeBytes = before, SizeAfterBytes = FileSize(), ErrorMessage = ex.Message };
+        }
+    }
+
+    private long FileSize() => File.Exists(_databaseFilePath) ? new FileInfo(_databaseFilePath).Length : 0;
 }

@@ -60,13 +60,32 @@ public sealed class RealtimeWin5Response : RealtimeResponse
     public int WFRaceCount { get; init; }
 }
 
-/// <summary>一時レコード（速報で入った未確定データ）削除の応答。</summary>
+/// <summary>確定済みレースの一時レコード（WH・WE・AV・JC・TC・CC）削除と、その後のファイル縮小の応答。</summary>
 public sealed class CleanupTemporaryRecordsResponse
 {
     public bool Success { get; init; }
+    /// <summary>JV-Link 由来の失敗なら戻り値（それ以外は null）。</summary>
+    public int? ErrorCode { get; init; }
     public string? ErrorMessage { get; init; }
-    /// <summary>削除したレコード数。</summary>
-    public int DeletedCount { get; init; }
+    public int DeletedWhCount { get; init; }
+    public int DeletedWeCount { get; init; }
+    public int DeletedAvCount { get; init; }
+    public int DeletedJcCount { get; init; }
+    public int DeletedTcCount { get; init; }
+    public int DeletedCcCount { get; init; }
+    /// <summary>削除したレコード数の合計。</summary>
+    public int TotalDeletedCount => DeletedWhCount + DeletedWeCount + DeletedAvCount + DeletedJcCount + DeletedTcCount + DeletedCcCount;
+    /// <summary>削除後のファイル縮小 (VACUUM) の結果。実行しなかった場合は null。</summary>
+    public DatabaseCompactionResult? Compaction { get; init; }
+}
+
+/// <summary>DB ファイル縮小の結果。</summary>
+public sealed class DatabaseCompactionResult
+{
+    public bool Success { get; init; }
+    public long SizeBeforeBytes { get; init; }
+    public long SizeAfterBytes { get; init; }
+    public string? ErrorMessage { get; init; }
 }
 
 /// <summary>JV-Link のイベント通知（JVWatchEvent）の1件。</summary>
