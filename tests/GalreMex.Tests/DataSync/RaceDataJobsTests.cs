@@ -51,6 +51,22 @@ public class RaceDataJobsTests
     }
 
     [Fact]
+    public async Task Cleanup_removes_temporary_records_of_confirmed_races_and_keeps_the_races()
+    {
+        using var db = new RaceDb();
+        await db.Core.SyncRealtimeRaceCardAsync("20251004");
+        await db.Core.SyncRealtimeHorseWeightAsync("20251004");
+        var user = new ScriptedUser();
+        var orchestrator = Orchestrator(db, user);
+
+        await orchestrator.CleanupTemporaryRecordsAsync();
+
+        Assert.StartsWith("削除・容量回収完了: 合計 12 件", orchestrator.StatusMessage);
+        Assert.Null(db.Service.GetHorseWeightsByRaceId(RaceId).Value);
+        Assert.Equal(12, db.Service.GetRacesByDate("2025", 1004).Value.Count);
+    }
+
+    [Fact]
     public async Task Realtime_sync_of_one_day_stores_the_odds_of_its_races()
     {
         using var db = new RaceDb();
