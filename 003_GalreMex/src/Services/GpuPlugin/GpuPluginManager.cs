@@ -81,10 +81,10 @@ public sealed class GpuPluginManager : IGpuPluginManager
         }
 
         // Case is ignored, so an installed "V2.1" against an expected "v2.1" counts as Installed;
-        // any other difference, older or newer, reports UpdateAvailable.
+        // any other difference, older or newer, reports VersionMismatch.
         var status = string.Equals(installed, expected, StringComparison.OrdinalIgnoreCase)
             ? GpuPluginStatus.Installed
-            : GpuPluginStatus.UpdateAvailable;
+            : GpuPluginStatus.VersionMismatch;
 
         return Task.FromResult(new GpuPluginInfo(status, installed, expected, dir) { Runtime = runtime });
     }

@@ -96,6 +96,39 @@ public sealed class CngDeviceKeyService : IDeviceKeyService
         return keys;
     }
 
+    /// <summary>
+    /// 鍵 ID が一致する端末鍵で ECDSA P-256 / SHA-256 の署名（IEEE P1363 形式）を作る。
+    /// </summary>
+    public byte[] Sign(string deviceId, string keyId, byte[] data)
+    {
+        var name = GetKeyName(deviceId);
+        foreach (var provider in new[] { PlatformProvider, SoftwareProvider })
+        {
+            CngKey? key;
+            try
+            {
+                key = _openExisting(name, provider);
+            }
+            catch (Exception ex) when (ex is CryptographicException or PlatformNotSupportedException)
+            {
+                continue;
+            }
+            using (key)
+            {
+                if (key is null)
+                {
+                    continue;
+                }
+                using var ecdsa = new ECDsaCng(key);
+                if (Base64Url(SHA256.HashData(ecdsa.ExportSubjectPublicKeyInfo())) == keyId)
+                {
+                    return ecdsa.SignData(data, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
+                }
+            }
+        }
+        throw new CryptographicException("指定された端末鍵が見つかりません。");
+    }
+
     private static DevicePublicKey GetPublicKey(CngKey key, string storage)
     {
         using var ecdsa = new ECDsaCng(key);

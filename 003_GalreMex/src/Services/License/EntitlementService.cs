@@ -79,7 +79,7 @@ namespace GalreMex.Services.License
             }
 
             var result = _jwtParser.Parse(accessToken);
-            if (result.Status == JwtParseResult.ParseStatus.Success)
+            if (result.Status == JwtParseStatus.Success)
             {
                 return result.Entitlement;
             }

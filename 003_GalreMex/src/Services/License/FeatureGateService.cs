@@ -11,7 +11,7 @@ namespace GalreMex.Services.License
     /// <summary>
     /// EntitlementResponseの状態をもとに、UI側が<see cref="INotifyPropertyChanged"/>で扱える機能別の利用可否へ変換するサービス。
     /// </summary>
-    public class FeatureGateService : ObservableObject, IFeatureGateService, IDisposable
+    public partial class FeatureGateService : ObservableObject, IFeatureGateService, IDisposable
     {
         private const string GuestPlan = "guest";
 
@@ -140,7 +140,7 @@ namespace GalreMex.Services.License
             _ => "無料プランは各競馬場の1Rと、アプリが選定する平地1レースのみ予想できます（Pro で全レース解禁）",
         };
 
-        public FeatureGateService(ILicenseService licenseService, bool isReviewMode = false)
+        public FeatureGateService(ILicenseService? licenseService = null, bool isReviewMode = false)
             : this(licenseService, isReviewMode, TimeProvider.System, new DispatcherTrialEndingNotificationScheduler())
         {
         }

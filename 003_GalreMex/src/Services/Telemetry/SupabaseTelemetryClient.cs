@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Net.Http.Headers;
 using Newtonsoft.Json;
 using GalreMex.Services.License;

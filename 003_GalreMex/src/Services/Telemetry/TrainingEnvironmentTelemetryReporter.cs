@@ -1,5 +1,3 @@
-using GalreMex.Services.ML;
-
 namespace GalreMex.Services.Telemetry;
 
 /// <summary>

@@ -189,10 +189,10 @@ public partial class AccountViewModel : ObservableObject, IDisposable
             catch (Exception ex)
             {
                 Log.Warning(ex, "エンタイトルメント再取得に失敗しました (アカウント画面の更新)");
-                outcome = LicenseRefreshOutcome.RefreshFailed;
+                outcome = LicenseRefreshOutcome.Failed;
             }
 
-            // A failed refresh is turned into RefreshFailed so the account card still reloads. The
+            // A failed refresh is turned into Failed so the account card still reloads. The
             // outcome message appears only if LoadAsync left no error.
             await LoadAsync();
             ShowRefreshOutcomeIfNotConfirmed(
@@ -341,7 +341,7 @@ public partial class AccountViewModel : ObservableObject, IDisposable
             {
                 if (string.IsNullOrEmpty(ErrorMessage))
                 {
-                    ErrorMessage = outcome == LicenseRefreshOutcome.ConfirmedSuccess
+                    ErrorMessage = outcome == LicenseRefreshOutcome.Refreshed
                         ? "このパソコンは過去に無料トライアルで使用されているため、トライアル期間中はPro 限定の機能をご利用いただけません。トライアル期間が終わり通常の有料期間に移行すると、このパソコンでもPro 限定の機能をご利用いただけます。心当たりがない場合はサポートへお問い合わせください。"
                         : "このパソコンは過去に無料トライアルで使用されているため、トライアル期間中はPro 限定の機能をご利用いただけません。トライアル期間が終わり通常の有料期間に移行すると、このパソコンでもPro 限定の機能をご利用いただけます。心当たりがない場合はサポートへお問い合わせください。 最新のプラン情報を確認できませんでした。ネットワーク接続を確認して、しばらくしてからもう一度お試しください。";
                 }
@@ -353,7 +353,7 @@ public partial class AccountViewModel : ObservableObject, IDisposable
             {
                 if (string.IsNullOrEmpty(ErrorMessage))
                 {
-                    ErrorMessage = outcome == LicenseRefreshOutcome.ConfirmedSuccess
+                    ErrorMessage = outcome == LicenseRefreshOutcome.Refreshed
                         ? "このパソコンの登録は完了しましたが、Pro 限定機能の解除をまだ確認できていません。しばらくしてから「プラン情報を更新」をお試しください。"
                         : "デバイスを登録しましたが、最新のプラン情報を確認できませんでした。ネットワーク接続を確認して、しばらくしてからもう一度お試しください。";
                 }
@@ -470,7 +470,7 @@ public partial class AccountViewModel : ObservableObject, IDisposable
 
     private void ShowRefreshOutcomeIfNotConfirmed(LicenseRefreshOutcome outcome, string message)
     {
-        if (outcome == LicenseRefreshOutcome.ConfirmedSuccess)
+        if (outcome == LicenseRefreshOutcome.Refreshed)
         {
             return;
         }

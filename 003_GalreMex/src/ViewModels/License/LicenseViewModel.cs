@@ -533,11 +533,11 @@ public partial class LicenseViewModel : ObservableObject, IDisposable
         try
         {
             var outcome = await _licenseService.RefreshEntitlementsAsync();
-            // State is refreshed even when the outcome is not Success, so the UI mirrors whatever
+            // State is refreshed even when the outcome is not Refreshed, so the UI mirrors whatever
             // the service now holds.
             UpdateStateFromService();
 
-            if (outcome == LicenseRefreshOutcome.Success)
+            if (outcome == LicenseRefreshOutcome.Refreshed)
             {
                 SetTransientStatus("プラン情報を更新しました。");
             }
@@ -734,7 +734,7 @@ public partial class LicenseViewModel : ObservableObject, IDisposable
             AuthErrorCode.SessionRevoked => "セッションの有効期限が切れました。再度ログインしてください。",
             AuthErrorCode.CsrfMismatch => "セキュリティ検証に失敗しました。再度お試しください。",
             AuthErrorCode.ServerError => "サーバーエラーが発生しました。しばらくしてから再度お試しください。",
-            AuthErrorCode.PortUnavailable => "ログインに使用するポート (48134-48138) を利用できません。アプリを再起動しても解決しない場合は、サポートへお問い合わせください。",
+            AuthErrorCode.ListenerUnavailable => "ログインに使用するポート (48134-48138) を利用できません。アプリを再起動しても解決しない場合は、サポートへお問い合わせください。",
             AuthErrorCode.AuthorizationDenied => "ログインがキャンセルされました。再度お試しください。",
             _ => "ログインに失敗しました。再度お試しください。"
         };

@@ -12,7 +12,7 @@ public record ExecutionDeviceSummary(ExecutionDeviceOutcome Outcome, string Head
     /// この場合は「アプリを再起動せよ」と案内する。</para>
     /// </summary>
     public static ExecutionDeviceSummary Build(
-        GalreMex.Domain.Settings.DeviceMode mode,
+        GalreMex.DeviceMode mode,
         GalreMex.Infrastructure.GpuPlugin.LibtorchRuntimeAvailability runtimeAvailability,
         bool? isCudaAvailable,
         bool isCudaAwaitingRestart,
@@ -33,7 +33,7 @@ public record ExecutionDeviceSummary(ExecutionDeviceOutcome Outcome, string Head
 
         // Forced CPU never consults the CUDA flags, so a pending restart or a version mismatch is
         // not reported in this mode.
-        if (mode == GalreMex.Domain.Settings.DeviceMode.Cpu)
+        if (mode == GalreMex.DeviceMode.Cpu)
         {
             return new ExecutionDeviceSummary(
                 ExecutionDeviceOutcome.Cpu,
@@ -70,11 +70,11 @@ public record ExecutionDeviceSummary(ExecutionDeviceOutcome Outcome, string Head
         if (isCudaVersionMismatch)
         {
             // 強制 GPU では CPU に落ちず開始時に中断されるため、Auto とは説明を分ける。
-            string modeNote = mode == GalreMex.Domain.Settings.DeviceMode.Gpu
+            string modeNote = mode == GalreMex.DeviceMode.Gpu
                 ? "このままでは学習・予測の開始時に中断されます。"
                 : "いまは自動判定で CPU を使っています。";
             // 「CUDA 版を使わない」案内も強制 GPU では矛盾する (CPU で走る選択肢は無い)ため Auto のときだけ出す。
-            string otherNote = mode == GalreMex.Domain.Settings.DeviceMode.Gpu
+            string otherNote = mode == GalreMex.DeviceMode.Gpu
                 ? string.Empty
                 : "CUDA 版を使わない場合は、「CUDA 版」を選んで「削除」してください。";
 
@@ -99,7 +99,7 @@ public record ExecutionDeviceSummary(ExecutionDeviceOutcome Outcome, string Head
         }
 
         // isCudaAvailable == false
-        if (mode == GalreMex.Domain.Settings.DeviceMode.Gpu)
+        if (mode == GalreMex.DeviceMode.Gpu)
         {
             return new ExecutionDeviceSummary(
                 ExecutionDeviceOutcome.GpuUnavailableButForced,
