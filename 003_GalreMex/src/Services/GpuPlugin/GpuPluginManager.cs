@@ -267,9 +267,9 @@ public sealed class GpuPluginManager : IGpuPluginManager
     public async Task<UninstallOutcome> UninstallAsync(RuntimeKind runtime, CancellationToken ct = default)
     {
         UninstallOutcome outcome = await _installer.UninstallAsync(runtime, ct).ConfigureAwait(false);
-        if (outcome == UninstallOutcome.Success)
+        if (outcome == UninstallOutcome.Removed)
         {
-            // Downloads are cleared only on Success, so a failed or deferred uninstall keeps any
+            // Downloads are cleared only on Removed, so a failed or deferred uninstall keeps any
             // zip for a retry.
             RemoveDownloadsOf(runtime);
         }

@@ -1,53 +1,11 @@
-using System.ComponentModel;
 using System.Globalization;
 using System.Windows.Threading;
 using GalreMex.Services.License.Models;
 
 namespace GalreMex.Services.License;
 
-/// <summary>
-/// ライセンス状態から導かれる機能別の利用可否（<see cref="FeatureGateService"/>）。
-/// </summary>
-public interface IFeatureGateService : INotifyPropertyChanged
-{
-    bool CanPredict { get; }
-    bool CanTrain { get; }
-    bool CanTrainingData { get; }
-    bool CanBacktest { get; }
-    bool CanPastRaceData { get; }
-    bool CanWin5 { get; }
-    bool CanStakingOptimization { get; }
-    bool CanSemiAutoVoting { get; }
-    RaceAccessMode RaceAccess { get; }
-    bool HasRaceLimit { get; }
-    string RaceLimitDescription { get; }
-    bool IsDeviceNotRegistered { get; }
-    bool IsTrialDeviceBlocked { get; }
-    string? PaymentWarning { get; }
-    bool HasPaymentWarning { get; }
-    string? GracePeriodEnd { get; }
-    string? GracePeriodEndText { get; }
-    bool IsServerUnavailable { get; }
-    bool IsSignedOut { get; }
-    string? FallbackMessage { get; }
-    bool HasTrialEndingSoon { get; }
-    string? TrialEndingMessage { get; }
-    bool IsReviewMode { get; }
-}
-
-/// <summary>予想できるレースの範囲。</summary>
-public enum RaceAccessMode
-{
-    /// <summary>全レース。</summary>
-    Unlimited,
-    /// <summary>無料プランの範囲（各場の 1R とアプリが選ぶ平地 1 レース）。</summary>
-    FreeLimited,
-    /// <summary>予想できない。</summary>
-    None
-}
-
 /// <summary>プランとレース範囲の対応。</summary>
-public static class RaceAccessPolicy
+public static partial class RaceAccessPolicy
 {
     /// <summary>Pro 相当のプランか（大文字小文字は区別しない）。</summary>
     public static bool IsProPlan(string? plan)
@@ -73,13 +31,6 @@ public static class StakingAccessPolicy
 public static class VotingAccessPolicy
 {
     public static bool CanSemiAutoVoting(string? plan) => RaceAccessPolicy.IsProPlan(plan);
-}
-
-/// <summary>エンタイトルメントの device_status の区分。</summary>
-public static class DeviceStatuses
-{
-    /// <summary>機能をすべて止める状態か。未登録・トライアル利用済みは止めずにゲスト扱いにする（<see cref="FeatureGateService"/>）。</summary>
-    public static bool IsRestricted(string? deviceStatus) => deviceStatus == "error";
 }
 
 /// <summary>

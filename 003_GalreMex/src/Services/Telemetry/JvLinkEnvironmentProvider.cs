@@ -21,6 +21,12 @@ public sealed class JvLinkEnvironmentProvider : IJvLinkEnvironmentProvider
     private readonly Func<CancellationToken, Task<string>> _readJvLinkVersion;
     private readonly IJvLinkAvailability? _jvLinkAvailability;
 
+    /// <summary>DI 用: JV-Link クライアントの選択済みルートと版取得を使う。</summary>
+    public JvLinkEnvironmentProvider(JvLinkCoreClient coreClient, IJvLinkAvailability? jvLinkAvailability = null)
+        : this(JvLinkInstallationDetector.Detect, RequireSelectedRoute(coreClient), CreateVersionReader(coreClient), jvLinkAvailability)
+    {
+    }
+
     internal JvLinkEnvironmentProvider(
         Func<JvLinkInstallationStatus> detectInstallation,
         Func<ComBridgeRouteInfo?> selectedRoute,

@@ -41,9 +41,9 @@ public sealed partial class AnnouncementBannerViewModel : ObservableObject
     public bool HasAction => Announcement.Action is not null;
 
     /// <summary>
-    /// 告知系（Info）かつ重要フラグOFFのみ「今後表示しない」を許可する
+    /// アップデート（Update）かつ重要フラグOFFのみ「今後表示しない」を許可する
     /// </summary>
-    public bool CanNeverShow => Announcement.Type == AnnouncementType.Info && !Announcement.Critical;
+    public bool CanNeverShow => Announcement.Type == AnnouncementType.Update && !Announcement.Critical;
 
     public bool IsCritical => Announcement.Critical;
 
@@ -64,7 +64,7 @@ public sealed partial class AnnouncementBannerViewModel : ObservableObject
     private void Dismiss() => _dismiss(this);
 
     /// <summary>
-    /// Only non-critical Info announcements can be hidden permanently; critical ones and other
+    /// Only non-critical Update announcements can be hidden permanently; critical ones and other
     /// types can only be dismissed.
     /// </summary>
     [RelayCommand(CanExecute = nameof(CanNeverShow))]

@@ -200,6 +200,10 @@ public sealed partial class GpuPluginManagementViewModel : ObservableObject
 
     public bool HasDiagnosticsResult => DiagnosticsResult is not null;
 
+    /// <summary>CUDA 版の動作確認が成功した結果を表示しているか。</summary>
+    public bool IsGpuDiagnostics =>
+        DiagnosticsResult?.Status == GpuDiagnosticsStatus.Ok && SelectedRuntime == RuntimeKind.Cuda;
+
     /// <summary>
     /// A GPU test needs the diagnostics service and some runtime on disk. A Corrupted or mismatched
     /// runtime can still be tested.

@@ -21,7 +21,7 @@ public record ExecutionDeviceSummary(ExecutionDeviceOutcome Outcome, string Head
     {
         // This is checked first because nothing can run without a Ready runtime, so the mode and
         // the CUDA flags are ignored here.
-        if (runtimeAvailability != GalreMex.Infrastructure.GpuPlugin.LibtorchRuntimeAvailability.Ready)
+        if (runtimeAvailability != GalreMex.Infrastructure.GpuPlugin.LibtorchRuntimeAvailability.Available)
         {
             return new ExecutionDeviceSummary(
                 ExecutionDeviceOutcome.Unavailable,
