@@ -1,3 +1,4 @@
+using System.Net.Http;
 using Microsoft.Extensions.DependencyInjection;
 using GalreMex.Services.License;
 
@@ -95,7 +96,7 @@ namespace GalreMex.DependencyInjection
                     sp.GetRequiredService<IJwksProvider>(),
                     sp.GetService<IEntitlementDowngradeGate>(),
                     sp.GetService<global::Nordatra.WpfFoundation.Threading.IDispatcher>(),
-                    account: sp.GetRequiredService<IAccountService>(),
+                    accountService: sp.GetRequiredService<IAccountService>(),
                     deviceIdProvider: sp.GetRequiredService<IDeviceIdProvider>()));
 
             services.AddSingleton<IAccountService>(sp =>
@@ -103,7 +104,7 @@ namespace GalreMex.DependencyInjection
                     settings.SupabaseUrl,
                     settings.SupabasePublishableKey,
                     settings.AppVersion,
-                    keyService: sp.GetRequiredService<IDeviceKeyService>()));
+                    deviceKeyService: sp.GetRequiredService<IDeviceKeyService>()));
 
             services.AddSingleton<IFeatureGateService>(sp =>
                 new FeatureGateService(
@@ -153,7 +154,7 @@ namespace GalreMex.DependencyInjection
                 Serilog.Log.Information("レビューモードで起動します（有効期限: {ExpiresAt}）",
                     result.ExpiresAt);
                 services.AddSingleton<IFeatureGateService>(
-                    new FeatureGateService(reviewMode: true));
+                    new FeatureGateService(isReviewMode: true));
                 return services;
             }
 
@@ -173,7 +174,7 @@ namespace GalreMex.DependencyInjection
                 // registered, so anything that requires ILicenseService cannot be resolved in this
                 // mode.
                 services.AddSingleton<IFeatureGateService>(
-                    new FeatureGateService(reviewMode: false));
+                    new FeatureGateService(isReviewMode: false));
             }
             return services;
         }
