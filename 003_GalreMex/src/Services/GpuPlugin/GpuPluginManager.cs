@@ -81,10 +81,10 @@ public sealed class GpuPluginManager : IGpuPluginManager
         }
 
         // Case is ignored, so an installed "V2.1" against an expected "v2.1" counts as Installed;
-        // any other difference, older or newer, reports UpdateAvailable.
+        // any other difference, older or newer, reports VersionMismatch.
         var status = string.Equals(installed, expected, StringComparison.OrdinalIgnoreCase)
             ? GpuPluginStatus.Installed
-            : GpuPluginStatus.UpdateAvailable;
+            : GpuPluginStatus.VersionMismatch;
 
         return Task.FromResult(new GpuPluginInfo(status, installed, expected, dir) { Runtime = runtime });
     }
@@ -267,9 +267,9 @@ public sealed class GpuPluginManager : IGpuPluginManager
     public async Task<UninstallOutcome> UninstallAsync(RuntimeKind runtime, CancellationToken ct = default)
     {
         UninstallOutcome outcome = await _installer.UninstallAsync(runtime, ct).ConfigureAwait(false);
-        if (outcome == UninstallOutcome.Success)
+        if (outcome == UninstallOutcome.Removed)
         {
-            // Downloads are cleared only on Success, so a failed or deferred uninstall keeps any
+            // Downloads are cleared only on Removed, so a failed or deferred uninstall keeps any
             // zip for a retry.
             RemoveDownloadsOf(runtime);
         }
