@@ -11,7 +11,7 @@ namespace GalreMex.Services.License
     /// <summary>
     /// EntitlementResponseの状態をもとに、UI側が<see cref="INotifyPropertyChanged"/>で扱える機能別の利用可否へ変換するサービス。
     /// </summary>
-    public class FeatureGateService : ObservableObject, IFeatureGateService, IDisposable
+    public partial class FeatureGateService : ObservableObject, IFeatureGateService, IDisposable
     {
         private const string GuestPlan = "guest";
 

@@ -60,7 +60,7 @@ public static class BetSlipWeights
 
                 // Example: odds 2 and 4 give weights 0.5 and 0.25, so stake × odds is the same for
                 // both tickets.
-                return new(points.Select(p => (decimal?)(1m / p.OddsMin!.Value)).ToList(), Note: null, Reason: null);
+                return new(points.Select(p => (decimal?)(1m / p.OddsMin!.Value)).ToList(), Notice: null, UnavailableReason: null);
 
             case BetSlipAllocationMode.Probability:
                 // NaN passes the pattern checks because its comparisons are false, so it is tested
@@ -70,7 +70,7 @@ public static class BetSlipWeights
                     return Unavailable(points.Count, "推定勝率が無い買い目があるため、推定勝率比では配分できません。");
                 }
 
-                return new(points.Select(p => (decimal?)ToDecimal(p.ProbabilityEstimate!.Value)).ToList(), Note: null, Reason: null);
+                return new(points.Select(p => (decimal?)ToDecimal(p.ProbabilityEstimate!.Value)).ToList(), Notice: null, UnavailableReason: null);
 
             case BetSlipAllocationMode.Kelly:
                 var kelly = points.Select(p => (decimal?)KellyFraction(p.ProbabilityEstimate, p.OddsMin)).ToList();
@@ -86,15 +86,15 @@ public static class BetSlipWeights
 
                     return new(
                         Enumerable.Repeat<decimal?>(1m, points.Count).ToList(),
-                        Note: noOdds,
-                        Reason: null);
+                        Notice: noOdds,
+                        UnavailableReason: null);
                 }
 
-                return new(kelly, Note: null, Reason: null);
+                return new(kelly, Notice: null, UnavailableReason: null);
 
             default:
                 // This covers Equal and any undefined enum value.
-                return new(Enumerable.Repeat<decimal?>(1m, points.Count).ToList(), Note: null, Reason: null);
+                return new(Enumerable.Repeat<decimal?>(1m, points.Count).ToList(), Notice: null, UnavailableReason: null);
         }
     }
 
@@ -125,5 +125,5 @@ public static class BetSlipWeights
 
     /// <summary>比を出せない (使えないモードを選んでいる) との理由を, 全部の買い目への null にまとめる.</summary>
     private static BetSlipWeightResult Unavailable(int count, string reason) =>
-        new(Enumerable.Repeat<decimal?>(null, count).ToList(), Note: null, Reason: reason);
+        new(Enumerable.Repeat<decimal?>(null, count).ToList(), Notice: null, UnavailableReason: reason);
 }

@@ -40,9 +40,9 @@ internal static class NullVotingDataServices
         public Task<Result<IReadOnlyList<SE>>> GetRaceHorsesAsync(string raceId) => Task.FromResult(Result<IReadOnlyList<SE>>.Success([]));
         public Task<Result<RealtimeSyncResult>> SyncRealtimeDataAsync(IReadOnlyList<RA> races, IProgress<string>? progress = null, CancellationToken cancellationToken = default) => Task.FromResult(Result<RealtimeSyncResult>.Success(new RealtimeSyncResult()));
         /// <summary>
-        /// Reports an unsuccessful sync with no result count, without touching any data source.
+        /// Reports that no odds were updated, with no blocking error code, without touching any data source.
         /// </summary>
-        public Task<(bool Success, int? ResultCount)> SyncSingleRaceOddsAsync(string raceId, CancellationToken ct = default) => Task.FromResult((false, (int?)null));
+        public Task<(bool OddsUpdated, int? BlockingErrorCode)> SyncSingleRaceOddsAsync(string raceId, CancellationToken ct = default) => Task.FromResult((false, (int?)null));
         public bool IsHorseWeightAvailable(string raceId) => false;
         public bool IsOddsAvailable(string raceId) => false;
         /// <summary>

@@ -9,7 +9,6 @@ using JvLinkWrapper.Core.Utils;
 using JvLinkWrapper.Models;
 using GalreMex.Infrastructure;
 using GalreMex.Services.License;
-using GalreMex.Services.Maintenance;
 using GalreMex.Services.ModelConfig.Models;
 using GalreMex.Services.Prediction;
 using GalreMex.Services.Settings;
@@ -26,7 +25,7 @@ using Nordatra.WpfFoundation.Threading;
 namespace GalreMex.Services.Voting;
 
 /// <summary>対象レース一覧 1 セル（RaceListItem + 自動投票の表示用サマリ）。</summary>
-public sealed class VotingRaceCell : ObservableObject {
+public sealed partial class VotingRaceCell : ObservableObject {
     public VotingRaceCell(RaceListItem race) { Race = race; }
     public RaceListItem Race { get; }
     [ObservableProperty] private MonitoredRaceSummary? _summary;

@@ -861,28 +861,27 @@ public partial class ExpectedValueWindowViewModel : ObservableObject
             }
 
             entries.Add(new BetSlipEntry(
-                Key: key,
-                RaceId: _raceId,
-                RaceLabel: raceLabel,
-                TicketType: ticketType,
-                TicketTypeLabel: BetTabCatalog.Get(kind.Value).Label,
-                HorseNumbers: item.HorseNumbers,
-                CombinationLabel: item.UsesWakuban ? $"{item.Combination} (枠)" : item.Combination,
-                KaisaiDate: kaisaiDate,
-                JyoCd: jyoCd,
-                RaceNum: raceNum,
-                Probability: item.Probability,
-                ExpectedValue: item.ExpectedValue,
-                OddsMin: item.Odds,
-                OddsMax: item.IsOddsRange ? item.OddsMax : null,
-                IsAgari: false,
+                key: key,
+                raceId: _raceId,
+                raceLabel: raceLabel,
+                ticketType: ticketType,
+                ticketTypeLabel: BetTabCatalog.Get(kind.Value).Label,
+                horseNumbers: item.HorseNumbers,
+                combinationLabel: item.UsesWakuban ? $"{item.Combination} (枠)" : item.Combination,
+                kaisaiDate: kaisaiDate,
+                jyoCd: jyoCd,
+                raceNum: raceNum,
+                probability: item.Probability,
+                odds: item.Odds,
+                oddsMax: item.IsOddsRange ? item.OddsMax : null,
+                isTentativeOdds: false,
                 // 追加時点のオッズを固定する (根拠表示用)
-                OddsSnapshot: OddsSnapshot.FromItem(item),
+                oddsSnapshot: OddsSnapshot.FromItem(item),
                 // 生成時点の予測値を複製して固定する (根拠表示用。後から予測が差し替わっても変わらない)
-                Predictions: _predictions,
-                ModelName: _modelName,
-                RaceStartTime: raceStartTime,
-                RaceCourseName: _exportContext?.CourseName));
+                horses: _predictions,
+                modelName: _modelName,
+                raceStartTime: raceStartTime,
+                courseName: _exportContext?.CourseName));
         }
 
         // SelectedCount > 0 is guaranteed by CanAddToBetSlip, so an empty list here means every

@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using GalreMex.Services.Win5.Enums;
 using GalreMex.Services.Win5.Models;
 using System.Diagnostics.CodeAnalysis;
 
