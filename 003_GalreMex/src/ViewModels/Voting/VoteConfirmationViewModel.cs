@@ -601,7 +601,7 @@ public sealed partial class VoteConfirmationViewModel : ObservableObject
 
     private string FormatTicketLine(string raceId, VoteTicket t)
     {
-        var venue = t.JyoCd.ParseFromJvData().GetName();
+        var venue = RaceCourseCodeExtensions.ParseFromJvData(t.JyoCd).GetName();
         var code = VoteTicket.GetIpatGoCode(t.TicketType);
         var typeName = IpatGoTicketFormatter.GetTicketTypeName(code);
         var comboText = IpatGoTicketFormatter.FormatCombinationText(code, t.Combination);
@@ -654,7 +654,7 @@ public sealed partial class VoteConfirmationViewModel : ObservableObject
                 entriesWithoutTicketDetails.Add(entry);
                 continue;
             }
-            var uncertain = entry.Status != VoteHistoryStatus.Success;
+            var uncertain = entry.Status != VoteResultStatus.Success;
             var tickets = EnumerateRaceTickets()
                 .Where(pair => pair.RaceId == entry.RaceId)
                 .Select(pair => pair.Ticket);
@@ -745,7 +745,7 @@ public sealed partial class VoteConfirmationViewModel : ObservableObject
         /// </summary>
         public bool HasUnknown =>
             UnknownAttemptCounts.Count > 0 ||
-            EntriesWithoutTicketDetails.Any(entry => entry.IsPending || entry.Status != VoteHistoryStatus.Success);
+            EntriesWithoutTicketDetails.Any(entry => entry.IsPending || entry.Status != VoteResultStatus.Success);
     }
 
     private IEnumerable<(string RaceId, VoteTicket Ticket)> EnumerateRaceTickets() =>
@@ -845,7 +845,7 @@ public sealed partial class VoteConfirmationViewModel : ObservableObject
                 });
             warning += "買い目の明細がない投票記録があります (" + string.Join("、", unknownRaceLines) + ")。" +
                        "今回の買い目との重複を確認できません。";
-            if (matches.EntriesWithoutTicketDetails.Any(entry => entry.IsPending || entry.Status != VoteHistoryStatus.Success))
+            if (matches.EntriesWithoutTicketDetails.Any(entry => entry.IsPending || entry.Status != VoteResultStatus.Success))
             {
                 warning += "前の投票の結果が不明な記録を含みます。";
             }
@@ -1408,11 +1408,11 @@ public sealed partial class VoteConfirmationViewModel : ObservableObject
                     DateTime.UtcNow,
                     ModelName,
                     _votingSettings?.Limits?.MaxPerDay,
-                    blockExistingAttempt: _duplicateVotePolicy == DuplicateVotePolicy.BlockRace,
-                    acknowledgedDuplicateAttemptIds: _duplicateVotePolicy == DuplicateVotePolicy.WarnOnDuplicateTicket
+                    blockExistingRace: _duplicateVotePolicy == DuplicateVotePolicy.BlockRace,
+                    acknowledgedAttemptIds: _duplicateVotePolicy == DuplicateVotePolicy.WarnOnDuplicateTicket
                         ? _acknowledgedAttemptIds
                         : null,
-                    acknowledgedLegacyDuplicateAttemptCount: _duplicateVotePolicy == DuplicateVotePolicy.WarnOnDuplicateTicket
+                    acknowledgedLegacyAttemptCount: _duplicateVotePolicy == DuplicateVotePolicy.WarnOnDuplicateTicket
                         ? _acknowledgedLegacyAttemptCount
                         : 0);
             }
@@ -1456,7 +1456,8 @@ public sealed partial class VoteConfirmationViewModel : ObservableObject
                     // and the attempt event still run.
                     result = new VoteResult(
                         VoteResultStatus.Unknown,
-                        "投票処理中に予期しないエラーが発生しました。投票が成立している可能性があるため、IPATサイトで直接ご確認ください。");
+                        "投票処理中に予期しないエラーが発生しました。投票が成立している可能性があるため、IPATサイトで直接ご確認ください。",
+                        exitCode: null);
                 }
 
                 _submissionResultStatus = result.Status;

@@ -241,7 +241,8 @@ public sealed partial class Win5VoteConfirmationViewModel : ObservableObject
                 VotingLog.ExecutionExceptionWithoutDetails(ex, new[] { attemptId }, "WIN5投票実行中に予期しない例外が発生しました (HistoryKey={HistoryKey})", HistoryKey);
                 result = new VoteResult(
                     VoteResultStatus.Unknown,
-                    "投票処理中に予期しないエラーが発生しました。投票が成立している可能性があるため、IPATサイトで直接ご確認ください。");
+                    "投票処理中に予期しないエラーが発生しました。投票が成立している可能性があるため、IPATサイトで直接ご確認ください。",
+                    exitCode: null);
             }
 
             // Only a result that reports it was never executed lets the reservation be released as
