@@ -107,7 +107,7 @@ public partial class Win5BacktestConfigManager : ObservableObject
         }
 
         var displayName = $"{budget:N0}円";
-        var newItem = new BudgetPresetItem(budget, displayName, IsSelected: true, IsCustom: true);
+        var newItem = new BudgetPresetItem(budget, displayName, isSelected: true, isCustom: true);
         // Subscribed before insertion so the new item's later selection changes also refresh
         // IsValid.
         SubscribeBudgetPreset(newItem);
