@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using GalreMex.Services.Prediction;
 using GalreMex.Services.WeeklyPrediction.Models;
 using GalreMex.ViewModels.Prediction.Components;
 
