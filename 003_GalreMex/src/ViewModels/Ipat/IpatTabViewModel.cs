@@ -698,7 +698,8 @@ public sealed partial class IpatTabViewModel : ObservableObject, System.IDisposa
                 // until the balance is queried.
                 result = new DepositResult(
                     VoteResultStatus.Unknown,
-                    "入金処理中に予期しないエラーが発生しました。入金が成立している可能性があるため、残高照会または IPATサイトで直接ご確認ください。");
+                    "入金処理中に予期しないエラーが発生しました。入金が成立している可能性があるため、残高照会または IPATサイトで直接ご確認ください。",
+                    exitCode: null);
             }
 
             bool historyUpdated = false;
