@@ -1,5 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using GalreMex.Services.Training.Trainers;
+using GalreMex.Trainers.MLNet.DependencyInjection;
+using GalreMex.Trainers.TorchSharp.DependencyInjection;
 
 namespace GalreMex.DependencyInjection
 {
@@ -23,6 +25,9 @@ namespace GalreMex.DependencyInjection
         {
             // Singleton, so every consumer sees the same registry instance.
             services.AddSingleton<ITrainerRegistry, TrainerRegistry>();
+            // The registry reads every ITrainerProvider: ML.NET (004) and TorchSharp (005).
+            services.AddMLNetTrainers();
+            services.AddTorchSharpTrainers();
 
             return services;
         }

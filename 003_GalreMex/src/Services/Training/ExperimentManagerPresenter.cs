@@ -1,5 +1,4 @@
 using System;
-using GalreMex.Services.Presentation;
 using GalreMex.ViewModels.Training;
 using Nordatra.WpfFoundation.Services;
 using Serilog;

@@ -1,4 +1,5 @@
 using Nordatra.Diagnostics;
+using ITransformer = Microsoft.ML.ITransformer;
 using Microsoft.ML;
 using GalreMex.Infrastructure;
 using GalreMex.Services.DatasetGeneration.Models;

@@ -1,6 +1,4 @@
 using GalreMex.Services.ModelConfig.Models;
-using GalreMex.Services.ModelConfig.Services;
-using GalreMex.Services.TransformedData.Models;
 
 namespace GalreMex.ViewModels.Training.Components.Interfaces;
 

@@ -125,7 +125,7 @@ public class MlpModel : nn.Module<Tensor, Tensor>
             "gelu" => torch.nn.functional.gelu(x),
             "tanh" => torch.nn.functional.tanh(x),
             "sigmoid" => torch.nn.functional.sigmoid(x),
-            "elu" => torch.nn.functional.elu(x),
+            "elu" => torch.nn.functional.elu(x, 1.0),
             "selu" => torch.nn.functional.selu(x),
             _ => torch.nn.functional.relu(x)
         };

@@ -211,7 +211,7 @@ namespace GalreMex.Services.Training.Trainers.TorchSharp.Models
                 "gelu" => nn.functional.gelu(x),
                 "tanh" => nn.functional.tanh(x),
                 "sigmoid" => nn.functional.sigmoid(x),
-                "elu" => nn.functional.elu(x),
+                "elu" => nn.functional.elu(x, 1.0),
                 "selu" => nn.functional.selu(x),
                 _ => nn.functional.relu(x)
             };

@@ -92,7 +92,7 @@ public class TorchTrainer
         var tensorCoreInfo = MixedPrecisionConfig.UsesTensorCore(_mixedPrecisionMode) ? " TensorCore有効" : "";
         // Validation runs only when both tensors are given; passing just one of them disables
         // validation and early stopping without an error.
-        var hasValidation = valFeatures != null && valLabels != null;
+        var hasValidation = valFeatures is not null && valLabels is not null;
         var validationInfo = hasValidation ? $", 検証サンプル数: {valFeatures!.size(0)}" : "";
         var earlyStoppingInfo = _earlyStopping?.Enabled == true && hasValidation
             ? $", EarlyStopping: Patience={_earlyStopping.Patience}"

@@ -61,8 +61,8 @@ internal sealed class TorchCpuThreadScope : IDisposable
         try
         {
             cancellationToken.ThrowIfCancellationRequested();
-            previousCount = global::TorchSharp.torch.num_threads;
-            global::TorchSharp.torch.num_threads = count.Value;
+            previousCount = global::TorchSharp.torch.get_num_threads();
+            global::TorchSharp.torch.set_num_threads(count.Value);
             return new TorchCpuThreadScope(previousCount);
         }
         catch
@@ -73,7 +73,7 @@ internal sealed class TorchCpuThreadScope : IDisposable
                 // point does not write a wrong value.
                 if (previousCount is not null)
                 {
-                    global::TorchSharp.torch.num_threads = previousCount.Value;
+                    global::TorchSharp.torch.set_num_threads(previousCount.Value);
                 }
             }
             finally
@@ -105,7 +105,7 @@ internal sealed class TorchCpuThreadScope : IDisposable
         {
             // The previous count is restored before the write lock is released, so the next scope
             // sees the original value.
-            global::TorchSharp.torch.num_threads = _previousCount.Value;
+            global::TorchSharp.torch.set_num_threads(_previousCount.Value);
         }
         finally
         {

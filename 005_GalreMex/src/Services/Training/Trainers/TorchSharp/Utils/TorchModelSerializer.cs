@@ -119,7 +119,7 @@ public static class TorchModelSerializer
         // to parse here.
         var taskType = Enum.Parse<Services.Training.Models.TaskType>(architectureInfo.TaskType);
 
-        return new TorchSharpTransformer(model, architectureInfo.Hyperparameters, taskType: taskType);
+        return new TorchSharpTransformer(model, architectureInfo.Hyperparameters, "Features", "Label", taskType);
     }
 
     /// <summary>
