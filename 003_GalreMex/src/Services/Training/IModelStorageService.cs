@@ -24,9 +24,9 @@ public interface IModelStorageService
         MLContext mlContext, ITransformer model, DataViewSchema schema, SavedModelInfo info,
         TransformationStats? transformationStats = null);
 
-    Task<Result<(ITransformer model, SavedModelInfo info)>> LoadModelAsync(MLContext mlContext, string modelName);
+    Task<Result<(ITransformer Transformer, SavedModelInfo ModelInfo)>> LoadModelAsync(MLContext mlContext, string modelName);
 
-    Task<Result<(ITransformer model, SavedModelInfo info)>> LoadTorchSharpModelAsync(string modelName);
+    Task<Result<(ITransformer Transformer, SavedModelInfo ModelInfo)>> LoadTorchSharpModelAsync(string modelName);
 
     bool IsTorchSharpModel(string modelName);
 

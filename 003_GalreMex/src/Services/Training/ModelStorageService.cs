@@ -229,7 +229,7 @@ namespace GalreMex.Services.Training
         /// <param name="mlContext">MLContext</param>
         /// <param name="modelName">読み込むモデルの名前</param>
         /// <returns>読み込んだモデルと情報を含む結果</returns>
-        public async Task<Result<(ITransformer model, SavedModelInfo info)>> LoadModelAsync(
+        public async Task<Result<(ITransformer Transformer, SavedModelInfo ModelInfo)>> LoadModelAsync(
             MLContext mlContext,
             string modelName)
         {
@@ -660,7 +660,7 @@ namespace GalreMex.Services.Training
         /// </summary>
         /// <param name="modelName">読み込むモデルの名前</param>
         /// <returns>読み込んだモデルと情報を含む結果</returns>
-        public async Task<Result<(ITransformer model, SavedModelInfo info)>> LoadTorchSharpModelAsync(
+        public async Task<Result<(ITransformer Transformer, SavedModelInfo ModelInfo)>> LoadTorchSharpModelAsync(
             string modelName)
         {
             string? torchsharpDirectory = null;

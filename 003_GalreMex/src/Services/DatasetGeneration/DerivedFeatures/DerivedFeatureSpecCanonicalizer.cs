@@ -140,7 +140,7 @@ public static class DerivedFeatureSpecCanonicalizer
     {
         if (change == null) return Null;
         // 騎手比較は固定 PW 窓のため WindowSize 値を Hash から除外する (GP-13 一貫)
-        var windowPart = change.Comparison == ChangeComparison.CompareWithCurrentJockey
+        var windowPart = JockeyComparisonKeys.AppliesTo(change)
             ? "-"
             : change.WindowSize.ToString(CultureInfo.InvariantCulture);
         return string.Join(",", [

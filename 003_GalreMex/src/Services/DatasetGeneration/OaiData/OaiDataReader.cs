@@ -306,7 +306,7 @@ public class OaiDataReader : IAsyncDisposable
         {
             // 文字列を含むデフォルトケース
             var sbuf = new string[rowCount];
-            await rowGroup.ReadAsync<string>(field, sbuf.AsMemory(), null, ct);
+            await rowGroup.ReadAsync(field, sbuf.AsMemory(), null, ct);
             return sbuf.Cast<object?>().ToArray();
         }
     }

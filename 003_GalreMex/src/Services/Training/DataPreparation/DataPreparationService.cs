@@ -599,7 +599,7 @@ public class DataPreparationService : IDataPreparationService
         public List<DatasetRow> TestRows { get; set; } = new();
         public TransformationContext TransformationContext { get; set; } = null!;
         public List<string> FeatureColumns { get; set; } = new();
-        public TargetComputeResult TargetComputeResult { get; set; } = null!;
+        public TargetComputeResult TargetComputeResult { get; set; }
         public int TotalRowCount { get; set; }
         public int? TrainingDataEndDate { get; set; }
     }

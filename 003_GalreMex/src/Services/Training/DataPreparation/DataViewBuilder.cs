@@ -263,7 +263,7 @@ internal class DataViewBuilder
         columns.Add(new TextLoader.Column(
             name: "RaceId",
             dataKind: DataKind.String,
-            ordinal: columnIndex++
+            index: columnIndex++
         ));
 
         // Rankingタスクの場合はGroupIdを追加（UInt32型）
@@ -272,7 +272,7 @@ internal class DataViewBuilder
             columns.Add(new TextLoader.Column(
                 name: "GroupId",
                 dataKind: DataKind.UInt32,
-                ordinal: columnIndex++
+                index: columnIndex++
             ));
         }
 
@@ -288,7 +288,7 @@ internal class DataViewBuilder
             columns.Add(new TextLoader.Column(
                 name: colName,
                 dataKind: identifierDataKind,
-                ordinal: columnIndex++
+                index: columnIndex++
             ));
         }
 
@@ -298,7 +298,7 @@ internal class DataViewBuilder
             columns.Add(new TextLoader.Column(
                 name: colName,
                 dataKind: DataKind.Single,
-                ordinal: columnIndex++
+                index: columnIndex++
             ));
         }
 
@@ -310,7 +310,7 @@ internal class DataViewBuilder
         columns.Add(new TextLoader.Column(
             name: "Label",
             dataKind: labelDataKind,
-            ordinal: columnIndex
+            index: columnIndex
         ));
 
         return columns;

@@ -265,7 +265,7 @@ public class TorchTrainer
                     {
                         // The input is freed only when a cast made a new tensor; in full precision
                         // it is batchFeatures, which its own using statement owns.
-                        if (_mixedPrecisionMode != MixedPrecisionMode.Disabled && modelInput != batchFeatures)
+                        if (_mixedPrecisionMode != MixedPrecisionMode.Disabled && (object)modelInput != batchFeatures)
                         {
                             modelInput.Dispose();
                         }
@@ -561,7 +561,7 @@ public class TorchTrainer
         }
         finally
         {
-            if (_mixedPrecisionMode != MixedPrecisionMode.Disabled && testInput != valFeatures)
+            if (_mixedPrecisionMode != MixedPrecisionMode.Disabled && (object)testInput != valFeatures)
             {
                 testInput.Dispose();
             }

@@ -98,7 +98,7 @@ public sealed class TorchDeviceService : ITorchDeviceProvider, IDeviceInfoProvid
             Log.Information("[TorchDevice] TorchSharpバージョン: {Version}", torchSharpAssembly.GetName().Version);
 
             // 実行ディレクトリ
-            var exeDir = AppContext.BaseDirectory;
+            var exeDir = System.AppContext.BaseDirectory;
             Log.Information("[TorchDevice] 実行ディレクトリ: {ExeDir}", exeDir);
 
             // Plugins/Runtimes/{cpu,cuda}/ のファイル確認
