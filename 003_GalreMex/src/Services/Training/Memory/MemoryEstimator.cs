@@ -23,7 +23,7 @@ public static class MemoryEstimator
         IReadOnlyList<OaiColumnInfo> columnInfos,
         IReadOnlyDictionary<string, TransformationConfig> transformations)
     {
-        // The result is the feature width after transforms. Columns with role None are skipped,
+        // The result is the feature width after transforms. Columns that are not features (identifiers) are skipped,
         // and columns with no transform count as one column.
         var expanded = 0;
         static int EffectiveHashBits(TransformationConfig config) =>
@@ -31,7 +31,7 @@ public static class MemoryEstimator
 
         foreach (var col in columnInfos)
         {
-            if (col.Role == OaiColumnRole.None)
+            if (col.Role != ColumnRole.Feature)
                 continue;
 
             // Lookup is by exact column name, so a transform keyed under a different name is
@@ -122,7 +122,7 @@ public static class MemoryEstimator
             return null;
         // Data-prep uses raw column count, while the cache terms use expanded width. For example,
         // 100,000 rows × 50 columns × 160 B ≈ 763 MB, plus 50 gives about 813 MB.
-        var explanatoryColumnCount = columnInfos.Count(c => c.Role != OaiColumnRole.None);
+        var explanatoryColumnCount = columnInfos.Count(c => c.Role == ColumnRole.Feature);
 
         // Phase 1: データ準備ピーク（1セルあたり160バイト + 固定50MB）
         var dataPrepMB = (double)recordCount * explanatoryColumnCount * 160d / (1024.0 * 1024.0) + 50;

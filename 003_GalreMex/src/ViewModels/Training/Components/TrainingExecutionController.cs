@@ -331,7 +331,7 @@ public partial class TrainingExecutionController : ObservableObject, ITrainingEx
             // Trial and time limits apply only when auto-tuning and stopping limits are both on;
             // the early-stopping config is passed either way.
             var stoppingCondition = _orchestrator.CreateStoppingCondition(
-                enableAutoTuning: _runSettings.EnableAutoTuning && _runSettings.UseStoppingLimits,
+                useStoppingLimits: _runSettings.EnableAutoTuning && _runSettings.UseStoppingLimits,
                 _runSettings.UseMaxTrials, _runSettings.MaxTrials,
                 _runSettings.UseMaxTime, _runSettings.MaxTimeMinutes,
                 _earlyStoppingSettings.CreateConfig());
@@ -350,15 +350,15 @@ public partial class TrainingExecutionController : ObservableObject, ITrainingEx
                 taskType: taskType,
                 targetType: selectedTargetType.TargetType,
                 modelConfigName: selectedFile.ConfigName,
-                enableAutoTuning: _runSettings.EnableAutoTuning,
+                enableTuning: _runSettings.EnableAutoTuning,
                 searchSpace: searchSpace,
                 stoppingCondition: stoppingCondition,
-                parallelism: parallelism,
-                modelMetricType: selectedTuningMetric,
+                maxDegreeOfParallelism: parallelism,
+                metricType: selectedTuningMetric,
                 returnRateStrategyId: selectedTuningMetric == TuningMetricType.ReturnRate
                     ? _tuningMetricSettings.SelectedBettingStrategy?.StrategyId
                     : null,
-                minConcurrentHorseNumber: 100,
+                returnRateUnitBet: 100,
                 useUnbalancedClassHandling: _targetSelection.UseUnbalancedClassHandling,
                 positiveClassRatio: _targetSelection.PositiveClassRatio,
                 skipFeatureImportance: !_runSettings.EnableFeatureImportance,
