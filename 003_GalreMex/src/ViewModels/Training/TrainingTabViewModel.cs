@@ -350,7 +350,7 @@ public partial class TrainingTabViewModel : ObservableObject, IDisposable
             // 設定インポートで陽性ラベル列を再現済みなら、同じ定義を保つ計算を省く
             TargetSelection.CalculatePositiveClassRatioAsync(
                 value.TargetType,
-                autoConfigureLabelColumn: _importMetadata is null);
+                updateHandlingDefault: _importMetadata is null);
         }
 
         ((IRelayCommand)Execution.StartTrainingCommand).NotifyCanExecuteChanged();
@@ -575,8 +575,8 @@ public partial class TrainingTabViewModel : ObservableObject, IDisposable
 
                     // TransformationItemを作成
                     var item = new TransformationItem(
-                        onMemoryEstimationUpdate: MemoryEstim.UpdateMemoryEstimation,
-                        onInputError: ShowInputError)
+                        onChanged: MemoryEstim.UpdateMemoryEstimation,
+                        onValidationError: ShowInputError)
                     {
                         Name = columnName,
                         Description = columnInfo?.DataType ?? "string",

@@ -22,7 +22,7 @@ public interface IDataPreparationService
         CancellationToken cancellationToken = default);
 
     Task<Result<TransformedDataResult>> PrepareDataForPreviewAsync(
-        string oaiDataPath,
+        string filePath,
         DatasetSplitOptions splitOptions,
         TargetType targetType,
         Dictionary<string, TransformationConfig>? transformations = null,
