@@ -1,43 +1,44 @@
-using System.Security.Cryptography;
 using System.Text;
 using GalreMex.Services.Training.Models;
 
 namespace GalreMex.Services.Training.Splitting;
 
+/// <summary>分割先</summary>
+public enum DatasetSplit
+{
+    Train,
+    Validation,
+    Test
+}
+
 /// <summary>
-/// ランダム分割で、レースIDから割り当て先を決める。
+/// レースIDのハッシュで分割先を決める（同じレースの行は常に同じ分割に入る）
 /// </summary>
-/// <remarks>
-/// 割り当てはレースIDと乱数シードだけで決まるため、同じレースの全行は同じ分割に入り、
-/// 何度実行しても・どのPCでも同じ結果になる（string.GetHashCode はプロセスごとに変わるので使わない）。
-/// </remarks>
 public static class SplitDeterminer
 {
     /// <summary>
-    /// レースIDとシードから [0, 1) の値を作り、TrainRatio 未満なら学習、
-    /// TrainRatio + ValidationRatio 未満なら検証、それ以外はテストに割り当てる。
+    /// シードとレースIDから [0,1) の値を作り、比率で分割先を決める。
+    /// プロセスごとに変わる string.GetHashCode は使わない（FNV-1a 64bit + fmix64）。
     /// </summary>
-    public static DatasetSplit DetermineSplit(string? raceId, DatasetSplitOptions options)
+    public static DatasetSplit DetermineSplit(string raceId, DatasetSplitOptions options)
     {
-        ArgumentNullException.ThrowIfNull(options);
+        ulong hash = 14695981039346656037UL;
+        foreach (var b in Encoding.UTF8.GetBytes($"{options.RandomSeed}:{raceId}"))
+        {
+            hash ^= b;
+            hash *= 1099511628211UL;
+        }
 
-        var position = ToUnitInterval(raceId ?? string.Empty, options.RandomSeed);
-        if (position < options.TrainRatio)
-            return DatasetSplit.Train;
-        if (position < options.TrainRatio + options.ValidationRatio)
-            return DatasetSplit.Validation;
+        // FNV の上位ビットは末尾の文字でほとんど変わらないため、MurmurHash3 の fmix64 で混ぜる
+        hash ^= hash >> 33;
+        hash *= 0xff51afd7ed558ccdUL;
+        hash ^= hash >> 33;
+        hash *= 0xc4ceb9fe1a85ec53UL;
+        hash ^= hash >> 33;
+
+        var position = (hash >> 11) / (double)(1UL << 53);
+        if (position < options.TrainRatio) return DatasetSplit.Train;
+        if (position < options.TrainRatio + options.ValidationRatio) return DatasetSplit.Validation;
         return DatasetSplit.Test;
-    }
-
-    /// <summary>
-    /// "シード:レースID" の SHA-256 の先頭8バイトを [0, 1) の小数にする。
-    /// </summary>
-    private static double ToUnitInterval(string raceId, int seed)
-    {
-        Span<byte> hash = stackalloc byte[SHA256.HashSizeInBytes];
-        SHA256.HashData(Encoding.UTF8.GetBytes($"{seed}:{raceId}"), hash);
-        // The top 53 bits fill a double's mantissa exactly, giving a uniform value below 1.
-        var bits = BitConverter.ToUInt64(hash[..8]) >> 11;
-        return bits / (double)(1UL << 53);
     }
 }

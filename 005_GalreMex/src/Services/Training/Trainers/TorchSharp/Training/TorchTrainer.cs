@@ -92,7 +92,7 @@ public class TorchTrainer
         var tensorCoreInfo = MixedPrecisionConfig.UsesTensorCore(_mixedPrecisionMode) ? " TensorCore有効" : "";
         // Validation runs only when both tensors are given; passing just one of them disables
         // validation and early stopping without an error.
-        var hasValidation = valFeatures != null && valLabels != null;
+        var hasValidation = valFeatures is not null && valLabels is not null;
         var validationInfo = hasValidation ? $", 検証サンプル数: {valFeatures!.size(0)}" : "";
         var earlyStoppingInfo = _earlyStopping?.Enabled == true && hasValidation
             ? $", EarlyStopping: Patience={_earlyStopping.Patience}"
@@ -265,7 +265,7 @@ public class TorchTrainer
                     {
                         // The input is freed only when a cast made a new tensor; in full precision
                         // it is batchFeatures, which its own using statement owns.
-                        if (_mixedPrecisionMode != MixedPrecisionMode.Disabled && modelInput != batchFeatures)
+                        if (_mixedPrecisionMode != MixedPrecisionMode.Disabled && (object)modelInput != batchFeatures)
                         {
                             modelInput.Dispose();
                         }
@@ -561,7 +561,7 @@ public class TorchTrainer
         }
         finally
         {
-            if (_mixedPrecisionMode != MixedPrecisionMode.Disabled && testInput != valFeatures)
+            if (_mixedPrecisionMode != MixedPrecisionMode.Disabled && (object)testInput != valFeatures)
             {
                 testInput.Dispose();
             }
