@@ -230,6 +230,8 @@ public class JC : JvRecordBase
     public string? KishuCd { get; set; }
     public string? KishuName { get; set; }
     public string? MinaraiCd { get; set; }
+    /// <summary>変更後の負担重量 (0.1kg 単位)。</summary>
+    public int Futan { get; set; }
     public string? KishuCdBefore { get; set; }
     public string? KishuNameBefore { get; set; }
     public string? MinaraiCdBefore { get; set; }

@@ -486,11 +486,11 @@ public partial class FeaturePreviewViewModel : ObservableObject
                 race,
                 horsesResult.Value,
                 horseWeight,
-                previewViewIds: [PreviewViewId],
-                histories: null,
-                derivedSpecs: new FeatureSpecSet { Specs = [previewSpec] },
+                featureColumns: [PreviewViewId],
+                raceChanges: null,
+                derivedFeatures: new FeatureSpecSet { Specs = [previewSpec] },
                 importedFeatures: importedFeatures,
-                existingKeyValues: null);
+                importedLookup: null);
 
             // Duplicate horse numbers are possible in the input, so the first horse wins rather
             // than ToDictionary throwing.

@@ -152,8 +152,8 @@ public partial class DistributionGraphManager : ObservableObject, IDisposable
     /// </summary>
     /// <param name="columnName">カラム名</param>
     /// <param name="values">値のリスト</param>
-    /// <param name="binCount">ビン数（デフォルト30）</param>
-    public void UpdateHistogram(string columnName, List<double> values, int binCount = DefaultBinCount)
+    /// <param name="bins">ビン数（デフォルト30）</param>
+    public void UpdateHistogram(string columnName, List<double> values, int bins = DefaultBinCount)
     {
         try
         {
@@ -194,16 +194,16 @@ public partial class DistributionGraphManager : ObservableObject, IDisposable
                 max = min + 1.0;
             }
             // Example: min 0, max 60, 30 bins gives a width of 2, so bin i covers [2i, 2i+2).
-            var binWidth = (max - min) / binCount;
+            var binWidth = (max - min) / bins;
             
             // ビンに分類してカウント
-            var counts = new int[binCount];
+            var counts = new int[bins];
             foreach (var v in values)
             {
                 var binIndex = (int)((v - min) / binWidth);
-                // The maximum value lands exactly on index binCount, so it is folded into the last
+                // The maximum value lands exactly on index bins, so it is folded into the last
                 // bin; the lower clamp guards rounding just below min.
-                if (binIndex >= binCount) binIndex = binCount - 1;
+                if (binIndex >= bins) binIndex = bins - 1;
                 if (binIndex < 0) binIndex = 0;
                 counts[binIndex]++;
             }
@@ -216,7 +216,7 @@ public partial class DistributionGraphManager : ObservableObject, IDisposable
                 StrokeThickness = 1
             };
             
-            for (int i = 0; i < binCount; i++)
+            for (int i = 0; i < bins; i++)
             {
                 var x0 = min + i * binWidth;
                 var x1 = min + (i + 1) * binWidth;
@@ -362,13 +362,13 @@ public partial class DistributionGraphManager : ObservableObject, IDisposable
     /// </summary>
     /// <param name="columnName">カラム名</param>
     /// <param name="categoryCounts">カテゴリと出現回数のリスト（TrainingDataStats.CategoryCounts 由来）</param>
-    /// <param name="showCumulativeLine">パレート図（累積比率線）を表示するかどうか</param>
-    public void UpdateBarChart(string columnName, List<CategoryCount> categoryCounts, bool showCumulativeLine = true)
+    /// <param name="sorted">パレート図（累積比率線）を表示するかどうか</param>
+    public void UpdateBarChart(string columnName, List<CategoryCount> categoryCounts, bool sorted = true)
     {
         try
         {
             CurrentColumnName = columnName;
-            PlotModel.Title = showCumulativeLine ? $"パレート図: {columnName}" : $"カテゴリ分布: {columnName}（訓練データ順）";
+            PlotModel.Title = sorted ? $"パレート図: {columnName}" : $"カテゴリ分布: {columnName}（訓練データ順）";
             PlotModel.Series.Clear();
             
             if (categoryCounts.Count == 0)
@@ -432,7 +432,7 @@ public partial class DistributionGraphManager : ObservableObject, IDisposable
             PlotModel.Axes.Add(yAxis);
             
             // 右 Y 軸（累積%）- パレート図の場合のみ
-            if (showCumulativeLine)
+            if (sorted)
             {
                 var rightYAxis = new LinearAxis
                 {
@@ -473,7 +473,7 @@ public partial class DistributionGraphManager : ObservableObject, IDisposable
             PlotModel.Series.Add(barSeries);
             
             // 累積比率折れ線（パレート図の場合のみ）
-            if (showCumulativeLine && total > 0)
+            if (sorted && total > 0)
             {
                 var lineSeries = new LineSeries
                 {

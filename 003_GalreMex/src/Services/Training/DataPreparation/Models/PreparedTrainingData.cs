@@ -1,4 +1,5 @@
 using Microsoft.ML;
+using ITransformer = Microsoft.ML.ITransformer;
 using GalreMex.Services.Training.Models;
 
 using System;
