@@ -1,0 +1,126 @@
+using System.Text.Json;
+using GalreMex.Services.DatasetGeneration;
+using GalreMex.Services.DatasetGeneration.DerivedFeatures;
+using GalreMex.Services.DatasetGeneration.ImportedFeatures;
+using GalreMex.Services.DatasetGeneration.OaiData;
+using GalreMex.Services.ModelConfig.Models;
+
+namespace GalreMex.Tests.DatasetGeneration;
+
+/// <summary>The data-set jobs through DatasetGenerationService over the race DB synced from the sample data.</summary>
+public class DatasetGenerationJobTests
+{
+    private static ModelConfig HorseConfig(string name) => new()
+    {
+        Name = name,
+        DataGranularity = DataGranularity.Horse,
+        Columns = new ColumnConfig { AnalysisData = ["Umaban", "Futan", "BaTaijyu", "SexCd", "ActualRank"] },
+        Transformations = new() { ["Futan"] = new TransformationConfig { Type = TransformationType.Standardization } },
+    };
+
+    private static async Task<(OaiDataGenerationResult Result, OaiDataMetadata Metadata, List<Services.DatasetGeneration.Models.DatasetRow> Rows)>
+        GenerateAsync(SampleRaceDb db, ModelConfig config, IImportedFeatureStore? store = null)
+    {
+        var service = new DatasetGenerationService(db.Services, store);
+        var result = await service.GenerateOaiDataAsync(config, Path.Combine(db.Directory, config.Name + ".oaidata"));
+        Assert.True(result.Success, result.ErrorMessage);
+        await using var reader = new OaiDataReader();
+        var (metadata, rows) = await reader.ReadAllAsync(result.FilePath);
+        return (result, metadata, rows);
+    }
+
+    [Fact]
+    public async Task Generates_a_horse_dataset_with_schema_stats_and_integrity_warnings()
+    {
+        await using var db = await SampleRaceDb.CreateAsync();
+        var config = HorseConfig("base");
+        config.PastRace = new PastRaceConfig { Enabled = true, PastRaceCount = 1, SelectedColumnKeys = [PastRaceColumnKeys.Rank] };
+
+        var (result, metadata, rows) = await GenerateAsync(db, config);
+
+        // Every placed runner of the sample data, less the runners of races dropped by the integrity check.
+        var placed = JsonDocument.Parse(File.ReadAllText(Path.Combine(FindSampleData(), "SE.json"))).RootElement
+            .EnumerateArray().Where(se => se.GetProperty("KakuteiJyuni").GetInt32() > 0).ToList();
+        var kept = rows.Select(r => r.RaceId).ToHashSet();
+        var dropped = placed.Select(se => se.GetProperty("RaceId").GetString()).Distinct().Count(id => !kept.Contains(id));
+        Assert.Equal(rows.Count, result.RecordCount);
+        Assert.Equal(placed.Count(se => kept.Contains(se.GetProperty("RaceId").GetString()!)), rows.Count);
+        Assert.Equal(dropped, result.IntegrityWarnings?.TotalRaceCount ?? 0);
+        Assert.Equal(metadata.IntegrityWarningCount, dropped);
+        Assert.Contains("Futan", metadata.Columns.AnalysisData);
+        Assert.Contains(PastRaceColumnKeys.GetPastNKey(PastRaceColumnKeys.Rank, 1), metadata.Columns.AnalysisData);
+        Assert.All(rows, r => Assert.True(r.Features.ContainsKey("Umaban")));
+
+        var stats = await new DatasetGenerationService(db.Services).ComputeStatsAsync(HorseConfig("stats"));
+        Assert.Equal(placed.Count, stats.TrainRecordCount);
+        var futan = placed.Select(se => se.GetProperty("Futan").GetInt32() / 10.0).ToList();
+        Assert.Equal(futan.Average(), stats.ColumnStats["Futan"].Mean!.Value, 6);
+    }
+
+    [Fact]
+    public async Task A_derived_feature_is_computed_into_each_row()
+    {
+        await using var db = await SampleRaceDb.CreateAsync();
+        var config = HorseConfig("derived");
+        config.DerivedFeatures = new FeatureSpecSet
+        {
+            Name = "test",
+            Specs =
+            [
+                new DerivedFeatureSpec
+                {
+                    Id = "futan_minus_umaban", Name = "futan_minus_umaban", Operator = DerivedFeatureOperator.Arithmetic,
+                    Arithmetic = new ArithmeticBlockConfig { LeftColumnKey = "Futan", RightColumnKey = "Umaban", Operation = ArithmeticKind.Subtract },
+                },
+            ],
+        };
+
+        var (_, metadata, rows) = await GenerateAsync(db, config);
+
+        Assert.Contains("futan_minus_umaban", metadata.Columns.AnalysisData);
+        Assert.All(rows, r => Assert.Equal(
+            Convert.ToDouble(r.Features["Futan"]) - Convert.ToDouble(r.Features["Umaban"]),
+            Convert.ToDouble(r.Features["futan_minus_umaban"]), 6));
+    }
+
+    [Fact]
+    public async Task An_imported_csv_feature_is_stored_and_joined_to_its_horses()
+    {
+        await using var db = await SampleRaceDb.CreateAsync();
+        var horses = JsonDocument.Parse(File.ReadAllText(Path.Combine(FindSampleData(), "SE.json"))).RootElement
+            .EnumerateArray().Select(se => se.GetProperty("KettoNum").GetString()!).Distinct().Take(3).ToList();
+        var csv = Path.Combine(db.Directory, "speed.csv");
+        File.WriteAllLines(csv, ["KettoNum,speed", .. horses.Select((k, i) => $"{k},{i + 1}.5")]);
+
+        var read = await new ImportedFeatureCsvReader().ReadRowsAsync(csv, new CsvImportMapping
+        {
+            JoinKind = ImportedFeatureJoinKind.Horse, KettoNumColumn = "KettoNum", ValueColumn = "speed",
+        });
+        Assert.True(read.Success, string.Join("/", read.Errors));
+        var definition = new ImportedFeatureDefinition { Id = "imp_speed", Name = "speed", JoinKind = ImportedFeatureJoinKind.Horse };
+        Assert.Empty(new ImportedFeatureDefinitionValidator().Validate(definition));
+        var store = db.CreateImportedFeatureStore();
+        await store.ImportAsync(definition, read.Rows);
+        Assert.Equal(3, (await store.GetDefinitionAsync("imp_speed"))!.RowCount);
+
+        var config = HorseConfig("imported");
+        config.ImportedFeatures = new ImportedFeatureSet { Definitions = [definition] };
+        var (_, metadata, rows) = await GenerateAsync(db, config, store);
+
+        Assert.Contains("imp_speed", metadata.Columns.AnalysisData);
+        var joined = rows.Where(r => r.Features.GetValueOrDefault("imp_speed") != null).ToList();
+        Assert.NotEmpty(joined);
+        Assert.All(joined, r => Assert.Equal(
+            horses.IndexOf((string)r.Identifiers["KettoNum"]!) + 1.5, Convert.ToDouble(r.Features["imp_speed"]), 6));
+    }
+
+    internal static string FindSampleData()
+    {
+        for (var d = new DirectoryInfo(System.AppContext.BaseDirectory); d != null; d = d.Parent)
+        {
+            var candidate = Path.Combine(d.FullName, "stubs", "JvLinkWrapper", "sample-data");
+            if (Directory.Exists(candidate)) return candidate;
+        }
+        throw new DirectoryNotFoundException("stubs/JvLinkWrapper/sample-data");
+    }
+}
