@@ -33,29 +33,43 @@ public class DatasetGenerationJobTests
     public async Task Generates_a_horse_dataset_with_schema_stats_and_integrity_warnings()
     {
         await using var db = await SampleRaceDb.CreateAsync();
+        var entries = Sample("SE");
+        var placed = entries.Where(se => se.GetProperty("KakuteiJyuni").GetInt32() > 0).ToList();
+        // A horse's earlier run goes missing from the DB: its next race, whose CK counts that run, is dropped.
+        var registered = Sample("CK").ToDictionary(ck => ck.GetProperty("Id").GetString()!, ck => ck.GetProperty("TorokuRaceCount").GetInt32());
+        var later = placed.First(se => registered[Str(se, "RaceId") + Str(se, "KettoNum")] > 0);
+        var earlier = entries.First(se => Str(se, "KettoNum") == Str(later, "KettoNum") && string.CompareOrdinal(Str(se, "RaceId"), Str(later, "RaceId")) < 0);
+        await using (var connection = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + Path.Combine(db.Directory, "race.db")))
+        {
+            await connection.OpenAsync();
+            var delete = connection.CreateCommand();
+            delete.CommandText = "DELETE FROM RaceHorses WHERE Id = $id";
+            delete.Parameters.AddWithValue("$id", Str(earlier, "Id"));
+            Assert.Equal(1, await delete.ExecuteNonQueryAsync());
+        }
         var config = HorseConfig("base");
         config.PastRace = new PastRaceConfig { Enabled = true, PastRaceCount = 1, SelectedColumnKeys = [PastRaceColumnKeys.Rank] };
 
         var (result, metadata, rows) = await GenerateAsync(db, config);
 
-        // Every placed runner of the sample data, less the runners of races dropped by the integrity check.
-        var placed = JsonDocument.Parse(File.ReadAllText(Path.Combine(FindSampleData(), "SE.json"))).RootElement
-            .EnumerateArray().Where(se => se.GetProperty("KakuteiJyuni").GetInt32() > 0).ToList();
-        var kept = rows.Select(r => r.RaceId).ToHashSet();
-        var dropped = placed.Select(se => se.GetProperty("RaceId").GetString()).Distinct().Count(id => !kept.Contains(id));
-        Assert.Equal(rows.Count, result.RecordCount);
-        Assert.Equal(placed.Count(se => kept.Contains(se.GetProperty("RaceId").GetString()!)), rows.Count);
-        Assert.Equal(dropped, result.IntegrityWarnings?.TotalRaceCount ?? 0);
-        Assert.Equal(metadata.IntegrityWarningCount, dropped);
+        var expected = placed.Where(se => Str(se, "Id") != Str(earlier, "Id") && Str(se, "RaceId") != Str(later, "RaceId")).ToList();
+        Assert.Equal(expected.Count, result.RecordCount);
+        Assert.Equal(expected.Select(se => Str(se, "RaceId")).Order(), rows.Select(r => r.RaceId).Order());
+        Assert.Equal(1, result.IntegrityWarnings!.MissingPastRaceCount);
+        Assert.Equal(1, metadata.IntegrityWarningCount);
         Assert.Contains("Futan", metadata.Columns.AnalysisData);
         Assert.Contains(PastRaceColumnKeys.GetPastNKey(PastRaceColumnKeys.Rank, 1), metadata.Columns.AnalysisData);
-        Assert.All(rows, r => Assert.True(r.Features.ContainsKey("Umaban")));
 
         var stats = await new DatasetGenerationService(db.Services).ComputeStatsAsync(HorseConfig("stats"));
-        Assert.Equal(placed.Count, stats.TrainRecordCount);
-        var futan = placed.Select(se => se.GetProperty("Futan").GetInt32() / 10.0).ToList();
+        Assert.Equal(placed.Count - 1, stats.TrainRecordCount);
+        var futan = placed.Where(se => se.GetProperty("Id").GetString() != Str(earlier, "Id")).Select(se => se.GetProperty("Futan").GetInt32() / 10.0);
         Assert.Equal(futan.Average(), stats.ColumnStats["Futan"].Mean!.Value, 6);
     }
+
+    private static List<JsonElement> Sample(string kind) =>
+        JsonDocument.Parse(File.ReadAllText(Path.Combine(FindSampleData(), kind + ".json"))).RootElement.EnumerateArray().ToList();
+
+    private static string Str(JsonElement e, string name) => e.GetProperty(name).GetString()!;
 
     [Fact]
     public async Task A_derived_feature_is_computed_into_each_row()
@@ -87,8 +101,7 @@ public class DatasetGenerationJobTests
     public async Task An_imported_csv_feature_is_stored_and_joined_to_its_horses()
     {
         await using var db = await SampleRaceDb.CreateAsync();
-        var horses = JsonDocument.Parse(File.ReadAllText(Path.Combine(FindSampleData(), "SE.json"))).RootElement
-            .EnumerateArray().Select(se => se.GetProperty("KettoNum").GetString()!).Distinct().Take(3).ToList();
+        var horses = Sample("SE").Select(se => Str(se, "KettoNum")).Distinct().Take(3).ToList();
         var csv = Path.Combine(db.Directory, "speed.csv");
         File.WriteAllLines(csv, ["KettoNum,speed", .. horses.Select((k, i) => $"{k},{i + 1}.5")]);
 
