@@ -35,6 +35,17 @@ public class DatasetRuleTests
     }
 
     [Fact]
+    public void Race_columns_expand_each_horse_column_into_eighteen_slots()
+    {
+        var registry = new GalreMex.Services.ModelConfig.ColumnDefinitionRegistry();
+        var horse = registry.GetColumns(DataGranularity.Horse);
+        var race = registry.GetColumns(DataGranularity.Race);
+        Assert.Equal(ColumnRole.Identifier, horse.Single(c => c.Key == "KettoNum").DefaultRole);
+        Assert.Equal(18, race.Count(c => c.BaseColumnName == "Futan"));
+        Assert.Equal(race.Count(c => !c.IsExpandedHorseColumn) + 18 * registry.GetHorseColumnDefinitions().Count, race.Count);
+    }
+
+    [Fact]
     public void Derived_feature_specs_are_refused_with_their_reasons()
     {
         var known = new HashSet<string> { "Futan", "Umaban" };
