@@ -4,6 +4,8 @@ using GalreMex.Services.DatasetGeneration.DerivedFeatures;
 using GalreMex.Services.DatasetGeneration.ImportedFeatures;
 using GalreMex.Services.DatasetGeneration.OaiData;
 using GalreMex.Services.ModelConfig.Models;
+using GalreMex.ViewModels;
+using GalreMex.ViewModels.Dataset;
 
 namespace GalreMex.Tests.DatasetGeneration;
 
@@ -59,6 +61,19 @@ public class DatasetGenerationJobTests
         Assert.Equal(1, metadata.IntegrityWarningCount);
         Assert.Contains("Futan", metadata.Columns.AnalysisData);
         Assert.Contains(PastRaceColumnKeys.GetPastNKey(PastRaceColumnKeys.Rank, 1), metadata.Columns.AnalysisData);
+
+        // The data-set list shows the file with its metadata, and deletes it.
+        var list = new DatasetListManager();
+        list.LoadDatasets(db.Directory);
+        var item = Assert.Single(list.Datasets);
+        for (var i = 0; i < 100 && item.RecordCount == 0; i++) await Task.Delay(50);
+        Assert.Equal((expected.Count, 1), (item.RecordCount, item.IntegrityWarningCount));
+        Assert.False(list.DeleteDatasets([new DatasetItem { FileName = "x", FilePath = Path.Combine(Path.GetTempPath(), "x.oaidata") }],
+            db.Directory)[0].Result.IsSuccess);
+        list.SelectedDataset = item;
+        Assert.True(list.DeleteSelected(db.Directory));
+        Assert.Empty(list.Datasets);
+        Assert.False(File.Exists(result.FilePath));
 
         var stats = await new DatasetGenerationService(db.Services).ComputeStatsAsync(HorseConfig("stats"));
         Assert.Equal(placed.Count - 1, stats.TrainRecordCount);
