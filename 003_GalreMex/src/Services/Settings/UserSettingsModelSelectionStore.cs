@@ -1,5 +1,4 @@
 using System;
-using GalreMex.Services.Localization;
 
 namespace GalreMex.Services.Settings
 {

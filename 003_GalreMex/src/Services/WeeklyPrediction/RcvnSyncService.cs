@@ -637,7 +637,7 @@ public class RcvnSyncService : IRcvnSyncService
     /// 単一レースのオッズ情報を取得してDBに保存する（発売開始時のリアルタイム取得用）
     /// </summary>
     /// <returns>(成功/失敗, ErrorCode) — 失敗時はErrorCodeで種別を判別可能</returns>
-    public async Task<(bool Success, int? ErrorCode)> SyncSingleRaceOddsAsync(string raceId, CancellationToken ct = default)
+    public async Task<(bool OddsUpdated, int? BlockingErrorCode)> SyncSingleRaceOddsAsync(string raceId, CancellationToken ct = default)
     {
         // The invalid ID check runs before the availability check, so a bad ID returns a null
         // error code even when JV-Link is unavailable.

@@ -15,7 +15,7 @@ public class Top3PlaceStrategy : BettingStrategyBase
     public override string DisplayName => "複勝3点（予測上位3頭）";
     public override BetType BetType => BetType.Place;
 
-    public override IReadOnlyList<(string Kumiban, decimal Amount)> CalculateBets(
+    public override IReadOnlyList<(string KumibanOrNumber, decimal Amount)> CalculateBets(
         IReadOnlyList<BacktestPrediction> predictions,
         decimal unitBet)
     {
@@ -55,7 +55,7 @@ public class Top3PlaceStrategy : BettingStrategyBase
     }
 
     public override decimal CalculateReturn(
-        IReadOnlyList<(string Kumiban, decimal Amount)> bets,
+        IReadOnlyList<(string KumibanOrNumber, decimal Amount)> bets,
         HR payout)
     {
         if (bets == null || bets.Count == 0 || payout == null)
@@ -68,7 +68,7 @@ public class Top3PlaceStrategy : BettingStrategyBase
         decimal totalReturn = 0;
         foreach (var bet in bets)
         {
-            var matched = payoutItems.FirstOrDefault(p => p.Kumiban == bet.Kumiban);
+            var matched = payoutItems.FirstOrDefault(p => p.Kumiban == bet.KumibanOrNumber);
             if (matched != null && matched.IsValid)
             {
                 // Payout amounts are per 100 yen staked, so a 250 payout on a 300 stake returns
@@ -81,7 +81,7 @@ public class Top3PlaceStrategy : BettingStrategyBase
     }
 
     public override decimal CalculateReturnFromPredictions(
-        IReadOnlyList<(string Kumiban, decimal Amount)> bets,
+        IReadOnlyList<(string KumibanOrNumber, decimal Amount)> bets,
         IReadOnlyList<BacktestPrediction> predictions)
     {
         if (bets == null || bets.Count == 0 || predictions == null || predictions.Count == 0)
@@ -91,7 +91,7 @@ public class Top3PlaceStrategy : BettingStrategyBase
         foreach (var bet in bets)
         {
             // A combination that is not a plain horse number is skipped and earns nothing.
-            if (!int.TryParse(bet.Kumiban, out var targetUmaban)) continue;
+            if (!int.TryParse(bet.KumibanOrNumber, out var targetUmaban)) continue;
 
             var matched = predictions.FirstOrDefault(p => p.Umaban == targetUmaban);
             if (matched != null && matched.IsPlace)

@@ -15,7 +15,7 @@ public class TopPickWinStrategy : BettingStrategyBase
     public override string DisplayName => "単勝1点（予測1位）";
     public override BetType BetType => BetType.Win;
 
-    public override IReadOnlyList<(string Kumiban, decimal Amount)> CalculateBets(
+    public override IReadOnlyList<(string KumibanOrNumber, decimal Amount)> CalculateBets(
         IReadOnlyList<BacktestPrediction> predictions,
         decimal unitBet)
     {
@@ -44,7 +44,7 @@ public class TopPickWinStrategy : BettingStrategyBase
     }
 
     public override decimal CalculateReturn(
-        IReadOnlyList<(string Kumiban, decimal Amount)> bets,
+        IReadOnlyList<(string KumibanOrNumber, decimal Amount)> bets,
         HR payout)
     {
         if (bets == null || bets.Count == 0 || payout == null)
@@ -57,7 +57,7 @@ public class TopPickWinStrategy : BettingStrategyBase
         decimal totalReturn = 0;
         foreach (var bet in bets)
         {
-            var matched = payoutItems.FirstOrDefault(p => p.Kumiban == bet.Kumiban);
+            var matched = payoutItems.FirstOrDefault(p => p.Kumiban == bet.KumibanOrNumber);
             // Entries not marked valid are ignored and pay nothing.
             if (matched != null && matched.IsValid)
             {
@@ -70,7 +70,7 @@ public class TopPickWinStrategy : BettingStrategyBase
     }
 
     public override decimal CalculateReturnFromPredictions(
-        IReadOnlyList<(string Kumiban, decimal Amount)> bets,
+        IReadOnlyList<(string KumibanOrNumber, decimal Amount)> bets,
         IReadOnlyList<BacktestPrediction> predictions)
     {
         if (bets == null || bets.Count == 0 || predictions == null || predictions.Count == 0)
@@ -79,7 +79,7 @@ public class TopPickWinStrategy : BettingStrategyBase
         decimal totalReturn = 0;
         foreach (var bet in bets)
         {
-            if (!int.TryParse(bet.Kumiban, out var targetUmaban)) continue;
+            if (!int.TryParse(bet.KumibanOrNumber, out var targetUmaban)) continue;
 
             var matched = predictions.FirstOrDefault(p => p.Umaban == targetUmaban);
             // With no official payout, a win counts only when the horse finished first and has a

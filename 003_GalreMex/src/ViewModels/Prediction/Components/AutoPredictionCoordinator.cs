@@ -190,7 +190,7 @@ namespace GalreMex.ViewModels.Prediction.Components
                     _gateBusyWarned.Remove(raceId);
 
                     // 完了しなかったレースは 1 回だけ再試行する。
-                    if (outcome != PredictionRunOutcome.Done
+                    if (outcome != PredictionRunOutcome.Success
                         && _discardGeneration == generationBeforePredict
                         && _retriedOnce.Add(raceId)
                         && _queuedRaceIds.Add(raceId))

@@ -1,8 +1,6 @@
 using Nordatra.WpfFoundation.ViewModels;
-using GalreMex.Configuration;
 using GalreMex.Services.WeeklyPrediction;
 using GalreMex.Services.WeeklyPrediction.Models;
-using GalreMex.Services.WeeklyPrediction.Results;
 using System;
 using System.Collections.Generic;
 using System.Linq;
