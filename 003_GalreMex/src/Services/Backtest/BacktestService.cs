@@ -114,7 +114,7 @@ public class BacktestService : IBacktestService
                 // 収支計算
                 if (bets.Count > 0)
                 {
-                    var totalBetAmount = bets.Sum(b => b.betAmount);
+                    var totalBetAmount = bets.Sum(b => b.Amount);
                     cumulativeInvestment += totalBetAmount;
                     // The stake is deducted before the payout is added, so within a race the
                     // balance briefly drops by the whole stake, and the drawdown check below only
@@ -161,7 +161,7 @@ public class BacktestService : IBacktestService
                         // Only numeric targets such as a single horse number pick up odds and
                         // probability; combination targets keep zero odds and a probability of 0.0
                         // in their BetResult.
-                        if (int.TryParse(bet.target, out int umaban))
+                        if (int.TryParse(bet.KumibanOrNumber, out int umaban))
                         {
                             var pred = predictions.FirstOrDefault(p => p.Umaban == umaban);
                             if (pred != null)
@@ -178,8 +178,8 @@ public class BacktestService : IBacktestService
                         {
                             RaceId = raceId,
                             BetType = strategy.BetType,
-                            Target = bet.target,
-                            BetAmount = bet.betAmount,
+                            Target = bet.KumibanOrNumber,
+                            BetAmount = bet.Amount,
                             ReturnAmount = singleReturn,
                             CumulativeBalance = currentBalance,
                             Odds = betOdds,
