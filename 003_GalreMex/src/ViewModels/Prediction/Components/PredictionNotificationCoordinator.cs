@@ -13,7 +13,7 @@ namespace GalreMex.ViewModels.Prediction.Components;
 /// <summary>
 /// 当日変更通知の購読・消化・表示を担う。
 /// </summary>
-public sealed class PredictionNotificationCoordinator(
+public sealed partial class PredictionNotificationCoordinator(
     PredictionEventHandler? eventHandler,
     IRcvnSyncService sync,
     RaceListManager races,
