@@ -2,50 +2,37 @@ using System.Globalization;
 
 namespace GalreMex.Services.Backtest;
 
-/// <summary>
-/// バックテスト期間とモデルの学習データ期間の関係を示すノーティス。
-/// </summary>
-public sealed record BacktestBoundaryNotice(BacktestBoundaryNoticeKind Kind, string Message)
+/// <summary>バックテスト期間と学習データ期間の関係の案内。</summary>
+public readonly record struct BacktestBoundaryNotice(BacktestBoundaryNoticeKind Kind, string Message)
 {
-    /// <summary>表示する注意なし。</summary>
-    public static BacktestBoundaryNotice None { get; } = new(BacktestBoundaryNoticeKind.None, string.Empty);
+    /// <summary>案内なし。</summary>
+    public static BacktestBoundaryNotice None => new(BacktestBoundaryNoticeKind.None, string.Empty);
 }
 
-/// <summary>
-/// モデルの学習データ境界日 (yyyyMMdd) とバックテスト開始日から、in-sample 重複を判定する。
-/// </summary>
+/// <summary>モデルの学習データ境界とバックテスト開始日から案内を決める。</summary>
 public static class BacktestBoundaryAdvisor
 {
-    /// <summary>yyyyMMdd 形式の整数を日付にする（null・不正値は null）。</summary>
-    public static DateTime? ParseYyyyMmDd(int? yyyymmdd)
-    {
-        if (yyyymmdd is not { } value) return null;
-        return DateTime.TryParseExact(value.ToString(CultureInfo.InvariantCulture), "yyyyMMdd",
-            CultureInfo.InvariantCulture, DateTimeStyles.None, out var date)
+    /// <summary>yyyyMMdd の整数を日付にする。不正・未記録なら null。</summary>
+    public static DateTime? ParseYyyyMmDd(int? value) =>
+        value is int v && DateTime.TryParseExact(
+            v.ToString(CultureInfo.InvariantCulture), "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var date)
             ? date
             : null;
-    }
 
-    /// <summary>
-    /// 開始日が学習データ境界日以前なら in-sample 重複、境界が不明なら不明を返す。
-    /// 開始日が未指定（全期間）の場合は学習期間を含むため重複とみなす。
-    /// </summary>
+    /// <summary>学習データの最終日とバックテスト開始日から案内を返す。</summary>
     public static BacktestBoundaryNotice Assess(int? trainingDataEndDate, DateTime? startDate)
     {
         var boundary = ParseYyyyMmDd(trainingDataEndDate);
         if (boundary is null)
         {
-            return new BacktestBoundaryNotice(
-                BacktestBoundaryNoticeKind.UnknownBoundary,
-                "このモデルには学習データの境界日が記録されていません。検証期間が学習期間と重なっていないか確認してください。");
+            return new(BacktestBoundaryNoticeKind.UnknownBoundary,
+                "このモデルは学習データの期間が記録されていません。学習に使った期間と重なると成績が良く見えることがあります。");
         }
 
-        if (startDate is null || startDate.Value.Date <= boundary.Value)
+        if (startDate is DateTime start && start.Date <= boundary.Value.Date)
         {
-            return new BacktestBoundaryNotice(
-                BacktestBoundaryNoticeKind.InSampleOverlap,
-                $"検証期間が学習データ期間（{boundary.Value:yyyy/MM/dd} まで）と重なっています。結果は楽観的になります。"
-                + $"{boundary.Value.AddDays(1):yyyy/MM/dd} 以降を指定してください。");
+            return new(BacktestBoundaryNoticeKind.InSampleOverlap,
+                $"指定期間が学習データ期間 ({boundary.Value:yyyy/MM/dd} まで) と重なっています (in-sample)。結果は楽観的になります。");
         }
 
         return BacktestBoundaryNotice.None;
