@@ -56,6 +56,12 @@ public abstract class OddsRecordBase : JvRecordBase
 /// <summary>単勝・複勝・枠連オッズ (O1)。</summary>
 public class O1 : OddsRecordBase
 {
+    /// <summary>発売フラグ (7 = 発売中)。</summary>
+    public string? HatsubaiTansyo { get; set; }
+    public string? HatsubaiFukusyo { get; set; }
+    public string? HatsubaiWakuren { get; set; }
+    /// <summary>複勝着払キー (払戻対象の着順: "3" = 3着まで、"2" = 2着まで)。</summary>
+    public string? FukusyoChakubarai { get; set; }
     /// <summary>単勝: 28頭 × (馬番2 + オッズ4 + 人気2)。</summary>
     public string? OddsTansyo { get; set; }
     /// <summary>複勝: 28頭 × (馬番2 + 最低オッズ4 + 最高オッズ4 + 人気2)。</summary>
@@ -83,6 +89,8 @@ public class O2 : OddsRecordBase
 /// <summary>ワイドオッズ (O3): 153組 × (組番4 + 最低オッズ5 + 最高オッズ5 + 人気3)。</summary>
 public class O3 : OddsRecordBase
 {
+    /// <summary>ワイド発売フラグ (7 = 発売中)。</summary>
+    public string? HatsubaiWide { get; set; }
     public string? OddsWide { get; set; }
     public int? GetMinOddsRaw(int u1, int u2) => ParseOdds(FindEntry(OddsWide, 17, K4(Math.Min(u1, u2), Math.Max(u1, u2)))?.Substring(4, 5));
     public int? GetMaxOddsRaw(int u1, int u2) => ParseOdds(FindEntry(OddsWide, 17, K4(Math.Min(u1, u2), Math.Max(u1, u2)))?.Substring(9, 5));

@@ -315,9 +315,12 @@ for day_index, d in enumerate(DAYS):
                 trio_prob[key] = trio_prob.get(key, 0) + p[a] * p[b] / (1 - p[a]) * p[c] / (1 - p[a] - p[b])
             trio_items = [(k, max(10, int(0.75 / v * 10))) for k, v in sorted(trio_prob.items())]
             pr, wr, er, tr, fr = (rank_block(x) for x in (pair_items, wide_items, exacta_items, trio_items, trifecta_items))
-            O1.append(dict(odds_common, Id=rid, OddsTansyo="".join(tansyo), OddsFukusyo="".join(fukusyo), OddsWakuren=wakuren))
+            # 発売フラグ 7 = 発売中; 複勝の着払キーは 7頭以上 3、5〜6頭 2 (4頭以下は発売なし)。
+            O1.append(dict(odds_common, Id=rid, HatsubaiTansyo="7", HatsubaiFukusyo="7", HatsubaiWakuren="7",
+                           FukusyoChakubarai="3" if len(runners) >= 7 else "2",
+                           OddsTansyo="".join(tansyo), OddsFukusyo="".join(fukusyo), OddsWakuren=wakuren))
             O2.append(dict(odds_common, Id=rid, OddsUmaren="".join(f"{k}{fmt_odds(v, 6)}{pr[k]:03d}" for k, v in pair_items)))
-            O3.append(dict(odds_common, Id=rid, OddsWide="".join(f"{k}{fmt_odds(v, 5)}{fmt_odds(v * 1.5, 5)}{wr[k]:03d}" for k, v in wide_items)))
+            O3.append(dict(odds_common, Id=rid, HatsubaiWide="7", OddsWide="".join(f"{k}{fmt_odds(v, 5)}{fmt_odds(v * 1.5, 5)}{wr[k]:03d}" for k, v in wide_items)))
             O4.append(dict(odds_common, Id=rid, OddsUmatan="".join(f"{k}{fmt_odds(v, 6)}{er[k]:03d}" for k, v in exacta_items)))
             O5.append(dict(odds_common, Id=rid, OddsSanrenpuku="".join(f"{k}{fmt_odds(v, 6)}{tr[k]:03d}" for k, v in trio_items)))
             O6.append(dict(odds_common, Id=rid, OddsSanrentan="".join(f"{k}{fmt_odds(v, 7)}{fr[k]:04d}" for k, v in trifecta_items)))

@@ -69,11 +69,11 @@ public class BacktestPredictionService : IBacktestPredictionService
                 Log.Information("指定期間内にレースが見つかりませんでした: {StartDate} - {EndDate}", startDate, endDate);
                 return BacktestPredictionResult.Success(
                     new Dictionary<string, List<BacktestPrediction>>(),
-                    totalRaces: 0,
-                    totalPredictions: 0,
-                    skippedRaces: 0,
-                    oddsCheckedCount: 0,
-                    oddsMissingCount: 0);
+                    processedRaceCount: 0,
+                    totalPredictionCount: 0,
+                    skippedRaceCount: 0,
+                    oddsCheckedRaceCount: 0,
+                    oddsMissingRaceCount: 0);
             }
 
             Log.Information("バックテスト予測生成開始: {RaceCount}レース, モデル={ModelName}",
@@ -275,7 +275,7 @@ public class BacktestPredictionService : IBacktestPredictionService
             linkableHorses,
             horseWeights,
             columns,
-            promptJsonPath: null,
+            raceChanges: null,
             derivedFeatures: modelInfo.DerivedFeatures,
             importedFeatures: modelInfo.ImportedFeatures,
             importedLookup: importedLookup);

@@ -260,8 +260,8 @@ public class BaselinePredictionService : IBaselinePredictionService
                 processedCount,
                 totalPredictions,
                 skippedCount,
-                cachedCount: 0,
-                addedCount: 0);
+                oddsCheckedRaceCount: 0,
+                oddsMissingRaceCount: 0);
         }
         catch (OperationCanceledException)
         {

@@ -131,10 +131,12 @@ public partial class EdgeFinderWindowViewModel : ObservableObject
                     betType => EdgeBetAggregator.Aggregate(
                         results,
                         calculator,
+                        // Every edge is cached; EvThreshold filters them when shown (RebuildSelectedEdges).
+                        threshold: 0.0,
                         betTypes: new[] { betType },
-                        bankroll: staking.Bankroll,
-                        fractionPercent: staking.FractionPercent,
-                        addOverOneKellyNotice: staking.IsLocked,
+                        stakingBankroll: staking.Bankroll,
+                        stakingFractionPercent: staking.FractionPercent,
+                        stakingLocked: staking.IsLocked,
                         cancellationToken: token)),
                 token);
 

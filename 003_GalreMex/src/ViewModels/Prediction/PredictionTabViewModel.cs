@@ -167,9 +167,9 @@ public partial class PredictionTabViewModel : ObservableObject, IDisposable
         Results.UpdateStakingConfig(IsStakingLocked, KellyBankroll, KellyFractionPercent, CurrentStakingThresholds);
 
         // The free plan locks races outside its allowance; the plan can change while the tab is open.
+        _post.ApplyRaceAccess();
         if (_featureGate is not null)
         {
-            RaceList.ApplyRaceAccess(_featureGate.RaceAccess);
             _featureGate.PropertyChanged += OnFeatureGatePropertyChanged;
         }
 
@@ -324,7 +324,7 @@ public partial class PredictionTabViewModel : ObservableObject, IDisposable
         switch (e.PropertyName)
         {
             case nameof(IFeatureGateService.RaceAccess):
-                RaceList.ApplyRaceAccess(_featureGate.RaceAccess);
+                _post.ApplyRaceAccess();
                 RaceScheduleAccessChanged?.Invoke(this, EventArgs.Empty);
                 break;
             case nameof(IFeatureGateService.CanStakingOptimization):

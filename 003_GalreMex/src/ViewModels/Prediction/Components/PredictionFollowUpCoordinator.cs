@@ -233,16 +233,16 @@ public sealed class PredictionFollowUpCoordinator : IDisposable
             {
                 observedResumeRequests = Volatile.Read(ref _followUpResumeRequests);
                 await _followUpAutoPredict.ProcessAsync(
-                    canContinue: () => !_disposed
+                    canProceedNow: () => !_disposed
                         && RaceList.IsFollowingAllRaces
                         && _session.CanExecute
                         && ModelSelector.HasSelectedModel
                         && ModelSelector.IsModelUsableForPrediction,
-                    predictAsync: RunSinglePredictionForFollowUpAsync);
+                    predictRaceAsync: RunSinglePredictionForFollowUpAsync);
                 // 処理中に再開要求が来て保留が残っている場合は再度処理する。
             }
             // Loops again only if a resume request came in during the pass and work remains,
-            // avoiding a busy loop when canContinue stops processing.
+            // avoiding a busy loop when canProceedNow stops processing.
             while (!_disposed && _followUpAutoPredict.PendingCount > 0
                 && Volatile.Read(ref _followUpResumeRequests) != observedResumeRequests);
         }
@@ -339,9 +339,7 @@ public sealed class PredictionFollowUpCoordinator : IDisposable
 
         await _runner.RunPredictionAsync(
             PredictionTrigger.AllRacesFollowUp,
-            externalRaceCount: null,
-            cachedRaceJson: null,
-            raceDataArray: new[] { target!.RaceData }).ConfigureAwait(true);
+            targetRaces: new[] { target!.RaceData }).ConfigureAwait(true);
 
         // 実行ゲートが使用中で拒否された
         if (_runner.LastRunFailedDueToGateBusy) return PredictionRunOutcome.GateBusy;

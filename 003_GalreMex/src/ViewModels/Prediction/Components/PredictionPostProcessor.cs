@@ -62,9 +62,9 @@ public sealed class PredictionPostProcessor
     /// </summary>
     public void ApplyRaceAccess()
     {
-        // A missing feature gate counts as the All plan, so without a license service nothing is
+        // A missing feature gate counts as the Unlimited plan, so without a license service nothing is
         // restricted.
-        var mode = (RaceAccessMode)(_featureGate?.RaceAccess ?? (int)RaceAccessMode.All);
+        var mode = _featureGate?.RaceAccess ?? RaceAccessMode.Unlimited;
         _raceList.ApplyRaceAccess(mode);
         EnforceRaceAccessOnResults();
     }
@@ -78,10 +78,10 @@ public sealed class PredictionPostProcessor
     /// </remarks>
     public void EnforceRaceAccessOnResults()
     {
-        var mode = (RaceAccessMode)(_featureGate?.RaceAccess ?? (int)RaceAccessMode.All);
-        // The All plan never touches results, so the statistics and calibration state stay as they
+        var mode = _featureGate?.RaceAccess ?? RaceAccessMode.Unlimited;
+        // The Unlimited plan never touches results, so the statistics and calibration state stay as they
         // are.
-        if (mode == RaceAccessMode.All) return;
+        if (mode == RaceAccessMode.Unlimited) return;
 
         var snapshot = _results.GetAllResults();
         if (snapshot.Count == 0) return;
@@ -245,9 +245,9 @@ public sealed class PredictionPostProcessor
 
         var filter = _modelSelector.SelectedModel?.TrainingFilter;
         var selectedDate = _raceList.SelectedDate;
-        if (selectedDate.HasValue)
+        if (selectedDate != null)
         {
-            _raceList.ShowRacesForDate(allRaces, selectedDate.Value.Date, filter);
+            _raceList.ShowRacesForDate(allRaces, selectedDate.Date, filter);
         }
 
         // Access limits run after the date list is rebuilt so plan locks apply to the new list.
