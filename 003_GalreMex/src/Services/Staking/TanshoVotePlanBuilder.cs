@@ -67,7 +67,7 @@ namespace GalreMex.Services.Staking
                         kaisaiDate,
                         jyoCd,
                         raceNum,
-                        TicketType.Win,
+                        TicketType.Tansho,
                         c.HorseNum,
                         amount);
                     plan.Add(new TanshoVotePlanItem(ticket, c.HorseName, c.Odds));

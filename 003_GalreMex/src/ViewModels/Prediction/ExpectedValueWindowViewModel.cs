@@ -94,7 +94,7 @@ public partial class ExpectedValueWindowViewModel : ObservableObject
             if (withResult.Count == 0) return "-";
             return ExpectedValueDisplayFormat.Format(
                 withResult.Sum(x => x.ExpectedValue!.Value) / withResult.Count,
-                isOddsRange: withResult.Any(x => x.IsOddsRange));
+                showBasis: withResult.Any(x => x.IsOddsRange));
         }
     }
 

@@ -43,7 +43,7 @@ public static class ActualVoteExtractor
                 // by its ticket type.
                 if (VoteTicket.TryParseIpatGoDataString(summary, out var ticket) && ticket is not null)
                 {
-                    if (ticket.TicketType != TicketType.TanSho)
+                    if (ticket.TicketType != TicketType.Tansho)
                     {
                         // 単勝以外は、発走順一覧は単勝オッズ基準の購買シミュレーターの前段なので対象外です。
                         Log.Debug(
