@@ -1020,6 +1020,16 @@ public partial class RaceListManager : ObservableObject
     /// </summary>
     public ObservableCollection<CourseRaceColumn> CourseColumns { get; } = new();
 
+    /// <summary>競馬場ごとのレース（<see cref="CourseColumns"/> から作る、レース一覧の表示用）。</summary>
+    public IReadOnlyList<VenueRaces> FilteredVenues => CourseColumns
+        .Select(c => new VenueRaces(c.CourseName, c.RaceSlots.Where(r => r != null).ToList()))
+        .ToList();
+
+    public RaceListManager()
+    {
+        CourseColumns.CollectionChanged += (_, _) => OnPropertyChanged(nameof(FilteredVenues));
+    }
+
     /// <summary>
     /// レース一覧
     /// </summary>
