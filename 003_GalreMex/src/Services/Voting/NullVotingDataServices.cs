@@ -81,7 +81,7 @@ internal static class NullVotingDataServices
         public event EventHandler? ModelsChanged { add { } remove { } }
         public string GetModelsDirectory() => string.Empty;
         public Task<Result> SaveModelAsync(MLContext mlContext, ITransformer model, DataViewSchema schema, SavedModelInfo info) => Task.FromResult(Result.Failure("サービス未登録のため保存できません"));
-        public Task<Result<(ITransformer Model, SavedModelInfo Info)>> LoadModelAsync(MLContext mlContext, string modelName) => Task.FromResult(Result<(ITransformer Model, SavedModelInfo Info)>.Failure("サービス未登録のため読み込めません"));
+        public Task<Result<(ITransformer Transformer, SavedModelInfo ModelInfo)>> LoadModelAsync(MLContext mlContext, string modelName) => Task.FromResult(Result<(ITransformer Transformer, SavedModelInfo ModelInfo)>.Failure("サービス未登録のため読み込めません"));
         public IReadOnlyList<SavedModelInfo> GetAllSavedModels() => [];
         public IReadOnlyList<string> LastFailedModelNames => [];
         public Task<Result> UpdateModelMetadataAsync(SavedModelInfo info) => Task.FromResult(Result.Failure("サービス未登録のため更新できません"));
@@ -97,7 +97,7 @@ internal static class NullVotingDataServices
         /// </summary>
         public string GenerateModelName(string baseName) => baseName;
         public Task<Result> SaveModelAutoAsync(MLContext mlContext, ITransformer model, DataViewSchema schema, SavedModelInfo info, TransformationStats? transformationStats = null) => Task.FromResult(Result.Failure("サービス未登録のため保存できません"));
-        public Task<Result<(ITransformer Model, SavedModelInfo Info)>> LoadTorchSharpModelAsync(string modelName) => Task.FromResult(Result<(ITransformer Model, SavedModelInfo Info)>.Failure("サービス未登録のため読み込めません"));
+        public Task<Result<(ITransformer Transformer, SavedModelInfo ModelInfo)>> LoadTorchSharpModelAsync(string modelName) => Task.FromResult(Result<(ITransformer Transformer, SavedModelInfo ModelInfo)>.Failure("サービス未登録のため読み込めません"));
         public bool IsTorchSharpModel(string modelName) => false;
     }
 }
