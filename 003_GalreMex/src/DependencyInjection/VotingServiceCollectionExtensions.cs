@@ -123,7 +123,7 @@ public static class VotingServiceCollectionExtensions
         // The view model is supplied through a factory so it is resolved only when the window
         // opens, not when this service is built.
         services.AddSingleton(sp => new BetSlipWindowService(
-            viewModelFactory: () => sp.GetRequiredService<BetSlipViewModel>(),
+            viewModelProvider: () => sp.GetRequiredService<BetSlipViewModel>(),
             windowFactory: sp.GetRequiredService<IWindowFactory>()));
 
         // 手動投票の免責同意状態

@@ -14,7 +14,7 @@ public sealed class BulkDeletionDialogs : IBulkDeletionDialogs
 {
     public bool Confirm(string message)
     {
-        var dialog = new BulkDeletionDialog("確認", message, isConfirmation: true);
+        var dialog = new BulkDeletionDialog("確認", message, confirmation: true);
         // The owner is set before ShowDialog so the modal dialog is tied to the resolved owner
         // window.
         OwnerWindowResolver.SetOwner(dialog);
@@ -25,7 +25,7 @@ public sealed class BulkDeletionDialogs : IBulkDeletionDialogs
 
     public void ShowResults(IReadOnlyList<DeletionItemResult> results)
     {
-        var dialog = new BulkDeletionDialog("削除結果", BulkDeletionMessages.Result(results), isConfirmation: false);
+        var dialog = new BulkDeletionDialog("削除結果", BulkDeletionMessages.Result(results), confirmation: false);
         OwnerWindowResolver.SetOwner(dialog);
         dialog.ShowDialog();
     }

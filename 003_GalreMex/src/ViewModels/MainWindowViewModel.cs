@@ -212,7 +212,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
             appSettingsForVoting?.Voting ?? new VotingSettings(),
             ipatCredentialStore, depositService, depositHistoryStore,
             votingService, voteHistoryStore,
-            venuesProvider: null, bridge: votingGateSource,
+            votingGateSource: votingGateSource,
             featureGate: FeatureGate, dispatcher: _dispatcher);
 
         // --- 自動投票タブ。 VotingMonitorEngine は DI の共有インスタンスを使い、
@@ -229,11 +229,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
                 maintenanceState,
                 new VoteConfirmationPresenter(predictionTabViewModel.WindowFactory),
                 new HorseExclusionMemory(),
-                readTimeout: null,
-                windowIdleTimeout: null,
-                stateFilePath: null,
-                pollHttpGetAsync: null,
-                getVotingSettings: () => appSettingsForVoting?.Voting);
+                votingSettingsProvider: () => appSettingsForVoting?.Voting);
 
             // Remembering the engine here marks it as owned, so Dispose releases it; the DI branch
             // leaves this null on purpose.
@@ -273,18 +269,17 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
             FeatureGate,
             _appContext,
             appSettingsForVoting,
-            predictionExecutionGate: predictionExecutionGate,
+            executionGate: predictionExecutionGate,
             maintenanceState: maintenanceState,
             deviceSelectionService: deviceSelectionService,
             dialogService: dialogService,
             voteHistoryStore: voteHistoryStore,
-            settingsCoordinator: null,
             modelSelectionStore: modelSelectionStore,
             windowFactory: predictionTabViewModel.WindowFactory,
             modelCatalog: modelCatalog,
-            ipatAvailability: _appContext.Services?.GetService(typeof(IJvLinkAvailability)) as IJvLinkAvailability,
+            jvLinkAvailability: _appContext.Services?.GetService(typeof(IJvLinkAvailability)) as IJvLinkAvailability,
             votingGateSource: votingGateSource,
-            disclaimerState: _appContext.Services?.GetService(typeof(ManualVoteDisclaimerState)) as ManualVoteDisclaimerState);
+            manualVoteDisclaimerState: _appContext.Services?.GetService(typeof(ManualVoteDisclaimerState)) as ManualVoteDisclaimerState);
 
         // A lifecycle passed in replaces all seven delegates, so the tab initialize and refresh
         // calls below can be swapped out without touching the tab view models.

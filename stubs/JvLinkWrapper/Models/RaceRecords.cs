@@ -170,9 +170,9 @@ public class HR : JvRecordBase
     /// <summary>馬単払戻: 6組 × (組番4 + 払戻金9 + 人気3)。</summary>
     public string? PayoutUmatan { get; set; }
     /// <summary>3連複払戻: 3組 × (組番6 + 払戻金9 + 人気3)。</summary>
-    public string? PayoutSanrenpuku { get; set; }
+    public string? PayoutSanrenp { get; set; }
     /// <summary>3連単払戻: 6組 × (組番6 + 払戻金9 + 人気4)。</summary>
-    public string? PayoutSanrentan { get; set; }
+    public string? PayoutSanrent { get; set; }
 }
 
 /// <summary>馬体重 (WH)。Id = レースID。馬体重は 18頭 × (馬番2 + 馬名36 + 体重3 + 符号1 + 増減差3)。</summary>

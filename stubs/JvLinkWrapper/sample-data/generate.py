@@ -353,8 +353,8 @@ for day_index, d in enumerate(DAYS):
                 "PayoutUmaren": slot(k2, dict(pair_items)[k2] * 10, pr[k2], 4, 3) + blank(4, 3, 2),
                 "PayoutWide": "".join(wides) + blank(4, 3, 7 - len(wides)),
                 "PayoutUmatan": slot(ex, dict(exacta_items)[ex] * 10, er[ex], 4, 3) + blank(4, 3, 5),
-                "PayoutSanrenpuku": slot(k3, dict(trio_items)[k3] * 10, tr[k3], 6, 3) + blank(6, 3, 2),
-                "PayoutSanrentan": slot(t3, dict(trifecta_items)[t3] * 10, fr[t3], 6, 4) + blank(6, 4, 5),
+                "PayoutSanrenp": slot(k3, dict(trio_items)[k3] * 10, tr[k3], 6, 3) + blank(6, 3, 2),
+                "PayoutSanrent": slot(t3, dict(trifecta_items)[t3] * 10, fr[t3], 6, 4) + blank(6, 4, 5),
             })
     # a few race-day changes
     for ra in rng.sample(day_races, 2):

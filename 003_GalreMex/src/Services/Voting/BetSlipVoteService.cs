@@ -136,11 +136,11 @@ public sealed class BetSlipVoteService : IBetSlipVoter
             _context.NowProvider,
             request.CurrentOdds,
             modelName: request.ModelName,
-            displayedOdds: request.DisplayedOdds,
-            duplicatePolicy: DuplicateVotePolicy.WarnOnDuplicateTicket,
+            previousOddsByCombination: request.DisplayedOdds,
+            duplicateVotePolicy: DuplicateVotePolicy.WarnOnDuplicateTicket,
             noticeText: request.NoticeText,
             isUnderMaintenance: _context.IsUnderMaintenance,
-            settings: _context.VotingSettingsProvider());
+            votingSettings: _context.VotingSettingsProvider());
 
         candidateKeys = request.SentTicketKeys;
 

@@ -461,6 +461,17 @@ namespace GalreMex.Services.Voting
             }
         }
 
+        /// <summary>
+        /// 予測側の現在のレース一覧から、自動予測の対象になるレースを選ぶ
+        /// (結果がまだ無く、投票を試みていないレース)。
+        /// </summary>
+        private IReadOnlyList<string> SelectEligibleRaceIdsFromSnapshot(IVotingPredictionSource source) =>
+            AutoPredictionCoordinator.SelectEligibleRaceIds(
+                source.Races,
+                DateTime.Today,
+                raceId => source.HasResultForRace(raceId, source.SelectedModelName),
+                HasVoteAttemptOrUnknown);
+
         private IReadOnlyList<string> SelectEligibleRaceIdsForSupplementalScan(IVotingPredictionSource source)
         {
             var todayInt = RaceIdHelper.ToDateInt(DateTime.Today);

@@ -102,10 +102,10 @@ public sealed class VotingWorkspace : IVotingPredictionSource, IDisposable {
             _featureGate, _session, () => _todayRaces);
         _coordinator = new RealtimeSyncCoordinator(
             _rcvnSyncService, dispatcher, RaceList, Results, _session, _post,
-            maintenanceState, syncIntervalMinutes: 5,
-            isDebugClassCreationActive: () => false,
-            log: _ => { },
-            runAutoPredictQueueAsync: () => _votingMonitorEngine.TryEnqueueAndRunAutoPredictionsAsync(),
+            maintenanceState, initialIntervalMinutes: 5,
+            isAutoSyncEnabled: () => false,
+            setLastAutoRefreshText: _ => { },
+            onOddsRefreshed: () => _votingMonitorEngine.TryEnqueueAndRunAutoPredictionsAsync(),
             jvLinkAvailability: jvLinkAvailability);
         _runner = new PredictionRunner(
             _predictionService, _rcvnSyncService, dispatcher,
@@ -114,7 +114,7 @@ public sealed class VotingWorkspace : IVotingPredictionSource, IDisposable {
             deviceSelectionService, dialogService, executionGate,
             () => _modelCatalog.HasAnyModel);
 
-        // Same 5-minute period as the coordinator's syncIntervalMinutes.
+        // Same 5-minute period as the coordinator's initialIntervalMinutes.
         _periodicSyncTimer = new RealtimeAutoSyncTimer(RunPeriodicSyncTickAsync, 5);
         _votingMonitorEngine.ConfirmedModeChanged += OnConfirmedModeChanged;
         Voting = new VotingGateState(() => votingService != null, _votingGateSource);

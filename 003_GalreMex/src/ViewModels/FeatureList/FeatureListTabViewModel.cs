@@ -486,7 +486,7 @@ public partial class FeatureListTabViewModel : ObservableObject, System.IDisposa
         _harmfulKeys = effectivenessList.Where(e => e.IsHarmful).Select(e => e.Key).ToHashSet();
 
         _returnContributionByKey = effectivenessList.Where(e => e.HasReturnContribution)
-            .ToDictionary(e => e.Key, e => e.ReturnContributionRaw!.Value);
+            .ToDictionary(e => e.Key, e => (double)e.ReturnContributionRaw!.Value);
 
         NoEffectivenessData = value is not null
                               && _effectivenessByKey.Count == 0

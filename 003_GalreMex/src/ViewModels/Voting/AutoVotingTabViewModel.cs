@@ -398,7 +398,7 @@ public sealed partial class AutoVotingTabViewModel : ObservableObject, IDisposab
 
     private void OnWorkspaceModelSelectorPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName != nameof(ModelSelectionViewModel.SelectedModel)) return;
+        if (e.PropertyName != nameof(PredictionModelSelector.SelectedModel)) return;
         // While the list is reloaded, selection changes are handled in one place by
         // OnWorkspaceModelListRefreshed, so per-item changes are ignored here.
         if (Workspace.IsRefreshingModelList) return; // 一覧再取得による一括差し替え時はゲートを働かせない
@@ -683,7 +683,7 @@ public sealed partial class AutoVotingTabViewModel : ObservableObject, IDisposab
 
     /// <summary>投票モード有効化ゲートの判定。</summary>
     private VotingGateResult VotingModeGateResult =>
-        VotingGateSource.Evaluate(_votingGateSource, VotingGateScope.ModeActivation, votingServiceAvailable: _votingService != null);
+        VotingGateSource.Evaluate(_votingGateSource, VotingGateScope.ModeActivation, isVotingConfigured: _votingService != null);
 
     /// <summary>
     /// 非OFFの投票モード（半自動・全自動）を現在切り替え可能かどうか。残高確認中は一時的にfalseになるため、

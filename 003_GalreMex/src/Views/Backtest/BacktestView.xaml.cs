@@ -34,11 +34,11 @@ public partial class BacktestView : UserControl
             this,
             viewModel.WindowFactory,
             title: "バックテストのモデルを選択",
-            listDescription: "過去レースで成績を検証するモデルです。レース後の情報を使うモデルも検証には使えます。",
-            candidates: selector.SavedModels,
-            initialSelection: selector.SelectedModel,
-            driftScope: viewModel.GetAllSavedModels,
-            onRefreshRequested: () => viewModel.RefreshModelsCommand.Execute(null));
+            description: "過去レースで成績を検証するモデルです。レース後の情報を使うモデルも検証には使えます。",
+            models: selector.SavedModels,
+            currentSelection: selector.SelectedModel,
+            reloadModels: viewModel.GetAllSavedModels,
+            refreshHost: () => viewModel.RefreshModelsCommand.Execute(null));
 
         // 適用できるモデルのときだけ選択に反映する（R-MODEL-2）
         var resolved = ModelPickerLauncher.ResolveApplicable(this, selector.SavedModels, picked);

@@ -1,4 +1,5 @@
 using System.Windows;
+using System.Windows.Media;
 using GalreMex.Services;
 using GalreMex.Services.Training.Models;
 using GalreMex.ViewModels.Shared;

@@ -44,9 +44,9 @@ namespace GalreMex.Views.Voting {
                 title: "投票モデルを選択",
                 description: "自動投票の買い目を作るモデルです。予測ページの選択とは独立しています。",
                 models: model.SavedModels,
-                current: model.SelectedModel,
-                scanAll: workspace.GetAllSavedModels,
-                refresh: workspace.RefreshModelList);
+                currentSelection: model.SelectedModel,
+                reloadModels: workspace.GetAllSavedModels,
+                refreshHost: workspace.RefreshModelList);
             SavedModelInfo? applied = ModelPickerLauncher.ResolveApplicable(this, model.SavedModels, picked);
             if (applied != null) {
                 model.SelectedModel = applied;

@@ -32,6 +32,9 @@ public class Win5Info
     /// <summary>払戻 (的中組番) が確定しているか。</summary>
     public bool IsConfirmed => !string.IsNullOrEmpty(OriginalData?.PayoutKumiban);
 
+    /// <summary>馬体重がまだ発表されていない対象レースが 1 つでもあるか。</summary>
+    public bool HasHorseWeightUnannouncedRace => Races.Any(r => !r.IsHorseWeightAnnounced);
+
     /// <summary>表示用の開催日 (yyyy/MM/dd)。</summary>
     public string DateDisplay => Date.Length == 8 ? $"{Date[..4]}/{Date[4..6]}/{Date[6..]}" : Date;
 
