@@ -3,6 +3,7 @@ using GalreMex.Services.DatasetGeneration;
 using GalreMex.Services.DatasetGeneration.DerivedFeatures;
 using GalreMex.Services.DatasetGeneration.ImportedFeatures;
 using GalreMex.Services.Inference;
+using GalreMex.Services.License;
 using GalreMex.Services.ModelConfig;
 using GalreMex.Services.ModelConfig.Models;
 using Nordatra.WpfFoundation.Services;
@@ -25,6 +26,7 @@ public class WizardStepViewModelFactory : IWizardStepViewModelFactory
     private readonly IInferenceFeatureExtractor? _featureExtractor;
     private readonly ISampleRaceSelector? _sampleRaceSelector;
     private readonly IImportedFeatureStore? _importedFeatureStore;
+    private readonly IFeatureGateService? _featureGate;
 
     public WizardStepViewModelFactory(
         IModelConfigService configService,
@@ -36,7 +38,8 @@ public class WizardStepViewModelFactory : IWizardStepViewModelFactory
         IDatasetGenerationService? datasetGenerationService = null,
         IInferenceFeatureExtractor? featureExtractor = null,
         ISampleRaceSelector? sampleRaceSelector = null,
-        IImportedFeatureStore? importedFeatureStore = null)
+        IImportedFeatureStore? importedFeatureStore = null,
+        IFeatureGateService? featureGate = null)
     {
         _configService = configService ?? throw new ArgumentNullException(nameof(configService));
         _sampleDataService = sampleDataService ?? throw new ArgumentNullException(nameof(sampleDataService));
@@ -48,6 +51,7 @@ public class WizardStepViewModelFactory : IWizardStepViewModelFactory
         _featureExtractor = featureExtractor;
         _sampleRaceSelector = sampleRaceSelector;
         _importedFeatureStore = importedFeatureStore;
+        _featureGate = featureGate;
     }
 
     /// <inheritdoc/>
@@ -67,7 +71,8 @@ public class WizardStepViewModelFactory : IWizardStepViewModelFactory
             _columnStyleService,
             _dialogService,
             _featureSpecConfigService,
-            canPastRaceData: true,
+            // 過去走データは機能ゲートが許すときだけ。ゲートが無ければ閉じたものとして扱う。
+            canPastRaceData: _featureGate?.CanPastRaceData ?? false,
             featureExtractor: _featureExtractor,
             raceDataService: _raceDataService,
             sampleRaceSelector: _sampleRaceSelector,
