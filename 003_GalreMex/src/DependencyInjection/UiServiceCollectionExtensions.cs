@@ -1,4 +1,5 @@
 using System.Windows;
+using System.Net.Http;
 using JvLinkWrapper.Core;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
