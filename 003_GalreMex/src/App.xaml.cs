@@ -14,7 +14,9 @@ public partial class App : Application
     {
         base.OnStartup(e);
         // appsettings.json and user-settings.json sit beside the program.
-        _services = AppServices.Build(System.AppContext.BaseDirectory).BuildServiceProvider();
+        var services = AppServices.Build(System.AppContext.BaseDirectory);
+        AddUiServices(services);
+        _services = services.BuildServiceProvider();
         GalreMex.AppContext.Services = _services;
         ShowMainWindow(_services);
         if (MainWindow is null)
@@ -30,6 +32,8 @@ public partial class App : Application
         base.OnExit(e);
     }
 
-    /// <summary>Implemented in App.MainWindow.cs, which narrow-build leaves out while MainWindow does not compile.</summary>
+    // Implemented in App.Ui.cs and App.MainWindow.cs; while narrow-build leaves either file out
+    // (UiServiceCollectionExtensions or MainWindow does not compile yet), its call drops out.
+    static partial void AddUiServices(IServiceCollection services);
     partial void ShowMainWindow(IServiceProvider services);
 }

@@ -69,7 +69,7 @@ public static partial class AppServices
         Path.GetFullPath(Path.Combine(directory, path ?? string.Empty));
 
     /// <summary>
-    /// アプリの全サービスを登録したコレクションを作る。
+    /// アプリのサービス（UI 層を除く全て）を登録したコレクションを作る。
     /// </summary>
     /// <param name="settings">読み込み済みの設定</param>
     /// <param name="settingsFilePath">appsettings.json のパス（user-settings.json はその隣）</param>
@@ -115,7 +115,7 @@ public static partial class AppServices
         services.AddLicenseOrReviewMode(settings.License, version);
         services.AddGpuPlugin();
         services.AddTelemetry();
-        AddUi(services);
+        // The UI layer (AddUiServices) touches WPF types, so App adds it on top of this collection.
         return services;
     }
 
@@ -124,5 +124,4 @@ public static partial class AppServices
     static partial void AddDataServices(IServiceCollection services, string raceDbPath);
     static partial void AddJobServices(IServiceCollection services);
     static partial void AddVotingServices(IServiceCollection services, AppSettings settings);
-    static partial void AddUi(IServiceCollection services);
 }

@@ -1,0 +1,52 @@
+using GalreMex.Services;
+using GalreMex.Services.Backtest;
+using GalreMex.Services.DatasetGeneration;
+using GalreMex.Services.DatasetGeneration.DerivedFeatures;
+using GalreMex.Services.Query;
+using GalreMex.Services.Sync;
+using GalreMex.Services.Training;
+using GalreMex.Services.WeeklyPrediction;
+using GalreMex.Services.Win5;
+using Microsoft.Extensions.DependencyInjection;
+using Nordatra.Ipat;
+using Nordatra.WpfFoundation.Events;
+
+namespace GalreMex.Tests.Shell;
+
+/// <summary>
+/// The services behind the jobs whose registrations (AppServices.Data/Jobs/Voting.cs) build once
+/// their extensions compile; see the test project for when this file joins.
+/// </summary>
+public class AppServicesJobTests
+{
+    [Theory]
+    [InlineData(typeof(ISyncService))]
+    [InlineData(typeof(IRaceQueryService))]
+    [InlineData(typeof(IRaceDataService))]
+    [InlineData(typeof(IEventService))]
+    [InlineData(typeof(IFeatureSpecConfigService))]
+    [InlineData(typeof(IDatasetGenerationService))]
+    [InlineData(typeof(ITrainingService))]
+    [InlineData(typeof(IModelStorageService))]
+    [InlineData(typeof(IPredictionService))]
+    [InlineData(typeof(IBacktestService))]
+    [InlineData(typeof(IWin5Service))]
+    [InlineData(typeof(IIpatVotingService))]
+    public void The_start_container_resolves_the_service_behind_each_job(Type service)
+    {
+        using var folder = new ProgramFolder();
+        using var services = AppServices.Build(folder.Path).BuildServiceProvider();
+
+        Assert.NotNull(services.GetRequiredService(service));
+    }
+
+    [Fact]
+    public void Sync_writes_the_race_db_named_in_the_program_settings()
+    {
+        using var folder = new ProgramFolder();
+        using var services = AppServices.Build(folder.Path).BuildServiceProvider();
+
+        Assert.Equal(Path.Combine(folder.Path, "data", "race.db"),
+            services.GetRequiredService<ISyncService>().DatabaseFilePath);
+    }
+}

@@ -1,0 +1,74 @@
+using GalreMex.Services;
+using GalreMex.Services.GpuPlugin;
+using GalreMex.Services.License;
+using GalreMex.Services.Pipeline;
+using GalreMex.Services.Telemetry;
+using GalreMex.Services.Training.Labeling;
+using GalreMex.Services.Training.Splitting;
+using GalreMex.Services.Training.Trainers;
+using GalreMex.Services.Voting;
+using JvLinkWrapper.Core;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace GalreMex.Tests.Shell;
+
+public class AppServicesTests
+{
+    [Fact]
+    public void The_start_builds_the_container_from_the_program_settings_and_resolves_the_job_services()
+    {
+        using var folder = new ProgramFolder();
+
+        using var services = AppServices.Build(folder.Path).BuildServiceProvider();
+
+        // The JV-Link stand-in reads the sample data beside the program and writes the race DB there.
+        var jvLink = services.GetRequiredService<JvLinkCoreOptions>();
+        Assert.Equal(folder.File("sample-data"), jvLink.DataDirectory);
+        Assert.Equal(Path.Combine(folder.Path, "data", "race.db"), jvLink.DatabaseFilePath);
+        Assert.True(Directory.Exists(Path.Combine(folder.Path, "data")));
+        Assert.Equal(folder.File("user-settings.json"), services.GetRequiredService<IAppContext>().UserSettingsFilePath);
+
+        // Servers are the stand-in on this machine.
+        var settings = services.GetRequiredService<AppSettings>();
+        Assert.Equal("http://localhost:54100", settings.License.SupabaseUrl);
+        Assert.Equal("http://localhost:54100/feedback", settings.Feedback.GasWebAppUrl);
+
+        // Trainers of both providers: ML.NET (004) and TorchSharp (005).
+        var trainers = services.GetRequiredService<ITrainerRegistry>().GetAll().Select(t => t.Id).ToList();
+        Assert.Contains("lightgbm-binary", trainers);
+        Assert.Contains("torchsharp-mlp-binary", trainers);
+        Assert.NotEmpty(services.GetServices<ILabeler>());
+        Assert.NotEmpty(services.GetServices<ISplitter>());
+        Assert.NotNull(services.GetRequiredService<IPipelineConfigService>());
+
+        // No review key and no licence keys: the program runs as a guest and paid features stay shut.
+        var gate = services.GetRequiredService<IFeatureGateService>();
+        Assert.False(gate.IsReviewMode);
+        Assert.False(gate.CanTrain);
+        Assert.False(gate.CanPredict);
+        Assert.Null(services.GetService<ILicenseService>());
+
+        Assert.NotNull(services.GetRequiredService<IGpuPluginManager>());
+        Assert.NotNull(services.GetRequiredService<ITelemetryClient>());
+        Assert.NotNull(services.GetRequiredService<IJvLinkAvailability>());
+    }
+
+    [Fact]
+    public void Loading_takes_user_settings_over_the_program_settings_migrates_the_legacy_file_and_stops_voting()
+    {
+        using var folder = new ProgramFolder();
+        File.WriteAllText(folder.File("appsettings.legacy.json"),
+            """{ "Voting": { "Mode": "SemiAuto" }, "Ui": { "AccentColorId": "legacy" }, "License": { "WebBaseUrl": "x" } }""");
+
+        var (settings, _) = AppServices.LoadSettings(folder.Path);
+
+        // Only user sections move; the legacy file goes once they are in user-settings.json.
+        Assert.False(File.Exists(folder.File("appsettings.legacy.json")));
+        Assert.DoesNotContain("License", File.ReadAllText(folder.File("user-settings.json")));
+        Assert.Equal("legacy", settings.Ui.AccentColorId);
+        Assert.Equal("http://localhost:54100", settings.License.WebBaseUrl);
+        // Voting always starts off, whatever the file says.
+        Assert.Equal(VotingMode.Off, settings.Voting.Mode);
+        Assert.NotNull(settings.AutoVotingStaking);
+    }
+}
