@@ -47,7 +47,12 @@ public static partial class AppServices
     /// <paramref name="directory"/> の設定を読み、レース DB（Paths:RaceDatabase）と JV-Link スタンドインの
     /// データフォルダ（Paths:JvLinkDataDirectory）をそのフォルダ基準で解決して、全サービスを登録する。
     /// </summary>
-    public static ServiceCollection Build(string directory)
+    /// <param name="directory">プログラムのフォルダ（appsettings.json の場所）</param>
+    /// <param name="registerLicense">
+    /// false ならライセンス登録を省く。その登録はゲスト用ゲートを WPF のディスパッチャー付きで即時に作るため、
+    /// WPF の無い環境（テスト）では false を渡す。
+    /// </param>
+    public static ServiceCollection Build(string directory, bool registerLicense = true)
     {
         var (settings, configuration) = LoadSettings(directory);
         GalreMex.Services.License.LicenseConfigurationDiagnostics
@@ -59,7 +64,8 @@ public static partial class AppServices
             settings,
             Path.Combine(directory, SettingsFileName),
             raceDbPath,
-            string.IsNullOrWhiteSpace(dataDirectory) ? null : ResolvePath(directory, dataDirectory));
+            string.IsNullOrWhiteSpace(dataDirectory) ? null : ResolvePath(directory, dataDirectory),
+            registerLicense);
     }
 
     /// <summary>
@@ -75,11 +81,13 @@ public static partial class AppServices
     /// <param name="settingsFilePath">appsettings.json のパス（user-settings.json はその隣）</param>
     /// <param name="raceDbPath">レース DB (SQLite) のパス</param>
     /// <param name="jvLinkDataDirectory">JV-Link の代わりに読むデータフォルダ</param>
+    /// <param name="registerLicense">false ならライセンス登録を省く（WPF の無い環境用）</param>
     public static ServiceCollection Build(
         AppSettings settings,
         string settingsFilePath,
         string raceDbPath,
-        string? jvLinkDataDirectory)
+        string? jvLinkDataDirectory,
+        bool registerLicense = true)
     {
         ArgumentNullException.ThrowIfNull(settings);
         var version = Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "1.0.0";
@@ -112,7 +120,10 @@ public static partial class AppServices
         AddJobServices(services);
         AddVotingServices(services, settings);
         // レビューキー検証は常に拒否するので、ライセンス設定が揃わなければゲストとして動く。
-        services.AddLicenseOrReviewMode(settings.License, version);
+        if (registerLicense)
+        {
+            services.AddLicenseOrReviewMode(settings.License, version);
+        }
         services.AddGpuPlugin();
         services.AddTelemetry();
         // The UI layer (AddUiServices) touches WPF types, so App adds it on top of this collection.

@@ -35,7 +35,7 @@ public class AppServicesJobTests
     public void The_start_container_resolves_the_service_behind_each_job(Type service)
     {
         using var folder = new ProgramFolder();
-        using var services = AppServices.Build(folder.Path).BuildServiceProvider();
+        using var services = AppServices.Build(folder.Root, registerLicense: false).BuildServiceProvider();
 
         Assert.NotNull(services.GetRequiredService(service));
     }
@@ -44,9 +44,9 @@ public class AppServicesJobTests
     public void Sync_writes_the_race_db_named_in_the_program_settings()
     {
         using var folder = new ProgramFolder();
-        using var services = AppServices.Build(folder.Path).BuildServiceProvider();
+        using var services = AppServices.Build(folder.Root, registerLicense: false).BuildServiceProvider();
 
-        Assert.Equal(Path.Combine(folder.Path, "data", "race.db"),
+        Assert.Equal(Path.Combine(folder.Root, "data", "race.db"),
             services.GetRequiredService<ISyncService>().DatabaseFilePath);
     }
 }

@@ -1,6 +1,5 @@
 using GalreMex.Services;
 using GalreMex.Services.GpuPlugin;
-using GalreMex.Services.License;
 using GalreMex.Services.Pipeline;
 using GalreMex.Services.Telemetry;
 using GalreMex.Services.Training.Labeling;
@@ -19,14 +18,16 @@ public class AppServicesTests
     {
         using var folder = new ProgramFolder();
 
-        using var services = AppServices.Build(folder.Path).BuildServiceProvider();
+        // The licence registration makes its guest gate with a WPF dispatcher at once, so it is left
+        // out here; License/ tests cover the gate.
+        using var services = AppServices.Build(folder.Root, registerLicense: false).BuildServiceProvider();
 
         // The JV-Link stand-in reads the sample data beside the program and writes the race DB there.
         var jvLink = services.GetRequiredService<JvLinkCoreOptions>();
-        Assert.Equal(folder.File("sample-data"), jvLink.DataDirectory);
-        Assert.Equal(Path.Combine(folder.Path, "data", "race.db"), jvLink.DatabaseFilePath);
-        Assert.True(Directory.Exists(Path.Combine(folder.Path, "data")));
-        Assert.Equal(folder.File("user-settings.json"), services.GetRequiredService<IAppContext>().UserSettingsFilePath);
+        Assert.Equal(folder.PathOf("sample-data"), jvLink.DataDirectory);
+        Assert.Equal(Path.Combine(folder.Root, "data", "race.db"), jvLink.DatabaseFilePath);
+        Assert.True(Directory.Exists(Path.Combine(folder.Root, "data")));
+        Assert.Equal(folder.PathOf("user-settings.json"), services.GetRequiredService<IAppContext>().UserSettingsFilePath);
 
         // Servers are the stand-in on this machine.
         var settings = services.GetRequiredService<AppSettings>();
@@ -41,13 +42,6 @@ public class AppServicesTests
         Assert.NotEmpty(services.GetServices<ISplitter>());
         Assert.NotNull(services.GetRequiredService<IPipelineConfigService>());
 
-        // No review key and no licence keys: the program runs as a guest and paid features stay shut.
-        var gate = services.GetRequiredService<IFeatureGateService>();
-        Assert.False(gate.IsReviewMode);
-        Assert.False(gate.CanTrain);
-        Assert.False(gate.CanPredict);
-        Assert.Null(services.GetService<ILicenseService>());
-
         Assert.NotNull(services.GetRequiredService<IGpuPluginManager>());
         Assert.NotNull(services.GetRequiredService<ITelemetryClient>());
         Assert.NotNull(services.GetRequiredService<IJvLinkAvailability>());
@@ -57,14 +51,14 @@ public class AppServicesTests
     public void Loading_takes_user_settings_over_the_program_settings_migrates_the_legacy_file_and_stops_voting()
     {
         using var folder = new ProgramFolder();
-        File.WriteAllText(folder.File("appsettings.legacy.json"),
+        File.WriteAllText(folder.PathOf("appsettings.legacy.json"),
             """{ "Voting": { "Mode": "SemiAuto" }, "Ui": { "AccentColorId": "legacy" }, "License": { "WebBaseUrl": "x" } }""");
 
-        var (settings, _) = AppServices.LoadSettings(folder.Path);
+        var (settings, _) = AppServices.LoadSettings(folder.Root);
 
         // Only user sections move; the legacy file goes once they are in user-settings.json.
-        Assert.False(File.Exists(folder.File("appsettings.legacy.json")));
-        Assert.DoesNotContain("License", File.ReadAllText(folder.File("user-settings.json")));
+        Assert.False(File.Exists(folder.PathOf("appsettings.legacy.json")));
+        Assert.DoesNotContain("License", File.ReadAllText(folder.PathOf("user-settings.json")));
         Assert.Equal("legacy", settings.Ui.AccentColorId);
         Assert.Equal("http://localhost:54100", settings.License.WebBaseUrl);
         // Voting always starts off, whatever the file says.

@@ -1,27 +1,29 @@
 namespace GalreMex.Tests.Shell;
 
 /// <summary>
-/// A temporary program folder laid out as the build lays out GalreMex's output: its appsettings.json
-/// and the JV-Link stand-in's sample data beside it (both reach the test output through the project reference).
+/// A temporary program folder laid out as the build lays out GalreMex's output: the program's
+/// appsettings.json (003_GalreMex/appsettings.json) and the JV-Link stand-in's sample data beside it.
 /// </summary>
 internal sealed class ProgramFolder : IDisposable
 {
-    public string Path { get; } = Directory.CreateTempSubdirectory("galremex-shell-").FullName;
+    public string Root { get; } = Directory.CreateTempSubdirectory("galremex-shell-").FullName;
 
     public ProgramFolder()
     {
-        var output = System.AppContext.BaseDirectory;
-        File.Copy(System.IO.Path.Combine(output, "appsettings.json"), File("appsettings.json"));
-        var sample = Directory.CreateDirectory(File("sample-data")).FullName;
-        foreach (var file in Directory.GetFiles(System.IO.Path.Combine(output, "sample-data")))
-            System.IO.File.Copy(file, System.IO.Path.Combine(sample, System.IO.Path.GetFileName(file)));
+        var repo = new DirectoryInfo(System.AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(repo.FullName, "003_GalreMex", "appsettings.json")))
+            repo = repo.Parent ?? throw new FileNotFoundException("003_GalreMex/appsettings.json");
+        File.Copy(Path.Combine(repo.FullName, "003_GalreMex", "appsettings.json"), PathOf("appsettings.json"));
+        var sample = Directory.CreateDirectory(PathOf("sample-data")).FullName;
+        foreach (var file in Directory.GetFiles(Path.Combine(repo.FullName, "stubs", "JvLinkWrapper", "sample-data"), "*.json"))
+            File.Copy(file, Path.Combine(sample, Path.GetFileName(file)));
     }
 
-    public string File(string name) => System.IO.Path.Combine(Path, name);
+    public string PathOf(string name) => Path.Combine(Root, name);
 
     public void Dispose()
     {
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        try { Directory.Delete(Path, true); } catch (IOException) { }
+        try { Directory.Delete(Root, true); } catch (IOException) { }
     }
 }
