@@ -1,5 +1,6 @@
 using System.Windows;
 using Microsoft.Extensions.DependencyInjection;
+using GalreMex.DependencyInjection;
 
 namespace GalreMex;
 
@@ -15,15 +16,12 @@ public partial class App : Application
         base.OnStartup(e);
         // appsettings.json and user-settings.json sit beside the program.
         var services = AppServices.Build(System.AppContext.BaseDirectory);
-        AddUiServices(services);
+        services.AddUiServices();
         _services = services.BuildServiceProvider();
         GalreMex.AppContext.Services = _services;
-        ShowMainWindow(_services);
-        if (MainWindow is null)
-        {
-            Serilog.Log.Error("MainWindow がビルドに含まれていないため終了します");
-            Shutdown(1);
-        }
+        var window = ActivatorUtilities.GetServiceOrCreateInstance<Views.MainWindow>(_services);
+        MainWindow = window;
+        window.Show();
     }
 
     protected override void OnExit(ExitEventArgs e)
@@ -31,9 +29,4 @@ public partial class App : Application
         _services?.Dispose();
         base.OnExit(e);
     }
-
-    // Implemented in App.Ui.cs and App.MainWindow.cs; while narrow-build leaves either file out
-    // (UiServiceCollectionExtensions or MainWindow does not compile yet), its call drops out.
-    static partial void AddUiServices(IServiceCollection services);
-    partial void ShowMainWindow(IServiceProvider services);
 }

@@ -14,7 +14,7 @@ namespace GalreMex;
 /// <summary>
 /// 設定の読み込みと DI コンテナの組み立て。WPF の型に触れないので、テストも同じコンテナを作れる。
 /// </summary>
-public static partial class AppServices
+public static class AppServices
 {
     /// <summary>アプリ設定ファイル名（プログラムと同じフォルダ）。</summary>
     public const string SettingsFileName = "appsettings.json";
@@ -111,14 +111,21 @@ public static partial class AppServices
         services.TryAddSingleton<SyncSerializationGate>();
 
         services.AddJvLinkAvailability();
-        AddDataServices(services, raceDbPath);
+        services.AddDataLayer(raceDbPath);
+        services.AddDataSync();
+        services.AddEvents();
+        services.AddFeatureBuilderServices();
         services.AddFeatures();
         services.AddPipelineServices();
         services.AddLabelers();
         services.AddSplitters();
         services.AddTrainers();
-        AddJobServices(services);
-        AddVotingServices(services, settings);
+        // AddTrainingInfrastructure requires AddBacktest first.
+        services.AddBacktest();
+        services.AddTrainingInfrastructure();
+        services.AddPrediction();
+        services.AddWin5();
+        services.AddVoting(settings.Voting);
         // レビューキー検証は常に拒否するので、ライセンス設定が揃わなければゲストとして動く。
         if (registerLicense)
         {
@@ -129,10 +136,4 @@ public static partial class AppServices
         // The UI layer (AddUiServices) touches WPF types, so App adds it on top of this collection.
         return services;
     }
-
-    // Each hook below is implemented in its own AppServices.*.cs file. While narrow-build leaves
-    // such a file out (an extension it calls does not compile yet), its call drops out with it.
-    static partial void AddDataServices(IServiceCollection services, string raceDbPath);
-    static partial void AddJobServices(IServiceCollection services);
-    static partial void AddVotingServices(IServiceCollection services, AppSettings settings);
 }
