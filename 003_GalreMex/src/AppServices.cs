@@ -48,11 +48,7 @@ public static class AppServices
     /// データフォルダ（Paths:JvLinkDataDirectory）をそのフォルダ基準で解決して、全サービスを登録する。
     /// </summary>
     /// <param name="directory">プログラムのフォルダ（appsettings.json の場所）</param>
-    /// <param name="registerLicense">
-    /// false ならライセンス登録を省く。その登録はゲスト用ゲートを WPF のディスパッチャー付きで即時に作るため、
-    /// WPF の無い環境（テスト）では false を渡す。
-    /// </param>
-    public static ServiceCollection Build(string directory, bool registerLicense = true)
+    public static ServiceCollection Build(string directory)
     {
         var (settings, configuration) = LoadSettings(directory);
         GalreMex.Services.License.LicenseConfigurationDiagnostics
@@ -64,8 +60,7 @@ public static class AppServices
             settings,
             Path.Combine(directory, SettingsFileName),
             raceDbPath,
-            string.IsNullOrWhiteSpace(dataDirectory) ? null : ResolvePath(directory, dataDirectory),
-            registerLicense);
+            string.IsNullOrWhiteSpace(dataDirectory) ? null : ResolvePath(directory, dataDirectory));
     }
 
     /// <summary>
@@ -81,13 +76,11 @@ public static class AppServices
     /// <param name="settingsFilePath">appsettings.json のパス（user-settings.json はその隣）</param>
     /// <param name="raceDbPath">レース DB (SQLite) のパス</param>
     /// <param name="jvLinkDataDirectory">JV-Link の代わりに読むデータフォルダ</param>
-    /// <param name="registerLicense">false ならライセンス登録を省く（WPF の無い環境用）</param>
     public static ServiceCollection Build(
         AppSettings settings,
         string settingsFilePath,
         string raceDbPath,
-        string? jvLinkDataDirectory,
-        bool registerLicense = true)
+        string? jvLinkDataDirectory)
     {
         ArgumentNullException.ThrowIfNull(settings);
         var version = Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "1.0.0";
@@ -127,10 +120,7 @@ public static class AppServices
         services.AddWin5();
         services.AddVoting(settings.Voting);
         // レビューキー検証は常に拒否するので、ライセンス設定が揃わなければゲストとして動く。
-        if (registerLicense)
-        {
-            services.AddLicenseOrReviewMode(settings.License, version);
-        }
+        services.AddLicenseOrReviewMode(settings.License, version);
         services.AddGpuPlugin();
         services.AddTelemetry();
         // The UI layer (AddUiServices) touches WPF types, so App adds it on top of this collection.

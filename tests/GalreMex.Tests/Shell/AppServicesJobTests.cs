@@ -8,7 +8,6 @@ using GalreMex.Services.Training;
 using GalreMex.Services.WeeklyPrediction;
 using GalreMex.Services.Win5;
 using GalreMex.Services.License;
-using GalreMex.Tests.License;
 using Microsoft.Extensions.DependencyInjection;
 using Nordatra.Ipat;
 using Nordatra.WpfFoundation.Events;
@@ -33,10 +32,11 @@ public class AppServicesJobTests
     [InlineData(typeof(IBacktestService))]
     [InlineData(typeof(IWin5Service))]
     [InlineData(typeof(IIpatVotingService))]
+    [InlineData(typeof(IFeatureGateService))]
     public void The_start_container_resolves_the_service_behind_each_job(Type service)
     {
         using var folder = new ProgramFolder();
-        using var services = BuildAsGuest(folder);
+        using var services = AppServices.Build(folder.Root).BuildServiceProvider();
 
         Assert.NotNull(services.GetRequiredService(service));
     }
@@ -45,20 +45,21 @@ public class AppServicesJobTests
     public void Sync_writes_the_race_db_named_in_the_program_settings()
     {
         using var folder = new ProgramFolder();
-        using var services = BuildAsGuest(folder);
+        using var services = AppServices.Build(folder.Root).BuildServiceProvider();
 
         Assert.Equal(Path.Combine(folder.Root, "data", "race.db"),
             services.GetRequiredService<ISyncService>().DatabaseFilePath);
     }
 
-    /// <summary>
-    /// The guest gate that the licence registration adds, with a scheduler that needs no WPF timer.
-    /// </summary>
-    private static ServiceProvider BuildAsGuest(ProgramFolder folder)
+    [Fact]
+    public void The_start_runs_as_a_guest_behind_the_licence_gate()
     {
-        var services = AppServices.Build(folder.Root, registerLicense: false);
-        services.AddSingleton<IFeatureGateService>(
-            new FeatureGateService(null, false, TimeProvider.System, new RecordingScheduler()));
-        return services.BuildServiceProvider();
+        using var folder = new ProgramFolder();
+        using var services = AppServices.Build(folder.Root).BuildServiceProvider();
+
+        var gate = services.GetRequiredService<IFeatureGateService>();
+        Assert.False(gate.IsReviewMode);
+        Assert.Equal(RaceAccessMode.FreeLimited, gate.RaceAccess);
+        Assert.False(gate.CanWin5 || gate.CanSemiAutoVoting || gate.CanStakingOptimization);
     }
 }

@@ -18,9 +18,7 @@ public class AppServicesTests
     {
         using var folder = new ProgramFolder();
 
-        // The licence registration makes its guest gate with a WPF dispatcher at once, so it is left
-        // out here; License/ tests cover the gate.
-        using var services = AppServices.Build(folder.Root, registerLicense: false).BuildServiceProvider();
+        using var services = AppServices.Build(folder.Root).BuildServiceProvider();
 
         // The JV-Link stand-in reads the sample data beside the program and writes the race DB there.
         var jvLink = services.GetRequiredService<JvLinkCoreOptions>();

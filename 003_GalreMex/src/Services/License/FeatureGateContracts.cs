@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Windows.Threading;
 using GalreMex.Services.License.Models;
 
 namespace GalreMex.Services.License;
@@ -101,29 +100,32 @@ public interface ITrialEndingNotificationScheduler : IDisposable
     void Cancel();
 }
 
-/// <summary>UI スレッドの <see cref="DispatcherTimer"/> で予約する既定の実装。</summary>
+/// <summary>
+/// 予約した時点の同期コンテキスト (UI スレッドのディスパッチャー) へ切り替えを戻す既定の実装。
+/// </summary>
 internal sealed class DispatcherTrialEndingNotificationScheduler : ITrialEndingNotificationScheduler
 {
-    private DispatcherTimer? _timer;
+    private static readonly TimeSpan MaxDelay = TimeSpan.FromMilliseconds(int.MaxValue);
+    private Timer? _timer;
 
     public void Schedule(TimeSpan delay, Action callback)
     {
         Cancel();
-        // DispatcherTimer の上限（int.MaxValue ミリ秒）を超える待ちは上限で打ち切り、発火時に再計算させる。
-        var interval = delay > TimeSpan.FromMilliseconds(int.MaxValue) ? TimeSpan.FromMilliseconds(int.MaxValue) : delay;
-        var timer = new DispatcherTimer { Interval = interval < TimeSpan.Zero ? TimeSpan.Zero : interval };
-        timer.Tick += (_, _) =>
+        // 上限（int.MaxValue ミリ秒）を超える待ちは上限で打ち切り、発火時に再計算させる。
+        var dueTime = delay > MaxDelay ? MaxDelay : delay < TimeSpan.Zero ? TimeSpan.Zero : delay;
+        var context = SynchronizationContext.Current;
+        _timer = new Timer(_ =>
         {
-            timer.Stop();
-            callback();
-        };
-        _timer = timer;
-        timer.Start();
+            if (context is null)
+                callback();
+            else
+                context.Post(_ => callback(), null);
+        }, null, dueTime, Timeout.InfiniteTimeSpan);
     }
 
     public void Cancel()
     {
-        _timer?.Stop();
+        _timer?.Dispose();
         _timer = null;
     }
 
