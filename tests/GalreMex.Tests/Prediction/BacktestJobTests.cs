@@ -10,14 +10,14 @@ namespace GalreMex.Tests.Prediction;
 public class BacktestJobTests
 {
     [Fact]
-    public async Task Top_pick_win_over_the_sample_days_hits_when_the_pick_wins_and_returns_the_win_payouts()
+    public async Task Top_pick_win_and_top3_place_over_the_sample_days_return_the_payouts_of_the_picks()
     {
         var db = await SampleRaceDb.CreateAsync();
         var races = await db.GetRacesByDateRangeAsync("20251004", "20251012");
         var generator = new Fav1WinBaselineGenerator();
         var predictions = new Dictionary<string, List<BacktestPrediction>>();
-        int expectedHits = 0;
-        decimal expectedReturn = 0m;
+        int expectedHits = 0, placeHits = 0;
+        decimal expectedReturn = 0m, placeReturn = 0m;
         foreach (var race in races)
         {
             var horses = await db.GetHorsesByRaceIdAsync(race.Id);
@@ -35,6 +35,10 @@ public class BacktestJobTests
                 expectedHits++;
                 expectedReturn += tansho.Amount;
             }
+            var top3 = horses.Where(h => o1.GetTanshoPopularity(h.Umaban) is >= 1 and <= 3).Select(h => h.Umaban.ToString()).ToList();
+            var placed = PayoutParser.ParseFukusyo(hr.PayoutFukusyo).Where(p => top3.Contains(p.Kumiban)).ToList();
+            placeHits += placed.Count > 0 ? 1 : 0;
+            placeReturn += placed.Sum(p => p.Amount);
         }
 
         var service = new BacktestService(UnusedRaceData(), new BettingStrategyFactory());
@@ -48,6 +52,13 @@ public class BacktestJobTests
         Assert.Equal(20.0 / 48, result.HitRate, 6);
         Assert.Equal(3460.0 / 4800, result.ReturnRate, 6);
         Assert.Equal(10000m - 4800m + 3460m, result.ReturnCurve[^1].Balance);
+
+        var place = await service.RunBacktestAsync(new BacktestConfig { StrategyId = "top3-place", UnitBet = 100m }, predictions);
+
+        Assert.Equal((144, 14400m), (place.TotalBets, place.TotalInvestment));
+        Assert.True(placeHits > expectedHits && placeReturn > 0m);
+        Assert.Equal((placeHits, placeReturn), (place.Hits, place.TotalReturn));
+        Assert.Equal((double)(placeReturn / 14400m), place.ReturnRate, 6);
     }
 
     // BacktestService keeps the race data service but reads nothing from it; any call fails the test.
