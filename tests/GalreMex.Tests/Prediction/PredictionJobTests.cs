@@ -7,7 +7,6 @@ using GalreMex.Services.Training.Models;
 using GalreMex.Services.Training.Runs;
 using GalreMex.Services.Training.Tuning;
 using GalreMex.Services.WeeklyPrediction;
-using GalreMex.Tests.License;
 using GalreMex.Tests.Shell;
 using GalreMex.ViewModels.Prediction.Components;
 using JvLinkWrapper.Core;
@@ -30,13 +29,12 @@ public class PredictionJobTests
     public async Task A_guest_predicts_only_the_allowed_races_of_the_day_and_gets_ranked_scores()
     {
         using var folder = new ProgramFolder();
-        var collection = AppServices.Build(folder.Root, registerLicense: false);
-        var gate = new FeatureGateService(null, false, TimeProvider.System, new RecordingScheduler());
-        collection.AddSingleton<IFeatureGateService>(gate);
+        var collection = AppServices.Build(folder.Root);
         collection.AddSingleton<IModelStorageService>(new ModelStorageService(modelsDirectoryOverride: folder.PathOf("models")));
         collection.AddSingleton<IRunStore>(new RunStore(folder.PathOf("runs")));
         collection.AddSingleton<ITuningSessionService>(new TuningSessionService(folder.PathOf("sessions")));
         await using var services = collection.BuildServiceProvider();
+        var gate = services.GetRequiredService<IFeatureGateService>();
 
         await using (var session = services.GetRequiredService<JvLinkCoreClient>().BeginSyncSession())
         {
