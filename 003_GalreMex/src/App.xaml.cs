@@ -1,6 +1,8 @@
 using System.Windows;
 using Microsoft.Extensions.DependencyInjection;
 using GalreMex.DependencyInjection;
+using Nordatra.WpfFoundation.Services;
+using Nordatra.WpfFoundation.Theming;
 
 namespace GalreMex;
 
@@ -17,10 +19,20 @@ public partial class App : Application
         // appsettings.json and user-settings.json sit beside the program.
         var services = AppServices.Build(System.AppContext.BaseDirectory);
         services.AddUiServices();
+        // The settings window applies the theme through this service and saves the settings after it.
+        services.AddSingleton<IThemeService>(sp =>
+        {
+            var ui = sp.GetRequiredService<AppSettings>().Ui;
+            return new ThemeService(
+                ui.ThemeMode,
+                AccentPresets.Resolve(ui.AccentColorId, AccentPresets.BrightBlue).Color,
+                mode => ui.ThemeMode = mode);
+        });
         _services = services.BuildServiceProvider();
         GalreMex.AppContext.Services = _services;
         var window = ActivatorUtilities.GetServiceOrCreateInstance<Views.MainWindow>(_services);
         MainWindow = window;
+        _services.GetRequiredService<IThemeService>().Initialize(window);
         window.Show();
     }
 
