@@ -5,37 +5,42 @@ using GalreMex.Services.DatasetGeneration.OaiData;
 using GalreMex.Services.Inference;
 using GalreMex.Services.ModelConfig.Models;
 using GalreMex.Services.Training;
-using GalreMex.Services.Training.DataPreparation;
-using GalreMex.Services.Training.Evaluation;
-using GalreMex.Services.Training.Execution;
 using GalreMex.Services.Training.Models;
 using GalreMex.Services.Training.Runs;
-using GalreMex.Services.Training.Trainers;
-using GalreMex.Services.Training.Trainers.TorchSharp.Utils;
 using GalreMex.Services.Training.Tuning;
-using GalreMex.Trainers.MLNet;
-using GalreMex.Trainers.TorchSharp;
-using GalreMex.Tests.DatasetGeneration;
+using GalreMex.Tests.Shell;
+using JvLinkWrapper.Core;
+using JvLinkWrapper.Core.Data;
+using JvLinkWrapper.Core.Services.Handlers;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.ML;
 
 namespace GalreMex.Tests.Training;
 
 /// <summary>
 /// 学習ジョブ（学習・評価・保存・一覧・読込・推論、TorchSharp、グリッドサーチ）を、
-/// プログラムと同じ組み合わせの実クラスで、サンプルデータから生成したデータセット（.oaidata）に対して通す。
+/// プログラムの起動と同じコンテナ（AppServices.Build）の実サービスで、サンプルデータから生成したデータセット（.oaidata）に対して通す。
 /// </summary>
 public sealed class TrainingJobTests : IAsyncLifetime
 {
-    private SampleRaceDb _db = null!;
-    private string _dir = null!;
+    private readonly ProgramFolder _folder = new();
+    private ServiceProvider _services = null!;
     private string _dataPath = null!;
-    private RunStore _runStore = null!;
-    private TrainingService _training = null!;
+    private IRunStore _runStore = null!;
+    private ITrainingService _training = null!;
 
     public async Task InitializeAsync()
     {
-        _db = await SampleRaceDb.CreateAsync();
-        _dir = _db.Directory;
+        var collection = AppServices.Build(_folder.Root);
+        collection.AddSingleton<IModelStorageService>(new ModelStorageService(modelsDirectoryOverride: _folder.PathOf("models")));
+        collection.AddSingleton<IRunStore>(new RunStore(_folder.PathOf("runs")));
+        collection.AddSingleton<ITuningSessionService>(new TuningSessionService(_folder.PathOf("sessions")));
+        _services = collection.BuildServiceProvider();
+        await using (var session = _services.GetRequiredService<JvLinkCoreClient>().BeginSyncSession())
+        {
+            Assert.True((await session.SyncAsync(JvDataSpec.Race, new SyncOptions("00000000000000", 4))).Success);
+            session.Complete();
+        }
         var config = new ModelConfig
         {
             Name = "sample", DataGranularity = DataGranularity.Horse,
@@ -43,21 +48,18 @@ public sealed class TrainingJobTests : IAsyncLifetime
             Transformations = new[] { "Futan", "BaTaijyu", "Ninki" }.ToDictionary(
                 c => c, _ => new TransformationConfig { Type = TransformationType.Standardization }),
         };
-        var data = await new DatasetGenerationService(_db.Services).GenerateOaiDataAsync(config, Path.Combine(_dir, "sample.oaidata"));
+        var data = await _services.GetRequiredService<IDatasetGenerationService>().GenerateOaiDataAsync(config, _folder.PathOf("sample.oaidata"));
         Assert.True(data.Success, data.ErrorMessage);
         _dataPath = data.FilePath;
-        var registry = new TrainerRegistry(new ITrainerProvider[]
-        {
-            new MLNetTrainerProvider(),
-            new TorchSharpTrainerProvider(new TorchDeviceService(_dir, Path.Combine(_dir, "cuda"), () => false, null))
-        });
-        var tuner = new GridSearchTuner(new TuningSessionService(Path.Combine(_dir, "sessions")));
-        _runStore = new RunStore(Path.Combine(_dir, "runs"));
-        _training = new TrainingService(new DataPreparationService(), registry,
-            new TrainingExecutionService(tuner), new TrainingEvaluationService(), _runStore);
+        _runStore = _services.GetRequiredService<IRunStore>();
+        _training = _services.GetRequiredService<ITrainingService>();
     }
 
-    public async Task DisposeAsync() => await _db.DisposeAsync();
+    public async Task DisposeAsync()
+    {
+        await _services.DisposeAsync();
+        _folder.Dispose();
+    }
 
     [Fact]
     public async Task LightGbmBinaryModelTrainsEvaluatesIsStoredListedLoadedAndScoresARace()
@@ -72,7 +74,7 @@ public sealed class TrainingJobTests : IAsyncLifetime
         Assert.Contains(result.FeatureImportance!, f => f.Key.Contains("Ninki"));
         Assert.Equal(RunStatus.Completed, Assert.Single(await _runStore.GetAllRunsAsync()).Status);
 
-        var storage = new ModelStorageService(modelsDirectoryOverride: Path.Combine(_dir, "models"));
+        var storage = _services.GetRequiredService<IModelStorageService>();
         var info = new SavedModelInfo
         {
             Name = "top3", TrainerId = result.TrainerId, TaskType = result.TaskType, TargetType = result.TargetType,
@@ -83,7 +85,7 @@ public sealed class TrainingJobTests : IAsyncLifetime
         var listed = Assert.Single(storage.GetAllSavedModels());
         Assert.Equal("top3", listed.Name);
 
-        using var inference = new ModelInferenceService(storage);
+        var inference = _services.GetRequiredService<IModelInferenceService>();
         var loaded = await inference.LoadModelAsync(listed);
         Assert.True(loaded.IsSuccess, loaded.ErrorMessage);
         // A race of the last sample day (the test split), scored horse by horse from its rows in the data set.
