@@ -4,8 +4,6 @@ using GalreMex.Services.ModelConfig.Models;
 using GalreMex.Services.Inference;
 using GalreMex.Services.Training;
 using GalreMex.Services.Training.Models;
-using GalreMex.Services.Training.Runs;
-using GalreMex.Services.Training.Tuning;
 using GalreMex.Services.WeeklyPrediction;
 using GalreMex.Tests.Shell;
 using GalreMex.ViewModels.Prediction.Components;
@@ -29,11 +27,7 @@ public class PredictionJobTests
     public async Task A_guest_predicts_only_the_allowed_races_of_the_day_and_gets_ranked_scores()
     {
         using var folder = new ProgramFolder();
-        var collection = AppServices.Build(folder.Root);
-        collection.AddSingleton<IModelStorageService>(new ModelStorageService(modelsDirectoryOverride: folder.PathOf("models")));
-        collection.AddSingleton<IRunStore>(new RunStore(folder.PathOf("runs")));
-        collection.AddSingleton<ITuningSessionService>(new TuningSessionService(folder.PathOf("sessions")));
-        await using var services = collection.BuildServiceProvider();
+        await using var services = folder.BuildServicesWithTrainingStoresHere().BuildServiceProvider();
         var gate = services.GetRequiredService<IFeatureGateService>();
 
         await using (var session = services.GetRequiredService<JvLinkCoreClient>().BeginSyncSession())

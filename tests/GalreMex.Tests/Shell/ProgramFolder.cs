@@ -1,3 +1,8 @@
+using GalreMex.Services.Training;
+using GalreMex.Services.Training.Runs;
+using GalreMex.Services.Training.Tuning;
+using Microsoft.Extensions.DependencyInjection;
+
 namespace GalreMex.Tests.Shell;
 
 /// <summary>
@@ -20,6 +25,16 @@ internal sealed class ProgramFolder : IDisposable
     }
 
     public string PathOf(string name) => Path.Combine(Root, name);
+
+    /// <summary>The start's container, with the model, run and tuning stores (Documents by default) kept in this folder.</summary>
+    public IServiceCollection BuildServicesWithTrainingStoresHere()
+    {
+        var collection = AppServices.Build(Root);
+        collection.AddSingleton<IModelStorageService>(new ModelStorageService(modelsDirectoryOverride: PathOf("models")));
+        collection.AddSingleton<IRunStore>(new RunStore(PathOf("runs")));
+        collection.AddSingleton<ITuningSessionService>(new TuningSessionService(PathOf("sessions")));
+        return collection;
+    }
 
     public void Dispose()
     {

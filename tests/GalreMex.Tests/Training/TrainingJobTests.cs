@@ -7,7 +7,6 @@ using GalreMex.Services.ModelConfig.Models;
 using GalreMex.Services.Training;
 using GalreMex.Services.Training.Models;
 using GalreMex.Services.Training.Runs;
-using GalreMex.Services.Training.Tuning;
 using GalreMex.Tests.Shell;
 using JvLinkWrapper.Core;
 using JvLinkWrapper.Core.Data;
@@ -31,11 +30,7 @@ public sealed class TrainingJobTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        var collection = AppServices.Build(_folder.Root);
-        collection.AddSingleton<IModelStorageService>(new ModelStorageService(modelsDirectoryOverride: _folder.PathOf("models")));
-        collection.AddSingleton<IRunStore>(new RunStore(_folder.PathOf("runs")));
-        collection.AddSingleton<ITuningSessionService>(new TuningSessionService(_folder.PathOf("sessions")));
-        _services = collection.BuildServiceProvider();
+        _services = _folder.BuildServicesWithTrainingStoresHere().BuildServiceProvider();
         await using (var session = _services.GetRequiredService<JvLinkCoreClient>().BeginSyncSession())
         {
             Assert.True((await session.SyncAsync(JvDataSpec.Race, new SyncOptions("00000000000000", 4))).Success);
@@ -91,16 +86,18 @@ public sealed class TrainingJobTests : IAsyncLifetime
         // A race of the last sample day (the test split), scored horse by horse from its rows in the data set.
         await using var reader = new OaiDataReader();
         var (_, rows) = await reader.ReadAllAsync(_dataPath);
-        var race = rows.Where(r => r.RaceDate == rows.Max(x => x.RaceDate)).GroupBy(r => r.RaceId).First().ToList();
+        var lastDay = rows.Max(r => r.RaceDate);
+        var race = rows.Where(r => r.RaceDate == lastDay).GroupBy(r => r.RaceId).First()
+            .OrderBy(r => Convert.ToInt32(r.Features["Ninki"])).ToList();
+        var umabans = race.Select(r => Convert.ToInt32(r.Features["Umaban"])).ToArray();
         var features = new InferenceTransformService().TransformBatch(
             race.Select(r => r.Features.ToDictionary(f => f.Key, f => f.Value!)).ToList(), loaded.Value.ModelInfo.TransformationStats!);
-        var scored = inference.RunInference(loaded.Value, features, race.Select(r => Convert.ToInt32(r.Features["Umaban"])).ToArray());
+        var scored = inference.RunInference(loaded.Value, features, umabans);
 
         Assert.True(scored.IsSuccess, scored.ErrorMessage);
         Assert.Equal(race.Count, scored.Scores.Count);
-        int UmabanOfNinki(Func<IEnumerable<DatasetRow>, DatasetRow> pick) => Convert.ToInt32(pick(race).Features["Umaban"]);
-        var favourite = scored.Scores.Single(s => s.Umaban == UmabanOfNinki(r => r.MinBy(x => Convert.ToInt32(x.Features["Ninki"]))!));
-        var outsider = scored.Scores.Single(s => s.Umaban == UmabanOfNinki(r => r.MaxBy(x => Convert.ToInt32(x.Features["Ninki"]))!));
+        var favourite = scored.Scores.Single(s => s.Umaban == umabans[0]);
+        var outsider = scored.Scores.Single(s => s.Umaban == umabans[^1]);
         Assert.True(favourite.Probability > outsider.Probability);
     }
 
