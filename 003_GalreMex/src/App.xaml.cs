@@ -1,6 +1,10 @@
+using System.Runtime.InteropServices;
 using System.Windows;
 using Microsoft.Extensions.DependencyInjection;
 using GalreMex.DependencyInjection;
+using GalreMex.Infrastructure;
+using GalreMex.Infrastructure.GpuPlugin;
+using GalreMex.Services.Telemetry;
 using Nordatra.WpfFoundation.Services;
 using Nordatra.WpfFoundation.Theming;
 
@@ -16,6 +20,9 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        // 再起動待ちだった学習ランタイムの削除を済ませ、導入済みのランタイムをネイティブに触れる前に先読みする。
+        GpuPluginPendingUninstall.ProcessPending();
+        PreloadInstalledLibtorchRuntime();
         // appsettings.json and user-settings.json sit beside the program.
         var services = AppServices.Build(System.AppContext.BaseDirectory);
         services.AddUiServices();
@@ -34,6 +41,28 @@ public partial class App : Application
         MainWindow = window;
         _services.GetRequiredService<IThemeService>().Initialize(window);
         window.Show();
+        _services.GetRequiredService<StartupTelemetryReporter>().ReportAsync().SafeFireAndForget("App");
+    }
+
+    /// <summary>
+    /// 導入済みの学習ランタイムのうち、このビルドの版に合うものを読み込み（CUDA 版を優先）、
+    /// このプロセスがどちらで起動できたかを <see cref="LibtorchRuntimeInventory"/> に記録する。
+    /// </summary>
+    private static void PreloadInstalledLibtorchRuntime()
+    {
+        static bool Preload(RuntimeKind kind)
+        {
+            var dir = GpuPluginPaths.GetInstallDir(kind);
+            var version = LibtorchRuntimeInventory.TryGetUsableVersion(dir, kind);
+            return version is not null
+                && (string.IsNullOrWhiteSpace(LibtorchRuntimeInventory.BuildLibtorchPackVersion)
+                    || LibtorchRuntimeInventory.Matches(version, LibtorchRuntimeInventory.BuildLibtorchPackVersion))
+                && NativeLibrary.TryLoad(Path.Combine(dir, LibtorchRuntimeInventory.TorchSharpRequiredDll), out _)
+                && NativeLibrary.TryLoad(Path.Combine(dir, GpuPluginPaths.RepresentativeDll(kind)), out _);
+        }
+
+        var hasCuda = Preload(RuntimeKind.Cuda);
+        LibtorchRuntimeInventory.SetProcessRuntimeSnapshot(hasCuda, hasCpu: !hasCuda && Preload(RuntimeKind.Cpu));
     }
 
     protected override void OnExit(ExitEventArgs e)

@@ -1,4 +1,5 @@
 using System.Reflection;
+using JvLinkWrapper.Contracts.Utils;
 using JvLinkWrapper.Core;
 using JvLinkWrapper.Core.Data;
 using JvLinkWrapper.Protocol.Messages;
@@ -8,6 +9,7 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Options;
 using GalreMex.DependencyInjection;
 using GalreMex.Services;
+using Nordatra.WpfFoundation.Services;
 
 namespace GalreMex;
 
@@ -70,6 +72,25 @@ public static class AppServices
         Path.GetFullPath(Path.Combine(directory, path ?? string.Empty));
 
     /// <summary>
+    /// JV-Link クライアントで JV-Link を初期化し、利用可否を記録する。利用できなければ JV-Link の戻り値と案内文を通知として残す。
+    /// </summary>
+    private static JvLinkAvailabilityState ResolveJvLink(JvLinkCoreClient client)
+    {
+        var state = new JvLinkAvailabilityState();
+        var code = client.Initialize();
+        if (code == 0)
+        {
+            state.MarkAvailable();
+        }
+        else
+        {
+            JvLinkErrorGuidance.TryGetUserMessage(code, out var reason);
+            state.MarkUnavailable(new JvLinkUnavailableNotice(code, reason ?? JvLinkErrorGuidance.GetFailureMessage()));
+        }
+        return state;
+    }
+
+    /// <summary>
     /// アプリのサービス（UI 層を除く全て）を登録したコレクションを作る。
     /// </summary>
     /// <param name="settings">読み込み済みの設定</param>
@@ -103,6 +124,8 @@ public static class AppServices
         services.TryAddSingleton<IJvLinkEventSource, JvLinkEventSource>();
         services.TryAddSingleton<SyncSerializationGate>();
 
+        // 起動時に JV-Link を一度だけ解決し、その結果を記録する。
+        services.AddSingleton(sp => ResolveJvLink(sp.GetRequiredService<JvLinkCoreClient>()));
         services.AddJvLinkAvailability();
         services.AddDataLayer(raceDbPath);
         services.AddDataSync();

@@ -317,6 +317,10 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
         _subscriptions.SubscribeAction<DataSyncViewModel>(
             DataSync, nameof(DataSyncViewModel.SyncCompleted), OnSyncCompleted);
 
+        // 起動時の同期状況確認と、DB にある年をデータ閲覧に並べる。
+        Infrastructure.TaskExtensions.SafeFireAndForget(DataSync.CheckSyncStatusCommand.ExecuteAsync(null), "MainWindowViewModel");
+        _childLifecycle.LoadAvailableYears();
+
         // 各タブの非同期初期化を開始する（例外はロギングされる）
         Infrastructure.TaskExtensions.SafeFireAndForget(_childLifecycle.InitializePredictionAsync(), "MainWindowViewModel");
         // The three initializations run concurrently and are not awaited; a failure in one is

@@ -56,6 +56,12 @@ public class JvLinkCoreClient : IDisposable
     /// <summary>同期セッションを開始する。</summary>
     public SyncSession BeginSyncSession(IProgress<ProgressUpdate>? progress = null) => new(this, progress);
 
+    /// <summary>
+    /// JV-Link を初期化する (JVInit)。戻り値は JV-Link の戻り値（0 が成功）。スタンドインではデータフォルダが
+    /// あれば成功し、無ければ JV-Link が入っていない機械と同じ「未インストール」を返す。
+    /// </summary>
+    public int Initialize() => StandIn.IsAvailable ? 0 : ErrorCodes.NotInstalled;
+
     /// <summary>JV-Link の版 (JVLinkVersion)。JV-Link が無い環境なので取得できない。</summary>
     public Task<string> GetJvLinkVersionAsync(CancellationToken cancellationToken = default)
         => Task.FromException<string>(new InvalidOperationException("JV-Link がインストールされていないため版を取得できません。"));

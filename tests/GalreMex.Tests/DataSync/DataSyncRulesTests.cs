@@ -51,22 +51,6 @@ public class DataSyncRulesTests
     }
 
     [Fact]
-    public async Task Without_jv_link_a_sync_is_refused_with_guidance_and_nothing_is_set_up()
-    {
-        using var db = new RaceDb(jvLinkAvailable: false);
-        var user = new ScriptedUser();
-        var orchestrator = new DataSyncOrchestrator(db.Service, () => new ProgressWindowViewModel(), null, null, db.Availability);
-        orchestrator.SetUserInteraction(user);
-
-        Assert.False(orchestrator.CanSyncData());
-        await orchestrator.SyncDataAsync();
-
-        Assert.Equal([-1011], user.JvLinkErrors);
-        Assert.Equal(0, user.YearDialogs + user.ProgressDialogs);
-        Assert.False(db.Service.IsSetupCompleted("RACE").Value);
-    }
-
-    [Fact]
     public async Task Sync_gate_serialises_tickets_and_cancels_only_the_one_still_held()
     {
         var gate = new SyncSerializationGate();

@@ -1,4 +1,9 @@
 using GalreMex.Services;
+using GalreMex.Tests.Shell;
+using JvLinkWrapper.Core;
+using Microsoft.Extensions.DependencyInjection;
+using Nordatra.WpfFoundation.Events;
+using Nordatra.WpfFoundation.Services;
 using GalreMex.Services.Events;
 using GalreMex.Services.Sync;
 using GalreMex.Services.WeeklyPrediction;
@@ -21,33 +26,69 @@ public class RaceDataJobsTests
         return orchestrator;
     }
 
-    [Fact]
-    public async Task Setup_sync_fills_the_race_db_and_the_browser_queries_read_a_day_back()
+    /// <summary>The data-sync page's orchestrator as AddDataSync builds it (its progress window is WPF's, so made here).</summary>
+    private static DataSyncOrchestrator Orchestrator(IServiceProvider services, ScriptedUser user)
     {
-        using var db = new RaceDb();
+        var orchestrator = new DataSyncOrchestrator(services.GetRequiredService<IRaceDataService>(), () => new ProgressWindowViewModel(),
+            null, services.GetService<MaintenanceState>(), services.GetRequiredService<IJvLinkAvailability>());
+        orchestrator.SetUserInteraction(user);
+        return orchestrator;
+    }
+
+    [Fact]
+    public async Task The_start_check_runs_the_first_setup_which_fills_the_race_db_and_the_browser_queries_read_a_day_back()
+    {
+        using var folder = new ProgramFolder();
+        using var services = AppServices.Build(folder.Root).BuildServiceProvider();
+        Assert.True(services.GetRequiredService<IJvLinkAvailability>().IsAvailable);
+        var data = services.GetRequiredService<IRaceDataService>();
         var user = new ScriptedUser();
-        var orchestrator = Orchestrator(db, user);
+        var orchestrator = Orchestrator(services, user);
         var completed = 0;
         orchestrator.SyncCompleted += () => completed++;
 
-        await orchestrator.SyncDataAsync();
+        // The start's status check finds an empty race DB and runs the first setup for the chosen year.
+        Assert.True(orchestrator.CanSyncData());
+        await orchestrator.CheckSyncStatusAsync();
 
         Assert.Equal(1, completed);
         Assert.False(orchestrator.IsSetupIncomplete);
-        Assert.All(DataSyncOrchestrator.SetupDataSpecs, spec => Assert.True(db.Service.IsSetupCompleted(spec).Value));
-        Assert.Equal(["2025"], db.Service.GetAvailableYears().Value);
-        Assert.Equal([1004, 1005, 1011, 1012], db.Service.GetAvailableMonthDays("2025").Value);
-        var races = db.Service.GetRacesByDate("2025", 1004).Value;
+        Assert.All(DataSyncOrchestrator.SetupDataSpecs, spec => Assert.True(data.IsSetupCompleted(spec).Value));
+        Assert.Equal(["2025"], data.GetAvailableYears().Value);
+        Assert.Equal([1004, 1005, 1011, 1012], data.GetAvailableMonthDays("2025").Value);
+        var races = data.GetRacesByDate("2025", 1004).Value;
         Assert.Equal(12, races.Count);
         Assert.Contains(races, r => r.Id == RaceId);
-        Assert.Equal(11, db.Service.GetHorsesByRaceId(RaceId).Value.Count);
-        Assert.NotNull(db.Service.GetLatestO1Odds(RaceId).Value);
-        Assert.NotNull(db.Service.GetPayoutByRaceId(RaceId).Value);
+        Assert.Equal(11, data.GetHorsesByRaceId(RaceId).Value.Count);
+        Assert.NotNull(data.GetLatestO1Odds(RaceId).Value);
+        Assert.NotNull(data.GetPayoutByRaceId(RaceId).Value);
 
         // A second sync is differential: every spec is set up, so no year is asked and the data stays.
         await orchestrator.SyncDataAsync();
         Assert.Equal(2, completed);
-        Assert.Equal(12, db.Service.GetRacesByDate("2025", 1004).Value.Count);
+        Assert.Equal(1, user.YearDialogs);
+        Assert.Equal(12, data.GetRacesByDate("2025", 1004).Value.Count);
+    }
+
+    [Fact]
+    public async Task Without_a_data_folder_the_start_finds_no_jv_link_and_a_sync_is_refused_with_guidance()
+    {
+        using var folder = new ProgramFolder();
+        File.WriteAllText(folder.PathOf("user-settings.json"), """{ "Paths": { "JvLinkDataDirectory": "" } }""");
+        using var services = AppServices.Build(folder.Root).BuildServiceProvider();
+        var availability = services.GetRequiredService<IJvLinkAvailability>();
+        var user = new ScriptedUser();
+        var orchestrator = Orchestrator(services, user);
+
+        Assert.False(availability.IsAvailable);
+        Assert.Equal(-1014, availability.UnavailableNotice.ErrorCode);
+        Assert.False(availability.UnavailableNotice.CanOpenSettings);
+        Assert.False(orchestrator.CanSyncData());
+        await orchestrator.SyncDataAsync();
+
+        Assert.Equal([-1011], user.JvLinkErrors);
+        Assert.Equal(0, user.YearDialogs + user.ProgressDialogs);
+        Assert.False(services.GetRequiredService<IRaceDataService>().IsSetupCompleted("RACE").Value);
     }
 
     [Fact]
@@ -85,31 +126,26 @@ public class RaceDataJobsTests
     }
 
     [Fact]
-    public async Task A_weight_announcement_raises_a_prediction_event_carrying_the_stored_weights()
+    public async Task Race_day_notices_of_the_data_folder_reach_the_prediction_event_handler_from_the_start()
     {
-        using var db = new RaceDb();
-        await db.Core.SyncRealtimeHorseWeightAsync("20251004");
-        var source = new ManualEventSource();
-        var handler = new PredictionEventHandler(new EventService(source, db.Query, db.Availability), new InlineDispatcher());
-        PredictionEventInfo? raised = null;
-        handler.PredictionEventReceived += (_, e) => raised = e;
+        using var folder = new ProgramFolder();
+        using var services = AppServices.Build(folder.Root).BuildServiceProvider();
+        await Orchestrator(services, new ScriptedUser()).SyncDataAsync();
+        var jvLink = services.GetRequiredService<JvLinkCoreClient>();
+        await jvLink.SyncRealtimeHorseWeightAsync("20251004");
+        await jvLink.SyncRealtimeRaceMeetingAsync("20251004");
+        var handler = new PredictionEventHandler(services.GetRequiredService<IEventService>(), new InlineDispatcher());
+
         await handler.StartAsync();
 
-        source.Raise(EventType.WeightAnnounced, RaceId);
-        source.Raise(EventType.WeightAnnounced, "not-a-race-id");
-
-        Assert.NotNull(raised);
-        Assert.Equal(RaceId, raised!.RaceId);
-        Assert.Equal(RaceId, raised.HorseWeights?.RaceId);
-        Assert.Single(handler.PendingEvents);
-    }
-
-    private sealed class ManualEventSource : IJvLinkEventSource
-    {
-        public event EventHandler<JvLinkEventArgs>? EventReceived;
-        public Task StartAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
-        public Task StopAsync() => Task.CompletedTask;
-        public void Raise(EventType type, string key) => EventReceived?.Invoke(this, new JvLinkEventArgs(type, key));
+        Assert.True(handler.IsSubscribed);
+        var events = handler.PendingEvents;
+        // Every weight, jockey change, weather, course change and scratch of the sample; payouts and
+        // start-time changes are no prediction events.
+        Assert.Equal(48 + 8 + 8 + 4 + 8, events.Count);
+        Assert.Equal(RaceId, events.First(e => e.RaceId == RaceId && e.HorseWeights != null).HorseWeights!.RaceId);
+        Assert.Contains(events, e => e.Description == "2025/10/04 東京3R 1番 騎手変更: 鳴海→星野原翔");
+        await handler.StopAsync();
     }
 
     private sealed class InlineDispatcher : IDispatcher

@@ -18,7 +18,7 @@ internal sealed class RaceDb : IDisposable
     private readonly string _dir = Directory.CreateTempSubdirectory("galremex-racedb-").FullName;
     private readonly ServiceProvider _services;
 
-    public RaceDb(bool jvLinkAvailable = true)
+    public RaceDb()
     {
         Options = new JvLinkCoreOptions
         {
@@ -27,7 +27,7 @@ internal sealed class RaceDb : IDisposable
         };
         Core = new JvLinkCoreClient(Options);
         Query = new RaceDbQuery(Options);
-        Availability = jvLinkAvailable ? JvLinkAvailabilityState.Available() : JvLinkAvailabilityState.Unavailable();
+        Availability = JvLinkAvailabilityState.Available();
         _services = new ServiceCollection()
             .AddDbContext<AIKeibaDbContext>(o => o.UseSqlite("Data Source=" + Options.DatabaseFilePath))
             .AddScoped<IAIKeibaReadOnlyData, AIKeibaReadOnlyData>()

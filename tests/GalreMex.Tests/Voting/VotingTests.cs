@@ -1,4 +1,6 @@
 using GalreMex.Services.Voting;
+using GalreMex.Tests.Shell;
+using Microsoft.Extensions.DependencyInjection;
 using GalreMex.ViewModels.Voting;
 using Nordatra.Ipat;
 
@@ -47,12 +49,18 @@ public sealed class VotingTests : IDisposable
     [Fact]
     public async Task A_guest_is_refused_at_the_gate_and_no_vote_reaches_ipatgo()
     {
-        var credentialsAsked = false;
-        var gate = VotingGate.Evaluate(VotingGateScope.ImmediateSubmission, isVotingConfigured: true, isJvLinkAvailable: true,
-            isUnderMaintenance: false, canSemiAutoVoting: false, () => credentialsAsked = true, () => true);
-        Assert.Equal(VotingGateBlocker.NotProPlan, gate.Blocker);
-        Assert.Equal(VotingGate.NotProPlanReason, gate.DisabledReason);
-        Assert.False(credentialsAsked);
+        // The start's gate: a vote (and a Win5 vote) and switching on automatic voting stop at the plan.
+        using (var folder = new ProgramFolder())
+        using (var services = AppServices.Build(folder.Root).BuildServiceProvider())
+        {
+            var gateSource = services.GetRequiredService<VotingGateSource>();
+            foreach (var scope in new[] { VotingGateScope.ImmediateSubmission, VotingGateScope.ModeActivation })
+            {
+                var gate = gateSource.Evaluate(scope);
+                Assert.Equal(VotingGateBlocker.NotProPlan, gate.Blocker);
+                Assert.Equal(VotingGate.NotProPlanReason, gate.DisabledReason);
+            }
+        }
 
         // Even a confirmation dialog opened past the gate stops at ipatgo's own gate: the balance
         // query is refused, and nothing is recorded or sent.
