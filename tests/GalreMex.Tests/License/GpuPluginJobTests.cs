@@ -2,6 +2,9 @@ using GalreMex.Infrastructure.GpuPlugin;
 using GalreMex.Services.GpuPlugin;
 using GalreMex.Services.License;
 using GalreMex.Services.License.Models;
+using GalreMex.Tests.Shell;
+using GalreMex.ViewModels.Settings;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 
 namespace GalreMex.Tests.License;
@@ -19,13 +22,26 @@ public class GpuPluginJobTests : IDisposable
     }
 
     [Fact]
-    public async Task DownloadIsRefusedBeforeAnyFileIsWritten()
+    public async Task A_guest_pressing_download_is_told_to_sign_in()
     {
-        var (guest, _) = _standIn.CreateLicenseService();
-        await guest.TryRestoreSessionAsync();
+        using var folder = new ProgramFolder();
+        var collection = AppServices.Build(folder.Root);
+        collection.AddSingleton<IGpuPluginPathProvider>(new TempPaths(_root));
+        using var services = collection.BuildServiceProvider();
+        var management = services.GetRequiredService<GpuPluginManagementViewModel>();
+        await management.InitializeAsync();
 
-        // A guest has no sign-in to ask with; an unchecked token is refused by the plug-in server.
-        await Assert.ThrowsAsync<InvalidOperationException>(() => CreateManager(guest).InstallOrUpdateAsync(RuntimeKind.Cpu, null, CancellationToken.None));
+        Assert.True(management.DownloadCommand.CanExecute(null));
+        await management.DownloadCommand.ExecuteAsync(null);
+
+        Assert.Equal("学習ランタイムの取得にはログインが必要です。", management.ErrorMessage);
+        Assert.Empty(Directory.GetFiles(_root, "*", SearchOption.AllDirectories));
+    }
+
+    [Fact]
+    public async Task DownloadWithAnUncheckedTokenIsRefusedBeforeAnyFileIsWritten()
+    {
+        // The plug-in server refuses a token that nothing has checked.
         await Assert.ThrowsAsync<HttpRequestException>(() => CreateManager(new TokenOnly()).InstallOrUpdateAsync(RuntimeKind.Cpu, null, CancellationToken.None));
 
         Assert.Empty(Directory.GetFiles(_root, "*", SearchOption.AllDirectories));

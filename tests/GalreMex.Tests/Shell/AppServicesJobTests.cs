@@ -52,11 +52,15 @@ public class AppServicesJobTests
     }
 
     [Fact]
-    public void The_start_runs_as_a_guest_behind_the_licence_gate()
+    public async Task The_start_runs_as_a_guest_behind_the_licence_gate()
     {
         using var folder = new ProgramFolder();
         using var services = AppServices.Build(folder.Root).BuildServiceProvider();
 
+        // The start registers the licence services for the stand-in's client; no session is restored.
+        var license = services.GetRequiredService<ILicenseService>();
+        Assert.False(await license.TryRestoreSessionAsync());
+        Assert.False(license.IsLoggedIn);
         var gate = services.GetRequiredService<IFeatureGateService>();
         Assert.False(gate.IsReviewMode);
         Assert.Equal(RaceAccessMode.FreeLimited, gate.RaceAccess);

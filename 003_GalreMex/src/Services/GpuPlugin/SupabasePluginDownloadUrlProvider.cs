@@ -35,7 +35,7 @@ public sealed class SupabasePluginDownloadUrlProvider : IGpuPluginDownloadUrlPro
         var token = _licenseService?.GetAccessToken();
         if (string.IsNullOrEmpty(token))
         {
-            throw new InvalidOperationException("学習ランタイムの取得にはログインが必要です。");
+            throw new UnauthorizedAccessException("学習ランタイムの取得にはログインが必要です。");
         }
         if (string.IsNullOrWhiteSpace(_licenseSettings.SupabaseUrl))
         {
