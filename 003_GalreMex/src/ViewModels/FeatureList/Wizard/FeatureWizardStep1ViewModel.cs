@@ -45,7 +45,11 @@ public partial class FeatureWizardStep1ViewModel : ObservableObject
 {
     /// <summary>ウィザード上で選択された演算子。</summary>
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(SelectedOperatorLabel))]
     private DerivedFeatureOperator _selectedOperator;
+
+    /// <summary>選択中の演算子の表示名（画面の「選択中」表示用）。</summary>
+    public string SelectedOperatorLabel => DerivedFeatureLabels.GetLabel(SelectedOperator);
 
     /// <summary>演算子選択カードの一覧。</summary>
     public IReadOnlyList<FeatureWizardOperatorCard> Cards { get; } =
