@@ -17,6 +17,7 @@ using GalreMex.Services.Voting;
 using GalreMex.Services.WeeklyPrediction;
 using GalreMex.Services.WeeklyPrediction.Models;
 using GalreMex.ViewModels.Prediction.Components;
+using GalreMex.ViewModels.Voting;
 using Serilog;
 
 namespace GalreMex.ViewModels.Prediction;
@@ -42,6 +43,7 @@ public partial class PredictionTabViewModel : ObservableObject, IDisposable
     private readonly PredictionTodayListBuilder _todayList;
     private readonly PredictionWorkspaceLifecycle _lifecycle;
     private readonly PredictionRaceStartTimeResolver _startTimes;
+    private readonly ManualVotingContext? _votingContext;
     private bool _disposed;
 
     public PredictionModelSelector ModelSelector { get; }
@@ -49,6 +51,12 @@ public partial class PredictionTabViewModel : ObservableObject, IDisposable
     public PredictionResultManager Results { get; }
     public PredictionProgressTracker Progress { get; }
     public ProbabilityCalibrationManager Calibration { get; }
+
+    /// <summary>表示中の結果から共有カートへ単勝の買い目を足す</summary>
+    public VotingPanelManager Voting { get; }
+
+    /// <summary>共有カートの買い目ウィンドウ（要約と配分方式。なければ null）</summary>
+    public BetSlipViewModel? BetSlip { get; }
 
     /// <summary>当日イベント通知とイベントログ</summary>
     public PredictionNotificationCoordinator Notifications { get; }
@@ -80,6 +88,27 @@ public partial class PredictionTabViewModel : ObservableObject, IDisposable
     [ObservableProperty] private bool _stakingControlsExpanded;
     [ObservableProperty] private string _lastAutoRefreshText = string.Empty;
 
+    /// <summary>出馬表（true）と予想印（false）のどちらを見せるか</summary>
+    [ObservableProperty] private bool _isEntryTableMode;
+
+    /// <summary>予想の表で選んでいる馬（「+ 追加」で買い目に足す）</summary>
+    [ObservableProperty] private HorsePredictionItem? _selectedHorse;
+
+    /// <summary>買い目金額の計算モード（画面の選択を保つだけで、推奨額の計算には使わない）</summary>
+    [ObservableProperty] private PredictionCalculationMode _selectedCalculationMode;
+
+    /// <summary>無料出走表（画面の選択を保つだけで、推奨額の計算には使わない）</summary>
+    [ObservableProperty] private bool _isBudgetOnlyEntry;
+
+    /// <summary>資金配分の方式（画面の選択を保つだけで、推奨額は Kelly で計算する）</summary>
+    [ObservableProperty] private StakingStrategyMode _stakingMode;
+
+    /// <summary>投票操作支援へ渡した投票の流れが、まだ終わっていないか</summary>
+    [ObservableProperty] private bool _hasPendingVoteFlow;
+
+    /// <summary>投票の状態表示（投票ゲートで止まったときはゲートの理由）</summary>
+    [ObservableProperty] private string _votingStatus = "投票: 未実施";
+
     public PredictionTabViewModel(
         IPredictionService predictionService,
         IRcvnSyncService rcvnSyncService,
@@ -101,7 +130,9 @@ public partial class PredictionTabViewModel : ObservableObject, IDisposable
         IJvLinkAvailability? jvLinkAvailability = null,
         IModelSelectionStore? modelSelectionStore = null,
         IModelCatalog? modelCatalog = null,
-        VoteHistoryStore? voteHistoryStore = null)
+        VoteHistoryStore? voteHistoryStore = null,
+        ManualVotingContext? votingContext = null,
+        BetSlipViewModel? betSlip = null)
     {
         ArgumentNullException.ThrowIfNull(predictionService);
         _rcvnSyncService = rcvnSyncService ?? throw new ArgumentNullException(nameof(rcvnSyncService));
@@ -156,6 +187,17 @@ public partial class PredictionTabViewModel : ObservableObject, IDisposable
             () => _navigator.LastRefreshSucceeded,
             _sync, Notifications, _followUp, _session);
         _startTimes = new PredictionRaceStartTimeResolver(_rcvnSyncService, Results);
+        RaceList.DateSelectionRequested = _navigator.OnUserDateSelected;
+
+        _votingContext = votingContext;
+        BetSlip = betSlip;
+        Voting = new VotingPanelManager(
+            votingContext?.BetSlipCart ?? new BetSlipCart(),
+            votingContext?.OpenBetSlip,
+            _startTimes.GetRaceStartTime,
+            () => ModelSelector.SelectedModel?.Name);
+        // DisplayResult fills HorsePredictions after CurrentResult, so the panel follows the list itself.
+        Results.HorsePredictions.CollectionChanged += OnHorsePredictionsChanged;
 
         _stakingSettings?.RefreshInto(
             v => KellyBankroll = v,
@@ -176,6 +218,31 @@ public partial class PredictionTabViewModel : ObservableObject, IDisposable
         _session.PropertyChanged += OnSessionPropertyChanged;
         _modelCatalog.Changed += OnModelCatalogChanged;
         Results.ResultsReplaced += OnResultsReplaced;
+        RaceList.PropertyChanged += OnRaceListPropertyChanged;
+        Progress.PropertyChanged += OnRunStateChanged;
+        Results.PropertyChanged += OnRunStateChanged;
+        if (BetSlip is not null) BetSlip.PropertyChanged += OnBetSlipPropertyChanged;
+    }
+
+    /// <summary>全レース自動予測: 入れると選べる全レースを選んで追従し（追従中は発表に合わせて自動予測する）、外すと選択を外す。</summary>
+    public bool AutoPredictChecked
+    {
+        get => RaceList.IsFollowingAllRaces;
+        set
+        {
+            if (value) RaceList.SelectAll();
+            else RaceList.ClearSelection();
+        }
+    }
+
+    /// <summary>Kelly買付: 買い目ウィンドウの配分方式を推奨賭け金比（ケリー）にする（外すと均等額）。</summary>
+    public bool PurchaseByKellyButtonChecked
+    {
+        get => BetSlip?.SelectedMode == BetSlipAllocationMode.Kelly;
+        set
+        {
+            if (BetSlip is not null) BetSlip.SelectedMode = value ? BetSlipAllocationMode.Kelly : BetSlipAllocationMode.Equal;
+        }
     }
 
     /// <summary>予測の状態表示</summary>
@@ -186,6 +253,12 @@ public partial class PredictionTabViewModel : ObservableObject, IDisposable
 
     /// <summary>レース一覧の処理進捗（実行中は更新ボタンを止める）</summary>
     public PredictionProgressTracker RacesProcessingProgress => Progress;
+
+    /// <summary>予測中で、表示できる結果がない（画面を覆って進捗を出す）</summary>
+    public bool IsLoading => Progress.IsRunning && !Results.HasResult;
+
+    /// <summary>予測中で、前の結果を表示したまま次の予測を用意している</summary>
+    public bool IsPreparingNextPrediction => Progress.IsRunning && Results.HasResult;
 
     /// <summary>表示中の結果のモデル名</summary>
     public string? ResultModelName => Results.CurrentResult?.ModelName;
@@ -243,6 +316,31 @@ public partial class PredictionTabViewModel : ObservableObject, IDisposable
     }
 
     [RelayCommand]
+    private void SwitchToEntryTableMode() => IsEntryTableMode = true;
+
+    [RelayCommand]
+    private void SwitchToPredictionMode() => IsEntryTableMode = false;
+
+    /// <summary>
+    /// 投票実行: 投票ゲート（即時投票）を通れば、カートの買い目を投票操作支援（買い目ウィンドウ）へ渡す。
+    /// 通らなければゲートの理由を表示して止まる。
+    /// </summary>
+    [RelayCommand]
+    private void ExecuteVote()
+    {
+        if (_votingContext is null) return;
+        var gate = _votingContext.EvaluateGate();
+        if (!gate.IsAvailable)
+        {
+            VotingStatus = gate.DisabledReason;
+            return;
+        }
+        HasPendingVoteFlow = true;
+        VotingStatus = "投票: 投票操作支援で確認待ち";
+        _votingContext.OpenBetSlip();
+    }
+
+    [RelayCommand]
     private void RefreshModels()
     {
         _modelCatalog.Refresh();
@@ -280,7 +378,11 @@ public partial class PredictionTabViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>投票の流れが終わったことを知らせる（投票パネルから呼ぶ）。</summary>
-    public void NotifyVoteFlowCompleted() => VoteFlowCompleted?.Invoke(this, EventArgs.Empty);
+    public void NotifyVoteFlowCompleted()
+    {
+        HasPendingVoteFlow = false;
+        VoteFlowCompleted?.Invoke(this, EventArgs.Empty);
+    }
 
     partial void OnKellyBankrollChanged(decimal value) => OnStakingChanged(s => s.KellyBankroll = value);
     partial void OnKellyFractionPercentChanged(int value) => OnStakingChanged(s => s.KellyFractionPercent = value);
@@ -338,6 +440,26 @@ public partial class PredictionTabViewModel : ObservableObject, IDisposable
 
     private void OnModelCatalogChanged(object? sender, EventArgs e) => ModelSelector.RefreshModels(_modelCatalog.Models);
 
+    private void OnHorsePredictionsChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e) =>
+        Voting.BuildFromResult(Results.CurrentResult, Results.HorsePredictions);
+
+    private void OnRaceListPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(RaceListManager.IsFollowingAllRaces)) OnPropertyChanged(nameof(AutoPredictChecked));
+    }
+
+    private void OnRunStateChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName is not (nameof(PredictionProgressTracker.IsRunning) or nameof(PredictionResultManager.HasResult))) return;
+        OnPropertyChanged(nameof(IsLoading));
+        OnPropertyChanged(nameof(IsPreparingNextPrediction));
+    }
+
+    private void OnBetSlipPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(BetSlipViewModel.SelectedMode)) OnPropertyChanged(nameof(PurchaseByKellyButtonChecked));
+    }
+
     public void Dispose()
     {
         if (_disposed) return;
@@ -346,6 +468,12 @@ public partial class PredictionTabViewModel : ObservableObject, IDisposable
         _session.PropertyChanged -= OnSessionPropertyChanged;
         _modelCatalog.Changed -= OnModelCatalogChanged;
         Results.ResultsReplaced -= OnResultsReplaced;
+        Results.HorsePredictions.CollectionChanged -= OnHorsePredictionsChanged;
+        RaceList.PropertyChanged -= OnRaceListPropertyChanged;
+        Progress.PropertyChanged -= OnRunStateChanged;
+        Results.PropertyChanged -= OnRunStateChanged;
+        if (BetSlip is not null) BetSlip.PropertyChanged -= OnBetSlipPropertyChanged;
+        Voting.Detach();
         _session.Cancel();
         _lifecycle.Dispose();
         _followUp.Dispose();

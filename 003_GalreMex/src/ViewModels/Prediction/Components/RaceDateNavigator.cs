@@ -144,7 +144,7 @@ public sealed class RaceDateNavigator
         }
     }
 
-    private static DateTime ChooseTargetDate(IReadOnlyList<DateTime> dates, DateTime? preferredDate)
+    internal static DateTime ChooseTargetDate(IReadOnlyList<DateTime> dates, DateTime? preferredDate)
     {
         // The preferred day wins only if it is still in the list. Otherwise the earliest day from
         // today on is used, else the latest. For example, with days 3/1, 3/8 and 3/15 and today

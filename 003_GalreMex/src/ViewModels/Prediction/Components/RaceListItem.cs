@@ -257,6 +257,65 @@ public partial class RaceListItem : ObservableObject
     /// <summary>統計情報があるか</summary>
     public bool HasStatistics => IsPredicted;
 
+    /// <summary>ヒートレベル 0〜3 の背景色（寒色→暖色）。</summary>
+    private static readonly string[] HeatColors = ["#E3F2FD", "#FFF9C4", "#FFE0B2", "#FFCDD2"];
+
+    /// <summary>状態から作る表示用の値（状態が変わるたびに通知し直す）。</summary>
+    private static readonly string[] DisplayPropertyNames =
+    [
+        nameof(Cell10), nameof(Cell15), nameof(Cell20), nameof(Cell25),
+        nameof(RowBackgroundBrush), nameof(ResultIcon), nameof(ResultBrush), nameof(ResultTooltip),
+    ];
+
+    /// <summary>距離帯の列（0〜3 = 1000/1500/2000/2500m 付近）。ちょうど中間の距離は長い方の列に入る。</summary>
+    private int DistanceBand => System.Math.Clamp((RaceData.Kyori - 750) / 500, 0, 3);
+
+    /// <summary>1000m 付近の列</summary>
+    public RaceListCell Cell10 => CellOf(0);
+    /// <summary>1500m 付近の列</summary>
+    public RaceListCell Cell15 => CellOf(1);
+    /// <summary>2000m 付近の列</summary>
+    public RaceListCell Cell20 => CellOf(2);
+    /// <summary>2500m 付近の列</summary>
+    public RaceListCell Cell25 => CellOf(3);
+
+    private RaceListCell CellOf(int band) => band != DistanceBand
+        ? RaceListCell.Empty
+        : new(this, DistanceDisplay, IsPredicted ? HeatColors[System.Math.Clamp(HeatLevel, 0, 3)] : "Transparent", "#1E88E5", IsSelected);
+
+    /// <summary>行の背景色（予測できないレースは灰色）</summary>
+    public string RowBackgroundBrush => IsGrayedOut ? "#EEEEEE" : "White";
+
+    /// <summary>結果列の記号: 中止 ×、プラン制限 🔒、ほかの理由で予測できない －、予測済み ✓</summary>
+    public string ResultIcon =>
+        IsCancelled ? "×" : IsLockedByPlan ? "🔒" : IsGrayedOut ? "－" : IsPredicted ? "✓" : string.Empty;
+
+    /// <summary>結果列の記号の色</summary>
+    public string ResultBrush => IsCancelled ? "#C62828" : IsGrayedOut ? "#9E9E9E" : "#2E7D32";
+
+    /// <summary>結果列のツールチップ: 予測できない理由、予測済みなら統計値（どちらもなければ null）</summary>
+    public string? ResultTooltip
+    {
+        get
+        {
+            var text = IsGrayedOut ? GrayoutReason : StatisticsDisplay;
+            return text.Length > 0 ? text : null;
+        }
+    }
+
+    protected override void OnPropertyChanged(PropertyChangedEventArgs e)
+    {
+        base.OnPropertyChanged(e);
+        // IsGrayedOut covers every lock and availability flag, StatisticsDisplay every statistic and IsPredicted.
+        if (e.PropertyName is nameof(IsSelected) or nameof(IsGrayedOut) or nameof(HeatLevel) or nameof(StatisticsDisplay))
+        {
+            foreach (var name in DisplayPropertyNames)
+            {
+                base.OnPropertyChanged(new PropertyChangedEventArgs(name));
+            }
+        }
+    }
+
     /// <summary>統計情報を全クリア</summary>
     public void ClearStatistics()
     {

@@ -1028,6 +1028,36 @@ public partial class RaceListManager : ObservableObject
     public RaceListManager()
     {
         CourseColumns.CollectionChanged += (_, _) => OnPropertyChanged(nameof(FilteredVenues));
+        AvailableDates.CollectionChanged += (_, _) =>
+        {
+            OnPropertyChanged(nameof(YearOptions));
+            OnPropertyChanged(nameof(FilterYearDates));
+        };
+    }
+
+    /// <summary>年・会場バーの年の選択肢（開催日のある年、<see cref="AvailableDates"/> の並び順）。</summary>
+    public IReadOnlyList<int> YearOptions => AvailableDates.Select(d => d.Date.Year).Distinct().ToList();
+
+    /// <summary>年・会場バーの日付の選択肢（<see cref="SelectedFilterYear"/> の開催日）。選ぶと <see cref="SelectedDate"/> になる。</summary>
+    public IReadOnlyList<DateItem> FilterYearDates => AvailableDates.Where(d => d.Date.Year == SelectedFilterYear).ToList();
+
+    /// <summary>
+    /// 年・会場バーで選んでいる年（選択中の日付の年に追従する）。
+    /// 選択中の日付と違う年を選ぶと、その年の開催日を自動ナビゲーションと同じ規則
+    /// （今日以降の最初の日、なければ最終日）で選ぶ。
+    /// </summary>
+    [ObservableProperty]
+    private int? _selectedFilterYear;
+
+    partial void OnSelectedFilterYearChanged(int? value)
+    {
+        // The day list is replaced before a day of the new year is chosen, so the chosen day is among the choices.
+        OnPropertyChanged(nameof(FilterYearDates));
+        if (value is not { } year || SelectedDate?.Date.Year == year) return;
+        var dates = FilterYearDates;
+        if (dates.Count == 0) return;
+        var target = RaceDateNavigator.ChooseTargetDate(dates.Select(d => d.Date).ToList(), null);
+        SelectedDate = dates.First(d => d.Date == target);
     }
 
     /// <summary>
@@ -1078,6 +1108,7 @@ public partial class RaceListManager : ObservableObject
     /// </summary>
     partial void OnSelectedDateChanged(DateItem? value)
     {
+        if (value != null) SelectedFilterYear = value.Date.Year;
         if (_suppressDateSelectionCallback) return;
         if (value == null) return;
 

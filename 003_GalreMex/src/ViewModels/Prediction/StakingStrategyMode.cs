@@ -1,4 +1,4 @@
-namespace GalreMex.Views.Prediction;
+namespace GalreMex.ViewModels.Prediction;
 
 /// <summary>
 /// 資金配分の方式（予測タブの資金・券種調整）。
