@@ -79,7 +79,7 @@ public class PredictionPageTests
         page.ExecuteVoteCommand.Execute(null);
 
         Assert.False(gate.IsAvailable);
-        Assert.Equal(gate.DisabledReason, page.VotingStatus);
+        Assert.Equal(VotingGate.NotProPlanReason, page.VotingStatus);
         Assert.False(page.HasPendingVoteFlow);
     }
 
@@ -99,7 +99,7 @@ public class PredictionPageTests
     }
 
     [Fact]
-    public void The_year_box_offers_the_years_of_the_race_days_and_choosing_one_picks_its_day()
+    public void The_bar_offers_the_years_of_the_race_days_picks_a_day_of_the_chosen_year_and_filters_by_venue()
     {
         var list = new RaceListManager();
         var requested = new List<DateTime>();
@@ -118,6 +118,15 @@ public class PredictionPageTests
         Assert.Equal([new DateTime(2024, 12, 28)], requested);
         Assert.Equal(new DateTime(2024, 12, 28), list.SelectedDate?.Date);
         Assert.Equal([new(2024, 12, 28), new(2024, 6, 1)], list.FilterYearDates.Select(d => d.Date));
+
+        // The venue box: all venues first, then the day's; a venue the next day lacks shows all of that day.
+        list.CourseColumns.Add(new CourseRaceColumn("05"));
+        list.CourseColumns.Add(new CourseRaceColumn("08"));
+        Assert.Equal(["全会場", "東京", "京都"], list.VenuesForFilter.Select(v => v.Name));
+        list.SelectedFilterVenue = list.VenuesForFilter[2];
+        Assert.Equal(["京都"], list.FilteredVenues.Select(v => v.DisplayName));
+        list.CourseColumns.RemoveAt(1);
+        Assert.Equal(["東京"], list.FilteredVenues.Select(v => v.DisplayName));
     }
 
     [Fact]

@@ -1020,14 +1020,31 @@ public partial class RaceListManager : ObservableObject
     /// </summary>
     public ObservableCollection<CourseRaceColumn> CourseColumns { get; } = new();
 
-    /// <summary>競馬場ごとのレース（<see cref="CourseColumns"/> から作る、レース一覧の表示用）。</summary>
+    /// <summary>
+    /// 競馬場ごとのレース（<see cref="CourseColumns"/> から作る、レース一覧の表示用）。
+    /// 年・会場バーで選んだ会場がこの日にあればその会場だけ、なければ全会場。
+    /// </summary>
     public IReadOnlyList<VenueRaces> FilteredVenues => CourseColumns
+        .Where(c => SelectedFilterVenue?.JyoCd is not { } jyoCd || CourseColumns.All(x => x.JyoCd != jyoCd) || c.JyoCd == jyoCd)
         .Select(c => new VenueRaces(c.CourseName, c.RaceSlots.Where(r => r != null).ToList()))
         .ToList();
 
+    /// <summary>年・会場バーの会場の選択肢（先頭は全会場、続いて選択中の日の会場）。</summary>
+    public IReadOnlyList<VenueFilterOption> VenuesForFilter =>
+        [VenueFilterOption.All, .. CourseColumns.Select(c => new VenueFilterOption(c.CourseName, c.JyoCd))];
+
+    /// <summary>年・会場バーで選んでいる会場（null は全会場）。</summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(FilteredVenues))]
+    private VenueFilterOption? _selectedFilterVenue = VenueFilterOption.All;
+
     public RaceListManager()
     {
-        CourseColumns.CollectionChanged += (_, _) => OnPropertyChanged(nameof(FilteredVenues));
+        CourseColumns.CollectionChanged += (_, _) =>
+        {
+            OnPropertyChanged(nameof(VenuesForFilter));
+            OnPropertyChanged(nameof(FilteredVenues));
+        };
         AvailableDates.CollectionChanged += (_, _) =>
         {
             OnPropertyChanged(nameof(YearOptions));
