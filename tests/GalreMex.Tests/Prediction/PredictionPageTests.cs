@@ -66,6 +66,11 @@ public class PredictionPageTests
         Assert.Equal(open, results.Select(r => r.RaceId).Order());
         Assert.All(results, r => Assert.True(r.IsSuccess, r.ErrorMessage));
         Assert.All(races.Where(r => !r.IsLockedByPlan), r => Assert.Equal("✓", r.ResultIcon));
+
+        // Clicking another predicted race in the list shows its result.
+        var other = races.First(r => !r.IsLockedByPlan && r.RaceId != page.Results.CurrentResult?.RaceId);
+        page.RaceList.SelectRaceForDisplay(other);
+        Assert.Equal(other.RaceId, page.Results.CurrentResult?.RaceId);
     }
 
     [Fact]

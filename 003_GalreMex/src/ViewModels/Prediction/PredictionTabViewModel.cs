@@ -219,6 +219,7 @@ public partial class PredictionTabViewModel : ObservableObject, IDisposable
         _modelCatalog.Changed += OnModelCatalogChanged;
         Results.ResultsReplaced += OnResultsReplaced;
         RaceList.PropertyChanged += OnRaceListPropertyChanged;
+        RaceList.RaceDisplayRequested += OnRaceDisplayRequested;
         Progress.PropertyChanged += OnRunStateChanged;
         Results.PropertyChanged += OnRunStateChanged;
         if (BetSlip is not null) BetSlip.PropertyChanged += OnBetSlipPropertyChanged;
@@ -448,6 +449,9 @@ public partial class PredictionTabViewModel : ObservableObject, IDisposable
         if (e.PropertyName == nameof(RaceListManager.IsFollowingAllRaces)) OnPropertyChanged(nameof(AutoPredictChecked));
     }
 
+    /// <summary>レース一覧で選んだレースに予測結果があれば、それを表示する。</summary>
+    private void OnRaceDisplayRequested(object? sender, RaceDisplayRequestedEventArgs e) => Results.NavigateToRace(e.Item.RaceId);
+
     private void OnRunStateChanged(object? sender, PropertyChangedEventArgs e)
     {
         if (e.PropertyName is not (nameof(PredictionProgressTracker.IsRunning) or nameof(PredictionResultManager.HasResult))) return;
@@ -470,6 +474,7 @@ public partial class PredictionTabViewModel : ObservableObject, IDisposable
         Results.ResultsReplaced -= OnResultsReplaced;
         Results.HorsePredictions.CollectionChanged -= OnHorsePredictionsChanged;
         RaceList.PropertyChanged -= OnRaceListPropertyChanged;
+        RaceList.RaceDisplayRequested -= OnRaceDisplayRequested;
         Progress.PropertyChanged -= OnRunStateChanged;
         Results.PropertyChanged -= OnRunStateChanged;
         if (BetSlip is not null) BetSlip.PropertyChanged -= OnBetSlipPropertyChanged;
