@@ -53,10 +53,8 @@ public partial class App : Application
         static bool Preload(RuntimeKind kind)
         {
             var dir = GpuPluginPaths.GetInstallDir(kind);
-            var version = LibtorchRuntimeInventory.TryGetUsableVersion(dir, kind);
-            return version is not null
-                && (string.IsNullOrWhiteSpace(LibtorchRuntimeInventory.BuildLibtorchPackVersion)
-                    || LibtorchRuntimeInventory.Matches(version, LibtorchRuntimeInventory.BuildLibtorchPackVersion))
+            return LibtorchRuntimeInventory.IsUsableOnDisk(
+                    LibtorchRuntimeInventory.TryGetVersionUsableForTorchSharp(dir, kind), LibtorchRuntimeInventory.BuildLibtorchPackVersion!)
                 && NativeLibrary.TryLoad(Path.Combine(dir, LibtorchRuntimeInventory.TorchSharpRequiredDll), out _)
                 && NativeLibrary.TryLoad(Path.Combine(dir, GpuPluginPaths.RepresentativeDll(kind)), out _);
         }

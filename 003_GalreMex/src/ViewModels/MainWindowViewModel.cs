@@ -317,9 +317,8 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
         _subscriptions.SubscribeAction<DataSyncViewModel>(
             DataSync, nameof(DataSyncViewModel.SyncCompleted), OnSyncCompleted);
 
-        // 起動時の同期状況確認と、DB にある年をデータ閲覧に並べる。
+        // 起動時の同期状況確認。セットアップ済みなら SyncCompleted で DB にある年をデータ閲覧に並べる。
         Infrastructure.TaskExtensions.SafeFireAndForget(DataSync.CheckSyncStatusCommand.ExecuteAsync(null), "MainWindowViewModel");
-        _childLifecycle.LoadAvailableYears();
 
         // 各タブの非同期初期化を開始する（例外はロギングされる）
         Infrastructure.TaskExtensions.SafeFireAndForget(_childLifecycle.InitializePredictionAsync(), "MainWindowViewModel");

@@ -137,7 +137,7 @@ public static class LibtorchRuntimeInventory
     /// <summary>
     /// <see cref="TryGetUsableVersion"/> の条件に加え、<see cref="TorchSharpRequiredDll"/> も存在するときの VERSION.txt（満たさないなら null）。
     /// </summary>
-    private static string? TryGetVersionUsableForTorchSharp(string? dir, RuntimeKind kind)
+    internal static string? TryGetVersionUsableForTorchSharp(string? dir, RuntimeKind kind)
     {
         var version = TryGetUsableVersion(dir, kind);
         if (version is null)
@@ -274,7 +274,7 @@ public static class LibtorchRuntimeInventory
     };
 
     /// <summary>配置済みの版が使える状態か（起動時スナップショットではなく、現在ディスク上にある版だけで判定。想定版が空なら配置されていれば使える）。</summary>
-    private static bool IsUsableOnDisk(string? installedVersion, string expectedVersion)
+    internal static bool IsUsableOnDisk(string? installedVersion, string expectedVersion)
         => installedVersion is not null && (string.IsNullOrWhiteSpace(expectedVersion) || Matches(installedVersion, expectedVersion));
 
     /// <summary>配置済み libtorch のバージョンがビルドに同梱した版と一致するか（大文字小文字は無視）。</summary>

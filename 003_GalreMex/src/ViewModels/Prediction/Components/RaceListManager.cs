@@ -1024,8 +1024,9 @@ public partial class RaceListManager : ObservableObject
     /// 競馬場ごとのレース（<see cref="CourseColumns"/> から作る、レース一覧の表示用）。
     /// 年・会場バーで選んだ会場がこの日にあればその会場だけ、なければ全会場。
     /// </summary>
-    public IReadOnlyList<VenueRaces> FilteredVenues => CourseColumns
-        .Where(c => SelectedFilterVenue?.JyoCd is not { } jyoCd || CourseColumns.All(x => x.JyoCd != jyoCd) || c.JyoCd == jyoCd)
+    public IReadOnlyList<VenueRaces> FilteredVenues => (CourseColumns.Any(c => c.JyoCd == SelectedFilterVenue?.JyoCd)
+            ? CourseColumns.Where(c => c.JyoCd == SelectedFilterVenue?.JyoCd)
+            : CourseColumns)
         .Select(c => new VenueRaces(c.CourseName, c.RaceSlots.Where(r => r != null).ToList()))
         .ToList();
 
