@@ -175,6 +175,9 @@ public sealed partial class Win5TabViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private Win5HorseSortOrder _selectedSortOrder = Win5HorseSortOrder.Umaban;
 
+    /// <summary>モデルが存在するかどうか</summary>
+    public bool HasAnyModel => _modelCatalog.HasAnyModel;
+
     /// <summary>WIN5 の予測・最適化を使えるプランか (未供給は使えない)。</summary>
     public bool CanUseWin5 => _featureGate?.CanWin5 == true;
 
@@ -272,6 +275,9 @@ public sealed partial class Win5TabViewModel : ObservableObject, IDisposable
     [RelayCommand]
     private Task RefreshRealtimeDataAsync() => _realtime.RefreshRealtimeDataAsync();
 
+    [RelayCommand]
+    private Task RefreshResultsAsync() => _info.RefreshResultsAsync();
+
     [RelayCommand(CanExecute = nameof(HasPredictionResult))]
     private void ShowCombinations()
     {
@@ -332,6 +338,7 @@ public sealed partial class Win5TabViewModel : ObservableObject, IDisposable
     {
         ModelSelector.RefreshModels(_modelCatalog.Models);
         NoHorseWeightModelSelector.RefreshModels(_modelCatalog.Models);
+        OnPropertyChanged(nameof(HasAnyModel));
     }
 
     public void Dispose()
