@@ -2,9 +2,7 @@ using GalreMex.Services;
 using GalreMex.Tests.Shell;
 using JvLinkWrapper.Core;
 using Microsoft.Extensions.DependencyInjection;
-using Nordatra.WpfFoundation.Events;
 using Nordatra.WpfFoundation.Services;
-using GalreMex.Services.Events;
 using GalreMex.Services.Sync;
 using GalreMex.Services.WeeklyPrediction;
 using JvLinkWrapper.Models;
@@ -12,6 +10,7 @@ using JvLinkWrapper.Protocol;
 using JvLinkWrapper.Protocol.Messages;
 using Nordatra.WpfFoundation.Threading;
 using Nordatra.WpfFoundation.ViewModels;
+using GalreMex.ViewModels.Prediction;
 
 namespace GalreMex.Tests.DataSync;
 
@@ -126,26 +125,40 @@ public class RaceDataJobsTests
     }
 
     [Fact]
-    public async Task Race_day_notices_of_the_data_folder_reach_the_prediction_event_handler_from_the_start()
+    public async Task Race_day_notices_of_the_data_folder_reach_the_prediction_tab_from_the_start_which_shows_them_until_dismissed()
     {
         using var folder = new ProgramFolder();
-        using var services = AppServices.Build(folder.Root).BuildServiceProvider();
+        // The prediction tab's UI services as App adds them, in their non-WPF form.
+        var collection = folder.BuildServicesWithTrainingStoresHere();
+        collection.AddSingleton<IDispatcher, InlineDispatcher>();
+        collection.AddSingleton<IDialogService, NoDialogs>();
+        collection.AddSingleton<IWindowFactory>(sp => new WindowFactory(sp));
+        using var services = collection.BuildServiceProvider();
         await Orchestrator(services, new ScriptedUser()).SyncDataAsync();
         var jvLink = services.GetRequiredService<JvLinkCoreClient>();
         await jvLink.SyncRealtimeHorseWeightAsync("20251004");
         await jvLink.SyncRealtimeRaceMeetingAsync("20251004");
-        var handler = new PredictionEventHandler(services.GetRequiredService<IEventService>(), new InlineDispatcher());
+        var notices = ActivatorUtilities.CreateInstance<PredictionTabViewModel>(services).Notifications;
 
-        await handler.StartAsync();
+        // As the tab's activation starts the event watch.
+        await notices.EnsureStartedAsync();
 
-        Assert.True(handler.IsSubscribed);
-        var events = handler.PendingEvents;
+        var events = notices.PendingEvents;
         // Every weight, jockey change, weather, course change and scratch of the sample; payouts and
         // start-time changes are no prediction events.
         Assert.Equal(48 + 8 + 8 + 4 + 8, events.Count);
         Assert.Equal(RaceId, events.First(e => e.RaceId == RaceId && e.HorseWeights != null).HorseWeights!.RaceId);
         Assert.Contains(events, e => e.Description == "2025/10/04 東京3R 1番 騎手変更: 鳴海→星野原翔");
-        await handler.StopAsync();
+
+        // The tab's notice: a warning that names the latest races and offers a new prediction.
+        Assert.True(notices.ShowEventNotification);
+        Assert.Equal(("⚠", "再予測"), (notices.EventNotificationGlyph, notices.EventNotificationActionLabel));
+        Assert.StartsWith("未反映情報（当日変更あり）: 2025/10/12 東京2R: 馬体重発表・出走取消・競走除外 / ", notices.EventNotificationMessage);
+
+        notices.ClearPendingEvents();
+        Assert.False(notices.ShowEventNotification);
+        Assert.Empty(events);
+        notices.Dispose();
     }
 
     private sealed class InlineDispatcher : IDispatcher
@@ -153,5 +166,13 @@ public class RaceDataJobsTests
         public void BeginInvoke(Action action) => action();
         public void Invoke(Action action) => action();
         public bool CheckAccess() => true;
+    }
+
+    private sealed class NoDialogs : IDialogService
+    {
+        public bool Confirm(string message, string title) => false;
+        public void ShowError(string message, string title) { }
+        public void ShowWarning(string message, string title) { }
+        public void ShowInfo(string message, string title) { }
     }
 }

@@ -1,8 +1,10 @@
 using GalreMex.Services.EdgeFinder;
 using GalreMex.Services.EdgeFinder.Models;
 using GalreMex.Services.ExpectedValue;
+using GalreMex.Services.ExpectedValue.Models;
 using GalreMex.Services.Query;
 using GalreMex.Services.WeeklyPrediction.Models;
+using GalreMex.ViewModels.Prediction;
 
 namespace GalreMex.Tests.Prediction;
 
@@ -35,5 +37,28 @@ public class ExpectedValueJobTests
         Assert.NotEmpty(expected);
         Assert.Equal(expected, edges.Select(e => e.Combination).OrderBy(c => c));
         Assert.True(edges.Zip(edges.Skip(1)).All(p => p.First.ExpectedValue >= p.Second.ExpectedValue));
+    }
+
+    [Fact]
+    public async Task A_box_of_two_horses_leaves_only_the_exacta_bets_made_of_them()
+    {
+        const string raceId = "2025100405040101";
+        var db = await SampleRaceDb.CreateAsync();
+        var runners = (await db.GetHorsesByRaceIdAsync(raceId)).Where(h => h.Umaban > 0).ToList();
+        var horses = runners.Select(h => new HorsePrediction { Umaban = h.Umaban, NormalizedProbability = 1.0 / runners.Count }).ToList();
+        var items = new ExpectedValueCalculator(new OddsQueryService(db)).CalculateUmatan(raceId, horses).Value;
+        // The expected-value window's filter panel on the exacta tab: box mode, two horses ticked.
+        var filter = new BetFilterViewModel();
+        filter.InitializeHorses(horses);
+        filter.UpdateForTab(BetTabKind.Umatan);
+        filter.FilterMode = BetFilterMode.Box;
+        var box = filter.Horses.Skip(2).Take(2).ToList();
+        box.ForEach(h => h.IsSelected = true);
+
+        var keep = filter.BuildFilter(BetTabKind.Umatan)!;
+        var kept = items.Where(i => keep(i)).ToList();
+
+        var (a, b) = (box[0].Umaban, box[1].Umaban);
+        Assert.Equal([[a, b], [b, a]], kept.Select(i => i.HorseNumbers).OrderBy(n => n[0]));
     }
 }

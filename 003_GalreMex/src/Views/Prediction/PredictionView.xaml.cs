@@ -497,6 +497,10 @@ public partial class PredictionView : UserControl
         }
     }
 
+    /// <summary>当日変更通知の「×」: 通知を消去する</summary>
+    private void OnDismissEventNotificationClick(object sender, RoutedEventArgs e) =>
+        GetViewModel()?.Notifications.ClearPendingEvents();
+
     private void OnChangeModelRequested(object sender, RoutedEventArgs e)
     {
         var vm = GetViewModel();
