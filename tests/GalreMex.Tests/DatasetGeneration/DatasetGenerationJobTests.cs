@@ -3,9 +3,16 @@ using GalreMex.Services.DatasetGeneration;
 using GalreMex.Services.DatasetGeneration.DerivedFeatures;
 using GalreMex.Services.DatasetGeneration.ImportedFeatures;
 using GalreMex.Services.DatasetGeneration.OaiData;
+using GalreMex.Services;
 using GalreMex.Services.ModelConfig.Models;
+using GalreMex.Tests.Shell;
 using GalreMex.ViewModels;
 using GalreMex.ViewModels.Dataset;
+using GalreMex.ViewModels.Wizard;
+using JvLinkWrapper.Core;
+using JvLinkWrapper.Core.Data;
+using JvLinkWrapper.Core.Services.Handlers;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace GalreMex.Tests.DatasetGeneration;
 
@@ -140,6 +147,41 @@ public class DatasetGenerationJobTests
         Assert.NotEmpty(joined);
         Assert.All(joined, r => Assert.Equal(
             horses.IndexOf((string)r.Identifiers["KettoNum"]!) + 1.5, Convert.ToDouble(r.Features["imp_speed"]), 6));
+    }
+
+    [Fact]
+    public async Task Turf_only_in_the_wizard_narrows_its_race_count_and_the_rows_generated()
+    {
+        using var folder = new ProgramFolder();
+        await using var services = AppServices.Build(folder.Root).BuildServiceProvider();
+        await using (var session = services.GetRequiredService<JvLinkCoreClient>().BeginSyncSession())
+        {
+            Assert.True((await session.SyncAsync(JvDataSpec.Race, new SyncOptions("00000000000000", 4))).Success);
+            session.Complete();
+        }
+        var generation = services.GetRequiredService<IDatasetGenerationService>();
+        var config = HorseConfig("filter");
+        // Step 2 as the wizard's step factory makes it; the wizard writes the filters into the config on Next.
+        using var step2 = new Step2DataFilterViewModel(config, services.GetRequiredService<IRaceDataService>(), generation);
+        await step2.InitializeAsync();
+        var allCount = step2.MatchingRaceCount;
+        var all = await generation.GenerateOaiDataAsync(config, folder.PathOf("all.oaidata"));
+
+        step2.Surface.IncludeDirt = false;
+        step2.Surface.IncludeSteeplechase = false;
+        for (var waited = 0; step2.IsCountLoading; waited += 20)
+        {
+            Assert.True(waited < 10000);
+            await Task.Delay(20);
+        }
+        step2.UpdateConfig();
+        var turf = await generation.GenerateOaiDataAsync(config, folder.PathOf("turf.oaidata"));
+
+        var turfRaces = Sample("RA").Where(ra => int.Parse(Str(ra, "TrackCd")) is >= 10 and <= 22).Select(ra => Str(ra, "Id")).ToHashSet();
+        Assert.Equal((Sample("RA").Count, turfRaces.Count), (allCount, step2.MatchingRaceCount));
+        await using var reader = new OaiDataReader();
+        Assert.Equal(allCount, (await reader.ReadAllAsync(all.FilePath)).Rows.Select(r => r.RaceId).Distinct().Count());
+        Assert.Equal(turfRaces.Order(), (await reader.ReadAllAsync(turf.FilePath)).Rows.Select(r => r.RaceId).Distinct().Order());
     }
 
     internal static string FindSampleData()
