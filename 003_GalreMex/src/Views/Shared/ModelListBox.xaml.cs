@@ -89,6 +89,20 @@ namespace GalreMex.Views.Shared
         }
 
         /// <summary>
+        /// Hands the inner list's selection on to the host's SelectedItems list.
+        /// </summary>
+        private void OnInnerSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (SelectedItems is not { } target)
+                return;
+            foreach (var item in e.RemovedItems)
+                target.Remove(item);
+            foreach (var item in e.AddedItems)
+                if (!target.Contains(item))
+                    target.Add(item);
+        }
+
+        /// <summary>
         /// Passes the height through to the inner list box, NaN included.
         /// </summary>
         private static void OnGridHeightChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
