@@ -118,6 +118,7 @@ public static class AppServices
         {
             DatabaseFilePath = raceDbPath,
             DataDirectory = jvLinkDataDirectory,
+            RoutePreference = settings.JvLink.BitnessPreference.ToComBridgeRoutePreference(),
         });
         services.TryAddSingleton<JvLinkCoreClient>();
         services.TryAddSingleton<IRaceDbQuery, RaceDbQuery>();

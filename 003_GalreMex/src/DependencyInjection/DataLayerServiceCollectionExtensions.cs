@@ -84,7 +84,8 @@ public static class DataSyncServiceCollectionExtensions
             // MaintenanceState is registered by AddEvents. Without it, this argument is null.
             var maintenanceState = sp.GetService<Nordatra.WpfFoundation.Services.MaintenanceState>();
             var availability = sp.GetRequiredService<IJvLinkAvailability>();
-            return new DataSyncOrchestrator(raceDataService, () => windowFactory.CreateProgressWindowViewModel(), loggerFactory, maintenanceState, availability);
+            return new DataSyncOrchestrator(raceDataService, () => windowFactory.CreateProgressWindowViewModel(), loggerFactory, maintenanceState, availability,
+                sp.GetService<Nordatra.WpfFoundation.Services.MaintenanceStateBridge>());
         });
 
         // The interface forwards to the concrete registration above, so both resolve through the

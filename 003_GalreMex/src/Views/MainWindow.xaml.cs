@@ -64,10 +64,16 @@ public partial class MainWindow : FluentWindow
         _viewModel.SetDialogCoordinator(dialogCoordinator);
     }
 
-    /// <summary>起動時に一度、対象のお知らせを取得してお知らせバーに並べる。</summary>
-    private async void OnLoaded(object sender, RoutedEventArgs e)
+    /// <summary>起動時に一度、対象のお知らせを取得してお知らせバーに並べる。お知らせの設定が変わると並べ直す。</summary>
+    private void OnLoaded(object sender, RoutedEventArgs e)
     {
         Loaded -= OnLoaded;
+        _settings.AnnouncementSettingsChanged += (_, _) => FillAnnouncements();
+        FillAnnouncements();
+    }
+
+    private async void FillAnnouncements()
+    {
         try
         {
             var now = DateTimeOffset.Now;
@@ -75,6 +81,7 @@ public partial class MainWindow : FluentWindow
             var plan = _license?.CurrentEntitlement?.Plan ?? "guest";
             var eligible = await _announcements.GetEligibleAsync(
                 AnnouncementAppId, _viewModel.Version, plan, _settings.Announcements, now);
+            _viewModel.Announcements.Clear();
             foreach (var announcement in eligible.Where(a => _announcementSession.ShouldDisplay(a, _settings.Announcements, now)))
             {
                 _viewModel.Announcements.Add(new AnnouncementBannerViewModel(

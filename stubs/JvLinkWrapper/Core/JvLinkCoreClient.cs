@@ -31,9 +31,10 @@ public class JvLinkCoreClient : IDisposable
     }
 
     /// <summary>
-    /// 使用中の COM ブリッジ経路。JV-Link の COM サーバーが無いため経路は解決されず、常に null。
+    /// 使用中の COM ブリッジ経路。<see cref="Initialize"/> が成功するまでは null。スタンドインでは
+    /// <see cref="JvLinkCoreOptions.RoutePreference"/> の指す側（Auto はこのプロセスのビット数）を選ぶ。
     /// </summary>
-    public ComBridgeRouteInfo? SelectedComBridgeRoute => null;
+    public ComBridgeRouteInfo? SelectedComBridgeRoute { get; private set; }
 
     internal RaceDbStore Store
     {
@@ -58,9 +59,20 @@ public class JvLinkCoreClient : IDisposable
 
     /// <summary>
     /// JV-Link を初期化する (JVInit)。戻り値は JV-Link の戻り値（0 が成功）。スタンドインではデータフォルダが
-    /// あれば成功し、無ければ JV-Link が入っていない機械と同じ「未インストール」を返す。
+    /// あれば成功して経路を選び、無ければ JV-Link が入っていない機械と同じ「未インストール」を返す。
     /// </summary>
-    public int Initialize() => StandIn.IsAvailable ? 0 : ErrorCodes.NotInstalled;
+    public int Initialize()
+    {
+        if (!StandIn.IsAvailable) return ErrorCodes.NotInstalled;
+        var x64 = _options.RoutePreference switch
+        {
+            ComBridgeRoutePreference.PreferX86 => false,
+            ComBridgeRoutePreference.PreferX64 => true,
+            _ => Environment.Is64BitProcess,
+        };
+        SelectedComBridgeRoute = x64 ? new("x64", "JV-Link 64bit (スタンドイン)") : new("x86", "JV-Link 32bit (スタンドイン)");
+        return 0;
+    }
 
     /// <summary>JV-Link の版 (JVLinkVersion)。JV-Link が無い環境なので取得できない。</summary>
     public Task<string> GetJvLinkVersionAsync(CancellationToken cancellationToken = default)
@@ -179,10 +191,10 @@ public class JvLinkCoreClient : IDisposable
     private async Task<RealtimeResult> SyncRealtimeAsync(string key, IReadOnlyList<string> recordSpecs, CancellationToken ct)
     {
         ct.ThrowIfCancellationRequested();
-        if (!StandIn.IsAvailable)
+        if (StandIn.RefusalCode is int refusal)
         {
-            JvLinkErrorGuidance.TryGetUserMessage(JvLinkStandIn.UnavailableCode, out var message);
-            return new RealtimeResult(false, JvLinkStandIn.UnavailableCode, message, 0, Array.Empty<JvRecordBase>());
+            JvLinkErrorGuidance.TryGetUserMessage(refusal, out var message);
+            return new RealtimeResult(false, refusal, message, 0, Array.Empty<JvRecordBase>());
         }
         if (string.IsNullOrWhiteSpace(key) || !key.Trim().All(char.IsDigit) || key.Trim().Length < 8)
         {

@@ -39,6 +39,13 @@ internal sealed class JvLinkStandIn
     /// <summary>JV-Link が無い環境と同じ戻り値（JVInit 不可）。</summary>
     public static int UnavailableCode => ErrorCodes.NotInitialized;
 
+    /// <summary>
+    /// ダウンロード・速報の要求を断る戻り値: JV-Link が無ければ <see cref="UnavailableCode"/>、データフォルダに
+    /// MAINTENANCE という名のファイルがあればサーバーメンテナンス中 (-504)。受け付けるなら null。
+    /// </summary>
+    public int? RefusalCode => !IsAvailable ? UnavailableCode
+        : File.Exists(Path.Combine(_options.DataDirectory!, "MAINTENANCE")) ? ErrorCodes.MaintenanceDetected : null;
+
     /// <summary>種別のレコードを全件読む（ファイルが無ければ空）。</summary>
     public IReadOnlyList<JvRecordBase> Read(string recordSpec)
     {

@@ -57,11 +57,11 @@ public sealed class SyncSession : IAsyncDisposable, IDisposable
         cancellationToken.ThrowIfCancellationRequested();
         var config = DefaultDataSpecConfigs.For(spec);
 
-        if (!_client.StandIn.IsAvailable)
+        if (_client.StandIn.RefusalCode is int refusal)
         {
             _anyFailure = true;
-            Contracts.Utils.JvLinkErrorGuidance.TryGetUserMessage(JvLinkStandIn.UnavailableCode, out var message);
-            return new SyncResult { Success = false, ErrorCode = JvLinkStandIn.UnavailableCode, ErrorMessage = message };
+            Contracts.Utils.JvLinkErrorGuidance.TryGetUserMessage(refusal, out var message);
+            return new SyncResult { Success = false, ErrorCode = refusal, ErrorMessage = message };
         }
 
         // JVOpen の FROMTIME は "開始" または "開始-終了" の形

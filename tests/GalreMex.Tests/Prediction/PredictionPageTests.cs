@@ -71,6 +71,13 @@ public class PredictionPageTests
         var other = races.First(r => !r.IsLockedByPlan && r.RaceId != page.Results.CurrentResult?.RaceId);
         page.RaceList.SelectRaceForDisplay(other);
         Assert.Equal(other.RaceId, page.Results.CurrentResult?.RaceId);
+
+        // A flatter calibration reshapes the shown probabilities of that result at once, without predicting again.
+        var shown = page.Results.CurrentResult;
+        var favourite = page.Results.HorsePredictions.Max(h => h.NormalizedProbability);
+        page.Calibration.Temperature = 2.0;
+        Assert.Same(shown, page.Results.CurrentResult);
+        Assert.True(page.Results.HorsePredictions.Max(h => h.NormalizedProbability) < favourite);
     }
 
     [Fact]

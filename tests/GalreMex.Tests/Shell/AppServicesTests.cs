@@ -45,6 +45,23 @@ public class AppServicesTests
         Assert.NotNull(services.GetRequiredService<IJvLinkAvailability>());
     }
 
+    [Theory]
+    [InlineData("PreferX86", "sample-data", "x86")]
+    [InlineData("PreferX64", "sample-data", "x64")]
+    [InlineData("PreferX64", "", null)]
+    public void The_bitness_chosen_in_the_user_settings_is_the_route_jv_link_takes_once_it_initialises(
+        string preference, string dataDirectory, string? route)
+    {
+        using var folder = new ProgramFolder();
+        File.WriteAllText(folder.PathOf("user-settings.json"),
+            $$"""{ "JvLink": { "BitnessPreference": "{{preference}}" }, "Paths": { "JvLinkDataDirectory": "{{dataDirectory}}" } }""");
+        using var services = AppServices.Build(folder.Root).BuildServiceProvider();
+
+        // The start resolves JV-Link once, through its availability.
+        Assert.Equal(route != null, services.GetRequiredService<IJvLinkAvailability>().IsAvailable);
+        Assert.Equal(route, services.GetRequiredService<JvLinkCoreClient>().SelectedComBridgeRoute?.Bitness);
+    }
+
     [Fact]
     public void Loading_takes_user_settings_over_the_program_settings_migrates_the_legacy_file_and_stops_voting()
     {

@@ -29,6 +29,8 @@ namespace GalreMex.Services.Sync
         private readonly IRaceDataService _raceDataService;
         private readonly Func<ProgressWindowViewModel> _progressViewModelFactory;
         private readonly MaintenanceState? _maintenanceState;
+        /// <summary>JV-Link の戻り値を <see cref="_maintenanceState"/> へ渡す（-504 でメンテナンス中、正常な応答で解除）。</summary>
+        private readonly MaintenanceStateBridge? _maintenanceBridge;
         private readonly IJvLinkAvailability? _jvLinkAvailability;
 
         /// <summary>同期状況表示用の JV-Link 非初期化ステータス (#2230)</summary>
@@ -195,12 +197,14 @@ namespace GalreMex.Services.Sync
             Func<ProgressWindowViewModel> progressViewModelFactory,
             ILoggerFactory? loggerFactory = null,
             MaintenanceState? maintenanceState = null,
-            IJvLinkAvailability? jvLinkAvailability = null)
+            IJvLinkAvailability? jvLinkAvailability = null,
+            MaintenanceStateBridge? maintenanceBridge = null)
         {
             _raceDataService = raceDataService ?? throw new ArgumentNullException(nameof(raceDataService));
             _progressViewModelFactory = progressViewModelFactory ?? throw new ArgumentNullException(nameof(progressViewModelFactory));
             _maintenanceState = maintenanceState;
             _jvLinkAvailability = jvLinkAvailability;
+            _maintenanceBridge = maintenanceBridge;
 
             // One adapter serves as both the session factory and the setup state store for the
             // coordinator.
@@ -807,6 +811,8 @@ namespace GalreMex.Services.Sync
             try
             {
                 var result = await run(progressHandler, cts).ConfigureAwait(false);
+                // A run that is not cancelled ends in JV-Link's answer: the failing spec's code, or success.
+                if (!result.IsCancelled) _maintenanceBridge?.ReportResponseCode(result.ErrorCode ?? 0);
                 progressViewModel.NotifyCompleted(result.IsSuccess);
                 return (result.IsSuccess, result.TotalCount, result.ErrorCode, result.IsCancelled);
             }
@@ -901,6 +907,7 @@ namespace GalreMex.Services.Sync
                             DataSpecToJvDataSpec[dataSpec],
                             BuildSyncOptions(dataSpec, baseFromTime, NormalDataOption),
                             progressViewModel.CancellationToken);
+                        _maintenanceBridge?.ReportResponseCode(syncResult.ErrorCode);
 
                         // The first spec that fails stops the remaining specs, and its error code
                         // becomes the one the caller reports.
@@ -1053,6 +1060,7 @@ namespace GalreMex.Services.Sync
 
                     // Once the call succeeded, a value is assumed to be present.
                     var value = result.Value!;
+                    _maintenanceBridge?.ReportResponseCode(value.ErrorCode);
                     if (value.Success)
                     {
                         Log.Information("速報WIN5データ取得成功: {DateKey}", dateKey);

@@ -21,6 +21,8 @@ public class RcvnSyncService : IRcvnSyncService
     private readonly IRaceDbQuery _dbQuery;
     private readonly SyncSerializationGate _syncGate;
     private readonly IJvLinkAvailability? _jvLinkAvailability;
+    /// <summary>JV-Link の戻り値をメンテナンス状態へ渡す（-504 でメンテナンス中、正常な応答で解除）。</summary>
+    private readonly Nordatra.WpfFoundation.Services.MaintenanceStateBridge? _maintenanceBridge;
     private readonly ConcurrentDictionary<string, bool> _horseWeightAvailable = new();
     private readonly ConcurrentDictionary<string, bool> _oddsAvailable = new();
     private readonly ConcurrentDictionary<string, bool> _confirmedOddsRaces = new();
@@ -32,16 +34,19 @@ public class RcvnSyncService : IRcvnSyncService
     /// <param name="dbQuery">DB参照リポジトリ</param>
     /// <param name="syncGate">pipe 共有ゲート (#2200)</param>
     /// <param name="jvLinkAvailability">JV-Link 使用可否の状態 (#313)</param>
+    /// <param name="maintenanceBridge">JV-Link の戻り値を受けるメンテナンス状態の橋渡し</param>
     public RcvnSyncService(
         JvLinkCoreClient coreClient,
         IRaceDbQuery dbQuery,
         SyncSerializationGate syncGate,
-        IJvLinkAvailability? jvLinkAvailability = null)
+        IJvLinkAvailability? jvLinkAvailability = null,
+        Nordatra.WpfFoundation.Services.MaintenanceStateBridge? maintenanceBridge = null)
     {
         _coreClient = coreClient ?? throw new ArgumentNullException(nameof(coreClient));
         _dbQuery = dbQuery ?? throw new ArgumentNullException(nameof(dbQuery));
         _syncGate = syncGate ?? throw new ArgumentNullException(nameof(syncGate));
         _jvLinkAvailability = jvLinkAvailability;
+        _maintenanceBridge = maintenanceBridge;
     }
 
     /// <summary>
@@ -187,8 +192,9 @@ public class RcvnSyncService : IRcvnSyncService
     /// <summary>
     /// ResponseからSyncRealtimeDataAsyncの失敗カウント・通知を行う共通ヘルパー
     /// </summary>
-    private static void RecordSyncResponse(RealtimeSyncResult result, IRealtimeResponse response, string context, string key)
+    private void RecordSyncResponse(RealtimeSyncResult result, IRealtimeResponse response, string context, string key)
     {
+        _maintenanceBridge?.ReportResponseCode(response.ErrorCode);
         if (response.Success && response.RecordCount > 0)
             result.AnyDataUpdated = true;
 
@@ -659,6 +665,7 @@ public class RcvnSyncService : IRcvnSyncService
         {
             using var ticket = await _syncGate.AcquireAsync(ct).ConfigureAwait(false);
             var response = await _coreClient.SyncRealtimeOddsAsync(dateKey, ticket.Token);
+            _maintenanceBridge?.ReportResponseCode(response.ErrorCode);
 
             Log.Debug("[単一レースオッズ取得]（{RaceKey}）: Success={Success}, RecordCount={RecordCount}", dateKey, response.Success, response.RecordCount);
 

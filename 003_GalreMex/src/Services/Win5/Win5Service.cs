@@ -27,6 +27,8 @@ public class Win5Service : IWin5Service
     /// Optional; when absent, JV-Link is treated as available.
     /// </summary>
     private readonly IJvLinkAvailability? _jvLinkAvailability;
+    /// <summary>JV-Link の戻り値をメンテナンス状態へ渡す（-504 でメンテナンス中、正常な応答で解除）。</summary>
+    private readonly Nordatra.WpfFoundation.Services.MaintenanceStateBridge? _maintenanceBridge;
 
     /// <summary>
     /// A missing availability source means true, so syncs are attempted rather than blocked.
@@ -38,9 +40,11 @@ public class Win5Service : IWin5Service
         JvLinkCoreOptions coreOptions,
         IRaceDbQuery dbQuery,
         SyncSerializationGate syncGate,
-        IJvLinkAvailability? jvLinkAvailability = null)
+        IJvLinkAvailability? jvLinkAvailability = null,
+        Nordatra.WpfFoundation.Services.MaintenanceStateBridge? maintenanceBridge = null)
     {
         _jvLinkAvailability = jvLinkAvailability;
+        _maintenanceBridge = maintenanceBridge;
         _coreClient = coreClient ?? throw new ArgumentNullException(nameof(coreClient));
         // The options are used only for this check and are not stored, but a missing database path
         // fails construction early instead of failing later on first query.
@@ -187,6 +191,7 @@ public class Win5Service : IWin5Service
                 // gate's lifetime.
                 response = await _coreClient.SyncRealtimeWin5Async(date, ticket.Token);
             }
+            _maintenanceBridge?.ReportResponseCode(response.ErrorCode);
 
             if (!response.Success)
             {
@@ -263,6 +268,7 @@ public class Win5Service : IWin5Service
             {
                 response = await _coreClient.SyncRealtimeRaceResultAsync(date, ticket.Token);
             }
+            _maintenanceBridge?.ReportResponseCode(response.ErrorCode);
 
             if (!response.Success)
             {

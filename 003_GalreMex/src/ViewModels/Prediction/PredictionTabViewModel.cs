@@ -223,6 +223,9 @@ public partial class PredictionTabViewModel : ObservableObject, IDisposable
         Progress.PropertyChanged += OnRunStateChanged;
         Results.PropertyChanged += OnRunStateChanged;
         if (BetSlip is not null) BetSlip.PropertyChanged += OnBetSlipPropertyChanged;
+        // The confirmation closing marks the end of the vote flow; a changed calibration is applied to every result at once.
+        if (_votingContext is not null) _votingContext.Presenter.FlowCompleted += OnVoteConfirmationFlowCompleted;
+        Calibration.CalibrationChanged += OnCalibrationChanged;
     }
 
     /// <summary>全レース自動予測: 入れると選べる全レースを選んで追従し（追従中は発表に合わせて自動予測する）、外すと選択を外す。</summary>
@@ -464,6 +467,10 @@ public partial class PredictionTabViewModel : ObservableObject, IDisposable
         if (e.PropertyName == nameof(BetSlipViewModel.SelectedMode)) OnPropertyChanged(nameof(PurchaseByKellyButtonChecked));
     }
 
+    private void OnVoteConfirmationFlowCompleted(object? sender, EventArgs e) => NotifyVoteFlowCompleted();
+
+    private void OnCalibrationChanged(object? sender, EventArgs e) => _post.ApplyCalibration();
+
     public void Dispose()
     {
         if (_disposed) return;
@@ -478,6 +485,8 @@ public partial class PredictionTabViewModel : ObservableObject, IDisposable
         Progress.PropertyChanged -= OnRunStateChanged;
         Results.PropertyChanged -= OnRunStateChanged;
         if (BetSlip is not null) BetSlip.PropertyChanged -= OnBetSlipPropertyChanged;
+        if (_votingContext is not null) _votingContext.Presenter.FlowCompleted -= OnVoteConfirmationFlowCompleted;
+        Calibration.CalibrationChanged -= OnCalibrationChanged;
         Voting.Detach();
         _session.Cancel();
         _lifecycle.Dispose();

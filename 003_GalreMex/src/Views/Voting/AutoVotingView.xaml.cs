@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Interop;
 using GalreMex.ViewModels;
 using GalreMex.Views.Shared;
 using GalreMex.Services.Training.Models;
@@ -18,10 +19,18 @@ namespace GalreMex.Views.Voting {
         /// </summary>
         private AutoVotingTabViewModel? _subscribedViewModel;
 
+        /// <summary>投票モード終了の案内。モーダルダイアログ（投票確認など）の表示中は溜め、閉じた後にまとめて出す。</summary>
+        private readonly DeferredVotingNotificationQueue _terminationNotices;
+
         public AutoVotingView() {
             InitializeComponent();
             Loaded += OnLoaded;
             Unloaded += OnUnloaded;
+            _terminationNotices = new DeferredVotingNotificationQueue(
+                () => ComponentDispatcher.IsThreadModal,
+                action => Dispatcher.BeginInvoke(action),
+                message => DialogService.ShowMessage(Window.GetWindow(this), message, "投票モードの終了", MessageBoxButton.OK, MessageBoxImage.Information));
+            ComponentDispatcher.LeaveThreadModal += (_, _) => _terminationNotices.OnThreadModalEnded();
         }
 
         /// <summary>
@@ -91,6 +100,7 @@ namespace GalreMex.Views.Voting {
                 vm.VotingModeActivationSucceeded += OnVotingModeActivationSucceeded;
                 vm.VotingModeActivationFailed += OnVotingModeActivationFailed;
                 vm.ModelChangeEndsVotingModeConfirmationRequested += OnModelChangeEndsVotingModeConfirmationRequested;
+                vm.VotingModeTerminationNotificationRequested += OnVotingModeTerminationNotificationRequested;
                 _subscribedViewModel = vm;
 
                 // Navigation runs only after the subscriptions, so confirmation requests raised
@@ -117,6 +127,7 @@ namespace GalreMex.Views.Voting {
             vm.VotingModeActivationSucceeded -= OnVotingModeActivationSucceeded;
             vm.VotingModeActivationFailed -= OnVotingModeActivationFailed;
             vm.ModelChangeEndsVotingModeConfirmationRequested -= OnModelChangeEndsVotingModeConfirmationRequested;
+            vm.VotingModeTerminationNotificationRequested -= OnVotingModeTerminationNotificationRequested;
         }
 
         /// <summary>
@@ -181,6 +192,10 @@ namespace GalreMex.Views.Voting {
 
         private void OnVotingModeActivationFailed(object? sender, string message) {
             DialogService.ShowMessage(Window.GetWindow(this), message, "投票モードを有効化できませんでした", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+
+        private void OnVotingModeTerminationNotificationRequested(object? sender, string message) {
+            _terminationNotices.Notify(message);
         }
     }
 }
