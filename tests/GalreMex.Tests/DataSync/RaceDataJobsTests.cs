@@ -10,7 +10,7 @@ using JvLinkWrapper.Protocol;
 using JvLinkWrapper.Protocol.Messages;
 using Nordatra.WpfFoundation.Threading;
 using Nordatra.WpfFoundation.ViewModels;
-using GalreMex.ViewModels.Prediction;
+using GalreMex.Tests.Prediction;
 
 namespace GalreMex.Tests.DataSync;
 
@@ -29,7 +29,8 @@ public class RaceDataJobsTests
     private static DataSyncOrchestrator Orchestrator(IServiceProvider services, ScriptedUser user)
     {
         var orchestrator = new DataSyncOrchestrator(services.GetRequiredService<IRaceDataService>(), () => new ProgressWindowViewModel(),
-            null, services.GetService<MaintenanceState>(), services.GetRequiredService<IJvLinkAvailability>());
+            null, services.GetService<MaintenanceState>(), services.GetRequiredService<IJvLinkAvailability>(),
+            services.GetService<MaintenanceStateBridge>());
         orchestrator.SetUserInteraction(user);
         return orchestrator;
     }
@@ -129,16 +130,12 @@ public class RaceDataJobsTests
     {
         using var folder = new ProgramFolder();
         // The prediction tab's UI services as App adds them, in their non-WPF form.
-        var collection = folder.BuildServicesWithTrainingStoresHere();
-        collection.AddSingleton<IDispatcher, InlineDispatcher>();
-        collection.AddSingleton<IDialogService, NoDialogs>();
-        collection.AddSingleton<IWindowFactory>(sp => new WindowFactory(sp));
-        using var services = collection.BuildServiceProvider();
+        using var services = PredictionPageTests.PageServices(folder);
         await Orchestrator(services, new ScriptedUser()).SyncDataAsync();
         var jvLink = services.GetRequiredService<JvLinkCoreClient>();
         await jvLink.SyncRealtimeHorseWeightAsync("20251004");
         await jvLink.SyncRealtimeRaceMeetingAsync("20251004");
-        var notices = ActivatorUtilities.CreateInstance<PredictionTabViewModel>(services).Notifications;
+        var notices = PredictionPageTests.Page(services).Notifications;
 
         // As the tab's activation starts the event watch.
         await notices.EnsureStartedAsync();
@@ -159,20 +156,5 @@ public class RaceDataJobsTests
         Assert.False(notices.ShowEventNotification);
         Assert.Empty(events);
         notices.Dispose();
-    }
-
-    private sealed class InlineDispatcher : IDispatcher
-    {
-        public void BeginInvoke(Action action) => action();
-        public void Invoke(Action action) => action();
-        public bool CheckAccess() => true;
-    }
-
-    private sealed class NoDialogs : IDialogService
-    {
-        public bool Confirm(string message, string title) => false;
-        public void ShowError(string message, string title) { }
-        public void ShowWarning(string message, string title) { }
-        public void ShowInfo(string message, string title) { }
     }
 }

@@ -18,7 +18,7 @@ namespace GalreMex.Tests.Prediction;
 /// </summary>
 public class PredictionPageTests
 {
-    private static ServiceProvider PageServices(ProgramFolder folder)
+    internal static ServiceProvider PageServices(ProgramFolder folder)
     {
         var collection = folder.BuildServicesWithTrainingStoresHere();
         collection.AddSingleton<IDispatcher, InlineDispatcher>();
@@ -28,7 +28,7 @@ public class PredictionPageTests
     }
 
     /// <summary>Made as the container makes it, but not owned by it: disposing the tab stops a DispatcherTimer (WPF).</summary>
-    private static PredictionTabViewModel Page(IServiceProvider services) =>
+    internal static PredictionTabViewModel Page(IServiceProvider services) =>
         ActivatorUtilities.CreateInstance<PredictionTabViewModel>(services);
 
     [Fact]
@@ -165,13 +165,6 @@ public class PredictionPageTests
         Assert.Equal(("🔒", "プラン制限により予想できません", "#EEEEEE"), (race.ResultIcon, race.ResultTooltip, race.RowBackgroundBrush));
         race.IsCancelled = true;
         Assert.Equal(("×", "レース中止"), (race.ResultIcon, race.ResultTooltip));
-    }
-
-    private sealed class InlineDispatcher : IDispatcher
-    {
-        public void BeginInvoke(Action action) => action();
-        public void Invoke(Action action) => action();
-        public bool CheckAccess() => true;
     }
 
     private sealed class DecliningDialogs : IDialogService

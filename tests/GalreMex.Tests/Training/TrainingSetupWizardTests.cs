@@ -51,11 +51,4 @@ public class TrainingSetupWizardTests
         Assert.Equal("6. 確認", wizard.Steps.Single(s => s.IsCurrent).Label);
         Assert.False(wizard.NextCommand.CanExecute(null));
     }
-
-    private sealed class InlineDispatcher : IDispatcher
-    {
-        public void BeginInvoke(Action action) => action();
-        public void Invoke(Action action) => action();
-        public bool CheckAccess() => true;
-    }
 }
