@@ -36,7 +36,7 @@ public sealed class VoteHistoryEntry
     [JsonProperty(Required = Required.Always)]
     public VoteResultStatus Status { get; set; }
     public string Message { get; set; } = string.Empty;
-    [JsonProperty(Required = Required.Always)]
+    [JsonProperty(Required = Required.DisallowNull)]
     public List<string> TicketSummaries { get; set; } = new();
     public DateTime VotedAtUtc { get; set; }
     public string? ModelName { get; set; }
