@@ -208,7 +208,7 @@ public class RaceGranularityExtractor : BaseDataExtractor
                 schema.IdentifierColumns.Add(col);
             }
 
-            foreach (var key in columns.AnalysisData.Where(IsHorseColumn))
+            foreach (var key in columns.AnalysisData.Where(k => IsHorseColumn(k) && k != "ExistsFlag"))
             {
                 var col = CreateColumnDefinition(key, transformations);
                 col.Name = prefix + ColumnKeys.GetDisplayName(key);
