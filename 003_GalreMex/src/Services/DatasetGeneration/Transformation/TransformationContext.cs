@@ -1,3 +1,4 @@
+using System.Globalization;
 using GalreMex.Services.DatasetGeneration.Models;
 using GalreMex.Services.DatasetGeneration.Transformation.Transformers;
 using GalreMex.Services.ModelConfig.Models;
@@ -282,7 +283,7 @@ public class TransformationContext
             short s => s,
             byte b => b,
             decimal dec => (double)dec,
-            string str => double.TryParse(str, out var result) ? result : double.NaN,
+            string str => double.TryParse(str, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var result) ? result : double.NaN,
             _ => double.NaN
         };
     }
