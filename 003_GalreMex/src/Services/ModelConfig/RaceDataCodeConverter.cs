@@ -246,15 +246,15 @@ public static class RaceDataCodeConverter
     /// <summary>
     /// 斤量区分コードから日本語表現を返す。
     /// </summary>
-    /// <param name="jyuryoCd">JRAサラブレッド系RACE.JyuryoCD（1=定量、2=別定、3=馬齢、4=ハンデ）</param>
+    /// <param name="jyuryoCd">JRAサラブレッド系RACE.JyuryoCD（1=ハンデ、2=別定、3=馬齢、4=定量）</param>
     public static string GetJyuryoText(string? jyuryoCd)
     {
         return jyuryoCd switch
         {
-            "1" => "定量",
+            "1" => "ハンデ",
             "2" => "別定",
             "3" => "馬齢",
-            "4" => "ハンデ",
+            "4" => "定量",
             _ => MissingMark
         };
     }
