@@ -811,10 +811,14 @@ public class TrainingEvaluationService : ITrainingEvaluationService
                         Log.Warning("[PFI] Ranking: GroupId列が見つかりません");
                     Log.Information("[PFI] Ranking: PermutationFeatureImportance呼び出し開始（permutationCount={Count}）", 3);
                     sw.Restart();
-                    // This call uses the raw GroupId column rather than the key-converted one
-                    // built in EvaluateSingle.
+                    // This call uses a key-converted GroupId column, built the same way as in
+                    // EvaluateSingle.
+                    var pfiGroupKeyData = mlContext.Transforms.Conversion.MapValueToKey(
+                        "GroupIdKey", "GroupId", maximumNumberOfKeys: 1000000,
+                        keyOrdinality: Microsoft.ML.Transforms.ValueToKeyMappingEstimator.KeyOrdinality.ByOccurrence)
+                        .Fit(predictions).Transform(predictions);
                     var rankPfi = mlContext.Ranking.PermutationFeatureImportance(
-                        model, predictions, labelColumnName, rowGroupColumnName: "GroupId",
+                        model, pfiGroupKeyData, labelColumnName, rowGroupColumnName: "GroupIdKey",
                         permutationCount: 3);
                     sw.Stop();
                     Log.Information("[PFI] Ranking: PermutationFeatureImportance呼び出し完了（{ElapsedMs} ms）", sw.ElapsedMilliseconds);
