@@ -53,6 +53,7 @@ public partial class BacktestModelSelector : ObservableObject
     [NotifyPropertyChangedFor(nameof(SelectedModelFilterSummary))]
     [NotifyPropertyChangedFor(nameof(IsSelectedModelCatalogCompatible))]
     [NotifyPropertyChangedFor(nameof(CatalogWarningMessage))]
+    [NotifyPropertyChangedFor(nameof(RuntimeBlockReason))]
     private SavedModelInfo? _selectedModel;
 
     /// <summary>
@@ -266,11 +267,15 @@ public partial class BacktestModelSelector : ObservableObject
         var previousName = previousSelection?.Name;
 
         // When the current model is still present and the memory does not ask for a different one,
-        // only the list is replaced and SelectedModel is never reassigned, so the memory sees no
-        // change.
+        // the list is replaced and SelectedModel is pointed at the matching new instance inside a
+        // restore scope.
         if (previousSelection != null && CanPreserveSelection(models, previousSelection))
         {
             ReplaceSavedModelsPreservingSelection(models);
+            using (_memory.BeginRestore())
+            {
+                SelectedModel = FindSameEntity(models, previousSelection);
+            }
             return;
         }
 
@@ -322,7 +327,7 @@ public partial class BacktestModelSelector : ObservableObject
     private void ReplaceSavedModelsPreservingSelection(IReadOnlyList<SavedModelInfo> models)
     {
         // Clearing the list raises a collection reset while SelectedModel still refers to the old
-        // instance, so a bound selector can lose its visible selection.
+        // instance; the caller then points SelectedModel at the matching new instance.
         SavedModels.Clear();
         foreach (var model in models)
         {
