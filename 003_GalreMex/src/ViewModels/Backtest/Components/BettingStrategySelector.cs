@@ -144,6 +144,7 @@ public class BettingStrategySelector : ObservableObject
                     OnPropertyChanged(nameof(SelectedStrategies));
                     OnPropertyChanged(nameof(SelectedStrategyIds));
                     OnPropertyChanged(nameof(SelectedStrategiesWithResults));
+                    OnPropertyChanged(nameof(AllSelectedStrategiesWithResults));
                 }
                 else if (e.PropertyName == nameof(SelectableStrategyItem.Result) ||
                          e.PropertyName == nameof(SelectableStrategyItem.HasResult))
@@ -215,6 +216,7 @@ public class BettingStrategySelector : ObservableObject
                 OnPropertyChanged(nameof(SelectedConfiguredStrategies));
                 OnPropertyChanged(nameof(SelectedStrategyIds));
                 OnPropertyChanged(nameof(SelectedConfiguredStrategiesWithResults));
+                OnPropertyChanged(nameof(AllSelectedStrategiesWithResults));
             }
             else if (e.PropertyName == nameof(ConfiguredStrategyInstance.Result) ||
                      e.PropertyName == nameof(ConfiguredStrategyInstance.HasResult))
@@ -249,6 +251,7 @@ public class BettingStrategySelector : ObservableObject
             OnPropertyChanged(nameof(SelectedConfiguredStrategies));
             OnPropertyChanged(nameof(SelectedStrategyIds));
             OnPropertyChanged(nameof(SelectedConfiguredStrategiesWithResults));
+            OnPropertyChanged(nameof(AllSelectedStrategiesWithResults));
         }
     }
 
@@ -266,5 +269,6 @@ public class BettingStrategySelector : ObservableObject
         OnPropertyChanged(nameof(SelectedConfiguredStrategies));
         OnPropertyChanged(nameof(SelectedStrategyIds));
         OnPropertyChanged(nameof(SelectedConfiguredStrategiesWithResults));
+        OnPropertyChanged(nameof(AllSelectedStrategiesWithResults));
     }
 }
