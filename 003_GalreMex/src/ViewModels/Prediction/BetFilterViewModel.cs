@@ -342,7 +342,7 @@ public partial class BetFilterViewModel : ObservableObject
 
     private void UpdateNagashiAxisOptions()
     {
-        NagashiAxisOptions.Clear();
+        NagashiAxisOptions = [];
         switch (_currentTab)
         {
             case BetTabKind.Umaren:
@@ -363,7 +363,7 @@ public partial class BetFilterViewModel : ObservableObject
         // Defaults to the first option offered for the tab. If the value changes, this triggers
         // OnNagashiAxisChanged and clears selections. Tabs with no options fall back to First.
         NagashiAxis = NagashiAxisOptions.Count > 0 ? NagashiAxisOptions[0].Value : NagashiAxis.First;
-        // Notified by hand because the list is the same instance mutated in place and is not an
+        // Notified by hand because the list is replaced with a new instance and is not an
         // observable collection.
         OnPropertyChanged(nameof(NagashiAxisOptions));
         OnPropertyChanged(nameof(SelectedNagashiAxisOption));
