@@ -149,9 +149,11 @@ public partial class PredictionModelSelector : ObservableObject
 
         if (previousSelection is not null && CanPreserveSelection(models, previousSelection))
         {
-            // SelectedModel is never reassigned on this path, so no change notification fires and
-            // nothing new is written to memory.
+            // SelectedModel is moved to the matching instance of the new list inside a restore scope,
+            // so nothing new is written to memory.
+            using var preserveGuard = _memory.BeginRestore();
             ReplaceSavedModelsPreservingSelection(models);
+            SelectedModel = FindSameEntity(models, previousSelection);
             return;
         }
 
