@@ -47,6 +47,8 @@ public partial class PredictionResultManager : ObservableObject
     [NotifyPropertyChangedFor(nameof(ResultNavigationText))]
     [NotifyPropertyChangedFor(nameof(CanNavigatePrevious))]
     [NotifyPropertyChangedFor(nameof(CanNavigateNext))]
+    [NotifyCanExecuteChangedFor(nameof(NavigatePreviousCommand))]
+    [NotifyCanExecuteChangedFor(nameof(NavigateNextCommand))]
     private int _currentIndex;
 
     [ObservableProperty]
@@ -54,6 +56,8 @@ public partial class PredictionResultManager : ObservableObject
     [NotifyPropertyChangedFor(nameof(ResultNavigationText))]
     [NotifyPropertyChangedFor(nameof(CanNavigatePrevious))]
     [NotifyPropertyChangedFor(nameof(CanNavigateNext))]
+    [NotifyCanExecuteChangedFor(nameof(NavigatePreviousCommand))]
+    [NotifyCanExecuteChangedFor(nameof(NavigateNextCommand))]
     private int _totalCount;
 
     /// <summary>
