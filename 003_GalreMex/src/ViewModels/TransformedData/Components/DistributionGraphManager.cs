@@ -225,9 +225,22 @@ public partial class DistributionGraphManager : ObservableObject, IDisposable
             
             PlotModel.Series.Add(series);
             
+            // 連続値では右Y軸（累積%）を使わない
+            var staleRightAxis = PlotModel.Axes.FirstOrDefault(a => a.Key == "Y2");
+            if (staleRightAxis != null)
+            {
+                PlotModel.Axes.Remove(staleRightAxis);
+            }
+            
             // X 軸の範囲を調整
             if (PlotModel.Axes.Count > 0 && PlotModel.Axes[0] is LinearAxis xAxis)
             {
+                // 離散値・カテゴリ表示で設定されたラベル書式と角度を戻す
+                xAxis.LabelFormatter = null;
+                xAxis.Angle = 0;
+                xAxis.Title = "値";
+                xAxis.FontSize = 10;
+                
                 // One empty bin width of padding on each side keeps the edge bars off the axis
                 // border.
                 xAxis.Minimum = min - binWidth;
