@@ -1,12 +1,13 @@
 using Microsoft.ML;
+using Microsoft.ML.Trainers;
 using GalreMex.Services.Training.Models;
 using GalreMex.Services.Training.Trainers;
 
 namespace GalreMex.Trainers.MLNet.Definitions;
 
 /// <summary>
-/// Describes the linear SVM binary classifier. Lambda is declared and searched, but CreateTrainer
-/// only reads NumberOfIterations.
+/// Describes the linear SVM binary classifier. Lambda is declared and searched, and CreateTrainer
+/// reads Lambda and NumberOfIterations.
 /// </summary>
 public class LinearSvmDefinition : ITrainerDefinition
 {
@@ -59,13 +60,16 @@ public class LinearSvmDefinition : ITrainerDefinition
         // A missing key gives 100, which matches the declared DefaultValue. A value that is not
         // numeric makes Convert throw.
         var numberOfIterations = Convert.ToInt32(parameters.GetValueOrDefault("NumberOfIterations", 100));
+        var lambda = Convert.ToSingle(parameters.GetValueOrDefault("Lambda", 0.001));
 
-        // Only the label, feature and iteration settings are passed, so the thread count from
+        // Only the label, feature, lambda and iteration settings are passed, so the thread count from
         // TrainerThreadSettings does not apply here.
-        return mlContext.BinaryClassification.Trainers.LinearSvm(
-            labelColumnName: labelColumnName,
-            featureColumnName: featureColumnName,
-            numberOfIterations: numberOfIterations
-        );
+        return mlContext.BinaryClassification.Trainers.LinearSvm(new LinearSvmTrainer.Options
+        {
+            LabelColumnName = labelColumnName,
+            FeatureColumnName = featureColumnName,
+            NumberOfIterations = numberOfIterations,
+            Lambda = lambda
+        });
     }
 }
