@@ -140,8 +140,12 @@ public class TorchSharpEstimator : IEstimator<TorchSharpTransformer>, IConfigura
         try
         {
             // .to()メソッドでデバイス転送
-            features = features.to(device);
-            labels = labels.to(device);
+            var deviceFeatures = features.to(device);
+            if (!ReferenceEquals(deviceFeatures, features)) features.Dispose();
+            features = deviceFeatures;
+            var deviceLabels = labels.to(device);
+            if (!ReferenceEquals(deviceLabels, labels)) labels.Dispose();
+            labels = deviceLabels;
 
             // The input size is taken from column 1 of the feature tensor, shape [rows, features].
             // For example, 50,000 rows of 120 features give 120.
