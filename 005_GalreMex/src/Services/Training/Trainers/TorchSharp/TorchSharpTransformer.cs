@@ -50,7 +50,7 @@ public class TorchSharpTransformer : ITransformer, ICanSaveModel, ISerializableT
     /// <summary>
     /// RowToRowMapper対応フラグ
     /// </summary>
-    public bool IsRowToRowMapper => true;
+    public bool IsRowToRowMapper => false;
 
     /// <summary>
     /// TorchSharpTransformerのコンストラクタ
@@ -337,7 +337,10 @@ public class TorchSharpTransformer : ITransformer, ICanSaveModel, ISerializableT
         // Dropout and activation are not stored as separate fields. They are read from the saved
         // hyperparameters with the same defaults as training, so the rebuilt layers match the
         // saved weights.
-        var dropout = Convert.ToDouble(archInfo.Hyperparameters.GetValueOrDefault("DropoutRate", 0.2));
+        var dropoutValue = archInfo.Hyperparameters.GetValueOrDefault("DropoutRate", 0.2);
+        var dropout = dropoutValue is System.Text.Json.JsonElement dropoutElement
+            ? dropoutElement.GetDouble()
+            : Convert.ToDouble(dropoutValue);
         var activation = archInfo.Hyperparameters.GetValueOrDefault("Activation", "ReLU")?.ToString() ?? "ReLU";
 
         // モデルを再構築
