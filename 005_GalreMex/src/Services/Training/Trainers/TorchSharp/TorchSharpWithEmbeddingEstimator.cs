@@ -140,8 +140,12 @@ namespace GalreMex.Services.Training.Trainers.TorchSharp
 
             try
             {
+                var xSource = xData;
+                var ySource = yData;
                 xData = xData.to(device);
+                if (!ReferenceEquals(xSource, xData)) xSource.Dispose();
                 yData = yData.to(device);
+                if (!ReferenceEquals(ySource, yData)) ySource.Dispose();
 
                 var totalFeatureSize = (int)xData.size(1);
 
@@ -271,7 +275,7 @@ namespace GalreMex.Services.Training.Trainers.TorchSharp
             {
                 // xData and yData are replaced by their device copies above, so these calls
                 // dispose the device tensors. When the device is not the CPU, the tensors first
-                // returned by FromDataView are not disposed here.
+                // returned by FromDataView are disposed right after the copy instead.
                 xData.Dispose();
                 yData.Dispose();
             }
