@@ -61,7 +61,7 @@ namespace GalreMex.Services.Training.Trainers.TorchSharp
         /// <summary>
         /// ITransformerインターフェースの実装
         /// </summary>
-        public bool IsRowToRowMapper => true;
+        public bool IsRowToRowMapper => false;
 
         /// <summary>
         /// TorchSharpWithEmbeddingTransformerのコンストラクタ
@@ -400,7 +400,8 @@ namespace GalreMex.Services.Training.Trainers.TorchSharp
             }).ToList();
 
             // ハイパーパラメータを復元
-            var dropoutRate = Convert.ToDouble(architecture.Hyperparameters.GetValueOrDefault("DropoutRate", 0.2));
+            var dropoutValue = architecture.Hyperparameters.GetValueOrDefault("DropoutRate", 0.2);
+            var dropoutRate = dropoutValue is JsonElement dropoutElement ? dropoutElement.GetDouble() : Convert.ToDouble(dropoutValue);
             // Must match the activation used in training. If the key is missing, "ReLU" is
             // assumed.
             var activationType = architecture.Hyperparameters.GetValueOrDefault("Activation", "ReLU")?.ToString() ?? "ReLU";
