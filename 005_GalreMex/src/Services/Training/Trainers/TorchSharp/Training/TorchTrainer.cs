@@ -103,10 +103,14 @@ public class TorchTrainer
         // デバイス移動（using文でスコープ終了時に自動破棄）
         using var deviceFeatures = features.to(_device);
         using var deviceLabels = labels.to(_device);
+        using var deviceValFeatures = hasValidation ? valFeatures!.to(_device) : null;
+        using var deviceValLabels = hasValidation ? valLabels!.to(_device) : null;
 
         // 以降はこのメソッド内のみで使用するため、ローカル変数として上書き
         features = deviceFeatures;
         labels = deviceLabels;
+        valFeatures = deviceValFeatures;
+        valLabels = deviceValLabels;
 
         // オプティマイザと損失関数を作成
         if (_mixedPrecisionMode != MixedPrecisionMode.Disabled)
@@ -215,7 +219,7 @@ public class TorchTrainer
                             }
                             else
                             {
-                                using var targets = batchLabels.to(ScalarType.Float32);
+                                using var targets = batchLabels.to(_taskType == TaskType.MulticlassClassification ? ScalarType.Int64 : ScalarType.Float32);
                                 loss = lossFunction.call(outputs1d, targets);
                             }
 
@@ -542,14 +546,14 @@ public class TorchTrainer
             Tensor valLoss;
             if (_taskType == TaskType.BinaryClassification)
             {
-                // Labels are cast to Float32 for every task type; CrossEntropyLoss then reads them
-                // as class probabilities, not class indices.
+                // Labels are cast to Float32 except for multiclass, where CrossEntropyLoss takes
+                // Int64 class indices.
                 using var targets = valLabels.to(ScalarType.Float32);
                 valLoss = lossFunction.call(outputs1d, targets);
             }
             else
             {
-                using var targets = valLabels.to(ScalarType.Float32);
+                using var targets = valLabels.to(_taskType == TaskType.MulticlassClassification ? ScalarType.Int64 : ScalarType.Float32);
                 valLoss = lossFunction.call(outputs1d, targets);
             }
 
