@@ -30,6 +30,20 @@ public sealed class HistoryStoreTests : IDisposable
     }
 
     [Fact]
+    public void An_older_entry_without_ticket_summaries_loads_and_still_counts_its_amount()
+    {
+        var path = Path.Combine(_dir, "vote-history.json");
+        var store = new VoteHistoryStore(path);
+        store.CompleteAttempt(store.BeginAttempt("R1", new[] { Tansho(3, 700) }, DateTime.UtcNow), VoteResult.FromExitCode(0));
+        File.WriteAllText(path, System.Text.RegularExpressions.Regex.Replace(
+            File.ReadAllText(path), "\"TicketSummaries\"\\s*:\\s*\\[[^\\]]*\\],?", ""));
+
+        var entry = Assert.Single(store.LoadAll());
+        Assert.True(entry.HasMissingTicketDetails);
+        Assert.Equal(700, store.GetTotalAmountForKaisaiDate("20240519"));
+    }
+
+    [Fact]
     public void Never_executed_result_removes_the_pending_attempt_but_unknown_keeps_it()
     {
         var store = new VoteHistoryStore(Path.Combine(_dir, "vote-history.json"));

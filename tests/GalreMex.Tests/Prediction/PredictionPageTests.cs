@@ -40,6 +40,9 @@ public class PredictionPageTests
         var page = Page(services);
         await page.InitializeAsync();
         Assert.Equal(model.Name, page.ModelSelector.SelectedModel?.Name);
+        // A reload of the model list brings new instances; the selection moves to the listed one.
+        services.GetRequiredService<GalreMex.Services.Training.IModelCatalog>().Refresh();
+        Assert.Contains(page.ModelSelector.SelectedModel, page.ModelSelector.SavedModels);
 
         // The day box of the year/venue bar; the page loads the chosen day in the background.
         page.RaceList.SelectedDate = page.RaceList.FilterYearDates.Single(d => d.Date == new DateTime(2025, 10, 11));
@@ -60,12 +63,16 @@ public class PredictionPageTests
 
         page.AutoPredictChecked = true;
         Assert.Equal(open, page.RaceList.GetSelectedRAs().Select(r => r.Id).Order());
+        var navigationRequeried = false;
+        page.Results.NavigateNextCommand.CanExecuteChanged += (_, _) => navigationRequeried = true;
         await page.PredictCommand.ExecuteAsync(null);
 
         var results = page.Results.GetAllResults();
         Assert.Equal(open, results.Select(r => r.RaceId).Order());
         Assert.All(results, r => Assert.True(r.IsSuccess, r.ErrorMessage));
         Assert.All(races.Where(r => !r.IsLockedByPlan), r => Assert.Equal("✓", r.ResultIcon));
+        // The result arrows are told to look again, so the buttons step through the four results.
+        Assert.True(navigationRequeried);
 
         // Clicking another predicted race in the list shows its result.
         var other = races.First(r => !r.IsLockedByPlan && r.RaceId != page.Results.CurrentResult?.RaceId);
