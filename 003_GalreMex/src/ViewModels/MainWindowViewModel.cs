@@ -63,7 +63,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
 
     public RaceDataBrowserViewModel RaceDataBrowser { get; }
     public DataSyncViewModel DataSync { get; }
-    #region Announcements (#1553)
+    #region Announcements
 
     /// <summary>
     /// お知らせバー (<c>AnnouncementBar.xaml</c>) の表示モデル群。
@@ -216,7 +216,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
             featureGate: FeatureGate, dispatcher: _dispatcher);
 
         // --- 自動投票タブ。 VotingMonitorEngine は DI の共有インスタンスを使い、
-        // 未登録の場合のみ自前で縮退インスタンスを構築する（#1689）。
+        // 未登録の場合のみ自前で縮退インスタンスを構築する。
         var votingMonitorEngine = _appContext.Services?.GetService(typeof(VotingMonitorEngine)) as VotingMonitorEngine;
         // A missing DI registration gives the auto voting tab its own engine, which can differ
         // from the one the manual voting confirmation screen uses.
@@ -249,7 +249,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
         var modelSelectionStore = _appContext.Services?.GetService(typeof(IModelSelectionStore)) as IModelSelectionStore;
         var modelCatalog = _appContext.Services?.GetService(typeof(IModelCatalog)) as IModelCatalog;
 
-        // 未登録のサービスは縮退実装で補い、起動不能より縮退ログを優先する (#1689)
+        // 未登録のサービスは縮退実装で補い、起動不能より縮退ログを優先する
         if (rcvnSyncService is null || predictionService is null || modelStorageService is null)
         {
             Serilog.Log.Warning("[MainWindowViewModel] IRcvnSyncService/IPredictionService/IModelStorageService のいずれかが DI 未登録のため、自動投票タブは縮退実装 (レース一覧・予測は常に空) で構築します (#1689)。");
@@ -348,7 +348,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
         _subscriptions.SubscribeAction<DatasetGenerationManager, OaiDataMetadata>(
             DatasetGeneration, nameof(DatasetGenerationManager.ShowRegenerateWizardRequest), OnShowRegenerateWizardRequest);
 
-        // 自動メンテナンス遷移を警告ダイアログで可視化する（#123）。
+        // 自動メンテナンス遷移を警告ダイアログで可視化する。
         if (_maintenanceState is not null)
         {
             // Subscribed here rather than in the constructor because the warning dialog needs the
@@ -469,13 +469,13 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>
-    /// JV-Link が利用できない場合の通知（#1689）。利用可能な場合や未登録の場合は null。
+    /// JV-Link が利用できない場合の通知。利用可能な場合や未登録の場合は null。
     /// </summary>
     public JvLinkUnavailableNotice? JvLinkUnavailableNotice =>
         (_appContext.Services?.GetService(typeof(IJvLinkAvailability)) as IJvLinkAvailability)?.UnavailableNotice;
 
     /// <summary>
-    /// JV-Link 利用不可時の設定導線（#1689）。
+    /// JV-Link 利用不可時の設定導線。
     /// </summary>
     [RelayCommand(CanExecute = nameof(CanOpenJvLinkSettings))]
     private async Task OpenJvLinkSettingsAsync()
@@ -519,7 +519,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
     [RelayCommand]
     private void ShowSettings()
     {
-        // 設定画面での変更を各タブへ即時反映する（#1598）。
+        // 設定画面での変更を各タブへ即時反映する。
         if (_dialogCoordinator?.ShowSettingsWindow() == SettingsWindowOutcome.AppShuttingDown)
         {
             // アプリ終了中は再反映しない。

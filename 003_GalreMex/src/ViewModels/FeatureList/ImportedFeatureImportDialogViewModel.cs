@@ -113,7 +113,7 @@ public partial class ImportedFeatureImportDialogViewModel : ObservableObject
     public string SummaryText =>
         $"『{Definition.Name}』({JoinKindDisplay}・{ScaleDisplay}、現在{Definition.RowCount}件) に投入します";
 
-    /// <summary>取込方法の説明（画面下部の一文、設計書8.4.2）。</summary>
+    /// <summary>取込方法の説明（画面下部の一文）。</summary>
     public string ModeDescription =>
         Mode == ImportedFeatureImportMode.Merge
             ? "このCSVにあるキーの値だけ上書きし、無いキーの値はそのまま残します"
@@ -262,7 +262,7 @@ public partial class ImportedFeatureImportDialogViewModel : ObservableObject
     }
 
     /// <summary>
-    /// 結合キー列（<see cref="ImportedFeatureJoinKind"/>に応じて必須）と値の列の候補を判定する（設計書8.4.2）。
+    /// 結合キー列（<see cref="ImportedFeatureJoinKind"/>に応じて必須）と値の列の候補を判定する。
     /// 列名は固定（結合キー: KettoNum、RaceId）。値の候補は結合キー列と分類の参考列
     /// （末尾「(参考)」）を除く列。候補が1件なら自動選択、2件以上なら手動選択、0件はエラー。
     /// </summary>

@@ -54,7 +54,7 @@ public sealed partial class IpatTabViewModel : ObservableObject, System.IDisposa
     [ObservableProperty]
     public partial string KanyushaNumber { get; set; } = string.Empty;
 
-    /// <summary>暗証番号 (確認用名称) の保存値。確認画面には表示しない (UX-1) が、UI 上のパスワード入力欄への表示バインディングは許容される。</summary>
+    /// <summary>暗証番号 (確認用名称) の保存値。確認画面には表示しないが、UI 上のパスワード入力欄への表示バインディングは許容される。</summary>
     [ObservableProperty]
     public partial string PArsNumber { get; set; } = string.Empty;
 
@@ -74,7 +74,7 @@ public sealed partial class IpatTabViewModel : ObservableObject, System.IDisposa
     public partial string? CredentialMessage { get; set; }
 
     // 入金 UI は、入力欄 / 実行ボタン / 残高照会ボタン / 現在残高 / 入金履歴を IPAT タブ内に常設表示する。
-    // 入金実行は確認の承諾後に、入金履歴の先行記録を行ってから実行する (ipat-plan.md §6.6.3, §6.12)。
+    // 入金実行は確認の承諾後に、入金履歴の先行記録を行ってから実行する。
 
     /// <summary>直近にログへ出した入金ゲート状態。<see cref="ObservableObject.OnPropertyChanged(PropertyChangedEventArgs)"/>で<see cref="CanRequestDeposit"/>の変更通知のたびに比較し、状態が変わったときだけログへ出す。</summary>
     private (bool FeatureAvailable, bool ProAllowed, bool Installed, bool CredentialsSaved, bool BalanceQueried, bool HasUnverifiedAttempt, bool DepositInProgress, bool BalanceQueryInProgress)? _lastDepositGateState;
@@ -100,7 +100,7 @@ public sealed partial class IpatTabViewModel : ObservableObject, System.IDisposa
     [ObservableProperty]
     public partial IpatBalanceDisplay? BalanceInfo { get; set; }
 
-    /// <summary>IPAT 入出金履歴表示の取得に失敗したとき表示する、ipat.jra.go.jp での手動確認促進文言 (ipat-plan.md §6.6.3)。</summary>
+    /// <summary>IPAT 入出金履歴表示の取得に失敗したとき表示する、ipat.jra.go.jp での手動確認促進文言。</summary>
     [ObservableProperty]
     public partial bool ShowDepositHistoryWarning { get; set; }
 
@@ -110,7 +110,7 @@ public sealed partial class IpatTabViewModel : ObservableObject, System.IDisposa
     [ObservableProperty]
     public partial bool IsBalanceQueryInProgress { get; set; }
 
-    /// <summary>投票履歴一覧で現在選択中の行 (ui-specification.md §7.5.2)。`SelectedVoteHistoryItem` を `VoteHistoryItemControl` の `DisplayItem` へバインドして詳細を表示する。空のとき (一覧が空・初期状態) は `null`。</summary>
+    /// <summary>投票履歴一覧で現在選択中の行。`SelectedVoteHistoryItem` を `VoteHistoryItemControl` の `DisplayItem` へバインドして詳細を表示する。空のとき (一覧が空・初期状態) は `null`。</summary>
     [ObservableProperty]
     public partial VoteHistoryDisplayItem? SelectedVoteHistoryItem { get; set; }
 
@@ -330,7 +330,7 @@ public sealed partial class IpatTabViewModel : ObservableObject, System.IDisposa
         }
     }
 
-    /// <summary>認証情報の保存・削除は契約口座の変更でありうるため、別口座の残高で入金操作を通さないよう照会済み扱いを解除する (ui-specification.md §7.5.2)。</summary>
+    /// <summary>認証情報の保存・削除は契約口座の変更でありうるため、別口座の残高で入金操作を通さないよう照会済み扱いを解除する。</summary>
     private void InvalidateBalanceAfterCredentialChange()
     {
         _settings.ClearCachedBalance();
@@ -344,7 +344,7 @@ public sealed partial class IpatTabViewModel : ObservableObject, System.IDisposa
     }
 
     // ------------------------------------------------------------------
-    // 入金機能入口ゲート (ipat-plan.md §8.1)
+    // 入金機能入口ゲート
     // ------------------------------------------------------------------
 
     /// <summary>入金アプリケーションサービスが DI 解決できたか (起動時に DepositHistoryStore / IpatDepositService が解決された前提)。</summary>
@@ -468,8 +468,8 @@ public sealed partial class IpatTabViewModel : ObservableObject, System.IDisposa
     }
 
     /// <summary>
-    /// 入金実行ボタンの入口ゲート (ipat-plan.md §8.1, §6.6.3) を満たしており、
-    /// かつ今回のプロセスで残高照会を 1 回以上実行して急発進防止 (ipat-plan.md §6.6.4) の前提を確立済みであることを表す。
+    /// 入金実行ボタンの入口ゲートを満たしており、
+    /// かつ今回のプロセスで残高照会を 1 回以上実行して急発進防止の前提を確立済みであることを表す。
     /// ゲート充足だけでは前回入金結果が未確認で新しい入金が始まれる抜け道を残すため、
     /// 残高照会成功 (<see cref="IpatBalanceResult.Status"/> = Success かつ<see cref="IpatBalanceResult.LimitVoteAmount"/> を取得できた)
     /// を入金実行の前提として要求する。残高照会が失敗したときは明示的に falsey に戻す (<see cref="SetDepositBalanceQuerySatisfied"/>)。
@@ -529,16 +529,16 @@ public sealed partial class IpatTabViewModel : ObservableObject, System.IDisposa
 
     public bool HasBalanceInfo => BalanceInfo is not null;
 
-    /// <summary>入金・残高照会の実行中か (ビジー時にタブ・アプリ終了を抑止する判定元、ECD 合意 §E-10, §E-15)。</summary>
+    /// <summary>入金・残高照会の実行中か (ビジー時にタブ・アプリ終了を抑止する判定元)。</summary>
     public bool IsDepositWorkflowInProgress => IsDepositInProgress || IsBalanceQueryInProgress;
 
-    /// <summary>実行ボタン近傍に常設表示する処理中案内 (ECD 合意 §E-10.4.2)。</summary>
+    /// <summary>実行ボタン近傍に常設表示する処理中案内。</summary>
     public string DepositWorkflowInProgressMessage =>
         IsBalanceQueryInProgress
             ? "残高を照会しています。完了までお待ちください。"
             : "入金処理を実行中です。完了まで数十秒かかることがあります。アプリを閉じないでください。";
 
-    /// <summary>実行がブロックされている理由と次の操作 (ECD 合意 §E-10.4.3 / ipat-plan.md §6.6.5)。</summary>
+    /// <summary>実行がブロックされている理由と次の操作。</summary>
     public string? DepositNextStepGuidance
     {
         get
@@ -555,12 +555,12 @@ public sealed partial class IpatTabViewModel : ObservableObject, System.IDisposa
         }
     }
 
-    /// <summary>入力検証の通過後に発生する入金実行要求。View (code-behind) が本文確認を表示し、承諾時は確定アクションを実行する (ECD 合意 §E-10.8 M2, §E-15.2.2)。</summary>
+    /// <summary>入力検証の通過後に発生する入金実行要求。View (code-behind) が本文確認を表示し、承諾時は確定アクションを実行する。</summary>
     public event System.EventHandler<int>? DepositConfirmationRequested;
 
     /// <summary>
     /// 入力欄のテキストを整数として検証する (空文字・数値以外・小数・負数はすべて拒否、100円未満・100円単位ではない金額も拒否)。
-    /// カンマ付き数値 (例：10,000) はカンマを除去して数値と解釈する (ipat-plan.md §6.6.3)。
+    /// カンマ付き数値 (例：10,000) はカンマを除去して数値と解釈する。
     /// 検証に通過したときだけ<see cref="DepositConfirmationRequested"/>を発生させ、入金実行本体は<see cref="ConfirmDepositAsync"/>/<see cref="ConfirmDepositAndRefreshBalanceAsync"/>が担う。
     /// </summary>
     private bool TryValidateDepositAmount(out int amount)
@@ -620,7 +620,7 @@ public sealed partial class IpatTabViewModel : ObservableObject, System.IDisposa
         DepositConfirmationRequested?.Invoke(this, amount);
     }
 
-    /// <summary>入金確認本文を承諾した後の確定実行 (ECD 合意 §E-15.2.2)。先行記録 (WAL) → 実行 → 確定更新 → 入力欄クリア、の順を保つ。入金を実行したときは true を返す。</summary>
+    /// <summary>入金確認本文を承諾した後の確定実行。先行記録 (WAL) → 実行 → 確定更新 → 入力欄クリア、の順を保つ。入金を実行したときは true を返す。</summary>
     internal async Task<bool> ConfirmDepositAsync(int amount)
     {
         // IsDepositInProgress blocks a second confirmation from starting while the first is still
@@ -691,7 +691,7 @@ public sealed partial class IpatTabViewModel : ObservableObject, System.IDisposa
             }
             catch (System.Exception ex)
             {
-                // ipat-plan.md §6.17.1: 実行中の予期しない例外、および正規化済み結果へ変換できない場合も不明扱いとして先行記録を残す。
+                // 実行中の予期しない例外、および正規化済み結果へ変換できない場合も不明扱いとして先行記録を残す。
                 VotingLog.ExecutionExceptionWithoutDetails(ex, new[] { attemptId }, "入金実行中に予期しない例外が発生しました");
                 // An exception from the service does not prove the deposit failed. It is recorded
                 // as Indeterminate so the attempt stays unverified and blocks the next deposit
@@ -853,7 +853,7 @@ public sealed partial class IpatTabViewModel : ObservableObject, System.IDisposa
                 catch (System.Exception ex)
                 {
                     // 照会自体は成功しているため、履歴確認の失敗でロックを解放したり、確認の成否を断定して他のメッセージを上書きしたりしない。
-                    // 解除できなかった以上、実際の残高に反映済みかは確認できないため、ipat.jra.go.jp での手動確認を促す注意表示を出すに留める (§6.6.3)。
+                    // 解除できなかった以上、実際の残高に反映済みかは確認できないため、ipat.jra.go.jp での手動確認を促す注意表示を出すに留める。
                     VotingLog.WarningWithoutDetails(ex, "残高照会後の入金履歴自動確認に失敗しました");
                     ShowDepositHistoryWarning = true;
                 }
@@ -886,7 +886,7 @@ public sealed partial class IpatTabViewModel : ObservableObject, System.IDisposa
         // therefore unblocks on the next refresh.
         _isDepositHistoryUnavailable = false;
         // ファイル自体が読めないときは未確認試行の有無を判定できないため、
-        // 例外を捕捉して安全側 (ブロック) へ倒す (ipat-plan.md §6.6.3)。
+        // 例外を捕捉して安全側 (ブロック) へ倒す。
         try
         {
             // The forced flag keeps the block in place even when the file no longer shows an
@@ -901,7 +901,7 @@ public sealed partial class IpatTabViewModel : ObservableObject, System.IDisposa
         }
 
         // 履歴ファイル読み取りの失敗で入金ゲート判定 (CanRequestDeposit/HasUnverifiedDepositAttempt) が
-        // 初期化されない不整合を防ぐため、RecentDeposits も含めてゲートプロパティ通知の前に評価しておく (ipat-plan.md §6.6.3)。
+        // 初期化されない不整合を防ぐため、RecentDeposits も含めてゲートプロパティ通知の前に評価しておく。
         try
         {
             // Only the five newest entries are shown, converted to local time for display.
@@ -986,7 +986,7 @@ public sealed partial class IpatTabViewModel : ObservableObject, System.IDisposa
     }
 
     // ------------------------------------------------------------------
-    // 投票履歴 (ipat-plan.md §6.15.3)
+    // 投票履歴
     // ------------------------------------------------------------------
 
     public bool HasVoteHistory => VoteHistory.Count > 0;
@@ -1026,7 +1026,7 @@ public sealed partial class IpatTabViewModel : ObservableObject, System.IDisposa
 
     private void NotifyVoteHistoryChanged()
     {
-        // 一覧の再バインド後に古い行を指す選択が残らないよう、先に選択を解除する (ui-specification.md §E-15.3.1)。
+        // 一覧の再バインド後に古い行を指す選択が残らないよう、先に選択を解除する。
         SelectedVoteHistoryItem = null;
         OnPropertyChanged(nameof(VoteHistory));
         OnPropertyChanged(nameof(HasVoteHistory));
@@ -1057,7 +1057,7 @@ public sealed partial class IpatTabViewModel : ObservableObject, System.IDisposa
             entry.Status);
     }
 
-    /// <summary>"09月07日 福島 10R" を優先する。保存票組が読めないとき (履歴単独復旧・フォーマット差) だけレース番号表示へ落とす (ipat-plan.md §6.20.12.12)。</summary>
+    /// <summary>"09月07日 福島 10R" を優先する。保存票組が読めないとき (履歴単独復旧・フォーマット差) だけレース番号表示へ落とす。</summary>
     private static string BuildRaceLabel(VoteHistoryEntry entry)
     {
         var firstTicket = entry.TicketSummaries.FirstOrDefault();
@@ -1067,7 +1067,7 @@ public sealed partial class IpatTabViewModel : ObservableObject, System.IDisposa
     }
 
     // ------------------------------------------------------------------
-    // 履歴障害の画面内再開 (ipat-readmodel-contract.md §8, ipat-plan.md §6.6.3 / §6.15.3)
+    // 履歴障害の画面内再開
     // ------------------------------------------------------------------
 
     public bool IsVoteHistoryUnavailable => _isVoteHistoryUnavailable;
@@ -1129,7 +1129,7 @@ public sealed partial class IpatTabViewModel : ObservableObject, System.IDisposa
                     : _depositHistoryStore!.AcknowledgeHistoryLoss();
                 if (acknowledged)
                 {
-                    // 契約書 (ipat-readmodel-contract.md §8.4) と同順: reapply に失敗してもキャッシュ無効化 (残高 fail-closed) は成立させる。
+                    // reapply に失敗してもキャッシュ無効化 (残高 fail-closed) は成立させる。
                     _settings.ClearCachedBalance();
                 }
             });
@@ -1156,7 +1156,7 @@ public sealed partial class IpatTabViewModel : ObservableObject, System.IDisposa
         else
         {
             IsDepositHistoryResumeAcknowledged = false;
-            // 有効期限付きの成功結果だけを証拠にしない (ipat-readmodel-contract.md §8.4): 新たな残高照会成功まで入金を止める。
+            // 有効期限付きの成功結果だけを証拠にしない: 新たな残高照会成功まで入金を止める。
             if (acknowledged)
             {
                 _forceDepositVerificationRequired = false;

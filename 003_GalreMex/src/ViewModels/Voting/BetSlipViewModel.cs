@@ -325,7 +325,7 @@ public sealed partial class BetSlipViewModel : ObservableObject
     {
         ErrorMessage = null;
         row.IsManuallyEdited = true;
-        // 内訳が変わったら合計金額の欄もそろえます (Issue #950)。
+        // 内訳が変わったら合計金額の欄もそろえます。
         UpdateTotalFromRowsIfComplete();
         NotifyStateChanged();
     }
@@ -447,7 +447,7 @@ public sealed partial class BetSlipViewModel : ObservableObject
         // would overwrite what the user typed without asking.
         if (hasManualEdits)
         {
-            // 残した内訳と合計金額の欄とを結び直します (Issue #950)。
+            // 残した内訳と合計金額の欄とを結び直します。
             UpdateTotalFromRowsIfComplete();
             NotifyStateChanged();
         }

@@ -11,7 +11,7 @@ using Serilog;
 namespace GalreMex.ViewModels.Win5;
 
 /// <summary>
-/// WIN5 投票の確認ダイアログ ViewModel (issue #190)。
+/// WIN5 投票の確認ダイアログ ViewModel。
 ///
 /// <para>
 /// <see cref="ViewModels.Central.CentralVoteConfirmationViewModel"/> と同じ信頼境界を
@@ -48,7 +48,7 @@ public sealed partial class Win5VoteConfirmationViewModel : ObservableObject
     public bool IsSubmitting => _isSubmitting;
 
     /// <summary>
-    /// 投票履歴(中止フラグ)の記録に失敗したときの警告文 (PR #586 review P2 対応)。
+    /// 投票履歴(中止フラグ)の記録に失敗したときの警告文。
     /// 送信済みだが失敗で中止したケースでは OK 後に自動でページへ戻らないため、
     /// ユーザーがその事実を見逃さないよう画面内のダイアログ内容で明示する。
     /// 文言は Win5View の専用ダイアログにハードコードされていたものを集約した。
@@ -72,8 +72,7 @@ public sealed partial class Win5VoteConfirmationViewModel : ObservableObject
     /// <summary>
     /// 投票履歴(中止フラグ)の記録に失敗したことを示す警告の表示フラグ。
     /// 送信済みだが失敗で中止したケースでは OK 後に自動でページへ戻らないため、
-    /// ユーザーがその事実を見逃して再投票してしまう事故を防ぐため明示する
-    /// (PR #586 review P2 対応)。
+    /// ユーザーがその事実を見逃して再投票してしまう事故を防ぐため明示する。
     /// </summary>
     [ObservableProperty]
     private bool _showHistoryWarning;
@@ -83,7 +82,7 @@ public sealed partial class Win5VoteConfirmationViewModel : ObservableObject
     /// 本番デスクトップ経路では必ず渡す。
     /// </param>
     /// <param name="isUnderMaintenance">
-    /// JRA-VAN のメンテナンス中かを返す述語 (issue #195)。
+    /// JRA-VAN のメンテナンス中かを返す述語。
     /// メンテナンス中で投票処理が不安定な時間帯に WIN5 を誤って起動しないための安全網。メンテナンス判定を
     /// 挟めないテスト用に、既定値は false（= メンテナンス中ではない）とする。
     /// </param>
@@ -110,15 +109,14 @@ public sealed partial class Win5VoteConfirmationViewModel : ObservableObject
     /// 開催日から投票履歴キーを組み立てる。
     /// <see cref="CentralVoteConfirmationViewModel"/> のように 1 票に個別の識別子を振らず、
     /// WIN5 は開催回次あたり 1 回きりの投票（1 開催日につき 1 シート）なので
-    /// <c>WIN5-{開催日}</c> の形 (issue #190) で固定キーを作る。
+    /// <c>WIN5-{開催日}</c> の形で固定キーを作る。
     /// </summary>
     public static string BuildHistoryKey(string kaisaiDate) => $"WIN5-{kaisaiDate}";
 
     [RelayCommand]
     private async Task OkAsync()
     {
-        // View 側の IsEnabled 切り替えとのレース対策で二重の防御を置く
-        // (PR #586 review #22 対応)。
+        // View 側の IsEnabled 切り替えとのレース対策で二重の防御を置く。
         if (_isSubmitting)
         {
             return;
@@ -263,7 +261,7 @@ public sealed partial class Win5VoteConfirmationViewModel : ObservableObject
                     recordEx,
                     "WIN5投票履歴の確定更新に失敗しました (HistoryKey={HistoryKey}, AttemptIds={AttemptIds}, HistoryUpdateSucceeded={HistoryUpdateSucceeded})",
                     HistoryKey, new[] { attemptId }, false);
-                // 画面にも明示する (PR #586 review P2 対応)。送信済みだが履歴記録に失敗して
+                // 画面にも明示する。送信済みだが履歴記録に失敗して
                 // 中止したケースでは OK 後に自動でページへ戻らないため、ユーザーが見逃すと
                 // 再投票してしまう事故になる。
                 ShowHistoryWarning = true;
@@ -295,7 +293,7 @@ public sealed partial class Win5VoteConfirmationViewModel : ObservableObject
     }
 
     /// <summary>
-    /// 投票実行の直前にメンテナンス中を検出した場合の中止処理 (issue #195)。
+    /// 投票実行の直前にメンテナンス中を検出した場合の中止処理。
     /// 残高不足時の中止(選択ログ)と同じ経路で記録し、ユーザーには日本語で明示する。
     /// </summary>
     private void AbortForMaintenance()
@@ -412,8 +410,8 @@ public sealed partial class Win5VoteConfirmationViewModel : ObservableObject
 
     /// <summary>
     /// ダイアログ自身のウィンドウが OS の閉じるボタン等で閉じたとき、投票自体の中止と
-    /// この投票確認ダイアログを閉じる操作とを区別して記録する(PR #586 review P2 対応、
-    /// <see cref="VoteSkipReason.UserCanceled"/> の定義コメント参照)。
+    /// この投票確認ダイアログを閉じる操作とを区別して記録する
+    /// (<see cref="VoteSkipReason.UserCanceled"/> の定義コメント参照)。
     /// <c>RequestClose</c> はダイアログの IsOpen 切り替えにより実行中／実行後を含む任意の
     /// タイミングで発火するため、実行済み・実行中のケースを除外するのと併せ一度きり記録する。
     /// </summary>

@@ -15,7 +15,7 @@ public partial class BacktestView : UserControl
         InitializeComponent();
     }
 
-    /// <summary>「変更」ボタン: 保存済みモデル一覧を出す。勝手に適用しない (R-MODEL-1)。</summary>
+    /// <summary>「変更」ボタン: 保存済みモデル一覧を出す。勝手に適用しない。</summary>
     /// <remarks>
     /// 検証対象のレースは過去のものなので、レース後の情報を使うモデルも選べる。
     /// </remarks>
@@ -40,7 +40,7 @@ public partial class BacktestView : UserControl
             reloadModels: viewModel.GetAllSavedModels,
             refreshHost: () => viewModel.RefreshModelsCommand.Execute(null));
 
-        // 適用できるモデルのときだけ選択に反映する（R-MODEL-2）
+        // 適用できるモデルのときだけ選択に反映する
         var resolved = ModelPickerLauncher.ResolveApplicable(this, selector.SavedModels, picked);
         // A null result, meaning no pick or a model that cannot be applied, leaves SelectedModel
         // unchanged.

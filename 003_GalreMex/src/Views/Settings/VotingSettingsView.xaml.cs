@@ -10,7 +10,7 @@ namespace GalreMex.Views.Settings;
 
 /// <summary>
 /// 投票・レース表示設定の WPF 表示。
-/// 数値専用入力（SHARED-07c）は静的ハンドラ <see cref="DigitOnlyTextInput.OnPreviewTextInput"/> /
+/// 数値専用入力は静的ハンドラ <see cref="DigitOnlyTextInput.OnPreviewTextInput"/> /
 /// <see cref="DigitOnlyTextInput.OnPasting"/> を参照する。
 /// </summary>
 public partial class VotingSettingsView : UserControl
@@ -20,7 +20,7 @@ public partial class VotingSettingsView : UserControl
         InitializeComponent();
     }
 
-    // 上限値だけは半角数字（0〜9）に限定する。静的ハンドラを参照する（SHARED-07c・DigitOnly）。
+    // 上限値だけは半角数字（0〜9）に限定する。静的ハンドラを参照する（DigitOnly）。
     private void OnLimitPreviewTextInput(object sender, System.Windows.Input.TextCompositionEventArgs e)
     {
         DigitOnlyTextInput.OnPreviewTextInput(sender, e);
@@ -70,7 +70,7 @@ public partial class VotingSettingsView : UserControl
     }
 
     // Hyperlink の RequestNavigate で URL を起動し、起動の成否を必ず通知する
-    // （SHARED-03：無言 no-op にはしない）。
+    // （無言 no-op にはしない）。
     private void OnHyperlinkRequestNavigate(object sender, RequestNavigateEventArgs e)
     {
         // The event is marked handled before launching, so the Hyperlink does not attempt its own

@@ -5,7 +5,7 @@ using GalreMex.Services.Training.Models;
 namespace GalreMex.Views.Shared;
 
 /// <summary>
-/// 複数のページで共通する「選択中モデルのカード」（UI-08）。
+/// 複数のページで共通する「選択中モデルのカード」。
 /// モデル名 ＋ スコープ情報 ＋ 変更ボタンを 1 枚の帯に並べる。
 /// 変更ボタンは <see cref="ChangeRequestedEvent"/> を発行し、実際の差し替えはホスト側が行う。
 /// </summary>
@@ -35,7 +35,7 @@ public partial class SelectedModelCard : UserControl
     public static readonly DependencyProperty HasModelProperty = HasModelPropertyKey.DependencyProperty;
 
     /// <summary>
-    /// モデルが未選択のときの案内文（既定「モデルが選択されていません」、SHARED-02）。
+    /// モデルが未選択のときの案内文（既定「モデルが選択されていません」）。
     /// 実際に表示する値は <see cref="EffectiveEmptyText"/>（<see cref="HasAnyModel"/> が
     /// false のときは <see cref="NoModelsAtAllText"/>）を読む。
     /// </summary>
@@ -47,7 +47,7 @@ public partial class SelectedModelCard : UserControl
             new PropertyMetadata("モデルが選択されていません", OnEmptyStateInputChanged));
 
     /// <summary>
-    /// 保存済みモデルがあるか（既定 true、SHARED-02）。
+    /// 保存済みモデルがあるか（既定 true）。
     /// 無ければ <see cref="NoModelsAtAllText"/> を、あれば <see cref="EmptyText"/> を表示する。
     /// </summary>
     public static readonly DependencyProperty HasAnyModelProperty =
@@ -110,7 +110,7 @@ public partial class SelectedModelCard : UserControl
     public bool HasModel => (bool)GetValue(HasModelProperty);
 
     /// <summary>
-    /// モデルが未選択のときの案内文（SHARED-02。既定値と表示条件は
+    /// モデルが未選択のときの案内文（既定値と表示条件は
     /// <see cref="EmptyTextProperty"/> の説明を参照）。
     /// </summary>
     public string EmptyText
@@ -119,7 +119,7 @@ public partial class SelectedModelCard : UserControl
         set => SetValue(EmptyTextProperty, value);
     }
 
-    /// <summary>保存済みの予想モデルがあるか（SHARED-02、表示条件は
+    /// <summary>保存済みの予想モデルがあるか（表示条件は
     /// <see cref="HasAnyModelProperty"/> の説明を参照）。</summary>
     public bool HasAnyModel
     {
@@ -127,7 +127,7 @@ public partial class SelectedModelCard : UserControl
         set => SetValue(HasAnyModelProperty, value);
     }
 
-    /// <summary>モデルが 0 件のときの案内文（SHARED-02。表示条件は
+    /// <summary>モデルが 0 件のときの案内文（表示条件は
     /// <see cref="NoModelsAtAllTextProperty"/> の説明を参照）。</summary>
     public string NoModelsAtAllText
     {

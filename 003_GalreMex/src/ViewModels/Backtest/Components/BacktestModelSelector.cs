@@ -25,7 +25,7 @@ public partial class BacktestModelSelector : ObservableObject
     #region バインディングプロパティ
 
     /// <summary>
-    /// モデル選択メモリ（サイクル 時間的安定性: 画面を離れて戻っても選択維持）
+    /// モデル選択メモリ（画面を離れて戻っても選択維持）
     /// </summary>
     private readonly ModelSelectionMemory _memory = new();
 
@@ -63,7 +63,7 @@ public partial class BacktestModelSelector : ObservableObject
     partial void OnSelectedModelChanged(SavedModelInfo? value) => _memory.Remember(value);
 
     /// <summary>
-    /// モデル選択メモリを設定画面と共有する（サイクル Issue 2。読み込み前に配線する）
+    /// モデル選択メモリを設定画面と共有する（読み込み前に配線する）
     /// </summary>
     public void UseSelectionMemory(IModelSelectionStore store, ModelSelectionSlot slot)
         => _memory.Attach(store, slot);
@@ -95,7 +95,7 @@ public partial class BacktestModelSelector : ObservableObject
 
     /// <summary>
     /// 実行時ゲートを通っていない理由（通れていれば空文字）。
-    /// サイクル 2-1: 状態と原因の表示。
+    /// 状態と原因の表示。
     /// </summary>
     public string RuntimeBlockReason
         => TorchSharpModelRuntimeGate.GetBlockReason(SelectedModel, GetLibtorchRuntimeAvailability);
@@ -176,7 +176,7 @@ public partial class BacktestModelSelector : ObservableObject
 
     /// <summary>
     /// 保存済みモデル一覧を読み込む（画面の初回表示時）。
-    /// メモリがあればそのモデルを復元要求する（サイクル 時間的安定性）。
+    /// メモリがあればそのモデルを復元要求する。
     /// </summary>
     public void LoadModels(IModelStorageService modelStorageService)
     {

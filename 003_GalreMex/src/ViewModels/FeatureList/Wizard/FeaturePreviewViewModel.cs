@@ -17,7 +17,7 @@ namespace GalreMex.ViewModels.FeatureList.Wizard;
 /// <summary>
 /// プレビューペイン内の 1 馬分の表示行。
 /// 値は抽出器の Features[previewId] から取り出した表示文字列。Missing の場合は
-/// <c>IsMissing=true</c> でマーカーを出し、値表示は「—」にする（§4.4 プレビュー仕様）。
+/// <c>IsMissing=true</c> でマーカーを出し、値表示は「—」にする。
 /// </summary>
 public sealed class FeaturePreviewRow
 {
@@ -38,31 +38,30 @@ public sealed class FeaturePreviewRow
 }
 
 /// <summary>
-/// ウィザードのプレビューペイン VM（F）。実装状況 §5.3 の「ブロック編集ウィザード実装 → F プレビュー」を担う。
+/// ウィザードのプレビューペイン VM。
 ///
-/// §4.4 のプレビュー仕様に対応:
-/// - プレビュー対象日は「最新の確定済みレース」（柔軟対応案 §3.6.2 のサンプルレース自動解決 = <see cref="ISampleRaceSelector"/>）をデフォルトに使う。
+/// プレビュー仕様に対応:
+/// - プレビュー対象日は「最新の確定済みレース」（サンプルレース自動解決 = <see cref="ISampleRaceSelector"/>）をデフォルトに使う。
 /// - プレビューボタンで現在編集中のブロック仕様（<see cref="_getBlockSpec"/>）から一時的な <see cref="DerivedFeatureSpec"/> を組み立て、
 ///   <see cref="IInferenceFeatureExtractor.ExtractFeaturesForRaceAsync"/> に渡す。現在レースの値・過去走行の
-///   Missing リスト・派生特徴量すべてを保存前に確認できるようにする（§4.4 の決定どおり）。
+///   Missing リスト・派生特徴量すべてを保存前に確認できるようにする。
 /// - サンプルレース自動選択が 0 件のとき「実データが未同期のためプレビューできません（特徴量の保存は可能です）。」を
-///   表示するハンドリングを持つ（§4.4 末尾の表示要件）。
+///   表示するハンドリングを持つ。
 ///
 /// 本 VM は「サンプルレース解決結果からプレビューを作る」コーディネーションを持つ。手動レース選択は、
 /// 同梱の年 → 月日 → レースのセレクター（<see cref="AvailableYearsForOverride"/> / <see cref="SelectedYearForOverride"/>
 /// / <see cref="AvailableMonthDaysForOverride"/> / <see cref="SelectedMonthDayForOverride"/> / <see cref="AvailableRacesForOverride"/> /
-/// <see cref="SelectedRaceOptionForOverride"/>）で行う（REVISION-2026-07-18-preview-race-dropdown-spec）。
+/// <see cref="SelectedRaceOptionForOverride"/>）で行う。
 /// セレクターは「確定済みレースすべてから選ぶ」ロジック（<see cref="SampleRaceSelector.IsConfirmedResultRace"/>）の上に、
-/// 開催の単位（年 → 月日）で絞り込む UX を載せたもの（REVISION-2026-07-16-preview-race-picker-ux-fix の NOTE2）。
+/// 開催の単位（年 → 月日）で絞り込む UX を載せたもの。
 /// トグルで「自動（サンプルレース解決）に戻す」が押された時点（<see cref="UseAutoSampleRaceCommand"/>）で
 /// <see cref="SelectedRace"/> を <c>null</c> に戻してから自動オーバーライドする（セレクター反映用の内部代入では外さない）。
 /// 内容変化（ブロックセクション / 過去走行定義の編集、<see cref="IsUsingAutoSampleRace"/> の切替）で
-/// <see cref="RequestAutoPreview"/> を呼ぶと、いずれかで一度でもプレビューが実行されている場合に限り再計算する
-/// （REVISION-2026-07-18-derived-feature-preview-spec §2-3）。
+/// <see cref="RequestAutoPreview"/> を呼ぶと、いずれかで一度でもプレビューが実行されている場合に限り再計算する。
 /// </summary>
 public partial class FeaturePreviewViewModel : ObservableObject
 {
-    /// <summary>「実データが未同期」を示すユーザー向けメッセージ（§4.4 末尾の表示要件）。単一ソースとして公開し、ItemListView の説明テキストからも参照する。</summary>
+    /// <summary>「実データが未同期」を示すユーザー向けメッセージ。単一ソースとして公開し、ItemListView の説明テキストからも参照する。</summary>
     public const string NotSyncedMessage = "実データが未同期のためプレビューできません(特徴量の保存は可能です)。";
 
     /// <summary>プレビュー用に一時的に付与する派生特徴量 ID / 名前。</summary>
@@ -106,7 +105,7 @@ public partial class FeaturePreviewViewModel : ObservableObject
     public ObservableCollection<FeaturePreviewRow> PreviewRows { get; } = new();
 
     /// <summary>
-    /// 手動オーバーライド用の確定済みレース一覧キャッシュ（REVISION-2026-07-16-preview-race-picker-ux-fix の NOTE2）。
+    /// 手動オーバーライド用の確定済みレース一覧キャッシュ。
     /// 初回のプレビュー時に <see cref="IRaceDataService.GetRacesByDateRangeAsync"/> の結果を
     /// <see cref="SampleRaceSelector.IsConfirmedResultRace"/> で絞って 1 度だけ取得し、
     /// 以降は 3 つの同梱セレクターの構築は全部これを読み替えるだけ（DB 再取得は発生しない）。
@@ -133,20 +132,20 @@ public partial class FeaturePreviewViewModel : ObservableObject
     private bool _isReflectingAutoSampleRaceSelection;
 
     /// <summary>
-    /// 一度でもプレビュー（<see cref="RunPreviewAsync"/>）が実行された状態であることを示すフラグ
-    /// （REVISION-2026-07-18-derived-feature-preview-spec §2.2）。<c>false</c> の間は
+    /// 一度でもプレビュー（<see cref="RunPreviewAsync"/>）が実行された状態であることを示すフラグ。
+    /// <c>false</c> の間は
     /// <see cref="RequestAutoPreview"/>（内容変化の自動再プレビュー）が何もしない。
     /// </summary>
     private bool _autoPreviewEnabled;
 
     /// <summary>
     /// プレビュー計算中にプレビュー要求を受けた場合に
-    /// 「完了後にもう一度計算し直す」ためのフラグ（§7-3 — 編集操作が連続したら直近の編集が反映されるよう 1 回だけ再計算する）。
+    /// 「完了後にもう一度計算し直す」ためのフラグ（編集操作が連続したら直近の編集が反映されるよう 1 回だけ再計算する）。
     /// </summary>
     private bool _previewPending;
 
     /// <summary>
-    /// プレビュー時に参照した持込特徴量定義リストの簡易キャッシュ（REVISION-2026-07-18-preview-importedfeature-spec）。
+    /// プレビュー時に参照した持込特徴量定義リストの簡易キャッシュ。
     /// 初回プレビュー時に <see cref="IImportedFeatureStore.GetAllDefinitionsAsync"/> の結果をここに保持し、以降のプレビューは
     /// このリストからブロック定義の参照キーに該当する定義のみを抽出して使い回す（プレビュー打鍵のたびにライブラリ DB を
     /// 引き直さない）。プレビュー 1 セッション内では再読込しない扱い。
@@ -161,7 +160,7 @@ public partial class FeaturePreviewViewModel : ObservableObject
     /// <summary>
     /// 年セレクターに現在同梱されている確定済みレースの年一覧（降順）。「自動（サンプルレース）」選択時も、
     /// <see cref="ReflectAutoSampleRaceInOverrideSelectors"/> で最新日を反映した常時データ源として保持する
-    /// （年セレクターが一時的に空になることがない ＝ REVISION-2026-07-18-preview-race-dropdown-spec §4.2-2）。
+    /// （年セレクターが一時的に空になることがない）。
     /// </summary>
     public ObservableCollection<string> AvailableYearsForOverride { get; } = new();
 
@@ -169,7 +168,7 @@ public partial class FeaturePreviewViewModel : ObservableObject
     public ObservableCollection<MonthDayItem> AvailableMonthDaysForOverride { get; } = new();
 
     /// <summary>
-    /// 明示的な手動オーバーライドのセレクター（年 → 月日 → 当日のレース — REVISION-2026-07-18-preview-race-dropdown-spec）。
+    /// 明示的な手動オーバーライドのセレクター（年 → 月日 → 当日のレース）。
     /// 表示は <see cref="RaceOption.Display"/>。明示的にオーバーライドされた場合だけプレビュー対象に
     /// なる（<see cref="SelectedRace"/>）。含める対象は結果確定済みのレース（<see cref="SampleRaceSelector.IsConfirmedResultRace"/>）。
     /// <see cref="SelectedRaceOptionForOverride"/> で選ぶと <see cref="SelectedRace"/> にそのレースが入る。
@@ -258,7 +257,7 @@ public partial class FeaturePreviewViewModel : ObservableObject
 
     /// <summary>
     /// 手動オーバーライド用のセレクター構築のために、結果確定済みレース一覧を DB から 1 度だけ取得してキャッシュする
-    /// （REVISION-2026-07-16-preview-race-picker-ux-fix の NOTE2 — 3 つのセレクターを DB 往復なしで組めるようにする）。
+    /// （3 つのセレクターを DB 往復なしで組めるようにする）。
     /// 取れなかった場合（未同期など）はキャッシュなしのままで、セレクターは空のままになる。
     /// </summary>
     private async Task EnsureConfirmedRaceCacheLoadedAsync()
@@ -287,8 +286,7 @@ public partial class FeaturePreviewViewModel : ObservableObject
     }
 
     /// <summary>
-    /// <see cref="_confirmedRaceCache"/> から年一覧（降順＝新しい年が上）を再構築する
-    /// （REVISION-2026-07-18-preview-race-dropdown-spec §4.2-2）。
+    /// <see cref="_confirmedRaceCache"/> から年一覧（降順＝新しい年が上）を再構築する。
     /// </summary>
     private void RebuildAvailableYearsForOverride()
     {
@@ -319,7 +317,7 @@ public partial class FeaturePreviewViewModel : ObservableObject
 
     /// <summary>
     /// 選んだ年でキャッシュを絞り、その年に開催のあった月日（昇順）を <see cref="AvailableMonthDaysForOverride"/> に展開する
-    /// （REVISION-2026-07-18-preview-race-dropdown-spec §4.2-3 / §8-5）。選んだ年が空・数値でない・キャッシュがない場合は
+    /// 選んだ年が空・数値でない・キャッシュがない場合は
     /// 月日セレクターを空のままにする。
     /// </summary>
     private void LoadMonthDaysForOverride(string? year)
@@ -361,7 +359,7 @@ public partial class FeaturePreviewViewModel : ObservableObject
 
     /// <summary>
     /// 自動オーバーライド（最新日のサンプルレース）確定後に、年 / 月日 / レースのセレクターを
-    /// 自動で選ばれたレースと揃える（REVISION-2026-07-18-preview-race-dropdown-spec §4.2-2）。
+    /// 自動で選ばれたレースと揃える。
     /// セレクター変更フラグで、この内部代入が手動扱いに倒れるのを防ぐ。
     /// </summary>
     private void ReflectAutoSampleRaceInOverrideSelectors(RA race)
@@ -392,7 +390,7 @@ public partial class FeaturePreviewViewModel : ObservableObject
     [RelayCommand]
     private async Task UseAutoSampleRaceAsync()
     {
-        // 自動モードへ戻したときは手動選択を解除する（Auto トグル §3.6.2）。
+        // 自動モードへ戻したときは手動選択を解除する（Auto トグル）。
         SelectedRace = null;
         // SelectedRace must be null before the run, otherwise the preview would reuse the manual
         // race.
@@ -404,8 +402,8 @@ public partial class FeaturePreviewViewModel : ObservableObject
     public Task RefreshPreviewAsync() => RunPreviewAsync();
 
     /// <summary>
-    /// ブロック内容の変化（ItemListViewModel から反映される）を受けた自動再プレビュー
-    /// （REVISION-2026-07-18-derived-feature-preview-spec §2.2）。<see cref="_autoPreviewEnabled"/> が立っていない（＝一度もプレビューが実行されて
+    /// ブロック内容の変化（ItemListViewModel から反映される）を受けた自動再プレビュー。
+    /// <see cref="_autoPreviewEnabled"/> が立っていない（＝一度もプレビューが実行されて
     /// いない）間は何もしない。
     /// </summary>
     public void RequestAutoPreview()
@@ -424,7 +422,7 @@ public partial class FeaturePreviewViewModel : ObservableObject
         // runs cause exactly one rerun.
         if (IsPreviewLoading)
         {
-            // プレビュー計算中の要求には計算完了後に追従する（最新編集だけが反映されていればよく、回数の積み上げは要らない — §7-3）。
+            // プレビュー計算中の要求には計算完了後に追従する（最新編集だけが反映されていればよく、回数の積み上げは要らない）。
             _previewPending = true;
             return;
         }
@@ -524,7 +522,7 @@ public partial class FeaturePreviewViewModel : ObservableObject
         }
         finally
         {
-            // プレビュー計算中に届いた要求があれば、計算完了時点で 1 回だけ再計算する（§7-3）。
+            // プレビュー計算中に届いた要求があれば、計算完了時点で 1 回だけ再計算する。
             // 内容が安定しているうちは計算が止まるので無限ループには入らない。
             IsPreviewLoading = false;
             // The loading flag is cleared first, so the rerun is not treated as an overlapping
@@ -541,8 +539,7 @@ public partial class FeaturePreviewViewModel : ObservableObject
 
     /// <summary>
     /// プレビュー対象のブロック仕様が参照する持込特徴量定義を、ライブラリ（<see cref="_importedFeatureStore"/>）から
-    /// ブロックセクションの参照キー（<see cref="DerivedFeatureBlockSourceKeys.Collect"/>）で抽出して構築する
-    /// （REVISION-2026-07-18-preview-importedfeature-spec）。
+    /// ブロックセクションの参照キー（<see cref="DerivedFeatureBlockSourceKeys.Collect"/>）で抽出して構築する。
     /// 定義リストはプレビュー 1 セッション内で<see cref="_cachedImportedDefinitions"/>にキャッシュして使い回す。
     /// ストア未配線（null）・参照がない・ストア読み込みに失敗した場合は
     /// <c>null</c>（＝空集合相当）を返す。

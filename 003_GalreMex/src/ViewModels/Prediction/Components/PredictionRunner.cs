@@ -15,7 +15,7 @@ using GalreMex.Services.Prediction;
 namespace GalreMex.ViewModels.Prediction.Components;
 
 /// <summary>
-/// WP-003 / WP-011: 「レース内容を予測」「（体験版）今すぐ妙味を見つける」の予測開始トランザクション。
+/// 「レース内容を予測」「（体験版）今すぐ妙味を見つける」の予測開始トランザクション。
 /// ModelRecommended 利用時の残りの予測起動経路 (PredictionQueueCoordinator / MVP 自動予測) が依存する。
 /// 選択レース取得 → UI 状態リセット → 予測呼出し → 結果反映 → 例外時の復元、を一個所にまとめる。
 /// </summary>
@@ -36,14 +36,14 @@ public sealed class PredictionRunner
     private readonly IDialogService _dialogService;
     private readonly PredictionExecutionGate? _executionGate;
 
-    // WP-011 障害修正: 「モデル未選択」表示はその直前に学習済みモデルが 1 件でもあるかで切り分ける
+    // 「モデル未選択」表示はその直前に学習済みモデルが 1 件でもあるかで切り分ける
     // (学習済みモデル 0 件 → 学習ページの案内 / 候補はあるが選択できていない → 通常の選択案内)。
     private readonly System.Func<bool>? _getHasAnyModel;
 
     // 出馬表未発表時の中断メッセージ (RunPrediction / FindTodayEdgeBets 共通)。
     private const string EntryListPendingMessage = "枠番・馬番が未確定のため予測できません。「データ同期」ページでデータ同期を実行してください。";
 
-    /// <summary>直近のRunPredictionAsync呼び出しが専有ガードのスキップで中断したか（WP-011境界回帰）。</summary>
+    /// <summary>直近のRunPredictionAsync呼び出しが専有ガードのスキップで中断したか。</summary>
     public bool LastRunFailedDueToGateBusy { get; private set; }
 
     public PredictionRunner(
@@ -113,7 +113,7 @@ public sealed class PredictionRunner
     {
         Serilog.Log.Information("[RunPrediction] 開始 (起点: {Trigger})", trigger.ToDisplayName());
 
-        // WP-011 境界回帰: 呼出し側(MVP/Queue)が「開始境界に到達できたか」を判定できるよう、
+        // 呼出し側(MVP/Queue)が「開始境界に到達できたか」を判定できるよう、
         // 専有ガードスキップ時のみフラグを立てる。
         LastRunFailedDueToGateBusy = false;
 
@@ -122,7 +122,7 @@ public sealed class PredictionRunner
         if (!_session.CanExecute)
         {
             Serilog.Log.Warning("[RunPrediction] 既に実行中のためスキップ");
-            // WP-011 MVP障害修正: 「実行中のためスキップ」を予測システムの状態として必ず画面へ返す。
+            // 「実行中のためスキップ」を予測システムの状態として必ず画面へ返す。
             _session.StatusMessage = "予測実行中です";
             return;
         }
@@ -569,7 +569,7 @@ public sealed class PredictionRunner
     }
 
     /// <summary>
-    /// 妙味探索（今日のValue探索）を実行可能か（WP-006）。予測実行中でなければ実行できる。
+    /// 妙味探索（今日のValue探索）を実行可能か。予測実行中でなければ実行できる。
     /// </summary>
     public bool CanFindEdgeBets => _session.CanExecute;
 
@@ -586,7 +586,7 @@ public sealed class PredictionRunner
             return null;
         }
 
-        // PA-9 / WP-017: EdgeFinder経路もRunPredictionAsync()と同じ利用不可マークの判定を通す。
+        // EdgeFinder経路もRunPredictionAsync()と同じ利用不可マークの判定を通す。
         if (!_modelSelector.IsModelUsableForPrediction)
         {
             Serilog.Log.Warning("[FindTodayEdgeBets] 中断: モデルが使用不可: {Reason}", _modelSelector.SelectionBlockReason);

@@ -9,7 +9,7 @@ namespace GalreMex.ViewModels.Prediction.Components;
 /// リアルタイム更新の自動同期タイマーを制御するユーティリティクラス
 /// </summary>
 /// <remarks>
-/// 予測ワークスペース表示中の周期的なリアルタイム更新（Issue #1273）を <see cref="DispatcherTimer"/> で制御します。
+/// 予測ワークスペース表示中の周期的なリアルタイム更新を <see cref="DispatcherTimer"/> で制御します。
 /// 
 /// Tick 中に次の Tick が発火しても多重起動しないよう、<see cref="FireTick"/> 内で処理中フラグによる
 /// ガードを行います。

@@ -21,9 +21,9 @@ namespace GalreMex.ViewModels.Prediction.Components;
 /// </summary>
 /// <remarks>
 /// 
-/// Issue #1272 で PredictionTabViewModel から切出し。
+/// PredictionTabViewModel から切出し。
 /// 予測ワークスペースの「選択レースの更新」ボタンから起動する手動リアルタイム更新と、
-/// 周期的な自動同期 (#1273) を担当します。
+/// 周期的な自動同期を担当します。
 /// 
 /// 状態 (<see cref="PredictionSessionState"/>/<see cref="RaceListManager"/>/
 /// <see cref="PredictionResultManager"/>) は引数で受け取り、それぞれの状態をVM側で持ち続けます。
@@ -40,7 +40,7 @@ public sealed class RealtimeSyncCoordinator : IDisposable
     /// 周期的な自動更新のデバウンス期間
     /// </summary>
     /// <remarks>
-    /// 前回の同期完了から 50 秒未満であればスキップします (Issue #1219 A-6)。
+    /// 前回の同期完了から 50 秒未満であればスキップします。
     /// </remarks>
     private static readonly TimeSpan AutoSyncDebounceWindow = TimeSpan.FromSeconds(50);
 
@@ -56,7 +56,7 @@ public sealed class RealtimeSyncCoordinator : IDisposable
     private readonly MaintenanceState? _maintenanceState;
     private readonly IJvLinkAvailability? _jvLinkAvailability;
 
-    // 周期的リアルタイム同期用タイマー (Issue #1273)
+    // 周期的リアルタイム同期用タイマー
     private readonly RealtimeAutoSyncTimer _autoSyncTimer;
     // 周期的リアルタイム自動同期タスクのキャンセル用ソース
     private CancellationTokenSource? _autoSyncCts;
@@ -64,7 +64,7 @@ public sealed class RealtimeSyncCoordinator : IDisposable
     private volatile bool _disposed;
 
     // 最終同期完了時刻 (UTC Ticks, Interlocked アクセス)。
-    // 更新完了から AutoSyncDebounceWindow 以内の連続呼び出しをスキップする判定に用いる (Issue #1219 A-6)
+    // 更新完了から AutoSyncDebounceWindow 以内の連続呼び出しをスキップする判定に用いる
     private long _lastAutoSyncCompletedTicksUtc;
 
     /// <summary>
@@ -140,7 +140,7 @@ public sealed class RealtimeSyncCoordinator : IDisposable
             return;
         }
 
-        // オッズ更新の通知は実行状態を戻した後に UI スレッド上で発火する（Issue #1545）
+        // オッズ更新の通知は実行状態を戻した後に UI スレッド上で発火する
         bool shouldNotifyOddsRefreshed = false;
         try
         {
@@ -178,7 +178,7 @@ public sealed class RealtimeSyncCoordinator : IDisposable
                     // 予測済みの場合はオッズも更新
                     if (_results.HasResult)
                     {
-                        // 中断時（DB更新0件・ブロッキングエラー）は勝率・EVを上書きしない (#1271 P0-1)
+                        // 中断時（DB更新0件・ブロッキングエラー）は勝率・EVを上書きしない
                         _post.RefreshPredictionOdds(
                             !RealtimeSyncStatusMessage.IsAbortedWithoutUpdate(result.Value));
                     }
@@ -216,7 +216,7 @@ public sealed class RealtimeSyncCoordinator : IDisposable
             _session.DisposeToken();
         }
 
-        // オッズ情報が画面に反映されたことを通知する保険経路（Issue #1325）
+        // オッズ情報が画面に反映されたことを通知する保険経路
         if (shouldNotifyOddsRefreshed)
         {
             // This runs after CanExecute is restored, so handlers of the notification see the
@@ -239,7 +239,7 @@ public sealed class RealtimeSyncCoordinator : IDisposable
     /// JVLink 可用性ゲート
     /// </summary>
     /// <remarks>
-    /// Issue #2230 / #2271: JVLink が利用できない場合はリアルタイム更新と周期的同期を抑止します。
+    /// JVLink が利用できない場合はリアルタイム更新と周期的同期を抑止します。
     /// 可用性が注入されていない場合は常に可用扱い。
     /// </remarks>
     private bool IsJvLinkAvailable => _jvLinkAvailability?.IsAvailable ?? true;
@@ -249,7 +249,7 @@ public sealed class RealtimeSyncCoordinator : IDisposable
     /// </summary>
     /// <remarks>
     /// 「最新の馬体重・オッズで予測します」という UI 表示と実処理を一致させるため、
-    /// 周期的な自動同期 (Issue #1273) と同じ同期処理を予測実行前に本日開催レースに対して実行します。
+    /// 周期的な自動同期と同じ同期処理を予測実行前に本日開催レースに対して実行します。
     /// 同期に失敗しても予測は DB の既存データで続行します。
     /// </remarks>
     /// <param name="selectedRaces">予測実行の対象レース一覧</param>
@@ -281,7 +281,7 @@ public sealed class RealtimeSyncCoordinator : IDisposable
             return;
         }
 
-        // デバウンス判定 - 直近に同期が完了していればスキップします (Issue #1219 A-6)
+        // デバウンス判定 - 直近に同期が完了していればスキップします
         DateTime? lastSyncCompletedAtUtc = ReadLastAutoSyncCompletedAtUtc();
         // This uses the same 50 s window as the periodic path, so a prediction started right after
         // a refresh uses the data already synced.
@@ -416,10 +416,10 @@ public sealed class RealtimeSyncCoordinator : IDisposable
         }
 
         // 同期開始時点のタイマー稼働状態を記録し、同期中にワークスペースが終了した場合は
-        // UI 反映をスキップする（Issue #1218）
+        // UI 反映をスキップする
         bool wasTimerRunning = _autoSyncTimer.IsRunning;
 
-        // ワークスペース終了時の Cancel で同期を中断できるようにする (Issue #1218)
+        // ワークスペース終了時の Cancel で同期を中断できるようにする
         CancellationToken token = _autoSyncCts?.Token ?? CancellationToken.None;
 
         bool shouldNotifyOddsRefreshed = false;
@@ -502,13 +502,13 @@ public sealed class RealtimeSyncCoordinator : IDisposable
                 return;
             }
 
-            // 中断（DB更新0件）時は結果の表示を更新しない - 直前の表示を維持する (#1271 P0-2)
+            // 中断（DB更新0件）時は結果の表示を更新しない - 直前の表示を維持する
             if (RealtimeSyncStatusMessage.IsAbortedWithoutUpdate(result.Value))
             {
                 return;
             }
 
-            // 同期中にワークスペースが終了していたら UI 反映をスキップする（Issue #1218）
+            // 同期中にワークスペースが終了していたら UI 反映をスキップする
             if (wasTimerRunning && !_autoSyncTimer.IsRunning || token.IsCancellationRequested)
             {
                 Log.Information("[PeriodicAutoSync] ワークスペース終了後に同期が完了したため UI 反映をスキップします");
@@ -541,7 +541,7 @@ public sealed class RealtimeSyncCoordinator : IDisposable
         catch (OperationCanceledException)
         {
             // 周期的経路ではキャンセルはワークスペース終了に伴うものであり失敗ではないため、
-            // 例外を呼び出し元に伝播させずに抜ける（Issue #1218）
+            // 例外を呼び出し元に伝播させずに抜ける
             return;
         }
         catch (Exception ex)
@@ -555,7 +555,7 @@ public sealed class RealtimeSyncCoordinator : IDisposable
             _dispatcher.Invoke(() => _session.CanExecute = true);
         }
 
-        // オッズ情報が画面に反映されたことを UI スレッド上で通知する（Issue #1325）
+        // オッズ情報が画面に反映されたことを UI スレッド上で通知する
         if (shouldNotifyOddsRefreshed)
         {
             // This runs after CanExecute is restored, for the same reason as in the manual refresh
@@ -568,7 +568,7 @@ public sealed class RealtimeSyncCoordinator : IDisposable
     /// 自動同期タイマーを開始
     /// </summary>
     /// <remarks>
-    /// JVLink が利用できない場合は開始しません（Issue #2230）。
+    /// JVLink が利用できない場合は開始しません。
     /// </remarks>
     public void StartPeriodicSync()
     {
@@ -577,7 +577,7 @@ public sealed class RealtimeSyncCoordinator : IDisposable
             return;
         }
 
-        // Issue #2230 / #2271: タイマー開始直後に即時 Tick が発火するため、開始前に可用性を判定する
+        // タイマー開始直後に即時 Tick が発火するため、開始前に可用性を判定する
         if (!IsJvLinkAvailable)
         {
             Log.Information("[PredictionTabViewModel] JV-Link が初期化されていないため周期的リアルタイム同期を開始しません (#2230)");
@@ -586,7 +586,7 @@ public sealed class RealtimeSyncCoordinator : IDisposable
 
         if (_autoSyncTimer is { IsRunning: false })
         {
-            // CTS は前回のワークスペース終了で Cancel/Dispose 済みのため、必ず新ソースへ置換する（Issue #1218）。
+            // CTS は前回のワークスペース終了で Cancel/Dispose 済みのため、必ず新ソースへ置換する。
             _autoSyncCts?.Dispose();
             // The token source is replaced before Start, so that the immediate tick takes the new
             // token and not a disposed one.

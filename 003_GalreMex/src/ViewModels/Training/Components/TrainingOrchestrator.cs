@@ -306,7 +306,7 @@ public partial class TrainingOrchestrator : ObservableObject, ITrainingOrchestra
     }
 
     /// <summary>
-    /// 採用軸（指標名）
+    /// 採用軸（指標名）
     /// </summary>
     public string GetMetricName(TaskType taskType) => taskType switch
     {
