@@ -360,7 +360,7 @@ public sealed partial class VoteConfirmationViewModel : ObservableObject
         Func<DateTime>? nowProvider = null,
         IReadOnlyDictionary<string, OddsSnapshot>? oddsByCombination = null,
         bool autoExecute = false,
-        int autoExecuteSeconds = 15,
+        int autoExecuteSeconds = DefaultAutoExecuteSeconds,
         string? modelName = null,
         RaceExclusionMemory? raceExclusionMemory = null,
         IReadOnlyDictionary<string, OddsSnapshot>? previousOddsByCombination = null,
