@@ -1,8 +1,7 @@
 namespace Nordatra.Ipat;
 
 /// <summary>
-/// IPAT ログイン情報 3 点 (加入者番号・暗証番号・P-ARS番号) の暗号化保存を提供するインターフェイス
-/// (要件定義_設定画面と投票実行.md 9章、設計書 5.1〜5.2)。
+/// IPAT ログイン情報 3 点 (加入者番号・暗証番号・P-ARS番号) の暗号化保存を提供するインターフェイス。
 ///
 /// <para>
 /// 平文での保存は行わないこと。
@@ -14,8 +13,7 @@ public interface IIpatCredentialStore
     void Save(IpatCredentials credentials);
 
     /// <summary>
-    /// 保存済み認証情報を復号して返す。未登録の場合は null (設計書 10.2 の認証情報未登録時
-    /// のフォールバックに基づく)。
+    /// 保存済み認証情報を復号して返す。未登録の場合は null。
     /// </summary>
     IpatCredentials? Load();
 

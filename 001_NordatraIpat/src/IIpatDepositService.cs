@@ -1,8 +1,7 @@
 namespace Nordatra.Ipat;
 
 /// <summary>
-/// IPAT 入金処理サービス (ipatgo.exe の入金機能、設計_設定変更投票実行モーダル.md
-/// 6.1〜6.3・9.1)。IPAT ログインに認証情報3点が必要。
+/// IPAT 入金処理サービス (ipatgo.exe の入金機能)。IPAT ログインに認証情報3点が必要。
 /// </summary>
 public interface IIpatDepositService
 {

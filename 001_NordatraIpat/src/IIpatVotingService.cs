@@ -1,16 +1,16 @@
 namespace Nordatra.Ipat;
 
 /// <summary>
-/// IPAT 投票サービス (ipatgo.exe CLI、設計_設定変更投票実行モーダル.md 9章)。
+/// IPAT 投票サービス (ipatgo.exe CLI)。
 /// </summary>
 public interface IIpatVotingService
 {
     /// <summary>
-    /// 複数の買い目をまとめて送信する (設計_設定変更投票実行モーダル.md 4.4)。
+    /// 複数の買い目をまとめて送信する。
     ///
     /// <para>
     /// 送信前に <see cref="IIpatCredentialStore"/> と ipatgo.exe の配置を確認し、
-    /// 不備なら <c>VoteResultStatus.Failure</c> を返す (設計書 9.1・10.2)。
+    /// 不備なら <c>VoteResultStatus.Failure</c> を返す。
     /// </para>
     /// </summary>
     /// <param name="tickets">
@@ -20,7 +20,7 @@ public interface IIpatVotingService
     Task<VoteResult> SubmitAsync(IReadOnlyList<VoteTicket> tickets, CancellationToken ct = default);
 
     /// <summary>
-    /// WIN5 の買い目を送信する (設計_設定変更投票実行モーダル.md 4.4)。
+    /// WIN5 の買い目を送信する。
     /// </summary>
     /// <param name="ticket">
     /// WIN5 の買い目。<see cref="Win5VoteTicket.ToIpatGoDataString"/> の1行 CSV となる。
@@ -29,7 +29,7 @@ public interface IIpatVotingService
     Task<VoteResult> SubmitWin5Async(Win5VoteTicket ticket, CancellationToken ct = default);
 
     /// <summary>
-    /// IPAT 口座残高を取得する (設計_設定変更投票実行モーダル.md 4.10)。
+    /// IPAT 口座残高を取得する。
     /// </summary>
     /// <param name="ct">キャンセル要求を伝えるトークン。</param>
     Task<IpatBalanceResult> QueryBalanceAsync(CancellationToken ct = default);

@@ -3,8 +3,7 @@ namespace Nordatra.Ipat;
 /// <summary>
 /// ipatgo.exe による投票処理の結果種別。
 ///
-/// 設計書 (docs/01_構想・要件/設計_設定変更投票実行モーダル.md) の結果モーダル
-/// 「成功／失敗／結果不明」の3状態に対応する。
+/// 結果モーダルの「成功／失敗／結果不明」の3状態に対応する。
 /// </summary>
 public enum VoteResultStatus
 {
@@ -44,8 +43,8 @@ public enum VoteFailureReason
 }
 
 /// <summary>
-/// ipatgo.exe による投票処理の、設計書「結果モーダル」および「カートのライフサイクル」
-/// (§4.4.4) の状態遷移に対応する結果。UI 側のモーダル制御を疎結合に
+/// ipatgo.exe による投票処理の、結果モーダルおよびカートのライフサイクルの
+/// 状態遷移に対応する結果。UI 側のモーダル制御を疎結合に
 /// するため、純粋な値として定義する。
 /// </summary>
 public sealed class VoteResult
@@ -103,7 +102,7 @@ public sealed class VoteResult
 
     /// <summary>
     /// 診断ログ (tmp/d9m2_log.txt) の末尾抜粋。取得済みなら抜粋テキスト、
-    /// 未取得・取得不能なら null (設計書 5.5 のフォールバック方針)。
+    /// 未取得・取得不能なら null。
     /// </summary>
     public string? DiagnosticLogTail { get; }
 
@@ -127,7 +126,7 @@ public sealed class VoteResult
         && IsNeverExecutedReason(reason);
 
     /// <summary>
-    /// ipatgo.exe の終了コードから判定する (設計_設定変更投票実行モーダル.md 9.1)。
+    /// ipatgo.exe の終了コードから判定する。
     /// 呼び出し側が終了コードを確定できないケース (起動失敗・タイムアウト等) は
     /// このメソッドではなく他のファクトリを使うこと。
     /// 非0終了は失敗コードを区別せず <see cref="VoteResultStatus.Unknown"/> (結果不明) に倒し、
@@ -159,7 +158,7 @@ public sealed class VoteResult
             lockFileDetected);
     }
 
-    /// <summary>応答タイムアウト (設計書 10.2)。投票結果を推測しない。</summary>
+    /// <summary>応答タイムアウト。投票結果を推測しない。</summary>
     public static VoteResult TimedOut(bool lockFileDetected = false) =>
         new(
             VoteResultStatus.Unknown,

@@ -3,7 +3,7 @@ using System.Globalization;
 namespace Nordatra.Ipat;
 
 /// <summary>
-/// WIN5 を除く JRA 単票 8 券種 (docs/01_構想・要件/要件定義_購入アシスト移行.md)。
+/// WIN5 を除く JRA 単票 8 券種。
 /// </summary>
 public enum TicketType
 {
@@ -18,7 +18,7 @@ public enum TicketType
 }
 
 /// <summary>
-/// WIN5 を除く JRA 単票 8 券種の 1 買い目 (docs/01_構想・要件/要件定義_購入アシスト移行.md)。
+/// WIN5 を除く JRA 単票 8 券種の 1 買い目。
 /// 開催日・場コード・レース番号で対象レースを一意に定め、その券種の組番を 1 つ組み、
 /// 金額を付ける。単勝・複勝は 1 頭、枠連・馬連・ワイド・馬単は 2 頭、三連複・三連単は 3 頭を
 /// 組番とする (金額は 100 円単位 100 円以上 1,000,000 円以下)。
@@ -27,7 +27,7 @@ public enum TicketType
 /// </summary>
 public sealed class VoteTicket
 {
-    // 中央競馬10場 (docs/01_構想・要件/要件定義_購入アシスト移行.md jyo_cd 対応表)。
+    // 中央競馬10場 (jyo_cd 対応表)。
     // ipatgo.exe の投票データ CSV の場名カラムに渡す値。
     private static readonly IReadOnlyDictionary<string, string> JyoCdToIpatGoCourseName =
         new Dictionary<string, string>
@@ -258,7 +258,7 @@ public sealed class VoteTicket
 
     public string KaisaiDate { get; }
 
-    /// <summary>場コード (docs/01_構想・要件/要件定義_購入アシスト移行.md jyo_cd、01〜10 の中央10場)。</summary>
+    /// <summary>場コード (jyo_cd、01〜10 の中央10場)。</summary>
     public string JyoCd { get; }
 
     public int RaceNum { get; }
@@ -295,12 +295,12 @@ public sealed class VoteTicket
     }
 
     /// <summary>
-    /// 1 買い目の金額の上限 (docs/01_構想・要件/要件定義_購入アシスト移行.md 金額仕様)。
+    /// 1 買い目の金額の上限。
     /// </summary>
     public const int MaxAmount = 1_000_000;
 
     /// <summary>
-    /// 投票 1 回分の合計金額の上限 (docs/01_構想・要件/要件定義_購入アシスト移行.md 金額仕様)。
+    /// 投票 1 回分の合計金額の上限。
     /// </summary>
     public const int MaxTotalAmount = 1_000_000;
 
@@ -425,7 +425,7 @@ public sealed class Win5VoteTicket
     public const int SegmentCount = 5;
 
     /// <summary>
-    /// 投票総額 (組合せ点数×金額) の上限 (docs/01_構想・要件/要件定義_購入アシスト移行.md 金額仕様)。
+    /// 投票総額 (組合せ点数×金額) の上限。
     /// </summary>
     public const int MaxTotalAmount = 1_000_000;
 

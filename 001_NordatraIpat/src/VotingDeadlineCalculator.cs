@@ -3,17 +3,17 @@ using System.Globalization;
 namespace Nordatra.Ipat;
 
 /// <summary>
-/// 設定変更投票実行導線 (要件定義_設定画面と投票実行.md) で使う締切計算。
+/// 設定変更投票実行導線で使う締切計算。
 /// レース情報は発走時刻 (hhmm) と締切の分数だけを持つため、
 /// これらから締切時刻とカウントダウン表示を作る。
 /// </summary>
 public static class VotingDeadlineCalculator
 {
-    /// <summary>確認モーダルを開く直前に締切を再確認する余裕 (要件定義_設定画面と投票実行.md)。</summary>
+    /// <summary>確認モーダルを開く直前に締切を再確認する余裕。</summary>
     public static readonly TimeSpan ConfirmationLeadTime = TimeSpan.FromMinutes(2);
 
     /// <summary>
-    /// カウントダウン表示の切り替え位置 (OAC-700728)。発走の<see cref="DisplayDeadlineLeadTime"/>
+    /// カウントダウン表示の切り替え位置。発走の<see cref="DisplayDeadlineLeadTime"/>
     /// 前より前は「締切 mm:ss」、それ以降は「締切：発走NN秒前」を表示する。
     /// </summary>
     public static readonly TimeSpan DisplayDeadlineLeadTime = TimeSpan.FromMinutes(1);
@@ -85,7 +85,7 @@ public static class VotingDeadlineCalculator
     }
 
     /// <summary>
-    /// 投票画面に表示するカウントダウン文字列 (OAC-700728)。表示のみの目安であり、
+    /// 投票画面に表示するカウントダウン文字列。表示のみの目安であり、
     /// 締切判定には使わない。発走の<see cref="DisplayDeadlineLeadTime"/>前より前は
     /// 「締切 mm:ss」(60秒未満は「締切 NN秒」)、それ以降は<c>締切：発走NN秒前</c>を表示する。
     /// 秒数は切り上げる。
