@@ -107,8 +107,8 @@ public static class IpatGoTicketFormatter
         parts.Add(parsed.CombinationText);
         // With a method or multi, the amount applies to each point, so "1点あたり" is added. A plain
         // ticket shows the amount as the total.
-        var showPointInfo = m.Length == 0 && !parsed.IsMulti;
-        parts.Add(showPointInfo ? parsed.AmountText : $"1点あたり{parsed.AmountText}");
+        var isPlainTicket = m.Length == 0 && !parsed.IsMulti;
+        parts.Add(isPlainTicket ? parsed.AmountText : $"1点あたり{parsed.AmountText}");
 
         return string.Join(" ", parts);
     }
