@@ -3,7 +3,7 @@ using JvLinkWrapper.Contracts.Utils;
 namespace Nordatra.WpfFoundation.Services;
 
 /// <summary>
-/// 起動時に JV-Link を利用できなかったときの通知内容（#1689）。
+/// 起動時に JV-Link を利用できなかったときの通知内容。
 /// </summary>
 public sealed class JvLinkUnavailableNotice
 {
