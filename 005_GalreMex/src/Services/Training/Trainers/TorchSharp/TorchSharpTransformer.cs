@@ -261,8 +261,7 @@ public class TorchSharpTransformer : ITransformer, ICanSaveModel, ISerializableT
             }
         };
 
-        var dummyData = mlContext.Data.LoadFromEnumerable(dummyPredictions);
-        return dummyData.Schema;
+        return mlContext.Data.LoadFromEnumerable(dummyPredictions).Schema;
     }
 
     /// <summary>

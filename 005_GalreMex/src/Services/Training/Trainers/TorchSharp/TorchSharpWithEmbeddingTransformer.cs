@@ -298,8 +298,7 @@ namespace GalreMex.Services.Training.Trainers.TorchSharp
                 }
             };
 
-            var tempView = mlContext.Data.LoadFromEnumerable(tempData);
-            return tempView.Schema;
+            return mlContext.Data.LoadFromEnumerable(tempData).Schema;
         }
 
         /// <summary>

@@ -163,9 +163,7 @@ namespace GalreMex.Services.Training.Trainers.TorchSharp.Models
                     .to(ScalarType.Int64); // LongタイプにキャストしてEmbeddingの入力に
 
                 // Embeddingレイヤー適用
-                var embeddingOut = embedding.forward(categoricalInput);
-
-                embeddedFeatures.Add(embeddingOut);
+                embeddedFeatures.Add(embedding.forward(categoricalInput));
             }
 
             // 数値特徴量とEmbedding特徴量を結合

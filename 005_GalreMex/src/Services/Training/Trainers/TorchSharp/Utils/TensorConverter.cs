@@ -172,9 +172,7 @@ public static class TensorConverter
             Array.Copy(features[i], 0, flatFeatures, i * featureDim, featureDim);
         }
 
-        var featureTensor = torch.tensor(flatFeatures, new long[] { batchSize, featureDim });
-
-        return featureTensor;
+        return torch.tensor(flatFeatures, new long[] { batchSize, featureDim });
     }
 
     /// <summary>
