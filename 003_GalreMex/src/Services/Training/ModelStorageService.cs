@@ -17,7 +17,7 @@ using GalreMex.Services.Training.Trainers;
 namespace GalreMex.Services.Training
 {
     /// <summary>
-    /// モデル保存サービスの実装 (T17)。
+    /// モデル保存サービスの実装。
     ///
     /// 保存形式:
     /// モデル名/

@@ -14,7 +14,7 @@ using GalreMex.Services.Training.Trainers;
 namespace GalreMex.Services.Training.DataPreparation;
 
 /// <summary>
-/// 学習データ準備サービス（Phase 4-E）
+/// 学習データ準備サービス
 /// .oaidataからMLContext/IDataViewを構築し、変換パイプラインを適用する
 /// </summary>
 /// <remarks>
@@ -159,8 +159,8 @@ public class DataPreparationService : IDataPreparationService
             // the same data.
             var mlContext = new MLContext(seed: 42);
 
-            // IDataView変換はproposal-11.md指摘1の対策として、
-            // 生データのメモリリークを防ぐためCSV一度経由の方式を採用
+            // IDataView変換は、生データのメモリリークを防ぐため
+            // CSV一度経由の方式を採用
             var dataView = _dataViewBuilder.CreateDataView(mlContext, transformedTrainRows, taskType, out var trainCsvPath);
             tempFiles.Add(trainCsvPath);
             trainRows = null!;
@@ -605,7 +605,7 @@ public class DataPreparationService : IDataPreparationService
     }
 
     /// <summary>
-    /// 変換済み行からプレビュー用データをストリーミング収集する（GD-09対策）
+    /// 変換済み行からプレビュー用データをストリーミング収集する
     /// 全行のFeaturesを保持せず、サンプル行と列統計のみを収集する
     /// </summary>
     internal static (List<DatasetRow> sampleRows, Dictionary<string, List<double>> columnValues, int totalCount)

@@ -9,7 +9,7 @@ namespace GalreMex.Services.Training.Evaluation;
 /// <remarks>
 /// 学習が発散すると予測値が NaN / ∞ になるが、ML.NET は例外を投げず診断文字列を返すだけのため、
 /// 実行は成功したように見えてログに無意味な診断だけが残る（サイレント成功）。
-/// 呼び出し側（チューナー・最終モデル学習の双方）で同じ判定を使えるよう集約する（方針: #1260）。
+/// 呼び出し側（チューナー・最終モデル学習の双方）で同じ判定を使えるよう集約する。
 /// </remarks>
 internal static class PredictionScoreChecks
 {

@@ -29,7 +29,7 @@ public class TrainingExecutionService : ITrainingExecutionService, IEffectivePar
     /// <inheritdoc/>
     public event Action<int>? EffectiveParallelismResolved;
 
-    // チューナーは MaxDegreeOfParallelism 等の状態を持つ共有シングルトンのため（#1518）、
+    // チューナーは MaxDegreeOfParallelism 等の状態を持つ共有シングルトンのため、
     // チューニング実行〜有効並列数の取得を直列化して並走ジョブ間の競合を防ぐ
     private readonly SemaphoreSlim _tunerExecutionMutex = new(1, 1);
 
@@ -207,7 +207,7 @@ public class TrainingExecutionService : ITrainingExecutionService, IEffectivePar
     /// チューニング結果が使える形で得られたかを検証する。
     /// 候補が 1 件も完了しなかった（全試行が失敗・キャンセル等）か、候補は走ったものの評価指標を
     /// 一件も返せなかった場合、採用できるパラメーターはない。このとき「デフォルトにフォールバック」
-    /// のような誤誘導はせず、原因を添えた明確な失敗として扱う（方針: #1447）。
+    /// のような誤誘導はせず、原因を添えた明確な失敗として扱う。
     /// </summary>
     private static void ThrowIfNoUsableTuningResult(TuningResult tuningResult, CancellationToken cancellationToken)
     {
@@ -243,7 +243,7 @@ public class TrainingExecutionService : ITrainingExecutionService, IEffectivePar
     /// <summary>
     /// 学習済みモデルが実データで非有限値（NaN / ∞）を返す場合に、実行は成功したように見せず
     /// 失敗として扱う（サイレント成功の防止）。検証データがあれば検証データ、無ければ
-    /// 学習データが渡される（方針: #1260 / #1447）。
+    /// 学習データが渡される。
     /// </summary>
     private static async Task ThrowIfFinalModelPredictsNonFiniteAsync(
         ITransformer model, IDataView data, CancellationToken cancellationToken)
@@ -294,7 +294,7 @@ public class TrainingExecutionService : ITrainingExecutionService, IEffectivePar
 
         TrainerThreadSettings.Validate(session.TrainerThreadCount);
 
-        // 再開時もチューナー共有状態を書き込むため mutex で直列化する（#1518）
+        // 再開時もチューナー共有状態を書き込むため mutex で直列化する
         await _tunerExecutionMutex.WaitAsync(cancellationToken);
         TuningResult tuningResult;
         int effectiveParallelism;
