@@ -215,15 +215,15 @@ internal class TargetValueComputer
             return DataTypeConverter.ConvertToTimeSeconds(time2);
         }
         // フォールバック: 走破タイムカラム
-        if (row.Identifiers.TryGetValue("走破タイム", out var timeImproved) && timeImproved != null)
+        if (row.Identifiers.TryGetValue("走破タイム", out var finishTime) && finishTime != null)
         {
             // The fallback column is taken as seconds through ConvertToDouble, without the tenths
             // rule, and a string that cannot be parsed throws here.
-            return DataTypeConverter.ConvertToDouble(timeImproved);
+            return DataTypeConverter.ConvertToDouble(finishTime);
         }
-        if (row.Features.TryGetValue("走破タイム", out var timeImproved2) && timeImproved2 != null)
+        if (row.Features.TryGetValue("走破タイム", out var finishTime2) && finishTime2 != null)
         {
-            return DataTypeConverter.ConvertToDouble(timeImproved2);
+            return DataTypeConverter.ConvertToDouble(finishTime2);
         }
         return null;
     }
