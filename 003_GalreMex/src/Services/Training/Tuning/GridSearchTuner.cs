@@ -210,8 +210,7 @@ public class GridSearchTuner : IHyperparameterTuner
                 // The queue-time check counts admitted trials. Tasks are queued far faster than
                 // they finish, so without this a trial-count limit would queue every combination
                 // before any had completed.
-                var stopChecker = stoppingChecker.Check(parallelAdmittedCount, totalStopwatch.Elapsed.TotalMinutes, scoreTracker.TrialsWithoutImprovement);
-                var (shouldStop, reason) = stopChecker;
+                var (shouldStop, reason) = stoppingChecker.Check(parallelAdmittedCount, totalStopwatch.Elapsed.TotalMinutes, scoreTracker.TrialsWithoutImprovement);
                 if (shouldStop)
                 {
                     queueStopReason = reason;
@@ -246,8 +245,7 @@ public class GridSearchTuner : IHyperparameterTuner
                         // finished rather than admitted trials, so elapsed-time and no-improvement
                         // limits that became true while the task waited still apply. Setting
                         // stoppedByCondition makes all remaining waiting tasks return early.
-                        var finStopChecker = stoppingChecker.Check(Volatile.Read(ref finishedCount), totalStopwatch.Elapsed.TotalMinutes, scoreTracker.TrialsWithoutImprovement);
-                        var (finShouldStop, finReason) = finStopChecker;
+                        var (finShouldStop, finReason) = stoppingChecker.Check(Volatile.Read(ref finishedCount), totalStopwatch.Elapsed.TotalMinutes, scoreTracker.TrialsWithoutImprovement);
                         if (finShouldStop)
                         {
                             stoppedByCondition = true;
@@ -728,14 +726,11 @@ public class GridSearchTuner : IHyperparameterTuner
             // Ranking タスクまたは並列度が 1 の場合は逐次実行
             if (trainerDefinition.SupportedTask == TaskType.Ranking || MaxDegreeOfParallelism <= 1)
             {
-                var (sSeq, sReasonSeq, wcSeq) = await RunResumeSequentialLoopAsync(
+                (stoppedByCondition, stopReason, wasCancelled) = await RunResumeSequentialLoopAsync(
                     mlContext, trainerDefinition, trainData, validationData,
                     session, result, scoreTracker, stoppingChecker,
                     isHigherBetter, earlyStoppingConfig, previousElapsed, totalStopwatch,
                     labelColumnName, featureColumnName, progress, cancellationToken);
-                stoppedByCondition = sSeq;
-                stopReason = sReasonSeq;
-                wasCancelled = wcSeq;
             }
             else
             {
@@ -743,15 +738,12 @@ public class GridSearchTuner : IHyperparameterTuner
                 trainData = CacheDataSafely(mlContext, trainData, "trainData (resume)");
                 validationData = CacheDataSafely(mlContext, validationData, "validationData (resume)");
 
-                var (sPar, sReasonPar, wcPar) = await RunResumeParallelLoopAsync(
+                (stoppedByCondition, stopReason, wasCancelled) = await RunResumeParallelLoopAsync(
                     trainerDefinition, trainData, validationData,
                     session, result, scoreTracker, stoppingChecker,
                     isHigherBetter, earlyStoppingConfig, previousElapsed, totalStopwatch,
                     labelColumnName, featureColumnName, progress, cancellationToken,
                     MaxDegreeOfParallelism);
-                stoppedByCondition = sPar;
-                stopReason = sReasonPar;
-                wasCancelled = wcPar;
             }
         }
         catch (Exception ex)
@@ -875,8 +867,7 @@ public class GridSearchTuner : IHyperparameterTuner
                 var currentCompleted = session.CompletedTrials;
                 var elapsedMinutes = previousElapsed.TotalMinutes + totalStopwatch.Elapsed.TotalMinutes;
 
-                var check = stoppingChecker.Check(currentCompleted, elapsedMinutes, scoreTracker.TrialsWithoutImprovement);
-                var (shouldStop, reason) = check;
+                var (shouldStop, reason) = stoppingChecker.Check(currentCompleted, elapsedMinutes, scoreTracker.TrialsWithoutImprovement);
 
                 if (shouldStop)
                 {
@@ -1072,8 +1063,7 @@ public class GridSearchTuner : IHyperparameterTuner
                 // Admission counts trials already queued, not trials finished. This lets a
                 // trial-count limit stop the queue before it overshoots. Example: with 10 done
                 // before resume and a limit of 12, only 2 more tasks are queued.
-                var stopChecker = stoppingChecker.Check(baseCompleted + parallelAdmittedCount, previousElapsed.TotalMinutes + totalStopwatch.Elapsed.TotalMinutes, scoreTracker.TrialsWithoutImprovement);
-                var (shouldStop, reason) = stopChecker;
+                var (shouldStop, reason) = stoppingChecker.Check(baseCompleted + parallelAdmittedCount, previousElapsed.TotalMinutes + totalStopwatch.Elapsed.TotalMinutes, scoreTracker.TrialsWithoutImprovement);
                 if (shouldStop)
                 {
                     queueStopReason = reason;
@@ -1106,9 +1096,8 @@ public class GridSearchTuner : IHyperparameterTuner
                         // finished trials, so time and no-improvement limits reached while the
                         // task waited still stop it. Once one task sets stoppedByCondition, every
                         // later task returns without training.
-                        var admissionStopInner = stoppingChecker.Check(baseCompleted + Volatile.Read(ref finishedCount),
+                        var (admissionShouldStopInner, admissionStopReasonInner) = stoppingChecker.Check(baseCompleted + Volatile.Read(ref finishedCount),
                             previousElapsed.TotalMinutes + totalStopwatch.Elapsed.TotalMinutes, scoreTracker.TrialsWithoutImprovement);
-                        var (admissionShouldStopInner, admissionStopReasonInner) = admissionStopInner;
                         if (admissionShouldStopInner)
                         {
                             stoppedByCondition = true;
