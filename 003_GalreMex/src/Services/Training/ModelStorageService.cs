@@ -214,7 +214,7 @@ namespace GalreMex.Services.Training
             }
             finally
             {
-                // Released in the reverse of acquisition order, matching the other mutating
+                // Released in the order of acquisition, matching the other single-model mutating
                 // methods.
                 gate.Release();
                 ModelReferenceMutationGate.Instance.Release();
