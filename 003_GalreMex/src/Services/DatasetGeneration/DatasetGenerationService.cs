@@ -189,8 +189,7 @@ public class DatasetGenerationService : IDatasetGenerationService
             Serilog.Log.Information("[DatasetGenerationService] 初期化開始");
             ReportProgress(progress, GenerationPhase.Initializing, 0, 0, 0);
 
-            // 持込特徴量ライブラリを id 索引で 1 回読み、持込登録と派生自動調達で 1 往復にまとめる
-            // (PG-*-06-329)。
+            // 持込特徴量ライブラリを id 索引で 1 回読み、持込登録と派生自動調達で 1 往復にまとめる。
             IReadOnlyDictionary<string, ImportedFeatures.ImportedFeatureDefinition>? storeDefinitionsById = null;
             // The imported-feature store is queried only when derived specs exist; otherwise null
             // is passed on and imported validation queries the store itself.
@@ -199,8 +198,8 @@ public class DatasetGenerationService : IDatasetGenerationService
                 storeDefinitionsById = await GetStoreDefinitionsByIdAsync();
             }
 
-            // 持込特徴量を派生評価順に登録し、派生が要求する注入限定特徴を補う
-            // (PG-*-06-305 / PG-*-06-329)。持込自体は空でも調達する。
+            // 持込特徴量を派生評価順に登録し、派生が要求する注入限定特徴を補う。
+            // 持込自体は空でも調達する。
             var resolvedImportedFeatures = ImportedFeatures.ImportedFeatureAutoProvisioning.ComputeEffective(
                 config.ImportedFeatures, config.DerivedFeatures, storeDefinitionsById);
 
@@ -231,7 +230,7 @@ public class DatasetGenerationService : IDatasetGenerationService
                 }
             }
 
-            // 2.1 持込特徴量の検証（有効化された持込 + 注入限定依存先、PG-*-06-305）
+            // 2.1 持込特徴量の検証（有効化された持込 + 注入限定依存先）
             // 持込は馬単位(Horse 粒度)で生成される横結合 PK {RaceId, KettoNum} の値注入であるため、
             // レース単位の設定では利用できない。対象が無い場合はスキップする。
             var importedDefinitions = resolvedImportedFeatures?.Definitions;
@@ -339,7 +338,7 @@ public class DatasetGenerationService : IDatasetGenerationService
             // 持込特徴量の解決完了状態をメタデータに伝播(推論側の本番経路守衛に使う)。
             metadata.ImportedFeatures = resolvedImportedFeatures;
 
-            // 特徴量カタログのスキーマ版をメタデータに記録する(PG-*-06-306 / PG-*-06-241)。
+            // 特徴量カタログのスキーマ版をメタデータに記録する。
             metadata.CatalogVersion = Catalog.FeatureCatalog.ComputeCatalogVersion(
                 metadata.DerivedFeatures, metadata.ImportedFeatures);
 
@@ -348,7 +347,7 @@ public class DatasetGenerationService : IDatasetGenerationService
             var selectedImportedFeatures = FilterDirectImportedFeatures(resolvedImportedFeatures);
             // Must stay separate from importedDefinitions: this list excludes injection-only
             // definitions, which the validation step above still covers.
-            var importedDefinitions2 = selectedImportedFeatures?.Definitions;
+            var directImportedDefinitions = selectedImportedFeatures?.Definitions;
 
             // 馬単位の場合：
             // OAIDATA v2 の Python 訓練側では馬単位 YAML から特徴量行列を
@@ -372,7 +371,7 @@ public class DatasetGenerationService : IDatasetGenerationService
                 }
 
                 // 持込特徴量カラムをmetadataに追加（派生と同じ扱い、Explicit スケール）
-                if (importedDefinitions2 is { Count: > 0 })
+                if (directImportedDefinitions is { Count: > 0 })
                 {
                     AddImportedFeatureColumns(metadata, selectedImportedFeatures!);
                 }
@@ -858,8 +857,8 @@ public class DatasetGenerationService : IDatasetGenerationService
     }
 
     /// <summary>
-    /// 持込特徴量カラムをOAIDATAメタデータの analysis_data に追加(派生と同じ扱い、Explicit スケール、
-    /// ImportedFeatures.md §5 フェーズ4)。注入済みの列は派生と同じくパイプラインを下流へ流れる。
+    /// 持込特徴量カラムをOAIDATAメタデータの analysis_data に追加(派生と同じ扱い、Explicit スケール)。
+    /// 注入済みの列は派生と同じくパイプラインを下流へ流れる。
     /// </summary>
     /// <param name="metadata">OAIDATAメタデータ</param>
     /// <param name="importedFeatures">持込特徴量定義</param>
@@ -879,9 +878,9 @@ public class DatasetGenerationService : IDatasetGenerationService
     }
 
     /// <summary>
-    /// 持込特徴量定義の生成時検証（PG-*-06-305 / ImportedFeatureDefinitionValidator）を行う。
+    /// 持込特徴量定義の生成時検証（ImportedFeatureDefinitionValidator）を行う。
     /// storeDefinitionsById は派生自動調達で既に引いたライブラリ索引を再利用し、
-    /// 重複クエリを避けるためのもの (null の場合はここで引く。PG-*-06-329)。
+    /// 重複クエリを避けるためのもの (null の場合はここで引く)。
     /// </summary>
     private async Task<IReadOnlyList<string>> ValidateImportedFeaturesForGenerationAsync(
         IReadOnlyList<ImportedFeatures.ImportedFeatureDefinition> configDefinitions,
@@ -907,7 +906,7 @@ public class DatasetGenerationService : IDatasetGenerationService
 
     /// <summary>
     /// 持込特徴量ライブラリを id 索引の Dictionary として 1 往復で取得する
-    /// (PG-*-06-329: 持込登録と派生自動調達を同一索引で行う 1 往復 API)。
+    /// (持込登録と派生自動調達を同一索引で行う 1 往復 API)。
     /// ストアが無い場合や取得失敗時は null を返す。
     /// </summary>
     private async Task<IReadOnlyDictionary<string, ImportedFeatures.ImportedFeatureDefinition>?> GetStoreDefinitionsByIdAsync()
@@ -983,7 +982,7 @@ public class DatasetGenerationService : IDatasetGenerationService
     }
 
     /// <summary>
-    /// 重複する特徴量列名を除去する（初出の順序を保持、PG-*-06-332 / PG-*-06-306）。
+    /// 重複する特徴量列名を除去する（初出の順序を保持）。
     /// YAML/parquet へ重複キーを書かず、学習経路でのサイレント位置ずれを防ぐ。
     /// </summary>
     private static void DeduplicateColumns(List<string> columns)
