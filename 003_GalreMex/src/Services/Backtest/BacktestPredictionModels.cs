@@ -74,7 +74,7 @@ public class BacktestPredictionResult
     /// </summary>
     public int SkippedRaceCount { get; set; }
 
-    // ========== Issue#31: オッズ取得状況 ==========
+    // ========== オッズ取得状況 ==========
 
     /// <summary>
     /// DBからオッズを取得した対象レース数（レースごとの馬オッズストア存在判定の分母）。

@@ -25,7 +25,7 @@ public static class EdgeBetAggregator
     /// </summary>
     /// <param name="results">集計対象の予測結果 (失敗結果は自前で除外する)。</param>
     /// <param name="calculator">期待値計算機。</param>
-    /// <param name="threshold">期待値が <c>threshold</c> を下回る Edge を除外する (#1903)。</param>
+    /// <param name="threshold">期待値が <c>threshold</c> を下回る Edge を除外する。</param>
     /// <param name="betTypes">集計対象の券種集合。重複は除去する。</param>
     /// <param name="cancellationToken">キャンセル。</param>
     public static List<EdgeBet> Aggregate(
@@ -199,7 +199,7 @@ public static class EdgeBetAggregator
         // fraction.
         var fraction = (decimal)fractionPercent / 100m;
         var stake = KellyStakeCalculator.CalculateStake(bankroll, (decimal)edge.Probability, odds, fraction);
-        // #2163: 推奨額が 0 以下の場合は推奨額なし (null) とする。
+        // 推奨額が 0 以下の場合は推奨額なし (null) とする。
         edge.RecommendedStake = stake > 0m ? stake : null;
     }
 

@@ -5,8 +5,8 @@ using GalreMex.Services.DatasetGeneration.Models;
 namespace GalreMex.Services.DatasetGeneration.DerivedFeatures;
 
 /// <summary>
-/// FQ-007 b4: FeatureSpecSet を全スペック横断で走査し、Computer が参照する入力 column の和集合を
-/// 返す static class。Preview / Build の両方から同じ collection を使用する単一真理源 (BLOCK-CLIP-GF2-011)。
+/// FeatureSpecSet を全スペック横断で走査し、Computer が参照する入力 column の和集合を
+/// 返す static class。Preview / Build の両方から同じ collection を使用する単一真理源。
 /// </summary>
 public static class DerivedFeatureSourceColumns
 {
@@ -83,7 +83,7 @@ public static class DerivedFeatureSourceColumns
             if (JockeyComparisonKeys.AppliesTo(change))
             {
                 // 騎手比較キー型でも、走データドリブンの exists mask を継承する
-                // (存在しない過去走で「違う」を立てない、BLOCK-131 Q24 一貫)。
+                // (存在しない過去走で「違う」を立てない)。
                 result.Add(PastRaceColumnKeys.GetPastNKey("__jockeyNameForComparison", i));
             }
             // Added for every slot so a missing past race can be told apart from a present one

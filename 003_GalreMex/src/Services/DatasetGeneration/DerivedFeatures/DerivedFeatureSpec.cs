@@ -3,7 +3,7 @@ using GalreMex.Services.ModelConfig.Models;
 namespace GalreMex.Services.DatasetGeneration.DerivedFeatures;
 
 /// <summary>
-/// FQ-007 b3: 派生特徴量 1 つぶん (1 row) の Feature 定義。
+/// 派生特徴量 1 つぶん (1 row) の Feature 定義。
 /// Operator に対応する config は 1 つだけが non-null で残る (PreviewRouter / Validation 経路で使い分け)。
 /// </summary>
 public class DerivedFeatureSpec

@@ -7,13 +7,13 @@ using System.Text;
 namespace GalreMex.Services.DatasetGeneration.DerivedFeatures;
 
 /// <summary>
-/// SDD-164 BLOCK-162 Q1 / Q9: 派生特徴量スペック定義の正規化直列化と決定的フィンガープリントを構成する
+/// 派生特徴量スペック定義の正規化直列化と決定的フィンガープリントを構成する
 /// static class。<see cref="ComputeFingerprint"/> は生成時に凍結された定義の特定に使う。
 ///
 /// 正規化直列化は単一の決定的経路。同一入力は常に同一文字列を返す。
 ///
-/// 設計判断 (SDD-164 §5.3):
-/// - Hash の同一性は「同じ出力を生む」ではなく「同じ定義から生成された」(guardrail GP-13)。
+/// 設計判断:
+/// - Hash の同一性は「同じ出力を生む」ではなく「同じ定義から生成された」。
 ///   定義内容 (OutputScale 含む) が変われば別 Hash。
 /// - OutputScale=Ratio/Ordinal の切り替えは出力意味を変えるため Hash に含める (本クラスは列挙名で出力)。
 /// - 空文字列と null の区別、数値の culture 非依存 (Invariant) 出力で衝突や文化依存を防ぐ。
@@ -139,7 +139,7 @@ public static class DerivedFeatureSpecCanonicalizer
     private static string CanonicalizeChange(ChangeBlockConfig? change)
     {
         if (change == null) return Null;
-        // 騎手比較は固定 PW 窓のため WindowSize 値を Hash から除外する (GP-13 一貫)
+        // 騎手比較は固定 PW 窓のため WindowSize 値を Hash から除外する
         var windowPart = JockeyComparisonKeys.AppliesTo(change)
             ? "-"
             : change.WindowSize.ToString(CultureInfo.InvariantCulture);

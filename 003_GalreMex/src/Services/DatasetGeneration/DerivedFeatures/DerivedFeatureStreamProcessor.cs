@@ -6,9 +6,9 @@ using GalreMex.Services.DatasetGeneration.Models;
 namespace GalreMex.Services.DatasetGeneration.DerivedFeatures;
 
 /// <summary>
-/// FQ-007 b5: ExtendedDataset 生成の DerivedFeature パス用コア計算エンジン。
+/// ExtendedDataset 生成の DerivedFeature パス用コア計算エンジン。
 /// IAsyncEnumerable&lt;DatasetRow&gt; を RaceId で groupby し、row-local spec は即時 in-place 拡張、
-/// race-scoped spec は race 単位で materialize+compute+イテレータ yield する (DD-160 B7 のストリーム制約)。
+/// race-scoped spec は race 単位で materialize+compute+イテレータ yield する。
 /// GC.Collect / メモリ閾値ヒューリスティックは使用しない。
 /// </summary>
 public static class DerivedFeatureStreamProcessor

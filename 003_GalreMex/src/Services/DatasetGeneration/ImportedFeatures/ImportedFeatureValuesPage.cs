@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace GalreMex.Services.DatasetGeneration.ImportedFeatures;
 
 /// <summary>
-/// Phase B: 取込特徴量値1行を表す。
+/// 取込特徴量値1行を表す。
 /// 数値特徴量は <see cref="ValueNum"/>、文字列特徴量は <see cref="ValueText"/> を使う。
 /// </summary>
 public sealed class ImportedFeatureValueRow
@@ -23,7 +23,7 @@ public sealed class ImportedFeatureValueRow
 }
 
 /// <summary>
-/// Phase B: 取込特徴量値のページ取得結果。
+/// 取込特徴量値のページ取得結果。
 /// </summary>
 public sealed class ImportedFeatureValuesPage
 {
@@ -35,7 +35,7 @@ public sealed class ImportedFeatureValuesPage
 }
 
 /// <summary>
-/// Phase B: 取込特徴量の値分布統計。
+/// 取込特徴量の値分布統計。
 /// 数値系と文字列系を分けて返す。
 /// </summary>
 public sealed class ImportedFeatureValueStats

@@ -11,7 +11,7 @@ namespace GalreMex.Services.DatasetGeneration.Transformation.Transformers;
 /// 各ビンに均等数のサンプルを配置（等頻度ビニング）
 /// これにより、データの分布に関わらず各ビンが統計的に同等の信頼度を持つ
 ///
-/// 本クラスは欠損値補完戦略をコンストラクタ引数として受け取る (§10 欠損値処理仕様整備)。
+/// 本クラスは欠損値補完戦略をコンストラクタ引数として受け取る。
 /// 欠損値は補完値に対応するビンに割り当て、欠損フラグ列戦略の場合はフラグ列を追加する。
 /// 補完戦略と平均値の統計値は ColumnStats に永続化される。
 /// </remarks>
@@ -45,7 +45,7 @@ public class BinningTransformer : BaseNumericTransformer
             .OrderBy(v => v)
             .ToList();
 
-        // 欠損値補完用の平均値 (§10 欠損値処理仕様整備)
+        // 欠損値補完用の平均値
         _mean = NumericMissingValueImputer.ComputeMean(numericValues);
 
         if (numericValues.Count == 0)
@@ -91,7 +91,7 @@ public class BinningTransformer : BaseNumericTransformer
 
         // 欠損値の扱い:
         //   - 欠損フラグ列戦略では、ビン番号には補完値に対応するビンを使い、
-        //     欠損フラグ 1.0 を追加する (§9 設計判断メモ: 二重報告だが2次元で常に一貫)。
+        //     欠損フラグ 1.0 を追加する (二重報告だが2次元で常に一貫)。
         //   - ゼロ/平均補完では、補完値のビンを使う (なければビン0)。
         double binIndex;
         if (isMissing)

@@ -10,7 +10,7 @@ namespace GalreMex.Services.DatasetGeneration.Transformation.Transformers;
 /// 変換なしでそのまま返す
 ///
 /// 本クラスは ITransformer を直接実装し、欠損値補完戦略（「欠損フラグ列」を含む）と
-/// 補完用の平均値を保持する (§10 欠損値補完戦略の整備)。
+/// 補完用の平均値を保持する。
 ///
 /// 補完ロジックは <see cref="NumericMissingValueImputer"/> に委譲し、数値型変換器と共通化する。
 /// </remarks>

@@ -42,7 +42,7 @@ public class LabelTransformer : ITransformer
         // 集約パラメータのバリデーション
         AggregationParameterValidator.Validate(minCategoryFrequency, maxCategories, coverageRatio);
 
-        // カテゴリ値への欠損値戦略バリデーション (§10 §5.6)
+        // カテゴリ値への欠損値戦略バリデーション
         MissingValueStrategyValidator.ValidateForCategorical(missingValueStrategy, nameof(LabelTransformer));
 
         _minCategoryFrequency = minCategoryFrequency;

@@ -27,7 +27,7 @@ public class LogTransformer : BaseNumericTransformer
     {
         _columnName = columnName;
 
-        // 欠損値補完用の平均値を算出 (§10 欠損値処理仕様整備)
+        // 欠損値補完用の平均値を算出
         var numericValues = values
             .Select(ConvertToDouble)
             .Where(v => !double.IsNaN(v));

@@ -3,7 +3,7 @@ using GalreMex.Services.ModelConfig.Models;
 namespace GalreMex.Services.DatasetGeneration.Transformation.Transformers;
 
 /// <summary>
-/// カテゴリ値を扱う変換器で使用する欠損値補完戦略のバリデーター (§10 §5.6)。
+/// カテゴリ値を扱う変換器で使用する欠損値補完戦略のバリデーター。
 /// </summary>
 /// <remarks>
 /// LabelTransformer などカテゴリ値を扱う変換器ではゼロ/平均補完は意味を持たない。
