@@ -19,14 +19,14 @@ public static class DatasetHasher
     {
         await using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
 
-        var headerBytes = new byte[32];
+        var headerBytes = new byte[OaiDataFormat.HeaderSize];
         // The hash covers the fixed 32-byte header followed by the metadata, so any change to the
         // header size changes every hash.
         await stream.ReadExactlyAsync(headerBytes, 0, headerBytes.Length, cancellationToken);
 
         var header = OaiDataHeader.FromBytes(headerBytes);
         var fileLength = stream.Length;
-        var remainingLength = fileLength - 32;
+        var remainingLength = fileLength - OaiDataFormat.HeaderSize;
         // Rejects a file shorter than the header, a size that does not fit an int array, and a
         // size larger than the bytes after the header.
         if (remainingLength < 0 || header.MetadataSize > int.MaxValue || header.MetadataSize > remainingLength)

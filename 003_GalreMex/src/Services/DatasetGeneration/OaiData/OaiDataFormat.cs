@@ -17,21 +17,21 @@ public class OaiDataHeader
     /// prefix.
     /// </summary>
     public string Magic { get; set; } = "OAIDATA\0";
-    public ushort Version { get; set; } = 1;
+    public ushort Version { get; set; } = OaiDataFormat.CurrentVersion;
     public OaiDataFormat.Flags Flags { get; set; }
     public uint MetadataSize { get; set; }
 
     public byte[] ToBytes()
     {
         // The header is always 32 bytes; bytes 16 to 31 stay zero.
-        var bytes = new byte[32];
+        var bytes = new byte[OaiDataFormat.HeaderSize];
         int offset = 0;
 
         // Magic (8 bytes)
         var magicBytes = System.Text.Encoding.ASCII.GetBytes(Magic);
         // A Magic longer than 8 bytes is cut off; a shorter one is padded with zeros.
-        Array.Copy(magicBytes, 0, bytes, offset, Math.Min(magicBytes.Length, 8));
-        offset += 8;
+        Array.Copy(magicBytes, 0, bytes, offset, Math.Min(magicBytes.Length, OaiDataFormat.MagicSize));
+        offset += OaiDataFormat.MagicSize;
 
         // Version (2 bytes)
         BitConverter.GetBytes(Version).CopyTo(bytes, offset);
@@ -50,15 +50,15 @@ public class OaiDataHeader
     public static OaiDataHeader FromBytes(byte[] bytes)
     {
         // Input longer than 32 bytes is accepted; only the first 16 are read.
-        if (bytes.Length < 32)
-            throw new ArgumentException($"Header must be at least {32} bytes", nameof(bytes));
+        if (bytes.Length < OaiDataFormat.HeaderSize)
+            throw new ArgumentException($"Header must be at least {OaiDataFormat.HeaderSize} bytes", nameof(bytes));
 
         var header = new OaiDataHeader();
         int offset = 0;
 
         // Magic (8 bytes)
-        header.Magic = System.Text.Encoding.ASCII.GetString(bytes, offset, 8).TrimEnd('\0');
-        offset += 8;
+        header.Magic = System.Text.Encoding.ASCII.GetString(bytes, offset, OaiDataFormat.MagicSize).TrimEnd('\0');
+        offset += OaiDataFormat.MagicSize;
 
         // Version (2 bytes)
         header.Version = BitConverter.ToUInt16(bytes, offset);

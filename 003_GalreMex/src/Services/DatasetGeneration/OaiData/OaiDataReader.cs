@@ -22,7 +22,7 @@ public class OaiDataReader : IAsyncDisposable
         await using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
 
         // ヘッダーを読み込み
-        var headerBytes = new byte[32];
+        var headerBytes = new byte[OaiDataFormat.HeaderSize];
         await stream.ReadExactlyAsync(headerBytes, cancellationToken);
         var header = OaiDataHeader.FromBytes(headerBytes);
 
@@ -82,7 +82,7 @@ public class OaiDataReader : IAsyncDisposable
         await using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
 
         // ヘッダーとメタデータをスキップ
-        var headerBytes = new byte[32];
+        var headerBytes = new byte[OaiDataFormat.HeaderSize];
         await stream.ReadExactlyAsync(headerBytes, ct);
 
         var header = OaiDataHeader.FromBytes(headerBytes);
@@ -224,10 +224,10 @@ public class OaiDataReader : IAsyncDisposable
 
             // Files shorter than the 32-byte header are rejected before reading, so
             // ReadExactlyAsync cannot hit end of stream here.
-            if (stream.Length < 32)
+            if (stream.Length < OaiDataFormat.HeaderSize)
                 return false;
 
-            var headerBytes = new byte[32];
+            var headerBytes = new byte[OaiDataFormat.HeaderSize];
             await stream.ReadExactlyAsync(headerBytes, 0, headerBytes.Length);
 
             var header = OaiDataHeader.FromBytes(headerBytes);
