@@ -122,7 +122,7 @@ public class KellyExpectedValueWinStrategy : BettingStrategyBase
 
         // With less than 100 yen left, no bet at the minimum unit is possible, so the race is
         // skipped.
-        if (currentBalance < 100m)
+        if (currentBalance < MinUnit)
             return EmptyBets();
 
         var bets = new List<(string KumibanOrNumber, decimal Amount)>();
@@ -142,7 +142,7 @@ public class KellyExpectedValueWinStrategy : BettingStrategyBase
             // ケリー資金配分額を算出
             var stake = KellyStakeCalculator.CalculateStake(currentBalance, probability, odds, Fraction);
             // Stakes under the 100 yen minimum are dropped rather than rounded up.
-            if (stake < 100m)
+            if (stake < MinUnit)
                 continue;
 
             bets.Add((prediction.Umaban.ToString(), stake));
