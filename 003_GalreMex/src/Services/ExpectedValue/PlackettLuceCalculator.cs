@@ -129,8 +129,7 @@ public static class PlackettLuceCalculator
         int first,
         int second)
     {
-        var forward = CalculateSequentialProbability(probabilities, new[] { first, second });
-        return forward;
+        return CalculateSequentialProbability(probabilities, new[] { first, second });
     }
 
     /// <summary>
