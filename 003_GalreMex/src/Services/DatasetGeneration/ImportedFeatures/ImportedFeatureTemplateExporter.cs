@@ -385,7 +385,7 @@ public class ImportedFeatureTemplateExporter : IImportedFeatureTemplateExporter
         CancellationToken cancellationToken)
     {
         // 対象日範囲の出走データ (SE) にレース (RA) を RaceId で左結合し、レース ID・馬番順の出走情報を鍵にする。
-        var rm = (await (
+        var raceHorses = (await (
                 from se in data.RaceHorses.AsNoTracking()
                 join ra in data.Races.AsNoTracking() on se.RaceId equals ra.Id into raGroup
                 from ra in raGroup.DefaultIfEmpty()
@@ -403,7 +403,7 @@ public class ImportedFeatureTemplateExporter : IImportedFeatureTemplateExporter
 
         // Sorting runs in memory with ordinal comparison on RaceId and then on Umaban, giving one
         // row per entry in race and post order.
-        var rows = rm
+        var rows = raceHorses
             .Where(r => !string.IsNullOrWhiteSpace(r.KettoNum))
             .ToList()
             .OrderBy(r => r.RaceId, StringComparer.Ordinal)
