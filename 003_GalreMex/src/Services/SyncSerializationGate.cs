@@ -1,7 +1,7 @@
 namespace GalreMex.Services;
 
 /// <summary>
-/// 同一 Core（JV-Link の pipe）への同期系 RPC を1本ずつに直列化するゲート（#590, #2200）。
+/// 同一 Core（JV-Link の pipe）への同期系 RPC を1本ずつに直列化するゲート。
 /// 呼び出し側は <see cref="AcquireAsync"/> で順番（<see cref="SyncTicket"/>）を得て、その
 /// <see cref="SyncTicket.Token"/> を RPC に渡し、終わったら破棄して次に譲る。
 /// </summary>

@@ -35,11 +35,11 @@ public class EventService : EventServiceBase
 
     /// <inheritdoc />
     /// <remarks>
-    /// #2230: JV-Link を利用できない環境ではイベント購読を開始しない。
+    /// JV-Link を利用できない環境ではイベント購読を開始しない。
     /// </remarks>
     public override Task StartWithoutFilterAsync()
     {
-        // #2230: JV-Link が初期化されていない環境では本体の購読を開始しない。
+        // JV-Link が初期化されていない環境では本体の購読を開始しない。
         if (_jvLinkAvailability is { IsAvailable: false })
         {
             Log.Warning("[EventService] JV-Link が初期化されていないためイベント購読を開始しません (#2230)");
@@ -54,7 +54,7 @@ public class EventService : EventServiceBase
         // the meeting format instead.
         var isMeetingEvent = notification.EventType == EventType.CourseAnnounced;
 
-        // #1026: イベント情報を構築する前に対象 ID の形式を検証する。
+        // イベント情報を構築する前に対象 ID の形式を検証する。
         if (!(isMeetingEvent ? IsValidMeetingId(targetId) : IsValidRaceId(targetId)))
         {
             Log.Warning("EventService: 不正な対象 ID のためイベントをスキップ: EventType={EventType}, TargetId={TargetId}", notification.EventType, targetId);
@@ -87,7 +87,7 @@ public class EventService : EventServiceBase
     /// </summary>
     private object? GetEventData(EventNotification notification, string targetId)
     {
-        // #1665: 騎手変更・出走取消は、今回の通知の主キーに一致する行だけに絞り込んで渡す。
+        // 騎手変更・出走取消は、今回の通知の主キーに一致する行だけに絞り込んで渡す。
         return notification.EventType switch
         {
             // 馬体重・増減発表
@@ -108,7 +108,7 @@ public class EventService : EventServiceBase
     /// 告知レコード種別 (今回の変更) に含まれていた行だけに絞り込む。
     /// </summary>
     /// <remarks>
-    /// #1665: 今回の通知の主キーのうち RaceId で始まるものと Id が一致する行だけを残す。
+    /// 今回の通知の主キーのうち RaceId で始まるものと Id が一致する行だけを残す。
     /// 主キーが得られない場合や、一致する行が 1 件も無い場合は絞り込まずに元の行を返す。
     /// </remarks>
     private static IReadOnlyList<T> FilterToAnnounced<T>(IReadOnlyList<T> rows, EventNotification notification, string recordType, string raceId)

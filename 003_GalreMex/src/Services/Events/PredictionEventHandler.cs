@@ -60,7 +60,7 @@ public class PredictionEventHandler : IDisposable
         }
         else
         {
-            // #1655: JV-Link を利用できず購読されなかった場合を記録する。
+            // JV-Link を利用できず購読されなかった場合を記録する。
             Log.Warning("PredictionEventHandler: イベント監視は開始されませんでした (JV-Link を利用できません)");
         }
     }
@@ -130,7 +130,7 @@ public class PredictionEventHandler : IDisposable
             JvLinkWrapper.Protocol.EventType.ScheduleAnnounced => BuildJockeyChangeDescription(info, displayInfo.EventData),
             JvLinkWrapper.Protocol.EventType.CourseAnnounced => BuildWeatherDescription(info, displayInfo.EventData),
             JvLinkWrapper.Protocol.EventType.ChangePerformanceAnnounced => BuildCourseChangeDescription(info, displayInfo.EventData),
-            JvLinkWrapper.Protocol.EventType.MeetingAnnounced => BuildAvoidDescription(info, displayInfo.EventData),
+            JvLinkWrapper.Protocol.EventType.MeetingAnnounced => BuildScratchDescription(info, displayInfo.EventData),
             JvLinkWrapper.Protocol.EventType.WeightAnnounced => $"{info}: 馬体重発表",
             _ => $"{info}: {displayInfo.Title}"
         };
@@ -200,20 +200,20 @@ public class PredictionEventHandler : IDisposable
         return $"{raceInfo}: コース変更";
     }
 
-    private string BuildAvoidDescription(string raceInfo, object? eventData)
+    private string BuildScratchDescription(string raceInfo, object? eventData)
     {
-        if (eventData is IEnumerable<JvLinkWrapper.Models.AV> avoids)
+        if (eventData is IEnumerable<JvLinkWrapper.Models.AV> scratches)
         {
-            var list = avoids as IReadOnlyList<JvLinkWrapper.Models.AV> ?? avoids.ToList();
-            var avoid = list.FirstOrDefault();
-            if (avoid != null)
+            var list = scratches as IReadOnlyList<JvLinkWrapper.Models.AV> ?? scratches.ToList();
+            var scratch = list.FirstOrDefault();
+            if (scratch != null)
             {
-                var horseName = avoid.BaName?.Trim() ?? "?";
-                var reason = GetJiyuName(avoid.JiyuKubun);
+                var horseName = scratch.BaName?.Trim() ?? "?";
+                var reason = GetJiyuName(scratch.JiyuKubun);
                 // A data kind of "1" means a scratch before the race. Every other value is
                 // reported as an exclusion.
-                var type = avoid.DataKubun == "1" ? "出走取消" : "競走除外";
-                return $"{raceInfo} {avoid.Umaban}番 {horseName} {type}({reason}){BuildOthersSuffix(list.Count)}";
+                var type = scratch.DataKubun == "1" ? "出走取消" : "競走除外";
+                return $"{raceInfo} {scratch.Umaban}番 {horseName} {type}({reason}){BuildOthersSuffix(list.Count)}";
             }
         }
         return $"{raceInfo}: 出走取消・競走除外";
@@ -242,7 +242,7 @@ public class PredictionEventHandler : IDisposable
     }
 
     /// <summary>
-    /// 指定したイベントを当日イベント一覧から消化する (#1652)。
+    /// 指定したイベントを当日イベント一覧から消化する。
     /// <para>
     /// PredictionEventInfo は Equals を上書きしていないため、参照等価で照合する。
     /// </para>
@@ -264,7 +264,7 @@ public class PredictionEventHandler : IDisposable
             if (e != null && PendingEvents.Remove(e))
             {
                 removed++;
-                // #1653: 取り除いたものだけを記録する。
+                // 取り除いたものだけを記録する。
                 Log.Information("PredictionEventHandler: 当日イベントを消化: RaceId={RaceId}, EventType={EventType}, Category={Category}, Description={Description}", e.RaceId, e.EventType, e.CategoryLabel, e.Description);
             }
         }

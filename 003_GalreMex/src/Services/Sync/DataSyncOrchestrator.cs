@@ -33,7 +33,7 @@ namespace GalreMex.Services.Sync
         private readonly MaintenanceStateBridge? _maintenanceBridge;
         private readonly IJvLinkAvailability? _jvLinkAvailability;
 
-        /// <summary>同期状況表示用の JV-Link 非初期化ステータス (#2230)</summary>
+        /// <summary>同期状況表示用の JV-Link 非初期化ステータス</summary>
         private const string JvLinkUnavailableStatus = "JRA-VAN のデータを取得できません (JV-Link を初期化できませんでした)";
 
         /// <summary>JV-Link 非初期化を表すエラーコード</summary>
@@ -45,17 +45,17 @@ namespace GalreMex.Services.Sync
         /// <summary>差分同期で JVOpen に渡す通常データのオプション</summary>
         private const int NormalDataOption = 1;
 
-        /// <summary>JV-Link が初期化に成功しているかどうか (#2230)。availability 未注入時は従来どおり有効扱い。</summary>
+        /// <summary>JV-Link が初期化に成功しているかどうか。availability 未注入時は従来どおり有効扱い。</summary>
         private bool IsJvLinkAvailable => _jvLinkAvailability?.IsAvailable ?? true;
 
-        /// <summary>セットアップ・再開の JV-Link 呼び出しを束ねるコーディネータ (ADR-0001 / #2337)。</summary>
+        /// <summary>セットアップ・再開の JV-Link 呼び出しを束ねるコーディネータ。</summary>
         private readonly SetupCoordinator _coordinator;
 
         /// <summary>DataSpec ごとの SetupSpec を組み立てる。DataSpec 文字列は DefaultDataSpecConfigs から導く。</summary>
         private static SetupSpec Spec(JvDataSpec spec, IReadOnlyList<string>? includedRecordSpecs = null)
             => new(spec, DefaultDataSpecConfigs.For(spec).DataSpec, includedRecordSpecs);
 
-        /// <summary>予想処理が使用するレース系レコード種 (#1600)</summary>
+        /// <summary>予想処理が使用するレース系レコード種</summary>
         internal static readonly IReadOnlyList<string> RaceRecordSpecsForPrediction = new List<string>
             { "RA", "SE", "HR", "O1", "O2", "O3", "O4", "O5", "O6", "JG", "WF" };
 
@@ -219,7 +219,7 @@ namespace GalreMex.Services.Sync
         {
             // The context is kept because the bound properties are set after the await. The check
             // runs before any setup path can start.
-            if (await ReportJvLinkUnavailableAsync("データ同期").ConfigureAwait(true)) return; // セットアップ系の起動前に検知 (#2230)
+            if (await ReportJvLinkUnavailableAsync("データ同期").ConfigureAwait(true)) return; // セットアップ系の起動前に検知
 
             // A known interrupted setup is resumed before the per-spec completion flags are
             // checked.
@@ -245,7 +245,7 @@ namespace GalreMex.Services.Sync
         /// </summary>
         public bool CanSyncData() => !IsSyncing && IsJvLinkAvailable;
 
-        /// <summary>JV-Link 非初期化時にセットアップ系操作を止めて利用者へ伝える (#2230)。</summary>
+        /// <summary>JV-Link 非初期化時にセットアップ系操作を止めて利用者へ伝える。</summary>
         private async Task<bool> ReportJvLinkUnavailableAsync(string operationName)
         {
             if (IsJvLinkAvailable)
@@ -271,7 +271,7 @@ namespace GalreMex.Services.Sync
         {
             if (_userInteraction is null) return;
 
-            if (await ReportJvLinkUnavailableAsync("再セットアップ").ConfigureAwait(true)) return; // セットアップ系の起動前に検知 (#2230)
+            if (await ReportJvLinkUnavailableAsync("再セットアップ").ConfigureAwait(true)) return; // セットアップ系の起動前に検知
 
             var (confirmed, selectedOperation, selectedYear) =
                 await _userInteraction.ShowSetupMaintenanceDialogAsync();
@@ -491,12 +491,10 @@ namespace GalreMex.Services.Sync
 
             try
             {
-                var operationType = setupTypeName;
-
                 // The setup starts on a worker before the dialog is shown. The await on the dialog
                 // returns when the dialog closes, and the task's result is awaited after that.
                 var syncTask = Task.Run(() =>
-                    ExecuteMultiDataSpecSetupAsync(progressViewModel, fromTime, operationType, forceReSetup, isRebuild));
+                    ExecuteMultiDataSpecSetupAsync(progressViewModel, fromTime, setupTypeName, forceReSetup, isRebuild));
 
                 try
                 {
@@ -707,7 +705,7 @@ namespace GalreMex.Services.Sync
                         {
                             AppendSyncLog($"差分同期は完了しました ({count}件) が、速報WIN5データの先読みはサーバーメンテナンス中のため取得できませんでした");
                             // メンテナンス以外に先行して検知していたガイダンス対象エラーは、
-                            // 原因の切り分けのためにログ欄へ補足する（#2408）。
+                            // 原因の切り分けのためにログ欄へ補足する。
                             if (win5Result.GuidanceErrorCode.HasValue &&
                                 win5Result.GuidanceErrorCode.Value != ErrorCodes.MaintenanceDetected &&
                                 JvLinkErrorGuidance.TryGetUserMessage(win5Result.GuidanceErrorCode.Value, out var guidanceMessage))
@@ -723,7 +721,7 @@ namespace GalreMex.Services.Sync
                         return;
                     }
 
-                    // 速報WIN5データの取得エラーは差分同期の成功を覆さず、利用者へは案内のみにする（#2209）。
+                    // 速報WIN5データの取得エラーは差分同期の成功を覆さず、利用者へは案内のみにする。
                     if (await ReportJvLinkGuidanceAsync(win5Result.GuidanceErrorCode, "速報WIN5データの先読み").ConfigureAwait(true))
                     {
                         AppendSyncLog($"差分同期は完了しました ({count}件) が、速報データを取得できませんでした");
@@ -768,7 +766,7 @@ namespace GalreMex.Services.Sync
 
 
         /// <summary>
-        /// セットアップ（コーディネータ委譲 #2337）: 選択されたモードでコーディネータへ全 SetupSpec を渡す。
+        /// セットアップ（コーディネータ委譲）: 選択されたモードでコーディネータへ全 SetupSpec を渡す。
         /// </summary>
         private Task<(bool success, int count, int? errorCode, bool isCancelled)> ExecuteMultiDataSpecSetupAsync(
             ProgressWindowViewModel progressViewModel,
@@ -786,7 +784,7 @@ namespace GalreMex.Services.Sync
         }
 
         /// <summary>
-        /// セットアップ継続（コーディネータ委譲 #2337）: 各バケットの SetupFromTime から再開する。
+        /// セットアップ継続（コーディネータ委譲）: 各バケットの SetupFromTime から再開する。
         /// </summary>
         private Task<(bool success, int count, int? errorCode, bool isCancelled)> ExecuteResumeViaCoordinatorAsync(
             ProgressWindowViewModel progressViewModel)
@@ -806,11 +804,12 @@ namespace GalreMex.Services.Sync
 
             // The token belongs to the progress view model, so a cancel from the dialog reaches
             // the coordinator.
-            var cts = progressViewModel.CancellationToken;
+            var cancellationToken = progressViewModel.CancellationToken;
 
             try
             {
-                var result = await run(progressHandler, cts).ConfigureAwait(false);
+                var result = await run(progressHandler, cancellationToken).ConfigureAwait(false);
+
                 // A run that is not cancelled ends in JV-Link's answer: the failing spec's code, or success.
                 if (!result.IsCancelled) _maintenanceBridge?.ReportResponseCode(result.ErrorCode ?? 0);
                 progressViewModel.NotifyCompleted(result.IsSuccess);
@@ -958,7 +957,7 @@ namespace GalreMex.Services.Sync
                 IncludedRecordSpecsByDataSpec.TryGetValue(dataSpec, out var includedSpecs) ? includedSpecs : null);
         }
 
-        /// <summary>差分の LastFileTimestamp は TOKU では使わず TokuNormalDataFromTime に集約する（#1626）。</summary>
+        /// <summary>差分の LastFileTimestamp は TOKU では使わず TokuNormalDataFromTime に集約する。</summary>
         internal static string ResolveDifferentialFromTime(string dataSpec, string? lastFileTimestamp)
             => string.Equals(dataSpec, TokuDataSpec, StringComparison.Ordinal)
                 ? TokuNormalDataFromTime
@@ -1024,7 +1023,7 @@ namespace GalreMex.Services.Sync
 
         /// <summary>
         /// 前日から7日後までの9日分の速報WIN5データを取得する。
-        /// エラーは差分同期の成功を覆さず案内のみにする（#2209）。
+        /// エラーは差分同期の成功を覆さず案内のみにする。
         /// </summary>
         /// <returns>先読み結果（最初に検知したガイド対象エラーと、速報WIN5 側でのメンテナンス検知有無）。</returns>
         private async Task<Win5PrefetchResult> SyncRealtimeWin5ForUpcomingDaysResultAsync()
@@ -1161,7 +1160,7 @@ namespace GalreMex.Services.Sync
                     IsSetupIncomplete = false;
                     // The status still shows when JV-Link is unavailable, even though every spec
                     // is complete.
-                    StatusMessage = IsJvLinkAvailable ? "準備完了" : JvLinkUnavailableStatus; // #2230
+                    StatusMessage = IsJvLinkAvailable ? "準備完了" : JvLinkUnavailableStatus;
                 }
                 else if (hasInterruptedSetup)
                 {
@@ -1175,7 +1174,7 @@ namespace GalreMex.Services.Sync
                 }
                 else if (!IsJvLinkAvailable)
                 {
-                    // JV-Link 非初期化では初回セットアップへ自動起動しない (#2230)
+                    // JV-Link 非初期化では初回セットアップへ自動起動しない
                     AppendSyncLog("データ未同期です (JV-Link を初期化できなかったため、初回セットアップは行えません)");
                     StatusMessage = JvLinkUnavailableStatus;
                     IsSetupIncomplete = false;

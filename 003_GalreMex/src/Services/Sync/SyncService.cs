@@ -17,22 +17,22 @@ public class SyncService : ISyncService, IDisposable
 {
     private readonly JvLinkCoreClient _coreClient;
     private readonly JvLinkCoreOptions _coreOptions;
-    /// <summary>セットアップ状態などを読取専用で取得するためのクエリ（同期/削除の重いRPCから独立した並列チャネル, #1145）。</summary>
+    /// <summary>セットアップ状態などを読取専用で取得するためのクエリ（同期/削除の重いRPCから独立した並列チャネル）。</summary>
     private readonly IRaceDbQuery _dbQuery;
-    /// <summary>同期系 RPC を直列化するゲート（同一Coreへの同時発行を防ぐ, #590）。</summary>
+    /// <summary>同期系 RPC を直列化するゲート（同一Coreへの同時発行を防ぐ）。</summary>
     private readonly SyncSerializationGate _syncGate;
-    /// <summary>本サービスが順番を確保中の同期 RPC のチケット（キャンセル用に保持、未確保時 null, #590）。</summary>
+    /// <summary>本サービスが順番を確保中の同期 RPC のチケット（キャンセル用に保持、未確保時 null）。</summary>
     private SyncTicket? _ownTicket;
     /// <summary>
     /// Guards _ownTicket only. The ticket may be stored, cleared or read from different threads,
     /// for example when a cancel request comes from the UI while a fetch is finishing.
     /// </summary>
     private readonly object _ownTicketLock = new();
-    /// <summary>JV-Link の初期化成否（#2002）。WIN5 速報取得の呼び出し側ゲートに使う。</summary>
+    /// <summary>JV-Link の初期化成否。WIN5 速報取得の呼び出し側ゲートに使う。</summary>
     private readonly IJvLinkAvailability _jvLinkAvailability;
     private bool _disposed;
 
-    /// <summary>設定されているデータベースファイルのパス（#1102）。</summary>
+    /// <summary>設定されているデータベースファイルのパス。</summary>
     public string DatabaseFilePath => _coreOptions.DatabaseFilePath;
 
     public SyncService(
@@ -51,20 +51,20 @@ public class SyncService : ISyncService, IDisposable
         _jvLinkAvailability = jvLinkAvailability!;
     }
 
-    /// <summary>JV-Link が使用可能か（#2002）。注入が無い環境（テスト等）では使用可能扱いとする。</summary>
+    /// <summary>JV-Link が使用可能か。注入が無い環境（テスト等）では使用可能扱いとする。</summary>
     private bool IsJvLinkAvailable => _jvLinkAvailability?.IsAvailable ?? true;
 
-    /// <summary>同期セッションを開始する（#682）。</summary>
+    /// <summary>同期セッションを開始する。</summary>
     public SyncSession BeginSyncSession(IProgress<ProgressUpdate>? progress = null)
         => _coreClient.BeginSyncSession(progress);
 
     /// <summary>
-    /// 速報WIN5（指定日の払戻/票数）をコアから取得して応答を返す（Phase 3-3, #843）。
+    /// 速報WIN5（指定日の払戻/票数）をコアから取得して応答を返す。
     /// 永続化する/しないはこの応答を受けた側の判断。
     /// </summary>
     public async Task<Result<RealtimeWin5Response>> SyncRealtimeWin5Async(string key)
     {
-        // JV-Link が初期化されていない場合は取得を行わず、Core の失敗応答と同形を返す（#2002）。
+        // JV-Link が初期化されていない場合は取得を行わず、Core の失敗応答と同形を返す。
         if (!IsJvLinkAvailable)
         {
             Log.Warning("速報WIN5データ取得: JV-Link が初期化されていないため取得しません (#2230): key={Key}", key);
@@ -83,7 +83,7 @@ public class SyncService : ISyncService, IDisposable
             });
         }
 
-        // 進行中の同期処理と並走しないよう、速報取得もゲートのチケットを確保してから実行する（#590, #2230）。
+        // 進行中の同期処理と並走しないよう、速報取得もゲートのチケットを確保してから実行する。
         using var ticket = await _syncGate.AcquireAsync(CancellationToken.None).ConfigureAwait(false);
         // The ticket is published only after the gate has handed it over, so CancelDataSyncAsync
         // can cancel an operation that is already running.
@@ -124,7 +124,7 @@ public class SyncService : ISyncService, IDisposable
     }
 
     /// <summary>
-    /// 実行中のデータ同期を中断する（#2025）。本サービスが順番を確保中のチケットを取り消す。
+    /// 実行中のデータ同期を中断する。本サービスが順番を確保中のチケットを取り消す。
     /// </summary>
     public Task<Result<bool>> CancelDataSyncAsync()
     {
@@ -165,7 +165,7 @@ public class SyncService : ISyncService, IDisposable
     {
         try
         {
-            // 重い RPC との並走でも取得できるよう、読取専用チャネルで取得する（#1145）。
+            // 重い RPC との並走でも取得できるよう、読取専用チャネルで取得する。
             var isCompleted = _dbQuery.IsSetupCompletedAsync(dataSpec).GetAwaiter().GetResult();
             return Result<bool>.Success(isCompleted);
         }
@@ -180,7 +180,7 @@ public class SyncService : ISyncService, IDisposable
     {
         try
         {
-            // 重い RPC との並走でも取得できるよう、読取専用チャネルで取得する（#1145）。
+            // 重い RPC との並走でも取得できるよう、読取専用チャネルで取得する。
             var lastFileTimestamp = _dbQuery.GetLastFileTimestampAsync(dataSpec).GetAwaiter().GetResult();
             return Result<string?>.Success(lastFileTimestamp);
         }
@@ -195,7 +195,7 @@ public class SyncService : ISyncService, IDisposable
     {
         try
         {
-            // 読取専用チャネルで取得する（#1002）。
+            // 読取専用チャネルで取得する。
             var value = _dbQuery.GetSetupFromTimeAsync(dataSpec).GetAwaiter().GetResult();
             return Result<string?>.Success(value);
         }
@@ -219,7 +219,7 @@ public class SyncService : ISyncService, IDisposable
     {
         try
         {
-            // 読取専用チャネルで取得する（重い RPC との並走でも空にならない, #1145）。
+            // 読取専用チャネルで取得する（重い RPC との並走でも空にならない）。
             var metadata = _dbQuery.GetAllDataSpecMetadataAsync().GetAwaiter().GetResult();
             return Result<IReadOnlyList<DataSpecMetadataDto>>.Success(metadata);
         }

@@ -6,7 +6,7 @@ namespace GalreMex.Services.Telemetry;
 
 /// <summary>
 /// JV-Link の導入状況・版・使用中の ComBridge ルートを集約し、
-/// 運用計測ログ jvlink_env のペイロードを組み立てる (#1936)。
+/// 運用計測ログ jvlink_env のペイロードを組み立てる。
 /// JV-Link が利用不可の環境では版を null、used_route を "none" として返す。
 /// 版取得は応答しない場合があるため 3 秒で打ち切り、打ち切った場合や
 /// 取得に失敗した場合は null (値なし) を送信する。
@@ -74,7 +74,7 @@ public sealed class JvLinkEnvironmentProvider : IJvLinkEnvironmentProvider
         // even when JV-Link is unavailable.
         var status = _detectInstallation();
 
-        // JV-Link が利用できない環境では版を取得せず、jvlink_version は null、used_route は "none" で送信する (#1936 の仕様)。
+        // JV-Link が利用できない環境では版を取得せず、jvlink_version は null、used_route は "none" で送信する。
         if (_jvLinkAvailability is { IsAvailable: false })
         {
             return JvLinkEnvironmentPayload.Build(status.HasX86, status.HasX64, "none", version: null);

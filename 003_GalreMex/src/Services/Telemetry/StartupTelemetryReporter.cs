@@ -4,7 +4,7 @@ namespace GalreMex.Services.Telemetry;
 
 /// <summary>
 /// アプリケーション起動時に 1 回だけ呼び出し、利用者の自動送信設定に基づいて計測ヘルスログを送信する。
-/// 送信はすべて best-effort: 一切の例外を握りつぶし、アプリ起動を妨げない (#1882)。
+/// 送信はすべて best-effort: 一切の例外を握りつぶし、アプリ起動を妨げない。
 /// アクセストークンが未取得の起動直後は EntitlementChanged の発火を待つ。
 /// 送信順は startup、jvlink_env、hardware_env の順。
 /// </summary>

@@ -8,10 +8,10 @@ namespace GalreMex.Services.Telemetry;
 /// <summary>
 /// 計測送信の <see cref="ITelemetryClient"/> 実装。Supabase Edge Function
 /// <c>telemetry</c> へ計測ヘルスログ / クラッシュ報告を送信する。アプリは
-/// <c>telemetry_events</c> に直接 INSERT しない (命令書 #355 決定 4)。
+/// <c>telemetry_events</c> に直接 INSERT しない。
 /// <para>
 /// 送信はすべて best-effort: 上限付きタイムアウト・非同期・一切の例外を握りつぶし、アプリの起動・継続・
-/// 終了を妨げない (#1882)。
+/// 終了を妨げない。
 /// </para>
 /// </summary>
 public sealed class SupabaseTelemetryClient : ITelemetryClient
