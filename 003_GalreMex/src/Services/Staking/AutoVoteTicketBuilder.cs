@@ -7,7 +7,7 @@ using GalreMex.ViewModels.Prediction.Components;
 namespace GalreMex.Services.Staking;
 
 /// <summary>
-/// 自動購入対象のレースから単勝のチケット一式（プラン）を組み立てる（単勝の自動購入検証 Phase 4, #1027）。
+/// 自動購入対象のレースから単勝のチケット一式（プラン）を組み立てる。
 /// 対象レースの全出走馬を候補として渡し、チケット化は <see cref="TanshoVotePlanBuilder"/> に委ねる。
 /// </summary>
 public static class AutoVoteTicketBuilder

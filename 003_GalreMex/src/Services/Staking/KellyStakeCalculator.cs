@@ -1,15 +1,15 @@
 namespace GalreMex.Services.Staking;
 
 /// <summary>
-/// 推奨額（Kelly 基準のバンクロール比例配分）の純粋計算（Phase 3, Bet Sizing MVP #810）。
+/// 推奨額（Kelly 基準のバンクロール比例配分）の純粋計算。
 ///
 /// - 入力 Probability は正規化済み確率 [0,1]。
-/// - 計算額は 100円単位に切り下げる（IPAT 単勝は1点100円単位, #811）。100円未満は 0。
+/// - 計算額は 100円単位に切り下げる（IPAT 単勝は1点100円単位）。100円未満は 0。
 /// - バンクロールが 100円未満なら推奨額は 0。
 /// </summary>
 public static class KellyStakeCalculator
 {
-    /// <summary>IPAT 単勝の購入単位（1点100円単位, #811）。</summary>
+    /// <summary>IPAT 単勝の購入単位（1点100円単位）。</summary>
     public const decimal MinUnit = 100m;
 
     /// <summary>
@@ -54,7 +54,7 @@ public static class KellyStakeCalculator
     }
 
     /// <summary>
-    /// レース単位のバンクロール上限を適用する（#1028, Bet Sizing MVP Phase 4）。
+    /// レース単位のバンクロール上限を適用する。
     ///
     /// 候補の推奨額合計がバンクロール以下なら候補をそのまま返す。超えた場合だけ、合計に占める
     /// 割合を保ったままバンクロール以下に収まるよう比例縮小し、100円単位に切り下げる。

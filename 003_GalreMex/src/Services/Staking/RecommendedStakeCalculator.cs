@@ -3,7 +3,7 @@ using GalreMex.Services.WeeklyPrediction.Models;
 namespace GalreMex.Services.Staking;
 
 /// <summary>
-/// 推奨額のレース集計（純粋計算, Phase 3, Bet Sizing MVP #810）。
+/// 推奨額のレース集計（純粋計算）。
 ///
 /// - 推奨対象: IsScratched=false かつ Odds が取得済み（null の出走馬は推奨額なし）。
 /// - 足切り判定: オッズ範囲（<see cref="StakingThresholds.OddsMin"/> 以上 <see cref="StakingThresholds.OddsMax"/> 以下）、

@@ -1,7 +1,7 @@
 namespace GalreMex.Services.Staking;
 
 /// <summary>
-/// 推奨額の足切りの境界値（#995, #1028）。
+/// 推奨額の足切りの境界値。
 /// </summary>
 public sealed record StakingThresholds(
     decimal OddsMin,

@@ -40,10 +40,10 @@ namespace GalreMex.Services.Staking
                 }
 
                 // Floors to a 100-yen unit, e.g. 1,250.7 becomes 1,200 and 99 becomes 0.
-                decimal rounded = Math.Floor(c.RecommendedStake.Value / 100m) * 100m;
+                decimal rounded = Math.Floor(c.RecommendedStake.Value / KellyStakeCalculator.MinUnit) * KellyStakeCalculator.MinUnit;
                 // Stakes below 100 yen floor to 0, so they are skipped rather than placed as a
                 // zero ticket.
-                if (rounded < 100m)
+                if (rounded < KellyStakeCalculator.MinUnit)
                 {
                     continue;
                 }
