@@ -32,8 +32,8 @@ public class RcvnSyncService : IRcvnSyncService
     /// </summary>
     /// <param name="coreClient">速報データ同期クライアント</param>
     /// <param name="dbQuery">DB参照リポジトリ</param>
-    /// <param name="syncGate">pipe 共有ゲート (#2200)</param>
-    /// <param name="jvLinkAvailability">JV-Link 使用可否の状態 (#313)</param>
+    /// <param name="syncGate">pipe 共有ゲート</param>
+    /// <param name="jvLinkAvailability">JV-Link 使用可否の状態</param>
     /// <param name="maintenanceBridge">JV-Link の戻り値を受けるメンテナンス状態の橋渡し</param>
     public RcvnSyncService(
         JvLinkCoreClient coreClient,
@@ -50,7 +50,7 @@ public class RcvnSyncService : IRcvnSyncService
     }
 
     /// <summary>
-    /// JV-Link が起動中で同期を行える状態か (#2230)。
+    /// JV-Link が起動中で同期を行える状態か。
     /// 状態が未指定の場合は true。
     /// </summary>
     private bool IsJvLinkAvailable => _jvLinkAvailability?.IsAvailable ?? true;
@@ -202,7 +202,7 @@ public class RcvnSyncService : IRcvnSyncService
 
         // Maintenance is checked first and returns early, so it is never counted as a failure or
         // as a blocking code.
-        if (errorCode == -504)  // -504: メンテナンス中
+        if (errorCode == ErrorCodes.MaintenanceDetected)  // -504: メンテナンス中
         {
             result.IsMaintenance = true;
             return;
@@ -210,7 +210,7 @@ public class RcvnSyncService : IRcvnSyncService
 
         if (ErrorCodes.IsSyncBlockingError(errorCode))
         {
-            // #1867: 同期を成立させないエラーは最初の blocking コードを保存するだけで、
+            // 同期を成立させないエラーは最初の blocking コードを保存するだけで、
             // 再試行は行わない。
             result.BlockingErrorCode ??= errorCode;
             Log.Warning("同期を成立させない JV-Link エラーを検知しました: ErrorCode={ErrorCode}, Context={Context}",
@@ -230,7 +230,7 @@ public class RcvnSyncService : IRcvnSyncService
     /// <summary>
     /// 同期を打ち切るべきか判定する。
     /// 継続しても確実に失敗するため打ち切る:
-    /// - メンテナンス中 / blocking エラー検知済み (#1867)
+    /// - メンテナンス中 / blocking エラー検知済み
     /// </summary>
     private static bool ShouldAbortSync(RealtimeSyncResult result)
     {
@@ -241,7 +241,7 @@ public class RcvnSyncService : IRcvnSyncService
     /// <summary>
     /// JV-Link エラーによる取得失敗をサマリー 1 件にまとめてログ出力する。
     /// 旧実装は dataspec ごとに WARN を出すため同一エラーが最大 5 件/回に重複していた
-    /// (#616 の WARN 機械増殖の構造対策・#1070)。個別の詳細は呼出し元の DEBUG ログに残る。
+    /// (WARN が機械的に増える問題への構造的な対策)。個別の詳細は呼出し元の DEBUG ログに残る。
     /// </summary>
     private static void LogFailureSummary(RealtimeSyncResult result)
     {
@@ -261,7 +261,7 @@ public class RcvnSyncService : IRcvnSyncService
     /// <summary>
     /// 指定レースの速報データを取得してDBに更新する。
     /// 日付キー（YYYYMMDD）ベースで馬体重 → 出走表 → 開催情報 → オッズ → 成績 の順に同期する。
-    /// 全 dataspec を JV-Link pipe 共有ゲート (<see cref="SyncSerializationGate"/>) 配下で直列化 (#1867, #2200)。
+    /// 全 dataspec を JV-Link pipe 共有ゲート (<see cref="SyncSerializationGate"/>) 配下で直列化。
     /// </summary>
     public async Task<Result<RealtimeSyncResult>> SyncRealtimeDataAsync(
         IReadOnlyList<RA> races,
@@ -270,7 +270,7 @@ public class RcvnSyncService : IRcvnSyncService
     {
         var result = new RealtimeSyncResult { TotalRaceCount = races.Count };
 
-        // JV-Link が使用できない場合は同期を行わない (#2230)
+        // JV-Link が使用できない場合は同期を行わない
         if (!IsJvLinkAvailable)
         {
             Log.Warning("JV-Link が初期化されていないため速報データ同期を行いません (#2230)");
@@ -402,12 +402,12 @@ public class RcvnSyncService : IRcvnSyncService
 
             // Step 4: オッズデータはレースごとに取得（確定オッズはスキップ）
             // 前回同期時に確定オッズが取得済みのレースはデータ不変のためスキップして高速化する
-            var raceIdsNotConfirmed = races.Where(r => !_confirmedOddsRaces.ContainsKey(r.Id)).ToList();
-            if (raceIdsNotConfirmed.Count > 0)
+            var racesNotConfirmed = races.Where(r => !_confirmedOddsRaces.ContainsKey(r.Id)).ToList();
+            if (racesNotConfirmed.Count > 0)
             {
                 try
                 {
-                    foreach (var race in raceIdsNotConfirmed)
+                    foreach (var race in racesNotConfirmed)
                     {
                         var latestOdds = await _dbQuery.GetLatestO1OddsAsync(race.Id, cancellationToken).ConfigureAwait(false);
                         if (latestOdds != null && latestOdds.DataKubun == "4")
@@ -433,10 +433,10 @@ public class RcvnSyncService : IRcvnSyncService
                 cancellationToken.ThrowIfCancellationRequested();
                 if (ShouldAbortSync(result)) break;
 
-                var dateKey = RaceIdHelper.ExtractRaceKey(race.Id);
+                var raceKey = RaceIdHelper.ExtractRaceKey(race.Id);
                 // A race whose ID yields no key is skipped without advancing raceIndex, so the
                 // progress count can end below races.Count.
-                if (string.IsNullOrEmpty(dateKey))
+                if (string.IsNullOrEmpty(raceKey))
                 {
                     Log.Warning("無効なレースID: {RaceId}", race.Id);
                     continue;
@@ -466,11 +466,11 @@ public class RcvnSyncService : IRcvnSyncService
                 try
                 {
                     using var ticket = await _syncGate.AcquireAsync(cancellationToken).ConfigureAwait(false);
-                    var oddsResponse = await _coreClient.SyncRealtimeOddsAsync(dateKey, ticket.Token);
+                    var oddsResponse = await _coreClient.SyncRealtimeOddsAsync(raceKey, ticket.Token);
 
                     Log.Debug("オッズ取得（{RaceKey}）: Success={Success}, RecordCount={RecordCount}",
-                        dateKey, oddsResponse.Success, oddsResponse.RecordCount);
-                    RecordSyncResponse(result, oddsResponse, "オッズ", dateKey);
+                        raceKey, oddsResponse.Success, oddsResponse.RecordCount);
+                    RecordSyncResponse(result, oddsResponse, "オッズ", raceKey);
                 }
                 catch (OperationCanceledException)
                 {
@@ -478,7 +478,7 @@ public class RcvnSyncService : IRcvnSyncService
                 }
                 catch (Exception ex)
                 {
-                    Log.Warning(ex, "オッズ取得に失敗（{RaceKey}）", dateKey);
+                    Log.Warning(ex, "オッズ取得に失敗（{RaceKey}）", raceKey);
                     result.FailureCount++;
                 }
             }
@@ -532,7 +532,7 @@ public class RcvnSyncService : IRcvnSyncService
                 {
                     var hasWeight = await _dbQuery.GetHorseWeightsByRaceIdAsync(race.Id, cancellationToken).ConfigureAwait(false) != null;
                     // WH 行が見つからない場合でも、出走馬に正値の馬体重が入っている
-                    // ならデータは取得済み（#1557）
+                    // ならデータは取得済み
                     if (!hasWeight)
                     {
                         seHorsesForFallback = await _dbQuery.GetHorsesByRaceIdAsync(race.Id, cancellationToken).ConfigureAwait(false);
@@ -553,7 +553,7 @@ public class RcvnSyncService : IRcvnSyncService
                 {
                     var latestOdds = await _dbQuery.GetLatestO1OddsAsync(race.Id, cancellationToken).ConfigureAwait(false);
                     var hasOdds = latestOdds != null;
-                    // 出走馬の単勝オッズが入っているならデータは取得済み（#1557）
+                    // 出走馬の単勝オッズが入っているならデータは取得済み
                     if (!hasOdds)
                     {
                         seHorsesForFallback ??= await _dbQuery.GetHorsesByRaceIdAsync(race.Id, cancellationToken).ConfigureAwait(false);
@@ -577,7 +577,7 @@ public class RcvnSyncService : IRcvnSyncService
                 }
             }
 
-            // 成績は速報成績取得済み（StuckRaceResultDetector.IsResolved）のレースを計数する（#1962・#1970）。
+            // 成績は速報成績取得済み（StuckRaceResultDetector.IsResolved）のレースを計数する。
             if (!ShouldAbortSync(result))
             {
                 try
@@ -587,7 +587,7 @@ public class RcvnSyncService : IRcvnSyncService
                     result.RaceResultSuccessCount = refreshedRaces.Values.Count(ra =>
                         ra != null && StuckRaceResultDetector.IsResolved(ra.DataKubun));
 
-                    // #1453: stuck レース結果の事後計測。発走から 15 分経過しても速報成績に
+                    // stuck レース結果の事後計測。発走から 15 分経過しても速報成績に
                     // 達していないレースを検出し、ログ + result.StuckRaceIds に記録する。
                     var stuckResults = StuckRaceResultDetector.Detect(refreshedRaces.Values, DateTime.Now, 15);
                     result.StuckRaceCount = stuckResults.Count;
@@ -647,14 +647,14 @@ public class RcvnSyncService : IRcvnSyncService
     {
         // The invalid ID check runs before the availability check, so a bad ID returns a null
         // error code even when JV-Link is unavailable.
-        var dateKey = RaceIdHelper.ExtractRaceKey(raceId);
-        if (string.IsNullOrEmpty(dateKey))
+        var raceKey = RaceIdHelper.ExtractRaceKey(raceId);
+        if (string.IsNullOrEmpty(raceKey))
         {
             Log.Warning("[単一レースオッズ取得] 無効なレースID: {RaceId}", raceId);
             return (false, null);
         }
 
-        // JV-Link が使用できない場合は取得しない (#2230)
+        // JV-Link が使用できない場合は取得しない
         if (!IsJvLinkAvailable)
         {
             Log.Warning("[単一レースオッズ取得] JV-Link が初期化されていないため取得しません (#2230): {RaceId}", raceId);
@@ -664,10 +664,10 @@ public class RcvnSyncService : IRcvnSyncService
         try
         {
             using var ticket = await _syncGate.AcquireAsync(ct).ConfigureAwait(false);
-            var response = await _coreClient.SyncRealtimeOddsAsync(dateKey, ticket.Token);
+            var response = await _coreClient.SyncRealtimeOddsAsync(raceKey, ticket.Token);
             _maintenanceBridge?.ReportResponseCode(response.ErrorCode);
 
-            Log.Debug("[単一レースオッズ取得]（{RaceKey}）: Success={Success}, RecordCount={RecordCount}", dateKey, response.Success, response.RecordCount);
+            Log.Debug("[単一レースオッズ取得]（{RaceKey}）: Success={Success}, RecordCount={RecordCount}", raceKey, response.Success, response.RecordCount);
 
             // データ更新成功: キャッシュをクリアして再確認を促す
             if (response.Success)
@@ -681,12 +681,12 @@ public class RcvnSyncService : IRcvnSyncService
         }
         catch (OperationCanceledException)
         {
-            Log.Information("[単一レースオッズ取得] タイムアウト/キャンセル（{RaceKey}）", dateKey);
+            Log.Information("[単一レースオッズ取得] タイムアウト/キャンセル（{RaceKey}）", raceKey);
             return (false, null);
         }
         catch (Exception ex)
         {
-            Log.Warning(ex, "[単一レースオッズ取得] 失敗（{RaceKey}）", dateKey);
+            Log.Warning(ex, "[単一レースオッズ取得] 失敗（{RaceKey}）", raceKey);
             return (false, null);
         }
     }
@@ -698,7 +698,7 @@ public class RcvnSyncService : IRcvnSyncService
     /// <summary>
     /// 指定レースの馬体重データが利用可能かどうか（RCVNから取得済みならtrue）
     /// UI バインディング経由で頻繁に呼ばれるため、キャッシュは
-    /// <see cref="GetRaceAvailabilities(IEnumerable{string}, bool, bool)"/> や速報同期で更新される（#1589 P11）。
+    /// <see cref="GetRaceAvailabilities(IEnumerable{string}, bool, bool)"/> や速報同期で更新される。
     /// キャッシュミス時のみ内部で <c>GetAwaiter().GetResult()</c> を使うフォールバックが残っている。
     /// </summary>
     public bool IsHorseWeightAvailable(string raceId)
@@ -708,7 +708,7 @@ public class RcvnSyncService : IRcvnSyncService
 
     /// <summary>
     /// 馬体重が利用可能かをキャッシュ込みで判定する。
-    /// キャッシュミス時は WH + SE（出走馬に 1 頭以上の正値馬体重）で判定する（#1557）。
+    /// キャッシュミス時は WH + SE（出走馬に 1 頭以上の正値馬体重）で判定する。
     /// </summary>
     /// <param name="raceId">レースID</param>
     /// <param name="horsesIfAlreadyFetched">呼出し元が取得済みの出走馬一覧（null なら DB から取得）</param>
@@ -746,7 +746,7 @@ public class RcvnSyncService : IRcvnSyncService
 
     /// <summary>
     /// 出走馬に 1 頭以上の正値馬体重があるか。
-    /// WH 行が欠落した条件でもデータ取得済みなら true と判定するためのフォールバック用（#1557）。
+    /// WH 行が欠落した条件でもデータ取得済みなら true と判定するためのフォールバック用。
     /// </summary>
     internal static bool HasAnnouncedHorseWeights(IReadOnlyList<SE>? horses) =>
         horses != null && horses.Any(h =>
@@ -755,7 +755,7 @@ public class RcvnSyncService : IRcvnSyncService
     /// <summary>
     /// レースのオッズが利用可能かどうか（RCVNから取得済みならtrue）
     /// UI バインディング経由で頻繁に呼ばれるため、キャッシュは
-    /// <see cref="GetRaceAvailabilities(IEnumerable{string}, bool, bool)"/> や速報同期で更新される（#1589 P11）。
+    /// <see cref="GetRaceAvailabilities(IEnumerable{string}, bool, bool)"/> や速報同期で更新される。
     /// </summary>
     public bool IsOddsAvailable(string raceId)
     {
@@ -773,7 +773,7 @@ public class RcvnSyncService : IRcvnSyncService
             var hasValue = _dbQuery.GetLatestO1OddsAsync(raceId).GetAwaiter().GetResult() != null;
             if (!hasValue)
             {
-                // 出走馬に単勝オッズがあれば取得済みと判定（#1557）
+                // 出走馬に単勝オッズがあれば取得済みと判定
                 hasValue = HasAnnouncedOdds(_dbQuery.GetHorsesByRaceIdAsync(raceId).GetAwaiter().GetResult());
             }
             _oddsAvailable[raceId] = hasValue;
@@ -787,7 +787,7 @@ public class RcvnSyncService : IRcvnSyncService
     }
 
     /// <summary>
-    /// 出走馬に発表済みの単勝オッズがあるかを判定する（#1557）。
+    /// 出走馬に発表済みの単勝オッズがあるかを判定する。
     /// </summary>
     internal static bool HasAnnouncedOdds(IReadOnlyList<SE>? horses) =>
         horses != null && horses.Any(h => h.Odds > 0);
@@ -808,8 +808,8 @@ public class RcvnSyncService : IRcvnSyncService
             .Distinct(StringComparer.Ordinal)
             .ToList();
 
-        // #1633: DB 失敗時は例外を握って空結果を返す。
-        // 握り潰しを区別できるよう Warning ログで可観測化する（#1589 P12・P13）。
+        // DB 失敗時は例外を握って空結果を返す。
+        // 握り潰しを区別できるよう Warning ログで可観測化する。
         try
         {
             var availabilities = _dbQuery
@@ -889,7 +889,7 @@ public class RcvnSyncService : IRcvnSyncService
         }
         catch (Exception ex)
         {
-            // #1633 再発防止: null 返却（= 未確定）と DB 失敗を区別できるよう可観測化する（#1589 P12・P13）。
+            // null 返却（= 未確定）と DB 失敗を区別できるよう可観測化する。
             Log.Warning(ex, "単勝払戻金額の取得に失敗しました: {RaceId}", raceId);
             return null;
         }
@@ -899,7 +899,7 @@ public class RcvnSyncService : IRcvnSyncService
     /// 指定レースの最新スナップショットから返還判定に必要な項目を取得する。
     ///
     /// 発走時刻変更 (TC)・出走馬情報 (SE)・取消/除外 (AV) から
-    /// 必要な情報を 1 回の呼び出しでまとめて取得する (#1316)。
+    /// 必要な情報を 1 回の呼び出しでまとめて取得する。
     /// </summary>
     public RaceScheduleStatus? GetRaceScheduleStatus(string raceId)
     {
@@ -912,7 +912,7 @@ public class RcvnSyncService : IRcvnSyncService
             try
             {
                 var tc = _dbQuery.GetLatestStartTimeChangeByRaceIdAsync(raceId).GetAwaiter().GetResult();
-                // 範囲外値は null 扱い（#1557）。
+                // 範囲外値は null 扱い。
                 // HassoTime は "HHmm" 形式なので HH/mm の範囲で判定する。
                 if (tc?.HassoTime is { } hassoTxt && int.TryParse(hassoTxt, out var parsedTime))
                 {
@@ -1021,7 +1021,7 @@ public class RcvnSyncService : IRcvnSyncService
     }
 
     /// <summary>
-    /// 可用性キャッシュをクリアする（#1686）。
+    /// 可用性キャッシュをクリアする。
     /// 可用性を DB から再確認させたい際に呼ぶ。
     /// </summary>
     public void ClearAvailabilityCache()
@@ -1046,7 +1046,7 @@ public class RcvnSyncService : IRcvnSyncService
         {
             RaceId = raceId,
             // 取消情報（AV）の取得に失敗し得るため既定値 false のままとし、
-            // AV 走査成功時のみ true に更新する（#1901）
+            // AV 走査成功時のみ true に更新する
             IsScratchInfoAvailable = false
         };
 
