@@ -80,13 +80,13 @@ public static class BetSlipWeights
                 {
                     // The note tells apart a slip with no usable odds at all from one where odds
                     // exist but no ticket has an expected value above 1.
-                    var noOdds = points.All(p => p.OddsMin is not > 0m)
+                    var notice = points.All(p => p.OddsMin is not > 0m)
                         ? "オッズが無いため、推奨賭け金比ではなく均等に配分します。"
                         : "期待値が1を超える買い目が無いため、均等に配分します。";
 
                     return new(
                         Enumerable.Repeat<decimal?>(1m, points.Count).ToList(),
-                        Notice: noOdds,
+                        Notice: notice,
                         UnavailableReason: null);
                 }
 

@@ -72,7 +72,6 @@ namespace GalreMex.Services.Voting
             // at most 1 to each race count.
             var uniqueRaceIds = raceIds
                 .Where(id => !string.IsNullOrEmpty(id))
-                .Select(id => id)
                 .Distinct(StringComparer.Ordinal)
                 .ToList();
 

@@ -823,7 +823,7 @@ namespace GalreMex.Services.Voting
                 NowProvider,
                 oddsSnapshots,
                 isFullAuto,
-                15,
+                VoteConfirmationViewModel.DefaultAutoExecuteSeconds,
                 modelName,
                 _raceExclusionMemory,
                 null,
@@ -1235,15 +1235,15 @@ namespace GalreMex.Services.Voting
                 if (voteHistorySnapshot.Contains(race.RaceId))
                 {
                     var succeededEntriesForRace = GetVoteEntriesForCurrentTickOrFresh(race.RaceId);
-                    var scheduleStatusCache = GetRaceScheduleStatusCached(source, race.RaceId, true);
-                    var isScratchInfoAvailable = scheduleStatusCache?.IsScratchInfoAvailable == true;
+                    var scheduleStatus = GetRaceScheduleStatusCached(source, race.RaceId, true);
+                    var isScratchInfoAvailable = scheduleStatus?.IsScratchInfoAvailable == true;
                     // Winners are used only once scratch information is available. Until then, no
                     // ticket can be judged a hit or a miss.
-                    var winnerUmabans = isScratchInfoAvailable ? scheduleStatusCache!.WinnerUmabans : Array.Empty<int>();
-                    var refundUmabans = scheduleStatusCache?.RefundUmabans ?? Array.Empty<int>();
+                    var winnerUmabans = isScratchInfoAvailable ? scheduleStatus!.WinnerUmabans : Array.Empty<int>();
+                    var refundUmabans = scheduleStatus?.RefundUmabans ?? Array.Empty<int>();
                     var isRaceCancelled = race.IsCancelled ||
-                                          scheduleStatusCache?.DataKubun != null &&
-                                          JvCodeConverter.IsRaceInvalid(scheduleStatusCache.DataKubun);
+                                          scheduleStatus?.DataKubun != null &&
+                                          JvCodeConverter.IsRaceInvalid(scheduleStatus.DataKubun);
                     var (outcome, resolvedTickets, payoutTotal, refundTotal) = BuildVotedSummaryData(race.RaceId, succeededEntriesForRace, result, winnerUmabans, refundUmabans, isRaceCancelled);
                     summaries.Add(new MonitoredRaceSummary(race.RaceId, raceName, startTime, 0, 0m,
                         MonitoredRaceStatus.Voted, isRaceEligibleForVoting, resolvedTickets, outcome, payoutTotal, refundTotal));
