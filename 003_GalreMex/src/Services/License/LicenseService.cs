@@ -31,7 +31,7 @@ public class LicenseService : ILicenseService, IDisposable
     private readonly IDispatcher? _dispatcher;
     private readonly TimeSpan _downgradeRetryInterval;
     private readonly System.Threading.Timer _downgradeRetryTimer;
-    // 降格保留中のエンタイトルメントはロックで保護して読み書きする（CLAUDE.md 5.3）
+    // 降格保留中のエンタイトルメントはロックで保護して読み書きする
     private EntitlementResponse? _pendingDowngrade;
     private bool _trialDeviceBlocked;
     private LocalDeviceRegistrationHint _localDeviceRegistration;
@@ -57,7 +57,7 @@ public class LicenseService : ILicenseService, IDisposable
 
     private readonly SemaphoreSlim _lock = new(1, 1);
     private readonly object _backgroundSync = new();
-    // 非同期の状態変更は必ずこのタスクへ直列化する（CLAUDE.md 5.1）
+    // 非同期の状態変更は必ずこのタスクへ直列化する
     private Task _backgroundWork = Task.CompletedTask;
 
     public LicenseService(
@@ -134,7 +134,7 @@ public class LicenseService : ILicenseService, IDisposable
         bool result;
         try
         {
-            // セッション復元で例外が出る異常系でも、未処理例外でクライアントをクラッシュさせない（CLAUDE.md 5.3）。
+            // セッション復元で例外が出る異常系でも、未処理例外でクライアントをクラッシュさせない。
             var restoreThrew = false;
             AuthSession? session;
             try
@@ -942,7 +942,7 @@ public class LicenseService : ILicenseService, IDisposable
     {
         if (_dispatcher != null && !_dispatcher.CheckAccess())
         {
-            // UI スレッドへ通知をマーシャリングする（CLAUDE.md 5.1）
+            // UI スレッドへ通知をマーシャリングする
             _dispatcher.BeginInvoke(() =>
             {
                 if (_disposed)
