@@ -32,7 +32,7 @@ public class GpuDiagnosticsService : IGpuDiagnosticsService
         IGpuPluginManager pluginManager,
         IDeviceInfoProvider? deviceInfoProvider = null,
         ICudaDriverProbe? driverProbe = null,
-        int minimumDriverCudaVersion = 12000,
+        int minimumDriverCudaVersion = CudaDriverRequirement.DefaultMinimumCudaVersion,
         Func<RuntimeKind, bool?>? processRuntimeSnapshotProvider = null)
     {
         _pluginManager = pluginManager ?? throw new ArgumentNullException(nameof(pluginManager));

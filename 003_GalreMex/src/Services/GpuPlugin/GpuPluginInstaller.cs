@@ -49,7 +49,7 @@ public sealed class GpuPluginInstaller : IGpuPluginInstaller
 
         var targetDir = _paths.GetInstallDir(runtime);
 
-        // Phase E-3: File.Copy + ZipFile.ExtractToDirectory を ThreadPool に逃がす
+        // File.Copy + ZipFile.ExtractToDirectory を ThreadPool に逃がす
         return Task.Run(() =>
         {
             ct.ThrowIfCancellationRequested();
@@ -147,7 +147,7 @@ public sealed class GpuPluginInstaller : IGpuPluginInstaller
 
     public Task<UninstallOutcome> UninstallAsync(RuntimeKind runtime, CancellationToken ct)
     {
-        // Phase E-3: Directory.Delete を ThreadPool に逃がす
+        // Directory.Delete を ThreadPool に逃がす
         var targetDir = _paths.GetInstallDir(runtime);
         return Task.Run(() =>
         {
