@@ -113,7 +113,7 @@ public static class VotingServiceCollectionExtensions
         // 馬券カート VM。配分モードは設定から読み取り、切替時に設定ファイルへ保存する。
         services.AddSingleton<BetSlipViewModel>(sp => new BetSlipViewModel(
             sp.GetRequiredService<BetSlipCart>(),
-            (BetSlipAllocationMode)(sp.GetService<AppSettings>()?.Voting.ManualAllocationMode ?? 0),
+            sp.GetService<AppSettings>()?.Voting.ManualAllocationMode ?? 0,
             mode => SaveAllocationMode(sp, mode),
             null,
             sp.GetRequiredService<BetSlipVoteService>(),
@@ -216,15 +216,15 @@ public static class VotingServiceCollectionExtensions
             return null;
 
         // (2) 最新発走予定。未取得は null。
-        var latestHass = sp.GetService<IRcvnSyncService>()
+        var latestHassoTime = sp.GetService<IRcvnSyncService>()
             ?.GetRaceScheduleStatus(entry.RaceId)
             ?.LatestHassoTime;
         // Zero, negative or missing times are treated as not yet received; for example, a race ID
         // starting "20240601" with time 1540 is passed on as 20240601 and 1540.
-        if (latestHass is not (int hass and > 0))
+        if (latestHassoTime is not (int hassoTime and > 0))
             return null;
 
         // (3) 当該日 + 最新発走予定を渡す。
-        return VotingDeadlineCalculator.ComputeRaceStartTime(dateYmd, hass);
+        return VotingDeadlineCalculator.ComputeRaceStartTime(dateYmd, hassoTime);
     }
 }
