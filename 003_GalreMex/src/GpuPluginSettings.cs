@@ -25,7 +25,7 @@ public class GpuPluginSettings
     /// <summary>
     /// Compared with the driver's CUDA version as a number; the default 12000 stands for CUDA 12.0.
     /// </summary>
-    public int MinimumDriverCudaVersion { get; set; } = 12000;
+    public int MinimumDriverCudaVersion { get; set; } = GalreMex.Services.GpuPlugin.CudaDriverRequirement.DefaultMinimumCudaVersion;
 
     public GpuRuntimeDescriptor GetRuntime(RuntimeKind kind)
     {

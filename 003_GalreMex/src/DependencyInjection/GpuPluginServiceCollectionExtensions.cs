@@ -91,5 +91,5 @@ public static class GpuPluginServiceCollectionExtensions
     /// </summary>
     private static int ResolveMinimumDriverCudaVersion(IServiceProvider sp)
         => sp.GetService<AppSettings>()?.GpuPlugin.MinimumDriverCudaVersion
-           ?? 12000;
+           ?? CudaDriverRequirement.DefaultMinimumCudaVersion;
 }
