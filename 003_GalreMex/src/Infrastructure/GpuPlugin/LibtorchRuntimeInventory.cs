@@ -258,10 +258,10 @@ public static class LibtorchRuntimeInventory
         }
 
         // CPU は配置状態全体の評価が再起動待ちでなければ使えるとみなす。
-        var cuda = Evaluate(cudaDir, cpuDir, expectedVersion, hasCudaAtStartup, hasCpuAtStartup);
+        var availability = Evaluate(cudaDir, cpuDir, expectedVersion, hasCudaAtStartup, hasCpuAtStartup);
         // The CPU answer comes from the combined evaluation. So it is true whenever the overall
         // state is Available, VersionMismatch or NotInstalled, including when only CUDA started.
-        return cuda != LibtorchRuntimeAvailability.RestartRequired;
+        return availability != LibtorchRuntimeAvailability.RestartRequired;
     }
 
     /// <summary>配置状態を利用者向けの日本語1文の案内にする。使える状態なら null。</summary>
