@@ -28,13 +28,13 @@ public class AIKeibaDbContext : DbContext
     /// <summary>単勝・複勝オッズ (O1) 各馬の単勝オッズ、複勝オッズを格納</summary>
     public DbSet<O1> WinPlaceOdds { get; set; } = null!;
 
-    /// <summary>枠連オッズ (O2) 全通り（馬番の組合せ）の枠連オッズ</summary>
+    /// <summary>馬連オッズ (O2) 全通り（馬番の組合せ）の馬連オッズ</summary>
     public DbSet<O2> QuinellaOdds { get; set; } = null!;
 
     /// <summary>ワイドオッズ (O3) 全通り（馬番の組合せ）のワイドオッズ</summary>
     public DbSet<O3> WideOdds { get; set; } = null!;
 
-    /// <summary>馬連オッズ (O4) 全通り（馬番の組合せ）馬連オッズ</summary>
+    /// <summary>馬単オッズ (O4) 全通り（馬番の組合せ）馬単オッズ</summary>
     public DbSet<O4> ExactaOdds { get; set; } = null!;
 
     /// <summary>3連複オッズ (O5) 全通り（馬番の組合せ）3連複オッズ</summary>
