@@ -56,7 +56,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
     public string WindowTitle { get; }
 
     /// <summary>
-    /// 表示専用モード（JRAVAN 審査用モード）時のウィンドウタイトルを組み立てる (#1429)
+    /// 表示専用モード（JRAVAN 審査用モード）時のウィンドウタイトルを組み立てる
     /// </summary>
     internal static string BuildWindowTitle(bool isReviewMode)
         => isReviewMode ? "おうち de AI競馬（JRAVAN審査用モード）" : "おうち de AI競馬";
@@ -165,7 +165,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
         // still being built.
         _versionInfo = "おうち de AI競馬 " + _appContext.Version;
 
-        // 表示専用モード（JRAVAN 審査用モード）の場合はウィンドウタイトルに注記を付ける (#1429)
+        // 表示専用モード（JRAVAN 審査用モード）の場合はウィンドウタイトルに注記を付ける
         WindowTitle = BuildWindowTitle(FeatureGate.IsReviewMode);
 
         // Both backtest tabs are initialized before StatusBar is built, which reads their Progress
@@ -202,7 +202,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
         var votingService = _appContext.Services?.GetService(typeof(Nordatra.Ipat.IIpatVotingService)) as Nordatra.Ipat.IIpatVotingService;
         var voteHistoryStore = _appContext.Services?.GetService(typeof(Nordatra.Ipat.VoteHistoryStore)) as Nordatra.Ipat.VoteHistoryStore;
 
-        // 購入シミュレーター機能の解放状態を DI の共有インスタンスへ伝え直す bridge（#1345/#1346）。
+        // 購入シミュレーター機能の解放状態を DI の共有インスタンスへ伝え直す bridge。
         var votingGateSource = _appContext.Services?.GetService(typeof(VotingGateSource)) as VotingGateSource;
         _votingGateSource = votingGateSource;
 
@@ -327,7 +327,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
         Infrastructure.TaskExtensions.SafeFireAndForget(_childLifecycle.InitializeWin5Async(), "MainWindowViewModel");
         Infrastructure.TaskExtensions.SafeFireAndForget(_childLifecycle.InitializeAutoVotingAsync(), "MainWindowViewModel");
 
-        // ライセンスセッションの復元を試行する（Ticket #1142 / B-4）。
+        // ライセンスセッションの復元を試行する。
         Infrastructure.TaskExtensions.SafeFireAndForget(License.TryRestoreSessionAsync(), "MainWindowViewModel");
 
         _subscriptions.SubscribeAction<Win5TabViewModel, string, string>(
@@ -536,7 +536,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
         TrainingTabViewModel.GpuSettings.RefreshRuntimeAvailability();
         Ipat.RefreshGateState();
 
-        // 購入シミュレーター機能の解放状態の変化を通知する（#1345/#1346）。
+        // 購入シミュレーター機能の解放状態の変化を通知する。
         _votingGateSource?.NotifyChanged();
     }
 

@@ -351,15 +351,15 @@ public sealed partial class IpatTabViewModel : ObservableObject, System.IDisposa
     public bool IsDepositFeatureAvailable =>
         _depositService is not null && _depositHistoryStore is not null;
 
-    /// <summary>ipat-plan.md §8.1 入金機能入口ゲートを満たすか (入金機能を利用するための前提条件)。
+    /// <summary>入金機能入口ゲートを満たすか (入金機能を利用するための前提条件)。
     /// 入金実行ボタンは、このゲートに加えて「残高照会済みかつ入金履歴ファイルが正常であること」
-    /// (<see cref="CanRequestDeposit"/>) の両方を満たした場合だけ有効になる (§6.6.3, §8.1)。</summary>
+    /// (<see cref="CanRequestDeposit"/>) の両方を満たした場合だけ有効になる。</summary>
     public bool IsDepositGateSatisfied =>
         (_featureGate?.CanSemiAutoVoting ?? true)   // プラン判定・状態判定は IFeatureGateService に一本化 (FeatureGate.md §4.1)
         && IsInstalled
         && HasSavedCredentials;
 
-    /// <summary>入金機能が利用不可である理由を案内する文言。状態 UX-01 / UX-02 (FeatureGate.md §5)。Pro 限定を先に案内する。ゲート充足時は `null`。</summary>
+    /// <summary>入金機能が利用不可である理由を案内する文言。Pro 限定を先に案内する。ゲート充足時は `null`。</summary>
     public string? DepositUnavailableReason
     {
         get
