@@ -235,6 +235,22 @@ public partial class TrainingExecutionController : ObservableObject, ITrainingEx
             ? "回収率"
             : _orchestrator.GetMetricName(taskType);
 
+        var splitOptions = _splitSettings.CreateSplitOptions();
+        var splitError = splitOptions.Validate();
+        if (splitError != null)
+        {
+            _dialogService.ShowWarning(splitError, "エラー");
+            return;
+        }
+
+        if (selectedTrainer.Definition.IsTorchSharpBased && _runSettings.TrainingSeed < 0)
+        {
+            _dialogService.ShowWarning(
+                "学習シードは0以上の値を指定してください。",
+                "エラー");
+            return;
+        }
+
         // The unsaved result is discarded only after every cheap precondition has passed, so a
         // rejected start does not cost the user the result.
         if (!ConfirmDiscardUnsavedResult()) return;
@@ -246,22 +262,6 @@ public partial class TrainingExecutionController : ObservableObject, ITrainingEx
         {
             Log.Information("[TrainingExecutionController] 学習開始 - File: {File}, Trainer: {Trainer}, EnableAutoTuning: {EnableTuning}",
                 selectedFile.FileName, selectedTrainer.Definition.Id, _runSettings.EnableAutoTuning);
-
-            var splitOptions = _splitSettings.CreateSplitOptions();
-            var splitError = splitOptions.Validate();
-            if (splitError != null)
-            {
-                _dialogService.ShowWarning(splitError, "エラー");
-                return;
-            }
-
-            if (selectedTrainer.Definition.IsTorchSharpBased && _runSettings.TrainingSeed < 0)
-            {
-                _dialogService.ShowWarning(
-                    "学習シードは0以上の値を指定してください。",
-                    "エラー");
-                return;
-            }
 
             // 変換設定はファイル選択と同時に非同期で読み込まれるため開始前に完了を待つ。
             await _transformationSettings.WaitForPendingLoadAsync();
@@ -505,6 +505,18 @@ public partial class TrainingExecutionController : ObservableObject, ITrainingEx
         // Older sessions may lack a metric name, so the graph falls back to a generic label.
         var metricName = session.MetricName ?? "Score";
 
+        var splitOptions = _splitSettings.CreateSplitOptions();
+        // Split options come from the current UI settings, not from the session, so both seeds
+        // are validated here; the training seed is checked only for TorchSharp trainers, which
+        // are the only ones that use it.
+        if (splitOptions.RandomSeed < 0 || (trainer.IsTorchSharpBased && _runSettings.TrainingSeed < 0))
+        {
+            _dialogService.ShowWarning(
+                "シードは0以上の値を指定してください。",
+                "エラー");
+            return;
+        }
+
         PrepareForTraining(entry, metricName, "（再開）");
 
         bool resultRestoreFailed = false;
@@ -526,18 +538,6 @@ public partial class TrainingExecutionController : ObservableObject, ITrainingEx
 
             // TrainingConfigを作成（MaxDegreeOfParallelism を元セッションから復元）
             var progress = CreateTrainingProgressHandler();
-
-            var splitOptions = _splitSettings.CreateSplitOptions();
-            // Split options come from the current UI settings, not from the session, so both seeds
-            // are validated here; the training seed is checked only for TorchSharp trainers, which
-            // are the only ones that use it.
-            if (splitOptions.RandomSeed < 0 || (trainer.IsTorchSharpBased && _runSettings.TrainingSeed < 0))
-            {
-                _dialogService.ShowWarning(
-                    "シードは0以上の値を指定してください。",
-                    "エラー");
-                return;
-            }
 
             // Null means the session stored no value; 1 is the serial default.
             var maxParallel = session.MaxDegreeOfParallelism ?? 1;
